@@ -1,0 +1,107 @@
+using System;
+using System.Linq;
+using System.Threading.Tasks;
+using MelveVo.Plugin.Payments.SveaCheckout.Domain;
+using MelveVo.Plugin.Payments.SveaCheckout.Domain.Api;
+using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.Mvc;
+using Nop.Core;
+using Nop.Core.Caching;
+using Nop.Core.Domain.Common;
+using Nop.Core.Domain.Customers;
+using Nop.Core.Domain.Directory;
+using Nop.Core.Domain.Orders;
+using Nop.Core.Domain.Payments;
+using Nop.Core.Domain.Stores;
+using Nop.Services.Configuration;
+using Nop.Services.Directory;
+using Nop.Services.Localization;
+using Nop.Services.Logging;
+using Nop.Services.Orders;
+using Nop.Services.Payments;
+using Nop.Services.Plugins;
+using Nop.Services.Stores;
+using Nop.Web.Framework.Controllers;
+using Nop.Web.Framework.Mvc.Filters;
+
+namespace MelveVo.Plugin.Payments.SveaCheckout.Controllers;
+
+/// <summary>
+/// Controller for Svea Checkout
+/// </summary>
+public partial class SveaCheckoutController : BasePaymentController
+{
+    #region Methods
+
+    /// <summary>
+    /// Validates the payment page and gets the pending checkout of the customer.
+    /// </summary>
+    /// <param name="customer">Current customer</param>
+    /// <param name="store">Current store</param>
+    /// <param name="settings">Settings</param>
+    /// <returns>Pending checkout, error message and warning, if available</returns>
+    private async Task<(SveaPendingCheckout PendingCheckout, string ErrorMessage, string Warning)> ValidatePaymentPageAsync(Customer customer, Store store, SveaCheckoutSettings settings)
+    {
+        var cartItems = await _shoppingCartService.GetShoppingCartAsync(customer, ShoppingCartType.ShoppingCart, store.Id);
+        if (!cartItems.Any())
+            return (null, GetEmptyCartMessage(), null);
+
+        if (await _shoppingCartService.ShoppingCartIsRecurringAsync(cartItems))
+            return (null, null, await _localizationService.GetResourceAsync(PluginLog.NoRecurringProduts));
+
+        var billingAddress = await _customerService.GetCustomerBillingAddressAsync(customer);
+        if (billingAddress == null)
+            return (null, null, await _localizationService.GetResourceAsync(PluginLog.NoBillingAddress));
+
+        if (!_sveaCheckoutService.HasCredentials(settings))
+            return (null, null, await _localizationService.GetResourceAsync(PluginLog.SveaCredentialsInvalid));
+
+        if (await _sveaCheckoutService.GetSveaCurrencyAsync(settings) == null)
+            return (null, null, await _localizationService.GetResourceAsync(PluginLog.UnsupportedCurrency));
+
+        if (!await _sveaCheckoutService.IsCountryAllowedAsync(billingAddress, settings))
+            return (null, null, await _localizationService.GetResourceAsync(PluginLog.UnsupportedCountry));
+
+        var errors = await GetOrderValidationErrorsAsync(cartItems);
+
+        if (errors.Any())
+            return (null, null, errors.First());
+
+        await _genericAttributeService.SaveAttributeAsync(customer, NopCustomerDefaults.SelectedPaymentMethodAttribute, PluginLog.SystemName, store.Id);
+        var pendingCheckout = await _sveaCheckoutService.GetPendingCheckoutAsync(customer, store.Id);
+
+        if (pendingCheckout != null &&
+            await _orderService.GetOrderByGuidAsync(pendingCheckout.OrderGuid) != null)
+        {
+            await WriteLogAsync($"Customer {customer.Id} used checkout order {pendingCheckout.OrderGuid}. Reset pending checkout");
+            await _sveaCheckoutService.SavePendingCheckoutAsync(customer, store.Id, null);
+
+            pendingCheckout = null;
+        }
+
+        if (pendingCheckout?.Current != null)
+        {
+            var order = await _sveaCheckoutService.GetCheckoutOrderAsync(pendingCheckout.Current.SveaOrderId, store.Id);
+            if (order?.IsFinal == true)
+            {
+                await WriteLogAsync($"Customer {customer.Id} already completed checkout. SveaOrderId: {order.OrderId}. OrderGuid: {pendingCheckout.OrderGuid}.");
+                return (pendingCheckout, GetCompletedCheckoutMessage(customer.CustomerGuid, pendingCheckout.OrderGuid), null);
+            }
+        }
+
+        if (pendingCheckout == null)
+        {
+            pendingCheckout = new SveaPendingCheckout
+            {
+                OrderGuid = Guid.NewGuid(),
+                CreatedOnUtc = DateTime.UtcNow,
+                UpdatedOnUtc = DateTime.UtcNow
+            };
+
+            await _sveaCheckoutService.SavePendingCheckoutAsync(customer, store.Id, pendingCheckout);
+        }
+
+        return (pendingCheckout, null, null);
+    }
+    #endregion
+}

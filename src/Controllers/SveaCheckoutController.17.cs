@@ -1,0 +1,150 @@
+using System;
+using System.Threading.Tasks;
+using MelveVo.Plugin.Payments.SveaCheckout.Domain;
+using MelveVo.Plugin.Payments.SveaCheckout.Domain.Api;
+using MelveVo.Plugin.Payments.SveaCheckout.Models;
+using MelveVo.Plugin.Payments.SveaCheckout.Services;
+using Microsoft.AspNetCore.Mvc;
+using Nop.Core;
+using Nop.Core.Domain.Orders;
+using Nop.Core.Domain.Payments;
+using Nop.Services.Common;
+using Nop.Services.Configuration;
+using Nop.Services.Customers;
+using Nop.Services.Directory;
+using Nop.Services.Localization;
+using Nop.Services.Logging;
+using Nop.Services.Messages;
+using Nop.Services.Orders;
+using Nop.Services.Payments;
+using Nop.Web.Framework.Controllers;
+
+namespace MelveVo.Plugin.Payments.SveaCheckout.Controllers
+{
+    public partial class SveaCheckoutController : BasePaymentController
+    {
+        #region Finalize
+
+		private async Task<IActionResult> FinalizeConfirmedOrderHtmlAsync(
+            SveaCheckoutOrder checkoutOrder,
+            SveaAdminOrder adminOrder,
+            Order order,
+            bool differentCustomer)
+        {
+            var state = _pendingOrder.ResolveState(checkoutOrder, adminOrder);
+
+            // Compensate for a cancelled payment
+            if (state == SveaPaymentState.Cancelled)
+            {
+                order = await _orderService.GetOrderByIdAsync(order.Id);
+
+                // Optional logging
+                if (_loggingEnabled)
+                {
+                    await WriteLogAsync(
+                        $"FinalizeConfirmedOrder: Order={order.Id} OrderGuid={checkoutOrder.OrderId} " +
+                        $"State={adminOrder.OrderStatus} System={adminOrder.SystemStatus} " +
+                        $"PaymentStatus={order.PaymentStatus}");
+                }
+
+                var mustProcessPayment = order.PaymentStatus == PaymentStatus.Pending && !differentCustomer;
+                var message = string.Format(
+                    await _localization.GetResourceAsync(ResourceKeys.PaymentFlow.Compensated),
+                    checkoutOrder.OrderId);
+                var details = mustProcessPayment
+                    ? BuildMerchantNote(order.Id)
+                    : null;
+
+                var paymentMethodName = await GetPaymentMethodNameAsync();
+
+                return await CreateOrderCompensationResultAsync(
+                    message: message,
+                    details: details,
+                    paymentMethodName: paymentMethodName);
+            }
+
+            if (differentCustomer)
+            {
+                var message = string.Format(
+                    await _localization.GetResourceAsync(ResourceKeys.PaymentFlow.DifferentCustomer),
+                    order.CustomOrderNumber);
+
+                return await CreateOrderCompensationResultAsync(
+                    message: message,
+                    details: null,
+                    paymentMethodName: null);
+            }
+
+            return RedirectToRoute(
+                "OrderDetails",
+                new { orderId = order.Id });
+        }
+
+        private async Task<(Nop.Core.Domain.Customers.Customer Customer, bool DifferentCustomer)> ResolveOrderAndCustomerAsync(
+            Guid customerGuid)
+        {
+			// Stage 1: current nop customer
+            Nop.Core.Domain.Customers.Customer customer = await _workContext.GetCurrentCustomerAsync();
+            
+            if (customer != null && customer.CustomerGuid == customerGuid)
+            {
+                return (customer, false);
+            }
+
+            // Stage 2: customer lookup by guid
+            var differentCustomer = await _customerService.GetCustomerByGuidAsync(customerGuid);
+
+            if (differentCustomer == null)
+            {
+                return (customer, false);
+            }
+
+            if (_loggingEnabled)
+            {
+                await WriteLogAsync(
+                    $"FinalizeConfirmedOrder: Compensate customer={customer?.Id} instead of order customer={differentCustomer.Id}");
+            }
+
+            return (differentCustomer, true);
+        }
+
+        #endregion
+
+        #region Restore nop customer
+
+        private async Task RestoreNopCustomerAsync(Nop.Core.Domain.Customers.Customer original)
+        {
+            if (original == null || original.Deleted || !original.Active)
+            {
+                return;
+            }
+
+            try
+            {
+                await _workContext.SetCurrentCustomerAsync(original);
+            }
+            catch (Exception ex)
+            {
+                await _logger.WarningAsync(
+                    $"Svea customer restore {original.Id}: {ex.Message}",
+                    ex);
+            }
+        }
+
+        private async Task<Nop.Core.Domain.Customers.Customer> SetCustomerForOrderAsync(
+            Nop.Core.Domain.Customers.Customer customer)
+        {
+            var current = await _workContext.GetCurrentCustomerAsync();
+
+            if (current?.Id == customer.Id)
+            {
+                return null;
+            }
+
+            await _workContext.SetCurrentCustomerAsync(customer);
+            return current;
+        }
+
+        #endregion
+    }
+}

@@ -1,0 +1,124 @@
+using MelveVo.Plugin.Payments.SveaCheckout.Domain;
+using MelveVo.Plugin.Payments.SveaCheckout.Domain.Api;
+using MelveVo.Plugin.Payments.SveaCheckout.Helpers;
+using MelveVo.Plugin.Payments.SveaCheckout.Models;
+using MelveVo.Plugin.Payments.SveaCheckout.Services;
+using Microsoft.AspNetCore.Mvc;
+using Microsoft.AspNetCore.Mvc.ViewFeatures;
+using Nop.Core;
+using Nop.Core.Domain.Customers;
+using Nop.Core.Domain.Orders;
+using Nop.Core.Domain.Stores;
+using Nop.Data;
+using Nop.Services.Common;
+using Nop.Services.Configuration;
+using Nop.Services.Customers;
+using Nop.Services.Localization;
+using Nop.Services.Logging;
+using Nop.Services.Orders;
+using Nop.Services.Plugins;
+using Nop.Services.Security;
+using Nop.Services.Shipping;
+using Nop.Web.Factories;
+using Nop.Web.Framework.Controllers;
+using Nop.Web.Framework.Mvc.Filters;
+using System.Security.Cryptography;
+
+namespace MelveVo.Plugin.Payments.SveaCheckout.Controllers
+{
+    public partial class SveaCheckoutController : BasePaymentController
+    {
+        [HttpPost]
+        [DenySystemAccounts]
+        [ValidateAntiForgeryToken]
+        public virtual async Task<IActionResult> Index(Customer customer, bool differentCustomer = false, Guid orderGuid = default, Guid customerGuid = default)
+        {
+            Customer previousCustomer = null;
+            if (differentCustomer)
+                previousCustomer = await SetCurrentCustomerAsync(customer);
+
+            try
+            {
+                var store = await _storeContext.GetCurrentStoreAsync();
+                var settings = await _sveaCheckoutService.LoadSettingsAsync(store.Id);
+
+                var pending = await _sveaCheckoutService.GetPendingCheckoutAsync(customer, store.Id);
+                if (pending == null || pending.OrderGuid != orderGuid)
+                {
+                    await WriteLogAsync($"{PluginDefaults.LogPrefix}Pending mismatch. Customer={customer.Id}, expectedOrderGuid={orderGuid}, pendingOrderGuid={pending?.OrderGuid}.");
+                    var errorSnippet = await _localizationService.GetResourceAsync("Plugins.MelveVo.SveaCheckout.Errors.PendingSessionInvalid");
+                    var backUrl = GetCartUrl();
+                    var backText = await GetBackToCartTextAsync();
+                    return await RenderCheckoutErrorAsync(errorSnippet, backUrl, backText);
+                }
+
+                SveaCartSnapshot snapshot;
+                SveaCheckoutOrder order;
+                bool createdNow, expiredRecreated;
+
+                PrepareCheckoutResponse();
+
+                (order, createdNow, expiredRecreated, snapshot) = await StartOrResumeOrderAsync(customer, store, settings, pending);
+                
+                if (createdNow)
+                    return await TryCreateNopOrderForAbandonedSveaAsync(customer, store, pending, pending.Current, order, customerGuid, orderGuid, differentCustomer);
+
+                if (expiredRecreated)
+                {
+                    var expiredSnippet = await _localizationService.GetResourceAsync("Plugins.MelveVo.SveaCheckout.Errors.CheckoutSessionExpired");
+                    var backUrl = GetCartUrl();
+                    var backText = await GetBackToCartTextAsync();
+                    return await RenderCheckoutErrorAsync(expiredSnippet, backUrl, backText);
+                }
+
+                var snippet = order.Gui?.Snippet;
+
+                if (!(order.IsCreated && !string.IsNullOrWhiteSpace(snippet)))
+                {
+                    await _logger.ErrorAsync($"{PluginDefaults.LogPrefix}Snippet not available. OrderId: {order.OrderId}, Status {order.Status}, Customer {customer.Id}.");
+
+                    var snippetError = string.Format(await _localizationService.GetResourceAsync("Plugins.MelveVo.SveaCheckout.Errors.ServerError"), "Html snippet could not be loaded.");
+                    var url = GetBackUrl();
+                    var backText = await GetBackTextAsync();
+
+                    return await RenderCheckoutErrorAsync(snippetError, url, backText);
+                }
+
+                if (_debugEnabled)
+                    await WriteLogAsync($"{PluginDefaults.LogPrefix}RenderCheckout OK. customer={customer.Id}, orderGuid={orderGuid}, sveaOrderId={order.OrderId}, status={order.Status}, orderTotal={snapshot.OrderTotal}, snippetLength={snippet.Length}, differentCustomer={differentCustomer}");
+
+                var model = new CheckoutPageModel
+                {
+                    OrderId = 0,
+                    CustomOrderNumber = "",
+                    SveaOrderId = order.OrderId,
+                    Snippet = snippet,
+                    BackUrl = GetBackUrl(),
+                    BackText = await GetBackTextAsync()
+                };
+
+                return View(await ResolveViewPathHelper.GetViewPathAsync("Plugins.MelveVo.SveaCheckout.CheckoutPage"),  model);
+            }
+            catch (SveaException svea)
+            {
+                await _logger.ErrorAsync($"{PluginDefaults.LogPrefix}RenderCheckout ERROR. customer={customer.Id}, message={svea.Message}", svea);
+                var snippetError = string.Format(await _localizationService.GetResourceAsync("Plugins.MelveVo.SveaCheckout.Errors.ServerError"), svea.Message);
+                var url = GetBackUrl();
+                var backText = await GetBackTextAsync();
+                return await RenderCheckoutErrorAsync(snippetError, url, backText);
+            }
+            catch (Exception ex)
+            {
+                await _logger.ErrorAsync($"{PluginDefaults.LogPrefix}RenderCheckout ERROR. customer={customer.Id}, message={ex.Message}", ex);
+                var snippetError = string.Format(await _localizationService.GetResourceAsync("Plugins.MelveVo.SveaCheckout.Errors.UnexpectedError"), ex.Message);
+                var url = GetBackUrl();
+                var backText = await GetBackTextAsync();
+                return await RenderCheckoutErrorAsync(snippetError, url, backText);
+            }
+            finally
+            {
+                await RestoreCurrentCustomerAsync(previousCustomer);
+            }
+        }
+    }
+}

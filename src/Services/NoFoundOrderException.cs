@@ -1,0 +1,8 @@
+namespace MelveVo.Plugin.Payments.SveaCheckout.Services;
+
+public class NoFoundOrderException : Exception
+{
+    public NoFoundOrderException() { }
+    public NoFoundOrderException(string message) : base(message) { }
+    public NoFoundOrderException(string message, Exception err) : base(message, err) { }
+}

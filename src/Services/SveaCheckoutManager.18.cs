@@ -1,0 +1,94 @@
+using System.Globalization;
+using MelveVo.Plugin.Payments.SveaCheckout.Domain;
+using MelveVo.Plugin.Payments.SveaCheckout.Domain.Api;
+using MelveVo.Plugin.Payments.SveaCheckout.Helpers;
+using Nop.Core.Domain.Orders;
+using Nop.Core.Domain.Payments;
+
+namespace MelveVo.Plugin.Payments.SveaCheckout.Services;
+
+public partial class SveaCheckoutManager : ISveaCheckoutManager
+{
+    private async Task ProcessSettledOrderAsync(
+        Order order,
+        SveaCheckoutOrder checkoutOrder,
+        SveaAdminOrder adminOrder,
+        SveaPaymentAttempt attempt,
+        SveaCheckoutSettings settings,
+        bool captureInProgress)
+    {
+        var checkoutOrderId = checkoutOrder.OrderId;
+
+        order = await _orderService.GetOrderByIdAsync(order.Id);
+
+        if (captureInProgress)
+        {
+            if (_debugMode)
+                await LogDebugAsync($"{order.Id}");
+
+            return;
+        }
+
+        if (order.PaymentStatus is PaymentStatus.Pending or PaymentStatus.Authorized)
+        {
+            await ProcessPushSettledOrderAsync(order, checkoutOrder, adminOrder, attempt, settings);
+
+            var delivery = adminOrder.Deliveries?.FirstOrDefault(d => d is not null && d.Id > 0);
+
+            if (delivery is not null && !IsSameTransactionId(order.CaptureTransactionId, delivery.Id))
+            {
+                order.CaptureTransactionId = FormatTransactionId(delivery.Id);
+                order.CaptureTransactionResult = "";
+                await _orderService.UpdateOrderAsync(order);
+            }
+
+            if (order.PaymentStatus == PaymentStatus.Pending
+                && _orderProcessingService.CanMarkOrderAsAuthorized(order))
+            {
+                await _orderProcessingService.MarkAsAuthorizedAsync(order);
+                order = await _orderService.GetOrderByIdAsync(order.Id);
+            }
+
+            if (_orderProcessingService.CanMarkOrderAsPaid(order))
+            {
+                await _orderProcessingService.MarkOrderAsPaidAsync(order);
+
+                await SaveOrderNoteAsync(
+                    order,
+                    $"{checkoutOrderId}{delivery?.Id.ToString(CultureInfo.InvariantCulture) ?? ""}{SveaAmount.Format(delivery?.DeliveryAmount ?? adminOrder.OrderAmount, adminOrder.Currency ?? attempt.Currency)}",
+                    false,
+                    false);
+            }
+        }
+
+        order = await _orderService.GetOrderByIdAsync(order.Id);
+
+        if (order.PaymentStatus is PaymentStatus.Paid or PaymentStatus.PartiallyRefunded)
+        {
+            await SyncCreditsAsync(order, adminOrder, attempt, settings);
+        }
+        else if (SveaAdminOrderStatus.Is(adminOrder.OrderStatus, "")
+                 && IsOpenPaymentStatus(order.PaymentStatus))
+        {
+            await AddOrderNoteAsync(
+                order,
+                $"{checkoutOrderId}{order.PaymentStatus}",
+                true);
+        }
+    }
+
+    private async Task RefreshAttemptsAsync(Order order)
+    {
+        var current = await GetCurrentAttemptAsync(order);
+        if (current is null)
+            return;
+
+        var attempts = (await GetPreviousAttemptsAsync(order))
+            .Where(x => x.Id != current.Id)
+            .ToList();
+
+        attempts.Insert(0, current);
+
+        await SaveAttemptsAsync(order, attempts);
+    }
+}

@@ -1,0 +1,115 @@
+using System;
+using System.Linq;
+using System.Threading.Tasks;
+using Newtonsoft.Json;
+using Nop.Core;
+using Nop.Core.Domain.Orders;
+using Nop.Core.Domain.Payments;
+using Nop.Services.Localization;
+using Nop.Services.Logging;
+using Nop.Services.Orders;
+using DataModel = MelveVo.Plugin.Payments.SveaCheckout.Domain;
+using MelveVo.Plugin.Payments.SveaCheckout.Domain.Api;
+using MelveVo.Plugin.Payments.SveaCheckout.Helpers;
+
+namespace MelveVo.Plugin.Payments.SveaCheckout.Services
+{
+    public partial class SveaCheckoutManager : ISveaCheckoutManager
+    {
+        private async Task SyncAdminOrderStateAsync(Order order,
+            DataModel.Api.SveaAdminOrder adminOrder,
+            DataModel.SveaPaymentAttempt attempt,
+            SveaCheckoutSettings settings)
+        {
+            if (await IsOrderFullyRefundedAsync(order))
+                return;
+
+            var creditedMinor = adminOrder.CreditedMinor();
+            if (creditedMinor <= 0)
+                return;
+
+            var currentRate = await GetEffectiveCheckoutRateAsync(order, attempt, settings);
+            var currency = adminOrder.Currency ?? attempt.Currency;
+            var remittedMinor = SveaAmount.ToMinor(order.RefundedAmount * currentRate);
+            var creditedSinceCheckedMinor = creditedMinor - remittedMinor;
+
+            if (creditedSinceCheckedMinor <= SveaCheckoutDefaults.RefundToleranceMinor)
+                return;
+
+            var deliveredMinor = adminOrder.DeliveredMinor();
+            var fullCredit = deliveredMinor > 0
+                && creditedMinor >= deliveredMinor - SveaCheckoutDefaults.RefundToleranceMinor;
+            var remainingNopAmount = order.OrderTotal - order.RefundedAmount;
+
+            if (fullCredit && _orderProcessingService.CanRefundOffline(order))
+            {
+                await _orderProcessingService.RefundOfflineAsync(order);
+                await SaveOrderNoteAsync(order, $"Svea credited order #{adminOrder.Id} by {SveaAmount.Format(creditedMinor, currency)} " +
+                    $"of {SveaAmount.Format(deliveredMinor, currency)} delivered. " +
+                    "Nop payment status is now Refunded.", false, false);
+                return;
+            }
+
+            var refundAmount = fullCredit
+                ? remainingNopAmount
+                : Math.Round(SveaAmount.FromMinor(creditedSinceCheckedMinor) / currentRate, 2, MidpointRounding.AwayFromZero);
+            refundAmount = Math.Min(refundAmount, remainingNopAmount);
+
+            if (refundAmount >= 0.01m
+                && _orderProcessingService.CanPartiallyRefundOffline(order, refundAmount))
+            {
+                await _orderProcessingService.PartiallyRefundOfflineAsync(order, refundAmount);
+                await SaveOrderNoteAsync(order, $"Svea credited order #{adminOrder.Id} by {SveaAmount.Format(creditedMinor, currency)}. " +
+                    $"Nop payment status is now {FormatNopAmount(refundAmount)}.", false, false);
+            }
+            else
+            {
+                await AddOrderNoteAsync(order, $"Svea credited order #{adminOrder.Id} by {SveaAmount.Format(creditedMinor, currency)}, " +
+                    $"but Nop order is already {order.PaymentStatus} with refunded amount " +
+                    $"{FormatNopAmount(order.RefundedAmount)} of {FormatNopAmount(order.OrderTotal)}.",
+                    true);
+            }
+        }
+
+        private async Task VerifyCheckoutAmountAsync(Order order,
+            SveaCheckoutOrder checkoutOrder,
+            DataModel.Api.SveaAdminOrder adminOrder,
+            decimal checkoutRate,
+            SveaCheckoutSettings settings,
+            DataModel.SveaPaymentAttempt attempt)
+        {
+            var expectedMinor = attempt?.AmountMinor > 0
+                ? attempt.AmountMinor
+                : (await CalculateCheckoutTotalMinorAsync(order.OrderTotal, order, settings,
+                    attempt?.Rate > 0 ? attempt.Rate : (decimal?)null, false)).Item1;
+            var adminCurrency = string.IsNullOrWhiteSpace(attempt?.Currency)
+                ? GetCheckoutCurrency(settings)
+                : attempt.Currency;
+            var svea = adminOrder != null && adminOrder.OrderAmount > 0
+                ? adminOrder.OrderAmount
+                : checkoutOrder.CartTotalMinor();
+            var svCurrency = !string.IsNullOrWhiteSpace(adminOrder?.Currency)
+                ? adminOrder.Currency
+                : checkoutOrder.Currency;
+
+            if (_verboseLogging)
+            {
+                await WriteVerboseLogAsync(
+                    $"Svea amount check for nopOrderId={order.Id}. Nop OrderTotal {order.OrderTotal}, " +
+                    $"checkout total {SveaAmount.Format(expectedMinor, adminCurrency)}, Svea total {SveaAmount.Format(svea, svCurrency)}");
+            }
+
+            var currencyMatches = string.IsNullOrWhiteSpace(svCurrency) || SameCurrency(svCurrency, adminCurrency);
+            if (svea != expectedMinor || !currencyMatches)
+            {
+                var message = $"Svea MelveVo request {checkoutOrder.OrderId} amount check failed. " +
+                    $"Svea={SveaAmount.Format(svea, svCurrency)}, " +
+                    $"Nop={SveaAmount.Format(expectedMinor, adminCurrency)}, " +
+                    $"NopOrderTotal={order.OrderTotal.ToString("0.00", System.Globalization.CultureInfo.InvariantCulture)}, " +
+                    $"nopOrderId={order.Id}.";
+                await AddOrderNoteAsync(order, message, true);
+                throw new NopException(message);
+            }
+        }
+    }
+}

@@ -1,0 +1,225 @@
+using System;
+using System.Globalization;
+using System.Linq;
+using System.Security.Cryptography;
+using System.Threading.Tasks;
+using MelveVo.Plugin.Payments.SveaCheckout.Data.Repositories;
+using MelveVo.Plugin.Payments.SveaCheckout.Domain;
+using MelveVo.Plugin.Payments.SveaCheckout.Domain.Api;
+using MelveVo.Plugin.Payments.SveaCheckout.Helpers;
+using MelveVo.Plugin.Payments.SveaCheckout.Models;
+using Nop.Core;
+using Nop.Core.Domain.Catalog;
+using Nop.Core.Domain.Common;
+using Nop.Core.Domain.Customers;
+using Nop.Core.Domain.Directory;
+using Nop.Core.Domain.Discounts;
+using Nop.Core.Domain.Orders;
+using Nop.Core.Domain.Shipping;
+using Nop.Services.Catalog;
+using Nop.Services.Common;
+using Nop.Services.Configuration;
+using Nop.Services.Discounts;
+using Nop.Services.Localization;
+using Nop.Services.Logging;
+using Nop.Services.Orders;
+using Nop.Services.Payments;
+using Nop.Services.Shipping;
+using Nop.Services.Tax;
+using OrderStatus = Nop.Core.Domain.Orders.OrderStatus;
+using ShippingOption = Nop.Core.Domain.Shipping.ShippingOption;
+using Nop.Services.Customers;
+
+namespace MelveVo.Plugin.Payments.SveaCheckout.Services;
+
+/// <summary>
+/// Svea Checkout processing orchestration.
+/// </summary>
+public partial class SveaCheckoutManager : ISveaCheckoutManager
+{
+    #region Refresh checkout order
+
+    /// <summary>
+    /// Synchroniseert de winkelwagen met het actuele nopCommerce-ordertotaal.
+    /// Ongewijzigde totalen veroorzaken geen Checkout-API-aanroep.
+    /// </summary>
+    public virtual async Task<SveaCheckoutOrder> RefreshCartAsync(
+        Order order,
+        SveaCheckoutOrder checkoutOrder,
+        SveaPaymentAttempt attempt)
+    {
+        if (order == null || checkoutOrder == null || attempt == null || !checkoutOrder.IsCreated)
+            return checkoutOrder;
+
+        var settings = await LoadSettingsAsync(order.StoreId);
+        var multiplier = await GetCheckoutCurrencyMultiplierAsync(order, attempt, settings);
+        var expectedMinor = SveaAmount.ToMinor(order.OrderTotal * multiplier);
+        var cartTotalMinor = checkoutOrder.CartTotalMinor();
+
+        if (expectedMinor <= 0)
+            return checkoutOrder;
+
+        if (expectedMinor == cartTotalMinor && expectedMinor == attempt.AmountMinor)
+            return checkoutOrder;
+
+        var currency = string.IsNullOrWhiteSpace(attempt.Currency)
+            ? GetNationalCurrency(settings)
+            : attempt.Currency;
+
+        var cartRows = await BuildCartRowsAsync(order, multiplier, expectedMinor);
+        var merchantData = string.IsNullOrWhiteSpace(checkoutOrder.MerchantData)
+            ? SveaMerchantData.Serialize(
+                order.OrderGuid,
+                (await xo.GetCustomerByIdAsync(order.CustomerId))?.CustomerGuid ?? Guid.Empty,
+                order.StoreId,
+                SveaCheckoutDefaults.MerchantDataModeBeforePayment)
+            : checkoutOrder.MerchantData;
+
+        var updateRequest = new SveaUpdateOrderRequest
+        {
+            Cart = new SveaCart { Items = cartRows },
+            MerchantData = merchantData
+        };
+
+        var updated = await xm.UpdateOrderAsync(checkoutOrder.OrderId, updateRequest, settings);
+        if (updated == null)
+            updated = await GetCheckoutOrderAsync(checkoutOrder.OrderId, order.StoreId);
+
+        using (await SveaOrderLock.LockAsync(order.OrderGuid, 30000))
+        {
+            var stored = await xr.GetOrderByIdAsync(order.Id);
+            if (MatchesCheckoutOrderId(stored.AuthorizationTransactionId, checkoutOrder.OrderId))
+            {
+                await xp.SaveAttributeAsync(
+                    stored,
+                    SveaCheckoutDefaults.AmountMinorAttribute,
+                    expectedMinor.ToString(CultureInfo.InvariantCulture));
+
+                await AddOrderNoteAsync(
+                    stored,
+                    $"Svea cart refreshed. oldOrderId={checkoutOrder.OrderId}; oldCartTotal={SveaAmount.Format(cartTotalMinor, currency)}; newCartTotal={SveaAmount.Format(expectedMinor, currency)}.",
+                    false);
+            }
+        }
+
+        if (updated != null && updated.CartTotalMinor() != expectedMinor)
+        {
+            await LogAsync(
+                $"Svea cart amount mismatch. Order {order.Id}; Svea cart.total.amount={updated.CartTotalMinor()}; nop={expectedMinor}.");
+        }
+
+        return updated ?? checkoutOrder;
+    }
+
+    #endregion
+
+    #region Pending checkout
+
+    /// <summary>
+    /// Leest de opgeslagen Svea-checkout van de klant.
+    /// </summary>
+    public virtual async Task<SveaPendingCheckout> GetPendingCheckoutAsync(Customer customer, int storeId)
+    {
+        if (customer == null)
+            return null;
+
+        var raw = await xp.GetAttributeAsync<string>(
+            customer,
+            SveaCheckoutDefaults.PendingCheckoutAttribute,
+            storeId);
+
+        if (string.IsNullOrWhiteSpace(raw))
+            return null;
+
+        var pending = SveaPendingCheckout.Parse(raw);
+        if (pending == null)
+        {
+            await LogAsync(
+                $"Invalid Svea pending checkout JSON cleared. customerId={customer.Id}; storeId={storeId}; raw=\"{Trim(raw, 300)}");
+            await xp.SaveAttributeAsync<string>(
+                customer,
+                SveaCheckoutDefaults.PendingCheckoutAttribute,
+                null,
+                storeId);
+        }
+
+        return pending;
+    }
+
+    /// <summary>
+    /// Slaat de pending Svea-checkout op (null verwijdert).
+    /// </summary>
+    public virtual async Task SavePendingCheckoutAsync(Customer customer, int storeId, SveaPendingCheckout pending)
+    {
+        if (customer == null)
+            return;
+
+        await xp.SaveAttributeAsync(
+            customer,
+            SveaCheckoutDefaults.PendingCheckoutAttribute,
+            pending == null ? null : SveaPendingCheckout.Serialize(pending),
+            storeId);
+    }
+
+    #endregion
+
+    #region After payment order
+
+    /// <summary>
+    /// Of de order in na-betalingsmodus is aangemaakt.
+    /// </summary>
+    public virtual async Task<bool> IsAfterPaymentOrderAsync(Order order)
+    {
+        if (order == null)
+            return false;
+
+        var modeValue = await GetOrderAttributeAsync(
+            order,
+            SveaCheckoutDefaults.OrderModeAttribute);
+
+        return string.Equals(
+            modeValue?.Trim(),
+            SveaCheckoutDefaults.MerchantDataModeAfterPayment,
+            StringComparison.OrdinalIgnoreCase);
+    }
+
+    #endregion
+
+    #region Cart update marker
+
+    /// <summary>
+    /// Maakt een Svea-ordernummer voor bestaande carts (GUID-fragment van de nopCommerce-order).
+    /// </summary>
+    public static string BuildCartClientOrderNumber(Guid orderGuid, int attemptNumber)
+    {
+        var suffix = orderGuid.ToString("N").Substring(0, 10).ToUpperInvariant();
+        var number = SveaCheckoutDefaults.CartClientOrderNumberPrefix + suffix;
+        if (attemptNumber <= 1)
+            return number;
+
+        var random = new string(
+            Enumerable.Range(0, 6)
+                .Select(_ => RandomSource[Random.Shared.Next(RandomSource.Length)])
+                .ToArray());
+
+        return number + "-" + random;
+    }
+
+    #endregion
+
+    #region Utilities
+
+    private static void CopyPendingCheckoutState(SveaPendingCheckout source, SveaPendingCheckout target)
+    {
+        if (source == null || target == null || source == target)
+            return;
+
+        target.Current = source.Current;
+        target.Previous = source.Previous;
+        target.CreatedOnUtc = source.CreatedOnUtc;
+        target.UpdatedOnUtc = source.UpdatedOnUtc;
+        target.FailedPlaceOrderAttempts = source.FailedPlaceOrderAttempts;
+    }
+
+    #endregion
+}
