@@ -15,7 +15,7 @@ namespace MelveVo.Plugin.Payments.SveaCheckout.Services
     /// <summary>
     /// Coordinates Svea Checkout operations between nopCommerce and the Svea API client.
     /// </summary>
-    public interface ISveaCheckoutManager
+    public partial interface ISveaCheckoutManager
     {
         #region Settings and URLs
 

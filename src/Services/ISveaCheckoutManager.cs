@@ -30,7 +30,7 @@ namespace MelveVo.Plugin.Payments.SveaCheckout.Services;
 /// <summary>
 /// Manager for Svea Checkout operations, responsible for orchestrating the flow of data between the plugin and Svea Checkout API, handling customer orders, shipping, and payment processing.
 /// </summary>
-public interface ISveaCheckoutManager
+public partial interface ISveaCheckoutManager
 {
     /// <summary>
     /// Saves a customer-facing note on the order using the NopCommerce CustomerOrderNote system,
