@@ -94,4 +94,50 @@ public static class SveaCheckoutDefaults
     public static string TermsTopicSeName => "svea-terms";
 
     public static string PayByPrefix => "Pay by ";
+
+    public static string PathSeparator => "/";
+    public static string DefaultLanguage => DefaultLocale;
+    public static string PaymentModuleName => "Svea Checkout";
+    public static string ClientOrderNumberSeparator => "-";
+    public static decimal DefaultCurrencyExchangeRate => decimal.One;
+    // Largest rate difference that is not reported (one öre)
+    public static decimal MaxFractionalPartInSwedishCrowns => 0.01m;
+
+    // Routing
+    public static string OrderDetailsRoute => "OrderDetails";
+    public static string ExternalCheckoutRouteNameKey => "externalCheckoutRouteName";
+    public static string JsonContentType => "application/json";
+
+    // Payment Admin API paths, after AdminOrdersPath
+    public static string AdminDeliverySuffix => "/deliveries";
+    public static string AdminDeliveriesSegment => "/deliveries";
+    public static string AdminCreditSuffix => "/credits/newOrderRow";
+    public static string AdminCreditRowsSuffix => "/credits";
+
+    // JSON property names in Payment Admin API answers
+    public static string JsonStatus => "Status";
+    public static string JsonResourceUri => "ResourceUri";
+    public static string JsonTaskResourceUri => "ResourceUri";
+    public static string JsonOrderId => "OrderId";
+    public static string JsonPaymentStatus => "PaymentCreditStatus";
+    public static string JsonCreditedOrderId => "CreditId";
+    public static string JsonSveaCreditCheckoutId => "CreditId";
+
+    // Task status of a Payment Admin API call
+    public static string TaskStatusTask => Domain.Api.SveaTask.StatusInProgress;
+    public static string TaskStatusSynchronous => Domain.Api.SveaTask.StatusCompleted;
+    public static string TaskStatusUnknown => Domain.Api.SveaTask.StatusUnknown;
+
+    public static string ErrInvalidCredentials => "Svea Checkout: the Merchant ID or Client Secret was not accepted.";
+
+    // Localization
+    public static string LocalizationPrefix => "Plugins.MelveVo.SveaCheckout.";
+    public static string LocalePrefix => LocalizationPrefix;
+
+    public static class Locales
+    {
+        public static string CheckoutError => LocalizationPrefix + "Checkout.Error";
+        public static string PaymentResultCodeKnownError => LocalizationPrefix + "Checkout.PaymentError";
+        public static string PaymentResultCodeUnknownError => LocalizationPrefix + "Checkout.UnexpectedPaymentError";
+    }
 }

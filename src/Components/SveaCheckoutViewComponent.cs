@@ -122,7 +122,7 @@ public class SveaCheckoutViewComponent : NopViewComponent
         if (isDemoBlocking)
         {
             model.Warnings.Add(await _testDataPlugin.GetMessageAboutLicenceAsync());
-            return await ViewAsync(viewPath, model);
+            return View(viewPath, model);
         }
 
         // Validate credentials
@@ -170,7 +170,7 @@ public class SveaCheckoutViewComponent : NopViewComponent
             await DebugLogAsync($"StoreId: {store.Id}, CustomerId: {customer?.Id}, CreateOrderMode: {settings.CreateOrderMode}, HasCredentials: {_sveaCheckoutManager.HasCredentials(settings)}, Warnings: {model.Warnings.Count}");
         }
 
-        return await ViewAsync(viewPath, model);
+        return View(viewPath, model);
     }
 
     private async Task PreparePaymentInfoAsync(PaymentInfoModel model, Nop.Core.Domain.Stores.Store store, SveaCheckoutSettings settings)

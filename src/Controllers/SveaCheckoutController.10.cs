@@ -22,38 +22,38 @@ public partial class SveaCheckoutController : BasePaymentController
 {
     private async Task<IActionResult> CreateSveaCheckoutOrder(Customer customer, Guid orderGuid, Guid customerGuid, bool differentCustomer)
     {
-        var previousCustomer = differentCustomer ? await SwitchCustomerAsync(customer) : null;
+        var previousCustomer = differentCustomer ? await SetCustomerForOrderAsync(customer) : null;
         SveaCheckoutOrder order = null;
         try
         {
-            var store = await storeContext.GetCurrentStoreAsync();
-            var currentPendingAttempt = await sveaCheckoutOrderService.GetPendingCheckoutAsync(customer, store.Id);
+            var store = await _storeContext.GetCurrentStoreAsync();
+            var currentPendingAttempt = await _sveaCheckoutManager.GetPendingCheckoutAsync(customer, store.Id);
 
             if (currentPendingAttempt == null || currentPendingAttempt.OrderGuid != orderGuid)
             {
-                var localNopOrder = await sveaCheckoutOrderService.GetNopOrderAsync(orderGuid);
+                var localNopOrder = await _sveaCheckoutManager.GetNopOrderAsync(orderGuid);
                 if (localNopOrder != null)
-                    return await CheckConfirmationObservedAsync(localNopOrder, customer, differentCustomer, customerGuid, orderGuid);
+                    return await ProcessCheckoutAsync(localNopOrder, customer, differentCustomer, customerGuid, orderGuid);
 
-                var genericBackMessage = await localizationService.GetResourceAsync("Plugins.MelveVo.SveaCheckout.AdminOrderCreation.Error.Generic");
-                var redirectToCustomer = differentCustomer ? null : GetCustomerDetailsUrl();
-                var redirectToOrders = await GetOrdersUrl();
-                return await RenderResultMessageView(genericBackMessage, redirectToCustomer, redirectToOrders);
+                var genericBackMessage = await _localizationService.GetResourceAsync("Plugins.MelveVo.SveaCheckout.AdminOrderCreation.Error.Generic");
+                var redirectToCustomer = differentCustomer ? null : BuildOnePageCheckoutUrl();
+                var redirectToOrders = await GetCheckoutTextAsync();
+                return await RenderWarningAsync(genericBackMessage, redirectToCustomer, redirectToOrders);
             }
 
             var currentAttempt = currentPendingAttempt.Current;
             if (currentAttempt == null)
             {
-                var noAttemptMessage = await localizationService.GetResourceAsync("Plugins.MelveVo.SveaCheckout.AdminOrderCreation.Error.Generic");
-                var redirectToCustomer = differentCustomer ? null : GetCustomerEditUrl();
-                var redirectToOrders = await GetOrderListUrl();
-                return await RenderResultMessageView(noAttemptMessage, redirectToCustomer, redirectToOrders);
+                var noAttemptMessage = await _localizationService.GetResourceAsync("Plugins.MelveVo.SveaCheckout.AdminOrderCreation.Error.Generic");
+                var redirectToCustomer = differentCustomer ? null : BuildOnePageCheckoutUrl();
+                var redirectToOrders = await GetCheckoutTextAsync();
+                return await RenderWarningAsync(noAttemptMessage, redirectToCustomer, redirectToOrders);
             }
 
-            EnsureAdminContext();
+            DisableCheckoutPageCache();
             for (var attempt = 0; attempt < SveaCheckoutDefaults.ConfirmationStatusRetries; attempt++)
             {
-                order = await sveaCheckoutOrderService.GetCheckoutOrderAsync(currentAttempt.SveaOrderId, store.Id);
+                order = await _sveaCheckoutManager.GetCheckoutOrderAsync(currentAttempt.SveaOrderId, store.Id);
 
                 if (order is not { IsCreated: true })
                     break;
@@ -66,7 +66,7 @@ public partial class SveaCheckoutController : BasePaymentController
             {
                 foreach (var previousAttempt in currentPendingAttempt.Previous)
                 {
-                    var previousOrder = await sveaCheckoutOrderService.GetCheckoutOrderAsync(previousAttempt.SveaOrderId, store.Id);
+                    var previousOrder = await _sveaCheckoutManager.GetCheckoutOrderAsync(previousAttempt.SveaOrderId, store.Id);
 
                     if (previousOrder is not { IsFinal: true })
                         continue;
@@ -83,70 +83,70 @@ public partial class SveaCheckoutController : BasePaymentController
 
             if (order == null)
             {
-                var noResultMessage = await localizationService.GetResourceAsync("Plugins.MelveVo.SveaCheckout.AdminOrderCreation.Error.Generic");
-                var redirectToCustomer = differentCustomer ? null : GetCustomerEditUrl();
-                var redirectToOrders = await GetOrderListUrl();
+                var noResultMessage = await _localizationService.GetResourceAsync("Plugins.MelveVo.SveaCheckout.AdminOrderCreation.Error.Generic");
+                var redirectToCustomer = differentCustomer ? null : BuildOnePageCheckoutUrl();
+                var redirectToOrders = await GetCheckoutTextAsync();
 
-                return await RenderResultMessageView(noResultMessage, redirectToCustomer, redirectToOrders);
+                return await RenderWarningAsync(noResultMessage, redirectToCustomer, redirectToOrders);
             }
 
-            if (debugLoggingEnabled)
-                await AddToLogAsync($"CreateSveaCheckoutOrder: CustomerId={customer.Id}, orderGuid={orderGuid}, sveaOrderId={order.OrderId}, sveaStatus={order.Status}, differentCustomer={differentCustomer}");
+            if (_debugLoggingEnabled)
+                await DebugAsync($"CreateSveaCheckoutOrder: CustomerId={customer.Id}, orderGuid={orderGuid}, sveaOrderId={order.OrderId}, sveaStatus={order.Status}, differentCustomer={differentCustomer}");
 
             if (order.IsCreated)
                 return RedirectToRoute(SveaCheckoutDefaults.CheckoutRoute, new { customerGuid, orderGuid });
 
             if (order.IsCancelled)
             {
-                var resultMessage = await GetStateLocalizedAsync(SveaPaymentState.CheckoutCancelled);
-                var redirectToCustomer = differentCustomer ? null : GetCustomerEditUrl();
-                var redirectToOrders = await GetOrderListUrl();
+                var resultMessage = await GetCancelledMessageAsync(SveaPaymentState.CheckoutCancelled);
+                var redirectToCustomer = differentCustomer ? null : BuildOnePageCheckoutUrl();
+                var redirectToOrders = await GetCheckoutTextAsync();
 
-                return await RenderResultMessageView(resultMessage, redirectToCustomer, redirectToOrders);
+                return await RenderWarningAsync(resultMessage, redirectToCustomer, redirectToOrders);
             }
 
             if (!order.IsFinal)
             {
-                var resultMessage = await GetStateLocalizedAsync(SveaPaymentState.Pending);
-                var redirectToCustomer = differentCustomer ? null : GetCustomerEditUrl();
-                var redirectToOrders = await GetOrderListUrl();
-                return await RenderResultMessageView(resultMessage, redirectToCustomer, redirectToOrders);
+                var resultMessage = await GetCancelledMessageAsync(SveaPaymentState.Pending);
+                var redirectToCustomer = differentCustomer ? null : BuildOnePageCheckoutUrl();
+                var redirectToOrders = await GetCheckoutTextAsync();
+                return await RenderWarningAsync(resultMessage, redirectToCustomer, redirectToOrders);
             }
 
             //  Create the order in nopCommerce
-            var checkoutOrderResult = await CreateOrderAsync(customer, store, currentPendingAttempt, currentAttempt, order);
+            var checkoutOrderResult = await CreateOrderFromPendingWithFallbackAsync(customer, store, currentPendingAttempt, currentAttempt, order);
 
             if (checkoutOrderResult.Order == null)
-                return await HandleUnsuccessfulOrderCreation(checkoutOrderResult, order, differentCustomer);
+                return await HandleFailedOrderAsync(checkoutOrderResult, order, differentCustomer);
 
-            await ActivateOrderAfterCheckoutAsync(checkoutOrderResult, order, store, false);
-            var localOrder = await orderService.GetOrderByIdAsync(checkoutOrderResult.Order.Id);
+            await FinishCheckoutAsync(checkoutOrderResult, order, store, false);
+            var localOrder = await _orderService.GetOrderByIdAsync(checkoutOrderResult.Order.Id);
 
-            return await RenderCompletionMessageAsync(localOrder, order, checkoutOrderResult.AdminOrder, differentCustomer);
+            return await FinishSuccessfulCheckoutCreateOrderAsync(localOrder, order, checkoutOrderResult.AdminOrder, differentCustomer);
         }
         catch (SveaException exception)
         {
-            await logger.ErrorAsync($"CreateSveaCheckoutOrder: Svea API error. orderGuid={orderGuid}, CustomerId={customer.Id}, Message={exception.Message}", exception, null);
+            await _logger.ErrorAsync($"CreateSveaCheckoutOrder: Svea API error. orderGuid={orderGuid}, CustomerId={customer.Id}, Message={exception.Message}", exception, null);
 
-            var errorMessage = string.Format(await localizationService.GetResourceAsync("Plugins.MelveVo.SveaCheckout.AdminOrderCreation.Error.Api"), exception.Message);
-            var redirectToCustomer = differentCustomer ? null : GetCustomerEditUrl();
-            var redirectToOrders = await GetOrderListUrl();
+            var errorMessage = string.Format(await _localizationService.GetResourceAsync("Plugins.MelveVo.SveaCheckout.AdminOrderCreation.Error.Api"), exception.Message);
+            var redirectToCustomer = differentCustomer ? null : BuildOnePageCheckoutUrl();
+            var redirectToOrders = await GetCheckoutTextAsync();
 
-            return await RenderResultMessageView(errorMessage, redirectToCustomer, redirectToOrders);
+            return await RenderWarningAsync(errorMessage, redirectToCustomer, redirectToOrders);
         }
         catch (Exception exception)
         {
-            await logger.ErrorAsync($"CreateSveaCheckoutOrder: unexpected error. sveaOrderId={order?.OrderId}, orderGuid={orderGuid}, CustomerId={customer.Id}, Message={exception.Message}", exception, null);
+            await _logger.ErrorAsync($"CreateSveaCheckoutOrder: unexpected error. sveaOrderId={order?.OrderId}, orderGuid={orderGuid}, CustomerId={customer.Id}, Message={exception.Message}", exception, null);
 
-            var errorMessage = string.Format(await localizationService.GetResourceAsync("Plugins.MelveVo.SveaCheckout.AdminOrderCreation.Error.Unexpected"), exception.Message);
-            var redirectToCustomer = differentCustomer ? null : GetCustomerEditUrl();
-            var redirectToOrders = await GetOrderListUrl();
+            var errorMessage = string.Format(await _localizationService.GetResourceAsync("Plugins.MelveVo.SveaCheckout.AdminOrderCreation.Error.Unexpected"), exception.Message);
+            var redirectToCustomer = differentCustomer ? null : BuildOnePageCheckoutUrl();
+            var redirectToOrders = await GetCheckoutTextAsync();
 
-            return await RenderResultMessageView(errorMessage, redirectToCustomer, redirectToOrders);
+            return await RenderWarningAsync(errorMessage, redirectToCustomer, redirectToOrders);
         }
         finally
         {
-            await ActivateCheckoutAsync(previousCustomer);
+            await RestoreNopCustomerAsync(previousCustomer);
         }
     }
 }

@@ -34,11 +34,13 @@ namespace MelveVo.Plugin.Payments.SveaCheckout.Controllers
     {
         #region Utilities
 
+        private const string InvalidSecureViewPath = "ErrorMessage";
+
         private async Task<SveaCreateOrderResult> CreateOrderFromPendingWithFallbackAsync(Customer customer, Store store,
     SveaPendingCheckout pending, SveaPendingAttempt attempt, SveaCheckoutOrder checkoutOrder)
         {
-            var adminOrder = await _service.GetAdminOrderAsync(checkoutOrder.OrderId, store.Id, throwOnError: true);
-            var result = await _service.CreateOrderFromPendingAsync(customer, store, pending, attempt, checkoutOrder, adminOrder);
+            var adminOrder = await _sveaCheckoutManager.GetAdminOrderAsync(checkoutOrder.OrderId, store.Id, retry: true);
+            var result = await _sveaCheckoutManager.CreateOrderFromPendingAsync(customer, store, pending, attempt, checkoutOrder, adminOrder);
 
             result.AdminOrder = adminOrder;
             return result;

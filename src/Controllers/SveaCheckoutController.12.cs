@@ -40,7 +40,7 @@ public partial class SveaCheckoutController : BasePaymentController
         SveaCheckoutOrder checkoutOrder = null;
         if (pending.Current != null)
         {
-            checkoutOrder = await _checkoutManager.GetCheckoutOrderAsync(pending.Current.SveaOrderId, store.Id);
+            checkoutOrder = await _sveaCheckoutManager.GetCheckoutOrderAsync(pending.Current.SveaOrderId, store.Id);
             if (checkoutOrder?.IsFinal == true)
                 return (checkoutOrder, true, false, null);
         }
@@ -53,27 +53,27 @@ public partial class SveaCheckoutController : BasePaymentController
 
         var workingLanguage = await _workContext.GetWorkingLanguageAsync();
         var workingCurrency = await _workContext.GetWorkingCurrencyAsync();
-        var customerCurrency = await _checkoutManager.GetCustomerCurrencyAsync(customer, workingCurrency);
-        var snapshot = await _checkoutManager.BuildSnapshotFromCartAsync(cart, customer, store, workingLanguage.Id, customerCurrency);
+        var customerCurrency = await _sveaCheckoutManager.GetCustomerCurrencyAsync(customer, workingCurrency);
+        var snapshot = await _sveaCheckoutManager.BuildSnapshotFromCartAsync(cart, customer, store, workingLanguage.Id, customerCurrency);
 
         if (checkoutOrder != null && checkoutOrder.IsCreated)
         {
-            var countryCode = await _checkoutManager.GetCountryCodeAsync(await _customerService.GetCustomerBillingAddressAsync(customer), settings);
+            var countryCode = await _sveaCheckoutManager.GetCountryCodeAsync(await _customerService.GetCustomerBillingAddressAsync(customer), settings);
             if (!string.IsNullOrWhiteSpace(pending.Current.Currency)
                 && !string.Equals(pending.Current.Currency, settings.Currency?.Trim(), StringComparison.OrdinalIgnoreCase))
             {
-                await LogWarningAsync($"Svea checkout @orderGuid {pending.OrderGuid} merchant order {checkoutOrder.OrderId} currency Nop={pending.Current.Currency} settings Svea={settings.Currency}.");
+                await _logger.WarningAsync($"Svea checkout @orderGuid {pending.OrderGuid} merchant order {checkoutOrder.OrderId} currency Nop={pending.Current.Currency} settings Svea={settings.Currency}.");
                 checkoutOrder = null;
             }
             else if (!string.IsNullOrWhiteSpace(pending.Current.CountryCode)
                 && !string.Equals(pending.Current.CountryCode, countryCode, StringComparison.OrdinalIgnoreCase))
             {
-                await LogWarningAsync($"Svea checkout @orderGuid {pending.OrderGuid} merchant order {checkoutOrder.OrderId} country Nop={pending.Current.CountryCode} working={countryCode}.");
+                await _logger.WarningAsync($"Svea checkout @orderGuid {pending.OrderGuid} merchant order {checkoutOrder.OrderId} country Nop={pending.Current.CountryCode} working={countryCode}.");
                 checkoutOrder = null;
             }
-            else if (HasValidationCallback(checkoutOrder))
+            else if (NeedsRelativeValidationUrl(checkoutOrder))
             {
-                await LogWarningAsync($"Svea checkout @orderGuid {pending.OrderGuid} merchant order {checkoutOrder.OrderId} uses validation callback {checkoutOrder.MerchantSettings.CheckoutValidationCallBackUri}; rebuilding inline cart.");
+                await _logger.WarningAsync($"Svea checkout @orderGuid {pending.OrderGuid} merchant order {checkoutOrder.OrderId} uses validation callback {checkoutOrder.MerchantSettings.CheckoutValidationCallBackUri}; rebuilding inline cart.");
 
                 checkoutOrder = null;
             }
@@ -81,14 +81,14 @@ public partial class SveaCheckoutController : BasePaymentController
             {
                 try
                 {
-                    checkoutOrder = await _checkoutManager.RefreshCartFromCartAsync(pending, checkoutOrder, snapshot, customer, store);
+                    checkoutOrder = await _sveaCheckoutManager.RefreshCartFromCartAsync(pending, checkoutOrder, snapshot, customer, store);
                 }
                 catch (SveaException ex)
                 {
                     await _logger.WarningAsync(
                         $"Svea checkout refresh failed, attempting recovery. MerchantOrderId={pending.Current.SveaOrderId}, CustomerId={customer.Id}. Error: {ex.Message}",
                         ex);
-                    checkoutOrder = await _checkoutManager.GetCheckoutOrderAsync(pending.Current.SveaOrderId, store.Id);
+                    checkoutOrder = await _sveaCheckoutManager.GetCheckoutOrderAsync(pending.Current.SveaOrderId, store.Id);
                 }
 
                 if (checkoutOrder?.IsFinal == true)
@@ -101,8 +101,8 @@ public partial class SveaCheckoutController : BasePaymentController
 
         if (checkoutOrder == null)
         {
-            checkoutOrder = await _checkoutManager.CreateCheckoutOrderFromCartAsync(pending, snapshot, customer, store, BuildPushUrl(customer.CustomerGuid, pending.OrderGuid),
-                BuildConfirmationUrl(customer.CustomerGuid, pending.OrderGuid), Url.RouteUrl(SveaCheckoutDefaults.TermsRoute, null, GetHttpProtocol()));
+            checkoutOrder = await _sveaCheckoutManager.CreateCheckoutOrderFromCartAsync(pending, snapshot, customer, store, GetCheckoutUrl(customer.CustomerGuid, pending.OrderGuid),
+                GetConfirmationUrl(customer.CustomerGuid, pending.OrderGuid), Url.RouteUrl(SveaCheckoutDefaults.TermsRoute, null, GetRequestProtocol()));
 
             if (checkoutOrder.IsFinal && pending.Current?.SveaOrderId == checkoutOrder.OrderId)
                 return (checkoutOrder, true, false, snapshot);

@@ -16,14 +16,14 @@ public partial class SveaCheckoutController : BasePaymentController
         var currency = await _workContext.GetWorkingCurrencyAsync();
 
         //validate the entire shopping cart
-        if (!await _shoppingCartService.ValidateMinOrderSubtotalAmountAsync(cart))
+        if (!await _orderProcessingService.ValidateMinOrderSubtotalAmountAsync(cart))
         {
             var minOrderSubtotalAmount = await _currencyService.ConvertFromPrimaryStoreCurrencyAsync(_orderSettings.MinOrderSubtotalAmount, currency);
             warnings.Add(string.Format(await _localizationService.GetResourceAsync("MelveVo.Plugin.Payments.SveaCheckout.MinOrderSubtotalAmount"), await _priceFormatter.FormatPriceAsync(minOrderSubtotalAmount, true, false)));
         }
 
         //validate the entire shopping cart
-        if (!await _shoppingCartService.ValidateMinOrderTotalAmountAsync(cart))
+        if (!await _orderProcessingService.ValidateMinOrderTotalAmountAsync(cart))
         {
             var minOrderTotalAmount = await _currencyService.ConvertFromPrimaryStoreCurrencyAsync(_orderSettings.MinOrderTotalAmount, currency);
             warnings.Add(string.Format(await _localizationService.GetResourceAsync("MelveVo.Plugin.Payments.SveaCheckout.MinOrderTotalAmount"), await _priceFormatter.FormatPriceAsync(minOrderTotalAmount, true, false)));
@@ -51,10 +51,10 @@ public partial class SveaCheckoutController : BasePaymentController
     /// <returns>A task that represents the asynchronous operation</returns>
     private async Task LogMessageAsync(string? message)
     {
-        if (!_logging || _logger == null)
+        if (!_debugLoggingEnabled || _logger == null)
             return;
 
-        await _logger.LogMessageAsync(message);
+        await _logger.InformationAsync(message);
     }
 
     #endregion Payment 

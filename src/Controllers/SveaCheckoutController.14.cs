@@ -44,7 +44,7 @@ public partial class SveaCheckoutController : BasePaymentController
     {
         var cartItems = await _shoppingCartService.GetShoppingCartAsync(customer, ShoppingCartType.ShoppingCart, store.Id);
         if (!cartItems.Any())
-            return (null, GetEmptyCartMessage(), null);
+            return (null, BuildOnePageCheckoutUrl(), null);
 
         if (await _shoppingCartService.ShoppingCartIsRecurringAsync(cartItems))
             return (null, null, await _localizationService.GetResourceAsync(PluginLog.NoRecurringProduts));
@@ -53,39 +53,39 @@ public partial class SveaCheckoutController : BasePaymentController
         if (billingAddress == null)
             return (null, null, await _localizationService.GetResourceAsync(PluginLog.NoBillingAddress));
 
-        if (!_sveaCheckoutService.HasCredentials(settings))
+        if (!_sveaCheckoutManager.HasCredentials(settings))
             return (null, null, await _localizationService.GetResourceAsync(PluginLog.SveaCredentialsInvalid));
 
-        if (await _sveaCheckoutService.GetSveaCurrencyAsync(settings) == null)
+        if (await _sveaCheckoutManager.GetSveaCurrencyAsync(settings) == null)
             return (null, null, await _localizationService.GetResourceAsync(PluginLog.UnsupportedCurrency));
 
-        if (!await _sveaCheckoutService.IsCountryAllowedAsync(billingAddress, settings))
+        if (!await _sveaCheckoutManager.IsCountryAllowedAsync(billingAddress, settings))
             return (null, null, await _localizationService.GetResourceAsync(PluginLog.UnsupportedCountry));
 
-        var errors = await GetOrderValidationErrorsAsync(cartItems);
+        var errors = await GetWarningsAsync(cartItems);
 
         if (errors.Any())
             return (null, null, errors.First());
 
         await _genericAttributeService.SaveAttributeAsync(customer, NopCustomerDefaults.SelectedPaymentMethodAttribute, PluginLog.SystemName, store.Id);
-        var pendingCheckout = await _sveaCheckoutService.GetPendingCheckoutAsync(customer, store.Id);
+        var pendingCheckout = await _sveaCheckoutManager.GetPendingCheckoutAsync(customer, store.Id);
 
         if (pendingCheckout != null &&
             await _orderService.GetOrderByGuidAsync(pendingCheckout.OrderGuid) != null)
         {
-            await WriteLogAsync($"Customer {customer.Id} used checkout order {pendingCheckout.OrderGuid}. Reset pending checkout");
-            await _sveaCheckoutService.SavePendingCheckoutAsync(customer, store.Id, null);
+            await LogMessageAsync($"Customer {customer.Id} used checkout order {pendingCheckout.OrderGuid}. Reset pending checkout");
+            await _sveaCheckoutManager.SavePendingCheckoutAsync(customer, store.Id, null);
 
             pendingCheckout = null;
         }
 
         if (pendingCheckout?.Current != null)
         {
-            var order = await _sveaCheckoutService.GetCheckoutOrderAsync(pendingCheckout.Current.SveaOrderId, store.Id);
+            var order = await _sveaCheckoutManager.GetCheckoutOrderAsync(pendingCheckout.Current.SveaOrderId, store.Id);
             if (order?.IsFinal == true)
             {
-                await WriteLogAsync($"Customer {customer.Id} already completed checkout. SveaOrderId: {order.OrderId}. OrderGuid: {pendingCheckout.OrderGuid}.");
-                return (pendingCheckout, GetCompletedCheckoutMessage(customer.CustomerGuid, pendingCheckout.OrderGuid), null);
+                await LogMessageAsync($"Customer {customer.Id} already completed checkout. SveaOrderId: {order.OrderId}. OrderGuid: {pendingCheckout.OrderGuid}.");
+                return (pendingCheckout, GetConfirmationUrl(customer.CustomerGuid, pendingCheckout.OrderGuid), null);
             }
         }
 
@@ -98,7 +98,7 @@ public partial class SveaCheckoutController : BasePaymentController
                 UpdatedOnUtc = DateTime.UtcNow
             };
 
-            await _sveaCheckoutService.SavePendingCheckoutAsync(customer, store.Id, pendingCheckout);
+            await _sveaCheckoutManager.SavePendingCheckoutAsync(customer, store.Id, pendingCheckout);
         }
 
         return (pendingCheckout, null, null);

@@ -10,14 +10,14 @@ public partial class SveaCheckoutController : BasePaymentController
     private async Task<IActionResult> HandleFailedOrderAsync(SveaCreateOrderResult result, SveaCheckoutOrder? checkoutOrder, bool differentCustomer)
     {
         var message = result.Warnings.FirstOrDefault(w => !string.IsNullOrWhiteSpace(w))
-            ?? string.Format(await _localizationService.GetResourceAsync($"{_pathProvider.ResourcePrefix}Checkout.Sveacheckout.Order.Failed.Order"), checkoutOrder!.OrderId);
+            ?? string.Format(await _localizationService.GetResourceAsync($"{SveaCheckoutDefaults.LocalizationPrefix}Checkout.Sveacheckout.Order.Failed.Order"), checkoutOrder!.OrderId);
 
         if (differentCustomer)
-            return await CheckoutFailedResultAsync(message, null, null);
+            return await RenderWarningAsync(message, null, null);
 
         if (result.Transient)
-            return await CheckoutFailedResultAsync(message, GetTransientLinkText(), await GetTransientDetailsAsync());
+            return await RenderWarningAsync(message, BuildOnePageCheckoutUrl(), await GetCheckoutTextAsync());
 
-        return await CheckoutFailedResultAsync(message, GetFailureLinkText(), await GetFailureDetailsAsync());
+        return await RenderWarningAsync(message, BuildOnePageCheckoutUrl(), await GetCheckoutTextAsync());
     }
 }

@@ -31,7 +31,7 @@ namespace MelveVo.Plugin.Payments.SveaCheckout.Controllers
     {
         public async Task<IActionResult> Callback(long sveaOrderId, Guid customerGuid, Guid orderGuid)
         {
-            if (_logCallbackRequests)
+            if (_debugLoggingEnabled)
             {
                 var bodyRaw = string.Empty;
                 try
@@ -48,7 +48,7 @@ namespace MelveVo.Plugin.Payments.SveaCheckout.Controllers
                     bodyRaw = "[FAILED TO READ BODY: " + ex.Message + "]";
                 }
 
-                await LogOrderNoteAsync("SveaCheckout callback hit. customerGuid=" + customerGuid + ", orderGuid=" + orderGuid + ", sveaOrderId=" + sveaOrderId + ", ip=" + _webHelper.GetCurrentIpAddress() + ", userAgent=" + Request.Headers.UserAgent + Environment.NewLine + bodyRaw);
+                await LogMessageAsync("SveaCheckout callback hit. customerGuid=" + customerGuid + ", orderGuid=" + orderGuid + ", sveaOrderId=" + sveaOrderId + ", ip=" + _webHelper.GetCurrentIpAddress() + ", userAgent=" + Request.Headers.UserAgent + Environment.NewLine + bodyRaw);
             }
 
             if (sveaOrderId <= 0)
@@ -56,7 +56,7 @@ namespace MelveVo.Plugin.Payments.SveaCheckout.Controllers
                 return BadRequest();
             }
 
-            if (!await SveaCheckoutWasUsedToPlaceOrderAsync())
+            if (!await IsPluginActiveAsync())
             {
                 return Ok();
             }
@@ -81,37 +81,37 @@ namespace MelveVo.Plugin.Payments.SveaCheckout.Controllers
                 var order = await _orderService.GetOrderByGuidAsync(orderGuid);
                 if (order != null)
                 {
-                    if (!IsSveaCheckoutOrder(order) || !await _sveaCheckoutService.IsAttemptOfOrderAsync(order, sveaOrderId))
+                    if (!IsCurrentOrder(order) || !await _sveaCheckoutManager.IsAttemptOfOrderAsync(order, sveaOrderId))
                     {
-                        await LogOrderNoteAsync($"SveaCheckout callback handled indirectly by previous attempt. sveaOrderId={sveaOrderId}, orderId={order.Id}");
+                        await LogMessageAsync($"SveaCheckout callback handled indirectly by previous attempt. sveaOrderId={sveaOrderId}, orderId={order.Id}");
 
                         return Ok();
                     }
 
-                    var sveaOrder = await _sveaCheckoutService.GetCheckoutOrderAsync(sveaOrderId, order.StoreId);
+                    var sveaOrder = await _sveaCheckoutManager.GetCheckoutOrderAsync(sveaOrderId, order.StoreId);
                     if (sveaOrder is null)
                     {
-                        await LogOrderNoteAsync($"SveaCheckout callback could not retrieve checkout order for snapshot. sveaOrderId={sveaOrderId}");
+                        await LogMessageAsync($"SveaCheckout callback could not retrieve checkout order for snapshot. sveaOrderId={sveaOrderId}");
                         return Ok();
                     }
 
-                    var sveaAdminOrder = sveaOrder.IsFinal ? await _sveaCheckoutService.GetAdminOrderAsync(sveaOrder.OrderId, order.StoreId, true) : null;
-                    await _sveaCheckoutService.CheckOrderAsync(order, sveaOrder, sveaAdminOrder);
+                    var sveaAdminOrder = sveaOrder.IsFinal ? await _sveaCheckoutManager.GetAdminOrderAsync(sveaOrder.OrderId, order.StoreId, true) : null;
+                    await _sveaCheckoutManager.CheckOrderAsync(order, sveaOrder, sveaAdminOrder);
                     return Ok();
                 }
                 else // The order is not yet saved in the database
                 {
-                    var sveaOrder = await _sveaCheckoutService.GetCheckoutOrderAsync(sveaOrderId, store.Id);
+                    var sveaOrder = await _sveaCheckoutManager.GetCheckoutOrderAsync(sveaOrderId, store.Id);
                     if (sveaOrder is null)
                     {
-                        await LogOrderNoteAsync($"SveaCheckout callback could not retrieve checkout order for snapshot. sveaOrderId={sveaOrderId}");
+                        await LogMessageAsync($"SveaCheckout callback could not retrieve checkout order for snapshot. sveaOrderId={sveaOrderId}");
                         return Ok();
                     }
                     var merchantData = SveaMerchantData.Parse(sveaOrder.MerchantData);
 
                     if (merchantData is null || merchantData.OrderGuid != orderGuid || merchantData.CustomerGuid != customerGuid)
                     {
-                        await LogOrderNoteAsync($"SveaCheckout callback could not match persisted checkout snapshot. sveaOrderId={sveaOrderId}, merchantData={sveaOrder.MerchantData}, orderGuid={orderGuid}, customerGuid={customerGuid}");
+                        await LogMessageAsync($"SveaCheckout callback could not match persisted checkout snapshot. sveaOrderId={sveaOrderId}, merchantData={sveaOrder.MerchantData}, orderGuid={orderGuid}, customerGuid={customerGuid}");
                         return Ok();
                     }
 
@@ -123,11 +123,11 @@ namespace MelveVo.Plugin.Payments.SveaCheckout.Controllers
 
                     if (!sveaOrder.IsFinal)
                     {
-                        await LogOrderNoteAsync($"SveaCheckout callback while Svea order is not final. sveaOrderId={sveaOrderId}, orderGuid={orderGuid}, status={sveaOrder.Status}");
+                        await LogMessageAsync($"SveaCheckout callback while Svea order is not final. sveaOrderId={sveaOrderId}, orderGuid={orderGuid}, status={sveaOrder.Status}");
                         return Ok();
                     }
 
-                    var pendingCheckout = await _sveaCheckoutService.GetPendingCheckoutAsync(customer, store.Id);
+                    var pendingCheckout = await _sveaCheckoutManager.GetPendingCheckoutAsync(customer, store.Id);
                     var attempt = pendingCheckout is null || pendingCheckout.OrderGuid != orderGuid
                         ? null
                         : pendingCheckout.Current?.SveaOrderId == sveaOrderId
@@ -140,10 +140,10 @@ namespace MelveVo.Plugin.Payments.SveaCheckout.Controllers
                         return Ok();
                     }
 
-                    var result = await CreateOrderAsync(customer, store, pendingCheckout, attempt, sveaOrder);
+                    var result = await CreateOrderFromPendingWithFallbackAsync(customer, store, pendingCheckout, attempt, sveaOrder);
                     if (result.Order is not null)
                     {
-                        await FinalizeCreatedOrderAsync(result, sveaOrder, store, true);
+                        await FinishCheckoutAsync(result, sveaOrder, store, true);
                         return Ok();
                     }
 
@@ -152,7 +152,7 @@ namespace MelveVo.Plugin.Payments.SveaCheckout.Controllers
             }
             catch (NoFoundOrderException ex)
             {
-                await LogOrderNoteAsync($"SveaCheckout callback could not resolve order: {ex.Message}");
+                await LogMessageAsync($"SveaCheckout callback could not resolve order: {ex.Message}");
 
                 return Ok();
             }
@@ -160,7 +160,7 @@ namespace MelveVo.Plugin.Payments.SveaCheckout.Controllers
             {
                 await _logger.ErrorAsync($"SveaCheckout callback failed for payment {sveaOrderId}, order {orderGuid}: {ex.Message}", ex);
 
-                await LogOrderNoteAsync($"SveaCheckout callback soft failure. Returning 5xx so Svea retries. error={ex.Message}");
+                await LogMessageAsync($"SveaCheckout callback soft failure. Returning 5xx so Svea retries. error={ex.Message}");
 
                 return StatusCode(500);
             }

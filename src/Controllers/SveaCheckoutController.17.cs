@@ -31,7 +31,7 @@ namespace MelveVo.Plugin.Payments.SveaCheckout.Controllers
             Order order,
             bool differentCustomer)
         {
-            var state = _pendingOrder.ResolveState(checkoutOrder, adminOrder);
+            var state = _sveaCheckoutManager.ResolveState(checkoutOrder, adminOrder);
 
             // Compensate for a cancelled payment
             if (state == SveaPaymentState.Cancelled)
@@ -39,9 +39,9 @@ namespace MelveVo.Plugin.Payments.SveaCheckout.Controllers
                 order = await _orderService.GetOrderByIdAsync(order.Id);
 
                 // Optional logging
-                if (_loggingEnabled)
+                if (_debugLoggingEnabled)
                 {
-                    await WriteLogAsync(
+                    await LogMessageAsync(
                         $"FinalizeConfirmedOrder: Order={order.Id} OrderGuid={checkoutOrder.OrderId} " +
                         $"State={adminOrder.OrderStatus} System={adminOrder.SystemStatus} " +
                         $"PaymentStatus={order.PaymentStatus}");
@@ -49,30 +49,30 @@ namespace MelveVo.Plugin.Payments.SveaCheckout.Controllers
 
                 var mustProcessPayment = order.PaymentStatus == PaymentStatus.Pending && !differentCustomer;
                 var message = string.Format(
-                    await _localization.GetResourceAsync(ResourceKeys.PaymentFlow.Compensated),
+                    await _localizationService.GetResourceAsync(ResourceKeys.PaymentFlow.Compensated),
                     checkoutOrder.OrderId);
                 var details = mustProcessPayment
-                    ? BuildMerchantNote(order.Id)
+                    ? GetOrderDetailsUrl(order.Id)
                     : null;
 
-                var paymentMethodName = await GetPaymentMethodNameAsync();
+                var paymentMethodName = await GetOrderDetailsButtonTextAsync();
 
-                return await CreateOrderCompensationResultAsync(
-                    message: message,
-                    details: details,
-                    paymentMethodName: paymentMethodName);
+                return await RenderWarningAsync(
+                    warning: message,
+                    returnUrl: details,
+                    returnText: paymentMethodName);
             }
 
             if (differentCustomer)
             {
                 var message = string.Format(
-                    await _localization.GetResourceAsync(ResourceKeys.PaymentFlow.DifferentCustomer),
+                    await _localizationService.GetResourceAsync(ResourceKeys.PaymentFlow.DifferentCustomer),
                     order.CustomOrderNumber);
 
-                return await CreateOrderCompensationResultAsync(
-                    message: message,
-                    details: null,
-                    paymentMethodName: null);
+                return await RenderWarningAsync(
+                    warning: message,
+                    returnUrl: null,
+                    returnText: null);
             }
 
             return RedirectToRoute(
@@ -99,9 +99,9 @@ namespace MelveVo.Plugin.Payments.SveaCheckout.Controllers
                 return (customer, false);
             }
 
-            if (_loggingEnabled)
+            if (_debugLoggingEnabled)
             {
-                await WriteLogAsync(
+                await LogMessageAsync(
                     $"FinalizeConfirmedOrder: Compensate customer={customer?.Id} instead of order customer={differentCustomer.Id}");
             }
 

@@ -30,12 +30,12 @@ public partial class SveaCheckoutController : Nop.Web.Framework.Controllers.Base
     [HttpPost]
     public async Task<IActionResult> Widget()
     {
-        if (!await IsAuthenticatedAsync())
+        if (!await IsPluginActiveAsync())
             return ErrorJson("Nepřihlášený uživatel");
 
         var customer = await _workContext.GetCurrentCustomerAsync();
         var store = await _storeContext.GetCurrentStoreAsync();
-        var settings = await _SveaCheckoutManager.LoadSettingsAsync(store.Id);
+        var settings = await _sveaCheckoutManager.LoadSettingsAsync(store.Id);
 
         if (settings.CreateOrderMode == CreateOrderMode.AfterPayment && await _customerService.IsGuestAsync(customer)
             && !_orderSettings.AnonymousCheckoutAllowed)
@@ -44,7 +44,7 @@ public partial class SveaCheckoutController : Nop.Web.Framework.Controllers.Base
             return ErrorJson(err);
         }
 
-        EnsureCartHasCustomerEmail();
+        DisableCheckoutPageCache();
 
         SveaPendingCheckout? pending = null;
         try
@@ -52,7 +52,7 @@ public partial class SveaCheckoutController : Nop.Web.Framework.Controllers.Base
             using (await SveaOrderLock.LockAsync(customer.CustomerGuid, 30000))
             {
                 var (existingPending, redirectUrl, errorMsg)
-                    = await LoadExistingSveaCheckoutAsync(customer, store, settings);
+                    = await ValidatePaymentPageAsync(customer, store, settings);
                 pending = existingPending;
 
                 if (!string.IsNullOrEmpty(errorMsg))
@@ -61,18 +61,18 @@ public partial class SveaCheckoutController : Nop.Web.Framework.Controllers.Base
                 if (!string.IsNullOrEmpty(redirectUrl))
                     return Json(new { redirectUrl });
 
-                var (checkoutOrder, isCreated, isFinalized, snapshot) = await CreateOrUpdateOrderAsync(customer, store, settings, pending);
+                var (checkoutOrder, isCreated, isFinalized, snapshot) = await PreparePendingCheckoutForValidationAsync(customer, store, settings, pending);
 
                 if (isCreated)
                 {
                     return Json(new
                     {
-                        redirectUrl = BuildReturnUrl(customer.CustomerGuid, pending!.OrderGuid)
+                        redirectUrl = GetConfirmationUrl(customer.CustomerGuid, pending!.OrderGuid)
                     });
                 }
                 if (isFinalized)
                 {
-                    return Json(new { redirectUrl = GetCompletedUrl() });
+                    return Json(new { redirectUrl = BuildOnePageCheckoutUrl() });
                 }
 
                 var snippet = checkoutOrder.Gui?.Snippet;
@@ -86,9 +86,9 @@ public partial class SveaCheckoutController : Nop.Web.Framework.Controllers.Base
                     return ErrorJson(string.Format(errorTemplate, "gui is null or empty"));
                 }
 
-                if (_isDebug)
+                if (_debugLoggingEnabled)
                 {
-                    await LogToFileAsync($"CHK-AJAX cust={customer.Id} ord={pending!.OrderGuid} sv={checkoutOrder.OrderId} status={checkoutOrder.Status} "
+                    await DebugAsync($"CHK-AJAX cust={customer.Id} ord={pending!.OrderGuid} sv={checkoutOrder.OrderId} status={checkoutOrder.Status} "
                         + $"PRICE={snapshot.OrderTotal} snippetLen={snippet.Length}");
                 }
 

@@ -26,22 +26,22 @@ namespace MelveVo.Plugin.Payments.SveaCheckout.Controllers
     {
         public async Task<IActionResult> Checkout(Guid customerGuid, Guid orderGuid)
         {
-            if (!await IsActive())
+            if (!await IsPluginActiveAsync())
             {
                 throw new NopException("Enum.MelveVo.Plugin.Payments.SveaCheckout.Provider.FriendlyName");
             }
 
-            var (customer, differentCustomer) = await GetRequestCustomerAsync(customerGuid);
+            var (customer, differentCustomer) = await ResolveOrderAndCustomerAsync(customerGuid);
             if (customer == null)
             {
                 string resource = await _localizationService.GetResourceAsync("Checkout.Snippet.CustomerNotFound");
-                return await NotFoundPage(string.Format(resource, customerGuid), null, null);
+                return await RenderWarningAsync(string.Format(resource, customerGuid), null, null);
             }
 
             var order = await _orderService.GetOrderByGuidAsync(orderGuid);
             if (order == null && customer.CustomerGuid == customerGuid)
             {
-                return await HandleMissingOrderAsync(customer, differentCustomer, customerGuid, orderGuid);
+                return await Index(customer, differentCustomer, orderGuid, customerGuid);
             }
 
             if (order == null || order.Deleted)
@@ -50,7 +50,7 @@ namespace MelveVo.Plugin.Payments.SveaCheckout.Controllers
                 string message = string.Format(resource, orderGuid);
                 string redirectUrl = Url.RouteUrl("ShoppingCart");
                 string buttonText = await _localizationService.GetResourceAsync("Checkout.Snippet.StartNewCheckout");
-                return await NotFoundPage(message, redirectUrl, buttonText);
+                return await RenderWarningAsync(message, redirectUrl, buttonText);
             }
 
             if (order.CustomerId != customer.Id)
@@ -58,7 +58,7 @@ namespace MelveVo.Plugin.Payments.SveaCheckout.Controllers
                 return Challenge();
             }
 
-            if (!IsProviderOrder(order))
+            if (!IsCurrentOrder(order))
             {
                 return RedirectToRoute("OrderDetails", new { orderId = order.Id });
             }
@@ -72,9 +72,9 @@ namespace MelveVo.Plugin.Payments.SveaCheckout.Controllers
                 });
             }
 
-            if (_isDebugLoggingEnabled)
+            if (_debugLoggingEnabled)
             {
-                await LogDebugAsync(
+                await DebugAsync(
                     $"SveaCheckout: preflight order {order.Id}, paymentStatus {order.PaymentStatus}, authId '{order.AuthorizationTransactionId}', differentCustomer {differentCustomer}");
             }
 
@@ -83,13 +83,13 @@ namespace MelveVo.Plugin.Payments.SveaCheckout.Controllers
             {
                 string messageResource = await _localizationService.GetResourceAsync("Checkout.Snippet.OrderNotPending");
                 string message = string.Format(messageResource, order.CustomOrderNumber, order.OrderStatus == Nop.Core.Domain.Orders.OrderStatus.Cancelled ? order.OrderStatus.ToString() : order.PaymentStatus.ToString());
-                string redirectUrl = GetOrderDetailsRedirectUrl(order.Id);
+                string redirectUrl = GetOrderDetailsUrl(order.Id);
                 string buttonText = await GetOrderDetailsButtonTextAsync();
 
-                return await NotFoundPage(message, redirectUrl, buttonText);
+                return await RenderWarningAsync(message, redirectUrl, buttonText);
             }
 
-            EnsureSessionReady();
+            DisableCheckoutPageCache();
 
             try
             {
@@ -104,12 +104,12 @@ namespace MelveVo.Plugin.Payments.SveaCheckout.Controllers
                         if (!string.IsNullOrWhiteSpace(attempt.Currency)
                             && !string.Equals(attempt.Currency, settings.Currency?.Trim(), StringComparison.OrdinalIgnoreCase))
                         {
-                            await LogDebugAsync($"SveaCheckout: discard attempt order {order.Id}, SveaOrderId {checkoutOrder.OrderId}, stored currency '{attempt.Currency}', expected '{settings.Currency}'.");
+                            await DebugAsync($"SveaCheckout: discard attempt order {order.Id}, SveaOrderId {checkoutOrder.OrderId}, stored currency '{attempt.Currency}', expected '{settings.Currency}'.");
                             checkoutOrder = null;
                         }
-                        else if (HasInvalidAttemptCallbackUrl(checkoutOrder))
+                        else if (NeedsRelativeValidationUrl(checkoutOrder))
                         {
-                            await LogDebugAsync($"SveaCheckout: discard attempt order {order.Id}, SveaOrderId {checkoutOrder.OrderId}, callback '{checkoutOrder.MerchantSettings.CheckoutValidationCallBackUri}'.");
+                            await DebugAsync($"SveaCheckout: discard attempt order {order.Id}, SveaOrderId {checkoutOrder.OrderId}, callback '{checkoutOrder.MerchantSettings.CheckoutValidationCallBackUri}'.");
                             checkoutOrder = null;
                         }
                         else
@@ -128,7 +128,7 @@ namespace MelveVo.Plugin.Payments.SveaCheckout.Controllers
 
                     if (checkoutOrder != null && checkoutOrder.IsFinal)
                     {
-                        return await RedirectToAfterPaymentAsync(order, checkoutOrder, customerGuid);
+                        return await CompleteExistingOrderAsync(checkoutOrder, order, customerGuid);
                     }
 
                     if (checkoutOrder != null && !checkoutOrder.IsCreated)
@@ -142,14 +142,14 @@ namespace MelveVo.Plugin.Payments.SveaCheckout.Controllers
                     var completed = await _sveaCheckoutManager.FindCompletedPreviousAttemptAsync(order);
                     if (completed.Item1 != null)
                     {
-                        return await RedirectToAfterPaymentAsync(order, completed.Item1, customerGuid);
+                        return await CompleteExistingOrderAsync(completed.Item1, order, customerGuid);
                     }
 
                     var store = await _storeContext.GetCurrentStoreAsync();
-                    checkoutOrder = await _sveaCheckoutManager.CreateCheckoutOrderAsync(order, customer, store, GetCheckoutValidationUrl(customer.CustomerGuid, order.OrderGuid), GetCheckoutConfirmationUrl(customer.CustomerGuid, order.OrderGuid), Url.RouteUrl(SveaCheckoutDefaults.TermsRoute, null, GetRouteProtocol()));
+                    checkoutOrder = await _sveaCheckoutManager.CreateCheckoutOrderAsync(order, customer, store, GetCheckoutUrl(customer.CustomerGuid, order.OrderGuid), GetConfirmationUrl(customer.CustomerGuid, order.OrderGuid), Url.RouteUrl(SveaCheckoutDefaults.TermsRoute, null, GetRequestProtocol()));
                     if (checkoutOrder.IsFinal)
                     {
-                        return await RedirectToAfterPaymentAsync(order, checkoutOrder, customerGuid);
+                        return await CompleteExistingOrderAsync(checkoutOrder, order, customerGuid);
                     }
                 }
 
@@ -159,14 +159,14 @@ namespace MelveVo.Plugin.Payments.SveaCheckout.Controllers
                     await _sveaCheckoutManager.SaveOrderNoteAsync(order, $"Svea Checkout: SveaOrderId {checkoutOrder.OrderId} returned no embeddable snippet with status {checkoutOrder.Status}.", true, false);
                     string resource = await _localizationService.GetResourceAsync("Checkout.Snippet.CheckoutUnavailable");
                     string message = string.Format(resource, "Svea Checkout");
-                    string redirectUrl = GetOrderDetailsRedirectUrl(order.Id);
+                    string redirectUrl = GetOrderDetailsUrl(order.Id);
                     string buttonText = await GetOrderDetailsButtonTextAsync();
-                    return await NotFoundPage(message, redirectUrl, buttonText);
+                    return await RenderWarningAsync(message, redirectUrl, buttonText);
                 }
 
-                if (_isDebugLoggingEnabled)
+                if (_debugLoggingEnabled)
                 {
-                    await LogDebugAsync($"SveaCheckout: render checkout page order {order.Id}, SveaOrderId {checkoutOrder.OrderId}, status {checkoutOrder.Status}, snippetLength {snippet.Length}");
+                    await DebugAsync($"SveaCheckout: render checkout page order {order.Id}, SveaOrderId {checkoutOrder.OrderId}, status {checkoutOrder.Status}, snippetLength {snippet.Length}");
                 }
 
                 var model = new CheckoutPageModel
@@ -175,8 +175,8 @@ namespace MelveVo.Plugin.Payments.SveaCheckout.Controllers
                     CustomOrderNumber = order.CustomOrderNumber,
                     SveaOrderId = checkoutOrder.OrderId,
                     Snippet = snippet,
-                    OrderDetailsUrl = GetOrderDetailsRedirectUrl(order.Id),
-                    BackUrl = GetOrderDetailsRedirectUrl(order.Id),
+                    OrderDetailsUrl = GetOrderDetailsUrl(order.Id),
+                    BackUrl = GetOrderDetailsUrl(order.Id),
                     BackText = await GetOrderDetailsButtonTextAsync()
                 };
                 string targetViewPath = await ResolveViewPathHelper.GetViewPathAsync("Checkout");
@@ -188,18 +188,18 @@ namespace MelveVo.Plugin.Payments.SveaCheckout.Controllers
                 await _sveaCheckoutManager.SaveOrderNoteAsync(order, "Svea Checkout: checkout creation failed. " + exc.Message, false, false);
                 string msgFormat = await _localizationService.GetResourceAsync("Checkout.Snippet.CheckoutUnavailable");
                 string errorMsg = string.Format(msgFormat, exc.Message);
-                string errorRedirectUrl = GetOrderDetailsRedirectUrl(order.Id);
+                string errorRedirectUrl = GetOrderDetailsUrl(order.Id);
                 string errorBtn = await GetOrderDetailsButtonTextAsync();
-                return await NotFoundPage(errorMsg, errorRedirectUrl, errorBtn);
+                return await RenderWarningAsync(errorMsg, errorRedirectUrl, errorBtn);
             }
             catch (Exception exc)
             {
                 await _logger.ErrorAsync("Svea Checkout: checkout rendering failed for order " + order.Id + ". " + exc.Message, exc);
                 string resource = await _localizationService.GetResourceAsync("Checkout.Snippet.UnexpectedError");
                 string message = string.Format(resource, exc.Message);
-                string redirectUrl = GetOrderDetailsRedirectUrl(order.Id);
+                string redirectUrl = GetOrderDetailsUrl(order.Id);
                 string buttonText = await GetOrderDetailsButtonTextAsync();
-                return await NotFoundPage(message, redirectUrl, buttonText);
+                return await RenderWarningAsync(message, redirectUrl, buttonText);
             }
         }
     }

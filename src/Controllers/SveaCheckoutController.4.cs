@@ -20,72 +20,72 @@ namespace MelveVo.Plugin.Payments.SveaCheckout.Controllers
         public async Task<IActionResult> Confirmation(Guid customerGuid, Guid orderGuid)
         {
             //check whether the plugin is configured
-            if (!await IsConfiguredAsync())
+            if (!await IsPluginActiveAsync())
                 throw new NopException("Plugins.Payment.SveaCheckout.NotConfigured");
 
-            var (customer, differentCustomer) = await GetCustomerByGuidAsync(customerGuid);
+            var (customer, differentCustomer) = await ResolveOrderAndCustomerAsync(customerGuid);
 
             if (customer == null)
             {
-                var resourceNotFoundCustomer = await bef.GetResourceAsync("Plugins.Payment.SveaCheckout.CustomerNotFound");
-                return await RedirectPageAsync(string.Format(resourceNotFoundCustomer, customerGuid), null, null);
+                var resourceNotFoundCustomer = await _localizationService.GetResourceAsync("Plugins.Payment.SveaCheckout.CustomerNotFound");
+                return await RenderWarningAsync(string.Format(resourceNotFoundCustomer, customerGuid), null, null);
             }
 
-            if (bem)
+            if (_debugLoggingEnabled)
             {
-                await LogInformationAsync($"Svea: Confirmation received - CustomerGuid: {customerGuid}, OrderGuid: {orderGuid}, DifferentCustomer: {differentCustomer}");
+                await _logger.InformationAsync($"Svea: Confirmation received - CustomerGuid: {customerGuid}, OrderGuid: {orderGuid}, DifferentCustomer: {differentCustomer}");
             }
 
-            var order = await bdx.GetOrderByGuidAsync(orderGuid);
+            var order = await _orderService.GetOrderByGuidAsync(orderGuid);
 
             if (order == null && customer.CustomerGuid == customerGuid)
-                return await RenderPendingCheckoutPageAsync(customer, differentCustomer, customerGuid, orderGuid);
+                return await CreateSveaCheckoutOrder(customer, orderGuid, customerGuid, differentCustomer);
 
             // order not found OR order was soft-deleted
             if (order == null || order.Deleted)
             {
-                var resourceNotFoundOrder = await bef.GetResourceAsync("Plugins.Payment.SveaCheckout.OrderNotFound");
+                var resourceNotFoundOrder = await _localizationService.GetResourceAsync("Plugins.Payment.SveaCheckout.OrderNotFound");
                 var historyUrl = Url.RouteUrl("CustomerOrders");
-                var backToHistory = await bef.GetResourceAsync("MelveVo.Plugin.Payments.SveaCheckout.General.BackToHistory");
-                return await RedirectPageAsync(string.Format(resourceNotFoundOrder, orderGuid), historyUrl, backToHistory);
+                var backToHistory = await _localizationService.GetResourceAsync("MelveVo.Plugin.Payments.SveaCheckout.General.BackToHistory");
+                return await RenderWarningAsync(string.Format(resourceNotFoundOrder, orderGuid), historyUrl, backToHistory);
             }
 
-            return await RenderVerificationPageAsync(order, customer, differentCustomer, customerGuid, orderGuid);
+            return await ProcessCheckoutAsync(order, customer, differentCustomer, customerGuid, orderGuid);
         }
 
         [HttpGet]
         public async Task<IActionResult> Validation(Guid orderGuid, long sveaOrderId)
         {
-            if (bem)
+            if (_debugLoggingEnabled)
             {
-                await LogInformationAsync($"Svea: Validation received - OrderGuid: {orderGuid}, SveaOrderId: {sveaOrderId}, RemoteIP: {bei.GetCurrentIpAddress()}, HeadersUserAgent: {Request.Headers.UserAgent}");
+                await _logger.InformationAsync($"Svea: Validation received - OrderGuid: {orderGuid}, SveaOrderId: {sveaOrderId}, RemoteIP: {_webHelper.GetCurrentIpAddress()}, HeadersUserAgent: {Request.Headers.UserAgent}");
             }
             try
             {
-                if (!await IsConfiguredAsync())
-                    return Validated(false, "Plugin not configured");
+                if (!await IsPluginActiveAsync())
+                    return Json(false, "Plugin not configured");
 
-                var order = await bdx.GetOrderByGuidAsync(orderGuid);
+                var order = await _orderService.GetOrderByGuidAsync(orderGuid);
                 if (order == null || order.Deleted)
-                    return Validated(false, "Missing order");
+                    return Json(false, "Missing order");
 
-                var rejected = await bef.GetResourceAsync("Plugins.Payment.SveaCheckout.Authorize.Rejected");
+                var rejected = await _localizationService.GetResourceAsync("Plugins.Payment.SveaCheckout.Authorize.Rejected");
 
-                if (!IsSveaPaymentMethod(order)
+                if (!IsCurrentOrder(order)
                     || order.PaymentStatus != PaymentStatus.Pending
                     || order.OrderStatus == OrderStatus.Cancelled
-                    || !await bdv.IsAttemptOfOrderAsync(order, sveaOrderId))
+                    || !await _sveaCheckoutManager.IsAttemptOfOrderAsync(order, sveaOrderId))
                 {
-                    await LogInformationAsync($"Svea: Declined validation - OrderId: {order.Id}, PaymentMethod: {order.PaymentMethodSystemName}, PaymentStatus: {order.PaymentStatus}, AuthTxId: {order.AuthorizationTransactionId}, SveaOrderId: {sveaOrderId}");
-                    return Validated(false, rejected);
+                    await _logger.InformationAsync($"Svea: Declined validation - OrderId: {order.Id}, PaymentMethod: {order.PaymentMethodSystemName}, PaymentStatus: {order.PaymentStatus}, AuthTxId: {order.AuthorizationTransactionId}, SveaOrderId: {sveaOrderId}");
+                    return Json(false, rejected);
                 }
 
-                return Validated(true, null);
+                return Json(true, null);
             }
             catch (Exception ex)
             {
-                await bej.ErrorAsync($"Svea: Validation FAILED for SveaOrderId {sveaOrderId} - {ex.Message}", ex, null);
-                return Validated(false, "Possible data tampering.");
+                await _logger.ErrorAsync($"Svea: Validation FAILED for SveaOrderId {sveaOrderId} - {ex.Message}", ex, null);
+                return Json(false, "Possible data tampering.");
             }
         }
         #endregion

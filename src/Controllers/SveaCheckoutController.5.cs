@@ -36,96 +36,96 @@ namespace MelveVo.Plugin.Payments.SveaCheckout.Controllers
         [HttpGet]
         public async Task<IActionResult> ValidationCart(Guid customerGuid, Guid orderGuid, long sveaOrderId)
         {
-            if (bem)
+            if (_debugLoggingEnabled)
             {
-                await a($@"УКОРЗИНУ → customer={customerGuid} · order={orderGuid} · sveaOrderId={sveaOrderId} · {bei.GetCurrentIpAddress()} · {Request.Headers.UserAgent}");
+                await DebugAsync($@"УКОРЗИНУ → customer={customerGuid} · order={orderGuid} · sveaOrderId={sveaOrderId} · {_webHelper.GetCurrentIpAddress()} · {Request.Headers.UserAgent}");
             }
 
             try
             {
-                if (!await b())
+                if (!await EnsureActiveAsync())
                 {
-                    return u(@"Payment method is not active.");
+                    return JsonCleanedUpUserMessage(@"Payment method is not active.");
                 }
-                Customer customer = await beb.GetCustomerByGuidAsync(customerGuid);
+                Customer customer = await _customerService.GetCustomerByGuidAsync(customerGuid);
                 if (customer == null || customer.Deleted || !customer.Active)
                 {
-                    return u(@"Customer not found.");
+                    return JsonCleanedUpUserMessage(@"Customer not found.");
                 }
-                await beg.SetCurrentCustomerAsync(customer);
+                await _workContext.SetCurrentCustomerAsync(customer);
 
-                Store store = await beh.GetCurrentStoreAsync();
-                string rejected = await bef.GetResourceAsync(@"MelveVo.SveaCheckout.CartValidation.Rejected");
-                string cartChanged = await bef.GetResourceAsync(@"MelveVo.SveaCheckout.CartValidation.CartChanged");
+                Store store = await _storeContext.GetCurrentStoreAsync();
+                string rejected = await _localizationService.GetResourceAsync(@"MelveVo.SveaCheckout.CartValidation.Rejected");
+                string cartChanged = await _localizationService.GetResourceAsync(@"MelveVo.SveaCheckout.CartValidation.CartChanged");
 
-                if (await bdx.GetOrderByGuidAsync(orderGuid) != null)
+                if (await _orderService.GetOrderByGuidAsync(orderGuid) != null)
                 {
-                    await a($@"У КОРЗИНУ: уже есть заказ {orderGuid}");
-                    return u(rejected);
+                    await DebugAsync($@"У КОРЗИНУ: уже есть заказ {orderGuid}");
+                    return JsonCleanedUpUserMessage(rejected);
                 }
 
-                SveaPendingCheckout pending = await bdv.GetPendingCheckoutAsync(customer, store.Id);
+                SveaPendingCheckout pending = await _sveaCheckoutManager.GetPendingCheckoutAsync(customer, store.Id);
                 if (pending == null || pending.OrderGuid != orderGuid || pending.Current == null || pending.Current.SveaOrderId != sveaOrderId)
                 {
-                    await a($@"У КОРЗИНУ: pending не совпадает · customer={customer.Id} · guid={pending?.OrderGuid} · sveaOrderId={pending?.Current?.SveaOrderId} · пришёл={sveaOrderId}");
-                    return u(rejected);
+                    await DebugAsync($@"У КОРЗИНУ: pending не совпадает · customer={customer.Id} · guid={pending?.OrderGuid} · sveaOrderId={pending?.Current?.SveaOrderId} · пришёл={sveaOrderId}");
+                    return JsonCleanedUpUserMessage(rejected);
                 }
 
                 // The same basket, with its warnings put forward to the
                 // customer; the customer decides what to change.
-                var cart = await bdz.GetShoppingCartAsync(customer, ShoppingCartType.ShoppingCart, store.Id, null, null, null);
+                var cart = await _shoppingCartService.GetShoppingCartAsync(customer, ShoppingCartType.ShoppingCart, store.Id, null, null, null);
                 if (!cart.Any())
                 {
-                    await a($@"У КОРЗИНУ: пустая корзина · customer={customer.Id}");
-                    return u(cartChanged);
+                    await DebugAsync($@"У КОРЗИНУ: пустая корзина · customer={customer.Id}");
+                    return JsonCleanedUpUserMessage(cartChanged);
                 }
 
-                string checkoutAttributes = await bec.GetAttributeAsync<string>(customer, NopCustomerDefaults.CheckoutAttributes, store.Id);
-                List<string> warnings = (await bdz.GetShoppingCartWarningsAsync(cart, checkoutAttributes, true)).ToList();
+                string checkoutAttributes = await _genericAttributeService.GetAttributeAsync<string>(customer, NopCustomerDefaults.CheckoutAttributes, store.Id);
+                List<string> warnings = (await _shoppingCartService.GetShoppingCartWarningsAsync(cart, checkoutAttributes, true)).ToList();
                 foreach (ShoppingCartItem sci in cart)
                 {
-                    Nop.Core.Domain.Catalog.Product product = await bea.GetProductByIdAsync(sci.ProductId);
-                    warnings.AddRange(await bdz.GetShoppingCartItemWarningsAsync(customer, sci.ShoppingCartType, product, store.Id,
+                    Nop.Core.Domain.Catalog.Product product = await _productService.GetProductByIdAsync(sci.ProductId);
+                    warnings.AddRange(await _shoppingCartService.GetShoppingCartItemWarningsAsync(customer, sci.ShoppingCartType, product, store.Id,
                         sci.AttributesXml, sci.CustomerEnteredPrice, sci.RentalStartDateUtc, sci.RentalEndDateUtc, sci.Quantity, false, sci.Id));
                 }
                 if (warnings.Any())
                 {
-                    await a($@"У КОРЗИНУ: customer={customer.Id} · {string.Join(@" · ", warnings)}");
-                    return u(warnings.First());
+                    await DebugAsync($@"У КОРЗИНУ: customer={customer.Id} · {string.Join(@" · ", warnings)}");
+                    return JsonCleanedUpUserMessage(warnings.First());
                 }
 
-                if (!await bdy.ValidateMinOrderSubtotalAmountAsync(cart) || !await bdy.ValidateMinOrderTotalAmountAsync(cart))
+                if (!await _orderProcessingService.ValidateMinOrderSubtotalAmountAsync(cart) || !await _orderProcessingService.ValidateMinOrderTotalAmountAsync(cart))
                 {
-                    await a($@"У КОРЗИНУ: минимум не набран · customer={customer.Id}");
-                    return u(rejected);
+                    await DebugAsync($@"У КОРЗИНУ: минимум не набран · customer={customer.Id}");
+                    return JsonCleanedUpUserMessage(rejected);
                 }
 
-                await bec.SaveAttributeAsync(customer, NopCustomerDefaults.SelectedPaymentMethodAttribute, PluginLog.SystemName, store.Id);
+                await _genericAttributeService.SaveAttributeAsync(customer, NopCustomerDefaults.SelectedPaymentMethodAttribute, PluginLog.SystemName, store.Id);
 
                 // The amount and the fingerprint of this very basket must be
                 // the very same as when the token was prepared.
                 int languageId = customer.LanguageId ?? 0;
-                Currency customerCurrency = await bdv.GetCustomerCurrencyAsync(customer);
-                SveaCartSnapshot snapshot = await bdv.BuildSnapshotFromCartAsync(cart, customer, store, languageId, customerCurrency);
+                Currency customerCurrency = await _sveaCheckoutManager.GetCustomerCurrencyAsync(customer, await _workContext.GetWorkingCurrencyAsync());
+                SveaCartSnapshot snapshot = await _sveaCheckoutManager.BuildSnapshotFromCartAsync(cart, customer, store, languageId, customerCurrency);
                 long amount = SveaAmount.ToMinor(snapshot.OrderTotal * (pending.Current.Rate > 0m ? pending.Current.Rate : 1m));
                 string fingerprint = snapshot.ComputeFingerprint();
                 if (amount != pending.Current.AmountMinor || !string.Equals(fingerprint, pending.Current.Fingerprint, StringComparison.Ordinal))
                 {
-                    await a($@"У КОРЗИНУ: сумма или состав корзины изменились · customer={customer.Id} · было={pending.Current.AmountMinor} · стало={amount} · prepared={pending.Current.Fingerprint} · now={fingerprint}");
-                    return u(cartChanged);
+                    await DebugAsync($@"У КОРЗИНУ: сумма или состав корзины изменились · customer={customer.Id} · было={pending.Current.AmountMinor} · стало={amount} · prepared={pending.Current.Fingerprint} · now={fingerprint}");
+                    return JsonCleanedUpUserMessage(cartChanged);
                 }
 
-                if (bem)
+                if (_debugLoggingEnabled)
                 {
-                    await a($@"У КОРЗИНУ: ОК · customer={customer.Id} · order={orderGuid} · sveaOrderId={sveaOrderId} · сумма={amount}");
+                    await DebugAsync($@"У КОРЗИНУ: ОК · customer={customer.Id} · order={orderGuid} · sveaOrderId={sveaOrderId} · сумма={amount}");
                 }
-                return t(true, @"Korvi kinnitamine õnnestus");
+                return Json(true, @"Korvi kinnitamine õnnestus");
             }
             catch (Exception ex)
             {
-                await bej.ErrorAsync($@"Svea Checkout · У КОРЗИНУ: {sveaOrderId} · {orderGuid} · {ex.Message}", ex);
+                await _logger.ErrorAsync($@"Svea Checkout · У КОРЗИНУ: {sveaOrderId} · {orderGuid} · {ex.Message}", ex);
 
-                return u(@"Korvi kinnitamine nurjus");
+                return JsonCleanedUpUserMessage(@"Korvi kinnitamine nurjus");
             }
         }
 

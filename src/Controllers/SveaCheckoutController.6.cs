@@ -19,7 +19,7 @@ namespace MelveVo.Plugin.Payments.SveaCheckout.Controllers
         [HttpPost]
         public async Task<IActionResult> Push(Guid orderGuid, long sveaOrderId)
         {
-            if (_saveRequestPush)
+            if (_debugLoggingEnabled)
             {
                 string bodyContent;
 
@@ -40,7 +40,7 @@ namespace MelveVo.Plugin.Payments.SveaCheckout.Controllers
                     bodyContent = $"(Body reading error: {ex.Message})";
                 }
 
-                await SaveTextAsync(
+                await LogMessageAsync(
                         $"Received push request. Order guid: {orderGuid}, Svea order id: {sveaOrderId}" +
                         $"IP: {_webHelper.GetCurrentIpAddress()}" +
                         $"Headers: {Request.Headers.UserAgent}{Environment.NewLine}" +
@@ -50,7 +50,7 @@ namespace MelveVo.Plugin.Payments.SveaCheckout.Controllers
             if (sveaOrderId <= 0)
                 return BadRequest();
 
-            var isSkipValidationEnabled = await ExecuteMaintenanceRoutineAsync();
+            var isSkipValidationEnabled = await IsPluginActiveAsync();
 
             if (!isSkipValidationEnabled)
                 return Ok();
@@ -62,14 +62,14 @@ namespace MelveVo.Plugin.Payments.SveaCheckout.Controllers
 
                 if (order == null)
                 {
-                    await SaveTextAsync($"Order with guid {orderGuid} was not found");
+                    await LogMessageAsync($"Order with guid {orderGuid} was not found");
                     return Ok();
                 }
 
-                if (!CheckSveaPaymentMethod(order)
+                if (!IsCurrentOrder(order)
                     || !await _sveaCheckoutManager.IsAttemptOfOrderAsync(order, sveaOrderId))
                 {
-                    await SaveTextAsync($"Svea order id {sveaOrderId} does not belong to order {order.Id}");
+                    await LogMessageAsync($"Svea order id {sveaOrderId} does not belong to order {order.Id}");
                     return Ok();
                 }
 
@@ -77,7 +77,7 @@ namespace MelveVo.Plugin.Payments.SveaCheckout.Controllers
 
                 if (checkoutOrder == null)
                 {
-                    await SaveTextAsync($"Svea Checkout order with id {sveaOrderId} was not found");
+                    await LogMessageAsync($"Svea Checkout order with id {sveaOrderId} was not found");
                     return Ok();
                 }
 
@@ -91,13 +91,13 @@ namespace MelveVo.Plugin.Payments.SveaCheckout.Controllers
             }
             catch (NoFoundOrderException ex)
             {
-                await SaveTextAsync("Error: " + ex.Message);
+                await LogMessageAsync("Error: " + ex.Message);
                 return Ok();
             }
             catch (Exception exc)
             {
                 await _logger.ErrorAsync($"Order {sveaOrderId} push exception: {exc.Message}", exc);
-                await SaveTextAsync("Push exception: " + exc.Message);
+                await LogMessageAsync("Push exception: " + exc.Message);
                 return StatusCode(500);
             }
         }

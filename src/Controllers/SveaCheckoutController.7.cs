@@ -35,40 +35,40 @@ namespace MelveVo.Plugin.Payments.SveaCheckout.Controllers
         {
             Customer previousCustomer = null;
             if (differentCustomer)
-                previousCustomer = await SetCurrentCustomerAsync(customer);
+                previousCustomer = await SetCustomerForOrderAsync(customer);
 
             try
             {
                 var store = await _storeContext.GetCurrentStoreAsync();
-                var settings = await _sveaCheckoutService.LoadSettingsAsync(store.Id);
+                var settings = await _sveaCheckoutManager.LoadSettingsAsync(store.Id);
 
-                var pending = await _sveaCheckoutService.GetPendingCheckoutAsync(customer, store.Id);
+                var pending = await _sveaCheckoutManager.GetPendingCheckoutAsync(customer, store.Id);
                 if (pending == null || pending.OrderGuid != orderGuid)
                 {
-                    await WriteLogAsync($"{PluginDefaults.LogPrefix}Pending mismatch. Customer={customer.Id}, expectedOrderGuid={orderGuid}, pendingOrderGuid={pending?.OrderGuid}.");
+                    await LogMessageAsync($"{PluginDefaults.LogPrefix}Pending mismatch. Customer={customer.Id}, expectedOrderGuid={orderGuid}, pendingOrderGuid={pending?.OrderGuid}.");
                     var errorSnippet = await _localizationService.GetResourceAsync("Plugins.MelveVo.SveaCheckout.Errors.PendingSessionInvalid");
-                    var backUrl = GetCartUrl();
-                    var backText = await GetBackToCartTextAsync();
-                    return await RenderCheckoutErrorAsync(errorSnippet, backUrl, backText);
+                    var backUrl = BuildOnePageCheckoutUrl();
+                    var backText = await GetCheckoutTextAsync();
+                    return await RenderWarningAsync(errorSnippet, backUrl, backText);
                 }
 
                 SveaCartSnapshot snapshot;
                 SveaCheckoutOrder order;
                 bool createdNow, expiredRecreated;
 
-                PrepareCheckoutResponse();
+                DisableCheckoutPageCache();
 
-                (order, createdNow, expiredRecreated, snapshot) = await StartOrResumeOrderAsync(customer, store, settings, pending);
+                (order, createdNow, expiredRecreated, snapshot) = await PreparePendingCheckoutForValidationAsync(customer, store, settings, pending);
                 
                 if (createdNow)
-                    return await TryCreateNopOrderForAbandonedSveaAsync(customer, store, pending, pending.Current, order, customerGuid, orderGuid, differentCustomer);
+                    return await CreateAndCompleteOrderAsync(customer, store, pending, pending.Current, order, differentCustomer, customerGuid, orderGuid);
 
                 if (expiredRecreated)
                 {
                     var expiredSnippet = await _localizationService.GetResourceAsync("Plugins.MelveVo.SveaCheckout.Errors.CheckoutSessionExpired");
-                    var backUrl = GetCartUrl();
-                    var backText = await GetBackToCartTextAsync();
-                    return await RenderCheckoutErrorAsync(expiredSnippet, backUrl, backText);
+                    var backUrl = BuildOnePageCheckoutUrl();
+                    var backText = await GetCheckoutTextAsync();
+                    return await RenderWarningAsync(expiredSnippet, backUrl, backText);
                 }
 
                 var snippet = order.Gui?.Snippet;
@@ -78,14 +78,14 @@ namespace MelveVo.Plugin.Payments.SveaCheckout.Controllers
                     await _logger.ErrorAsync($"{PluginDefaults.LogPrefix}Snippet not available. OrderId: {order.OrderId}, Status {order.Status}, Customer {customer.Id}.");
 
                     var snippetError = string.Format(await _localizationService.GetResourceAsync("Plugins.MelveVo.SveaCheckout.Errors.ServerError"), "Html snippet could not be loaded.");
-                    var url = GetBackUrl();
-                    var backText = await GetBackTextAsync();
+                    var url = BuildOnePageCheckoutUrl();
+                    var backText = await GetCheckoutTextAsync();
 
-                    return await RenderCheckoutErrorAsync(snippetError, url, backText);
+                    return await RenderWarningAsync(snippetError, url, backText);
                 }
 
-                if (_debugEnabled)
-                    await WriteLogAsync($"{PluginDefaults.LogPrefix}RenderCheckout OK. customer={customer.Id}, orderGuid={orderGuid}, sveaOrderId={order.OrderId}, status={order.Status}, orderTotal={snapshot.OrderTotal}, snippetLength={snippet.Length}, differentCustomer={differentCustomer}");
+                if (_debugLoggingEnabled)
+                    await LogMessageAsync($"{PluginDefaults.LogPrefix}RenderCheckout OK. customer={customer.Id}, orderGuid={orderGuid}, sveaOrderId={order.OrderId}, status={order.Status}, orderTotal={snapshot.OrderTotal}, snippetLength={snippet.Length}, differentCustomer={differentCustomer}");
 
                 var model = new CheckoutPageModel
                 {
@@ -93,8 +93,8 @@ namespace MelveVo.Plugin.Payments.SveaCheckout.Controllers
                     CustomOrderNumber = "",
                     SveaOrderId = order.OrderId,
                     Snippet = snippet,
-                    BackUrl = GetBackUrl(),
-                    BackText = await GetBackTextAsync()
+                    BackUrl = BuildOnePageCheckoutUrl(),
+                    BackText = await GetCheckoutTextAsync()
                 };
 
                 return View(await ResolveViewPathHelper.GetViewPathAsync("Plugins.MelveVo.SveaCheckout.CheckoutPage"),  model);
@@ -103,21 +103,21 @@ namespace MelveVo.Plugin.Payments.SveaCheckout.Controllers
             {
                 await _logger.ErrorAsync($"{PluginDefaults.LogPrefix}RenderCheckout ERROR. customer={customer.Id}, message={svea.Message}", svea);
                 var snippetError = string.Format(await _localizationService.GetResourceAsync("Plugins.MelveVo.SveaCheckout.Errors.ServerError"), svea.Message);
-                var url = GetBackUrl();
-                var backText = await GetBackTextAsync();
-                return await RenderCheckoutErrorAsync(snippetError, url, backText);
+                var url = BuildOnePageCheckoutUrl();
+                var backText = await GetCheckoutTextAsync();
+                return await RenderWarningAsync(snippetError, url, backText);
             }
             catch (Exception ex)
             {
                 await _logger.ErrorAsync($"{PluginDefaults.LogPrefix}RenderCheckout ERROR. customer={customer.Id}, message={ex.Message}", ex);
                 var snippetError = string.Format(await _localizationService.GetResourceAsync("Plugins.MelveVo.SveaCheckout.Errors.UnexpectedError"), ex.Message);
-                var url = GetBackUrl();
-                var backText = await GetBackTextAsync();
-                return await RenderCheckoutErrorAsync(snippetError, url, backText);
+                var url = BuildOnePageCheckoutUrl();
+                var backText = await GetCheckoutTextAsync();
+                return await RenderWarningAsync(snippetError, url, backText);
             }
             finally
             {
-                await RestoreCurrentCustomerAsync(previousCustomer);
+                await RestoreNopCustomerAsync(previousCustomer);
             }
         }
     }

@@ -22,21 +22,21 @@ namespace MelveVo.Plugin.Payments.SveaCheckout.Controllers
         {
             // Looks up the admin order by the checkout's order id in the existing order's store,
             // for the check below.
-            var adminOrder = await _sveaServices.GetAdminOrderAsync(checkoutOrder.OrderId, order.StoreId, true);
-            await _sveaServices.CheckOrderAsync(order, checkoutOrder, adminOrder);
+            var adminOrder = await _sveaCheckoutManager.GetAdminOrderAsync(checkoutOrder.OrderId, order.StoreId, true);
+            await _sveaCheckoutManager.CheckOrderAsync(order, checkoutOrder, adminOrder);
 
             return RedirectToRoute(SveaCheckoutDefaults.ConfirmationRoute, new { customerGuid, orderGuid = order.OrderGuid });
         }
 
         private async Task<IActionResult> CreateAndCompleteOrderAsync(Customer customer, Store store, SveaPendingCheckout? pending, SveaPendingAttempt? attempt, SveaCheckoutOrder checkoutOrder, bool differentCustomer, Guid customerGuid, Guid orderGuid)
         {
-            var createOrderResult = await CreatePendingOrderAsync(customer, store, pending, attempt, checkoutOrder);
+            var createOrderResult = await CreateOrderFromPendingWithFallbackAsync(customer, store, pending, attempt, checkoutOrder);
             // No order means creation failed, so the failure handler builds the response and
             // nothing is processed.
             if (createOrderResult.Order == null)
-                return await CheckFailedAsync(createOrderResult, checkoutOrder, differentCustomer);
+                return await HandleFailedOrderAsync(createOrderResult, checkoutOrder, differentCustomer);
 
-            await ProcessCreatedOrderAsync(createOrderResult, checkoutOrder, store, false);
+            await FinishCheckoutAsync(createOrderResult, checkoutOrder, store, false);
 
             // Uses the orderGuid argument, not a guid read from the created order.
             return RedirectToRoute(SveaCheckoutDefaults.ConfirmationRoute, new { customerGuid, orderGuid });

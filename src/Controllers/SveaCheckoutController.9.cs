@@ -2,7 +2,6 @@ using MelveVo.Plugin.Payments.SveaCheckout.Domain;
 using MelveVo.Plugin.Payments.SveaCheckout.Domain.Api;
 using MelveVo.Plugin.Payments.SveaCheckout.Models;
 using MelveVo.Plugin.Payments.SveaCheckout.Services;
-using MelveVo.Plugin.Payments.SveaCheckout.Services.Api;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Nop.Core;
@@ -27,19 +26,19 @@ public partial class SveaCheckoutController : BasePaymentController
         if (order.CustomerId != customer.Id)
             return Challenge();
 
-        if (!CanContinueCheckout(order))
+        if (!IsCurrentOrder(order))
             return RedirectToRoute(SveaCheckoutDefaults.OrderDetailsRoute, new { orderId = order.Id });
 
-        var currentAttempt = await _sveaCheckoutService.GetCurrentAttemptAsync(order);
+        var currentAttempt = await _sveaCheckoutManager.GetCurrentAttemptAsync(order);
         if (currentAttempt == null)
         {
             var checkoutError = await _localizationService.GetResourceAsync(SveaCheckoutDefaults.Locales.CheckoutError);
-            var failureMessage = differentCustomer ? null : GetReturnUrl(order.Id);
-            var homepageMessage = await GetHomepageMessageAsync();
-            return await FailureToPaymentErrorAsync(checkoutError, failureMessage, homepageMessage);
+            var failureMessage = differentCustomer ? null : GetOrderDetailsUrl(order.Id);
+            var homepageMessage = await GetOrderDetailsButtonTextAsync();
+            return await RenderWarningAsync(checkoutError, failureMessage, homepageMessage);
         }
 
-        EnsureRecurringState();
+        DisableCheckoutPageCache();
 
         SveaCheckoutOrder? checkoutOrder = null;
         SveaAdminOrder? adminOrder = null;
@@ -47,7 +46,7 @@ public partial class SveaCheckoutController : BasePaymentController
         {
             for (var i = 0; i < SveaCheckoutDefaults.ConfirmationStatusRetries; i++)
             {
-                checkoutOrder = await _sveaCheckoutService.GetCheckoutOrderAsync(currentAttempt.SveaOrderId, order.StoreId);
+                checkoutOrder = await _sveaCheckoutManager.GetCheckoutOrderAsync(currentAttempt.SveaOrderId, order.StoreId);
                 if (checkoutOrder?.IsCreated == true)
                 {
                     if (i < SveaCheckoutDefaults.ConfirmationStatusRetries - 1)
@@ -58,7 +57,7 @@ public partial class SveaCheckoutController : BasePaymentController
 
             if (checkoutOrder is not { IsFinal: true })
             {
-                var (foundCheckoutOrder, _) = await _sveaCheckoutService.FindCompletedPreviousAttemptAsync(order);
+                var (foundCheckoutOrder, _) = await _sveaCheckoutManager.FindCompletedPreviousAttemptAsync(order);
                 if (foundCheckoutOrder != null)
                     checkoutOrder = foundCheckoutOrder;
             }
@@ -66,21 +65,21 @@ public partial class SveaCheckoutController : BasePaymentController
             if (checkoutOrder == null)
             {
                 var checkoutError = await _localizationService.GetResourceAsync(SveaCheckoutDefaults.Locales.CheckoutError);
-                var failureMessage = differentCustomer ? null : GetReturnUrl(order.Id);
-                var homepageMessage = await GetHomepageMessageAsync();
-                return await FailureToPaymentErrorAsync(checkoutError, failureMessage, homepageMessage);
+                var failureMessage = differentCustomer ? null : GetOrderDetailsUrl(order.Id);
+                var homepageMessage = await GetOrderDetailsButtonTextAsync();
+                return await RenderWarningAsync(checkoutError, failureMessage, homepageMessage);
             }
 
-            if (_finalizeDiagnosticsEnabled)
+            if (_debugLoggingEnabled)
             {
-                await LogDiagnosticsAsync($"Svea finalize diagnostics: nopOrderId={order.Id}, sveaOrderId={checkoutOrder.OrderId}, status={checkoutOrder.Status}");
+                await DebugAsync($"Svea finalize diagnostics: nopOrderId={order.Id}, sveaOrderId={checkoutOrder.OrderId}, status={checkoutOrder.Status}");
             }
 
             if (checkoutOrder.IsFinal)
             {
-                adminOrder = await _sveaCheckoutService.GetAdminOrderAsync(checkoutOrder.OrderId, order.StoreId, true);
+                adminOrder = await _sveaCheckoutManager.GetAdminOrderAsync(checkoutOrder.OrderId, order.StoreId, true);
 
-                await _sveaCheckoutService.CheckOrderAsync(order, checkoutOrder, adminOrder);
+                await _sveaCheckoutManager.CheckOrderAsync(order, checkoutOrder, adminOrder);
             }
         }
         catch (SveaException ex)
@@ -89,9 +88,9 @@ public partial class SveaCheckoutController : BasePaymentController
 
             var knownError = await _localizationService.GetResourceAsync(SveaCheckoutDefaults.Locales.PaymentResultCodeKnownError);
             var errorMessage = string.Format(knownError, ex.Message);
-            var failureMessage = differentCustomer ? null : GetReturnUrl(order.Id);
-            var homepageMessage = await GetHomepageMessageAsync();
-            return await FailureToPaymentErrorAsync(errorMessage, failureMessage, homepageMessage);
+            var failureMessage = differentCustomer ? null : GetOrderDetailsUrl(order.Id);
+            var homepageMessage = await GetOrderDetailsButtonTextAsync();
+            return await RenderWarningAsync(errorMessage, failureMessage, homepageMessage);
         }
         catch (Exception ex)
         {
@@ -99,23 +98,23 @@ public partial class SveaCheckoutController : BasePaymentController
 
             var knownError = await _localizationService.GetResourceAsync(SveaCheckoutDefaults.Locales.PaymentResultCodeUnknownError);
             var errorMessage = string.Format(knownError, ex.Message);
-            var failureMessage = differentCustomer ? null : GetReturnUrl(order.Id);
-            var homepageMessage = await GetHomepageMessageAsync();
-            return await FailureToPaymentErrorAsync(errorMessage, failureMessage, homepageMessage);
+            var failureMessage = differentCustomer ? null : GetOrderDetailsUrl(order.Id);
+            var homepageMessage = await GetOrderDetailsButtonTextAsync();
+            return await RenderWarningAsync(errorMessage, failureMessage, homepageMessage);
         }
 
         if (checkoutOrder.IsFinal)
-            return await SuccessToPaymentSuccessResultAsync(order, checkoutOrder, adminOrder, differentCustomer);
+            return await FinalizeConfirmedOrderHtmlAsync(checkoutOrder, adminOrder, order, differentCustomer);
 
         if (checkoutOrder.IsCreated)
             return RedirectToRoute(SveaCheckoutDefaults.CheckoutRoute, new { customerGuid, orderGuid });
 
         order = await _orderService.GetOrderByIdAsync(order.Id); //get the latest status
         var pending = order.PaymentStatus == PaymentStatus.Pending && differentCustomer == false;
-        var state = checkoutOrder.IsCancelled ? SveaPaymentState.Cancel : SveaPaymentState.Failed;
-        var paymentRedirectError = await GetPaymentStateMessageAsync(state);
-        var paymentErrorMessage = pending ? GetReturnUrl(order.Id) : null;
-        var paymentHomepageMessage = await GetHomepageMessageAsync();
-        return await FailureToPaymentErrorAsync(paymentRedirectError, paymentErrorMessage, paymentHomepageMessage);
+        var state = checkoutOrder.IsCancelled ? SveaPaymentState.CheckoutCancelled : SveaPaymentState.Failed;
+        var paymentRedirectError = await GetCancelledMessageAsync(state);
+        var paymentErrorMessage = pending ? GetOrderDetailsUrl(order.Id) : null;
+        var paymentHomepageMessage = await GetOrderDetailsButtonTextAsync();
+        return await RenderWarningAsync(paymentRedirectError, paymentErrorMessage, paymentHomepageMessage);
     }
 }

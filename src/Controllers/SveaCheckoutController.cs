@@ -1,5 +1,6 @@
 using MelveVo.Plugin.Payments.SveaCheckout.Domain;
 using MelveVo.Plugin.Payments.SveaCheckout.Domain.Api;
+using MelveVo.Plugin.Payments.SveaCheckout.Helpers;
 using MelveVo.Plugin.Payments.SveaCheckout.Services;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
@@ -107,7 +108,7 @@ public partial class SveaCheckoutController : BasePaymentController
 
     private async Task<bool> EnsureActiveAsync()
     {
-        return (await _paymentPluginManager.LoadPluginBySystemNameAsync(PluginLog.SystemName))?.IsPluginActive() == true;
+        return _paymentPluginManager.IsPluginActive(await _paymentPluginManager.LoadPluginBySystemNameAsync(PluginLog.SystemName));
     }
 
     private static bool IsCurrentOrder(Order order)
@@ -157,6 +158,24 @@ public partial class SveaCheckoutController : BasePaymentController
     private string GetOrderDetailsUrl(int orderId)
     {
         return Url.RouteUrl("OrderDetails", new { orderId });
+    }
+
+    private async Task<string> GetOrderDetailsButtonTextAsync()
+    {
+        return await _localizationService.GetResourceAsync("PageTitle.OrderDetails");
+    }
+
+    /// <summary>
+    /// Gets the first non-empty value of the named properties (JSON names, case-insensitive).
+    /// </summary>
+    private static string GetPropertyCaseInsensitive(object source, params string[] names)
+    {
+        if (source == null)
+            return null;
+
+        var json = source as JObject ?? JObject.FromObject(source);
+        return names.Select(name => json.GetValue(name, StringComparison.OrdinalIgnoreCase)?.ToString())
+            .FirstOrDefault(value => !string.IsNullOrEmpty(value));
     }
 
     private async Task<string> BuildStartActionUrlAsync()
@@ -243,12 +262,12 @@ public partial class SveaCheckoutController : BasePaymentController
 
     private async Task<IActionResult> FinishCheckoutCauseOfPushResultAsync(Order order, SveaCheckoutOrder checkoutOrder, Guid customerGuid)
     {
-        var webOrder = await _sveaCheckoutManager.GetSveaWebOrderAsync(checkoutOrder.OrderId);
-        var adminOrder = await _sveaCheckoutManager.GetSveaAdminOrderAsync(webOrder?.OrderId ?? 0);
+        var webOrder = await _sveaCheckoutManager.GetCheckoutOrderAsync(checkoutOrder.OrderId, order.StoreId);
+        var adminOrder = await _sveaCheckoutManager.GetAdminOrderAsync(webOrder?.OrderId ?? 0, order.StoreId, true);
         var confirmationOrder = webOrder ?? checkoutOrder;
         var differentCustomer = !string.Equals(
             GetPropertyCaseInsensitive(checkoutOrder.Cart, "c_email", "customerEmail"),
-            GetPropertyCaseInsensitive(adminOrder.OrderCustomer, "email", "Email"),
+            adminOrder.EmailAddress,
             StringComparison.OrdinalIgnoreCase);
 
         return await FinishSuccessfulCheckoutCreateOrderAsync(order, confirmationOrder, adminOrder, differentCustomer);
@@ -259,14 +278,12 @@ public partial class SveaCheckoutController : BasePaymentController
         var customerGuid = Guid.TryParse(GetPropertyCaseInsensitive(checkoutOrder.Cart, "clientReference"), out var clientReference)
             ? clientReference
             : Guid.Empty;
-        var completedCheckout = await _sveaCheckoutManager.GetCompletedSveaCheckoutOrderAsync(
-            checkoutOrder.OrderId,
-            (await _storeContext.GetCurrentStoreAsync()).Id);
+        var completedCheckout = result;
 
         if (completedCheckout?.Order == null || completedCheckout.AdminOrder == null)
             throw new Exception($"Svea checkout order {checkoutOrder.OrderId} did not become an active nopCommerce order.");
 
-        var confirmationOrder = completedCheckout.WebOrder ?? checkoutOrder;
+        var confirmationOrder = checkoutOrder;
 
         if (result.CreateOrderMode == CreateOrderMode.AfterPayment && completedCheckout.Order.OrderStatus == OrderStatus.Pending)
         {
@@ -279,7 +296,7 @@ public partial class SveaCheckoutController : BasePaymentController
             }
         }
 
-        await _sveaCheckoutManager.SetSveaOrderAsync(customerGuid);
+        await _sveaCheckoutManager.SavePendingCheckoutAsync(await _customerService.GetCustomerByGuidAsync(customerGuid), completedCheckout.Order.StoreId, null);
 
         return await FinishSuccessfulCheckoutCreateOrderAsync(
             completedCheckout.Order,
@@ -299,7 +316,7 @@ public partial class SveaCheckoutController : BasePaymentController
             await _orderService.InsertOrderNoteAsync(new OrderNote
             {
                 OrderId = order.Id,
-                Note = $"Customer update successfully found. (Svea)<br/>Order email <b>{order.CustomerEmail}</b> was updated to the correct email <b>{GetPropertyCaseInsensitive(adminOrder.OrderCustomer, "email", "Email")}</b>.",
+                Note = $"Customer update successfully found. (Svea)<br/>Order email <b>{(await _customerService.GetCustomerByIdAsync(order.CustomerId))?.Email}</b> was updated to the correct email <b>{adminOrder.EmailAddress}</b>.",
                 DisplayToCustomer = false,
                 CreatedOnUtc = DateTime.UtcNow
             });
@@ -307,7 +324,7 @@ public partial class SveaCheckoutController : BasePaymentController
 
         var shippingMethodNotes = new List<string>();
         var collectionPoint = GetPropertyCaseInsensitive(
-            adminOrder.Shipping,
+            adminOrder.ShippingAddress,
             "collect_point_name",
             "CollectPointName",
             "pickupPointName",
@@ -343,8 +360,8 @@ public partial class SveaCheckoutController : BasePaymentController
             SveaCheckoutDefaults.ConfirmationRoute,
             new
             {
-                customerGuid = checkoutOrder.Customer.SveaCustomerReference,
-                orderGuid = checkoutOrder.Cart.SveaCartReference
+                customerGuid = SveaMerchantData.Parse(checkoutOrder.MerchantData)?.CustomerGuid,
+                orderGuid = SveaMerchantData.Parse(checkoutOrder.MerchantData)?.OrderGuid
             });
     }
 
@@ -361,7 +378,7 @@ public partial class SveaCheckoutController : BasePaymentController
 
                 if (paymentState != SveaPaymentState.Pending)
                 {
-                    await _sveaCheckoutManager.TryCancelFailedAttemptAsync();
+                    await _sveaCheckoutManager.TryCancelSveaOrderAsync(store.Id, checkoutOrder.OrderId, "Svea checkout attempt failed.");
                     break;
                 }
 
@@ -403,14 +420,14 @@ public partial class SveaCheckoutController : BasePaymentController
                         await _localizationService.GetResourceAsync(SveaCheckoutDefaults.LocalizationPrefix + "Checkout.FraudScreeningCheckFailedCustomer"),
                         checkoutOrder.OrderId,
                         fcCheckOk,
-                        checkoutOrder.Customer.SveaCustomerReference,
+                        SveaMerchantData.Parse(checkoutOrder.MerchantData)?.CustomerGuid,
                         customerEmail);
 
                     throw new InvalidOperationException(errorMessageCustomer, new Exception(errorMessage));
                 }
                 catch (InvalidOperationException)
                 {
-                    await _sveaCheckoutManager.TryCancelFailedAttemptAsync();
+                    await _sveaCheckoutManager.TryCancelSveaOrderAsync(store.Id, checkoutOrder.OrderId, "Svea checkout attempt failed.");
                     throw;
                 }
             }
@@ -419,25 +436,24 @@ public partial class SveaCheckoutController : BasePaymentController
 
     private async Task<SveaCreateOrderResult> ApproveAfterPaymentCheckoutAsync(Customer customer, Store store, SveaPendingCheckout pending, SveaPendingAttempt attempt, SveaCheckoutOrder checkoutOrder)
     {
-        var result = await _sveaCheckoutManager.CreateNopOrderAfterPaymentAsync(
+        var result = await CreateOrderFromPendingWithFallbackAsync(
             customer,
-            store.Id,
-            checkoutOrder.OrderId,
+            store,
+            pending,
             attempt,
-            checkoutOrder,
-            _sveaCheckoutSettings);
+            checkoutOrder);
 
         try
         {
-            await _sveaCheckoutManager.ProcessSuccessfulPaymentAsync(result.Order.Id);
+            await _sveaCheckoutManager.CheckOrderAsync(result.Order, checkoutOrder, result.AdminOrder);
             await FinishCheckoutAsync(result, checkoutOrder, store, true);
 
             return result;
         }
         catch
         {
-            if (!await _sveaCheckoutManager.TryCancelFailedAttemptAsync())
-                await _sveaCheckoutManager.MarkApprovedAfterPaymentCheckoutFailedAsync(result.Order.Id);
+            if (!(await _sveaCheckoutManager.TryCancelSveaOrderAsync(store.Id, checkoutOrder.OrderId, "Svea checkout attempt failed.")).Success)
+                await _sveaCheckoutManager.SaveOrderNoteAsync(result.Order, "Svea checkout: finishing the order after payment failed.", true);
 
             throw;
         }
@@ -448,7 +464,7 @@ public partial class SveaCheckoutController : BasePaymentController
     /// </summary>
     private async Task<(SveaPendingCheckout pending, string redirectUrl, string warning)> GetOrCreatePendingAfterPaymentCheckoutAsync(Customer customer, Store store, SveaCheckoutSettings settings)
     {
-        return await _sveaCheckoutManager.PrepareRedirectCheckoutAsync(customer, store, settings);
+        return await ValidatePaymentPageAsync(customer, store, settings);
     }
 
     /// <summary>
@@ -456,7 +472,7 @@ public partial class SveaCheckoutController : BasePaymentController
     /// </summary>
     private async Task<(SveaCheckoutOrder checkoutOrder, bool forceRefreshCheckout, bool invoiceCustomSchemaNeedsDeliveryUpdate, SveaCartSnapshot persistedCart)> PreparePendingCheckoutForValidationAsync(Customer customer, Store store, SveaCheckoutSettings settings, SveaPendingCheckout pending)
     {
-        return await _sveaCheckoutManager.PrepareValidationCheckoutAsync(customer, store, settings, pending);
+        return await PrepareCheckoutOrderAsync(pending, store, customer, settings);
     }
 
     #endregion

@@ -40,9 +40,9 @@ namespace MelveVo.Plugin.Payments.SveaCheckout.Controllers
         private bool debugInfo;
 
         private readonly TestDataPlugin testDataPlugin;
-        private readonly FNSLogger _FNSLogger;
+        private readonly ZENDATRALogger _FNSLogger;
 
-        public SveaCheckoutSettingsController(ISveaCheckoutManager sveaCheckoutManager, ISveaApiClient apiClient, ICountryService countryService, ICurrencyService currencyService, ISettingService settingService, IStaticCacheManager staticCacheManager, ILanguageService languageService, ILocalizationService localizationService, INotificationService notificationService, IStoreContext storeContext, ILogger logger, SveaCheckoutSettings sveaCheckoutSettings, TestDataPlugin testDataPlugin, FNSLogger fnsLogger)
+        public SveaCheckoutSettingsController(ISveaCheckoutManager sveaCheckoutManager, ISveaApiClient apiClient, ICountryService countryService, ICurrencyService currencyService, ISettingService settingService, IStaticCacheManager staticCacheManager, ILanguageService languageService, ILocalizationService localizationService, INotificationService notificationService, IStoreContext storeContext, ILogger logger, SveaCheckoutSettings sveaCheckoutSettings, TestDataPlugin testDataPlugin, ZENDATRALogger fnsLogger)
         {
             this.sveaCheckoutManager = sveaCheckoutManager;
             this.apiClient = apiClient;
@@ -67,7 +67,7 @@ namespace MelveVo.Plugin.Payments.SveaCheckout.Controllers
         }
 
         private string PluginPath(string fileName)
-            => $"{PluginLog.Folder}/{fileName}.cshtml";
+            => $"{PluginLog.Folder}/Views/{fileName}.cshtml";
 
         private async Task ShowNotificationForLicenceErrorsAsync()
         {

@@ -38,6 +38,11 @@ namespace MelveVo.Plugin.Payments.SveaCheckout.Domain
         /// <summary>
         /// Status could not be determined or is awaiting verification.
         /// </summary>
-        Pending = 6
+        Pending = 6,
+
+        /// <summary>
+        /// The Svea Checkout order ended neither paid nor cancelled.
+        /// </summary>
+        Failed = 7
     }
 }

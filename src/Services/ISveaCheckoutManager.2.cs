@@ -79,12 +79,12 @@ namespace MelveVo.Plugin.Payments.SveaCheckout.Services
         /// <summary>
         /// Converts and rounds an amount to Svea's minor unit using the exchange rate from a nopCommerce order.
         /// </summary>
-        Task<(long, decimal)> GetSveaAmountFromOrderAsync(decimal amountInPrimaryCurrency, Order order, SveaCheckoutSettings settings, decimal? knownRate = null);
+        Task<(long Amount, decimal Rate)> GetSveaAmountFromOrderAsync(decimal amountInPrimaryCurrency, Order order, SveaCheckoutSettings settings, decimal? knownRate = null);
 
         /// <summary>
         /// Converts and rounds an amount to Svea's minor unit using the exchange rate from a cart snapshot.
         /// </summary>
-        Task<(long, decimal)> GetSveaAmountFromSnapshotAsync(decimal amountInPrimaryCurrency, SveaCartSnapshot snapshot, SveaCheckoutSettings settings, decimal? knownRate = null);
+        Task<(long Amount, decimal Rate)> GetSveaAmountFromSnapshotAsync(decimal amountInPrimaryCurrency, SveaCartSnapshot snapshot, SveaCheckoutSettings settings, decimal? knownRate = null);
 
         /// <summary>
         /// Returns the customer's currency, falling back to working currency or the primary store currency.
@@ -237,6 +237,13 @@ namespace MelveVo.Plugin.Payments.SveaCheckout.Services
         /// </summary>
         Task<SveaAdminOrder> GetAdminOrderAsync(long sveaOrderId, int storeId, bool retry);
 
+        /// <summary>
+        /// Checks the Svea Admin order of a paid checkout before the nopCommerce order is created.
+        /// Returns "OK" when the checkout may finish, "Continue" when Svea has not registered the order yet,
+        /// otherwise "reason|details".
+        /// </summary>
+        Task<string> CheckSveaFcAsync(long sveaOrderId, bool retry, SveaCheckoutOrder checkoutOrder, int storeId);
+
         #endregion
 
         #region Status handling
@@ -287,7 +294,7 @@ namespace MelveVo.Plugin.Payments.SveaCheckout.Services
         /// This is used when the customer clicks back in Svea Checkout instead of cancelling.
         /// </summary>
         /// <returns>The restored Svea checkout order and payment attempt, or null if no completed attempt exists.</returns>
-        Task<(SveaCheckoutOrder, SveaPaymentAttempt)> FindCompletedPreviousAttemptAsync(Order order);
+        Task<(SveaCheckoutOrder checkoutOrder, SveaPaymentAttempt attempt)> FindCompletedPreviousAttemptAsync(Order order);
 
         #endregion
 
@@ -312,7 +319,7 @@ namespace MelveVo.Plugin.Payments.SveaCheckout.Services
         /// <summary>
         /// Delivers a nopCommerce order. If delivery is not ready, records Svea's wait ID for webhook completion.
         /// </summary>
-        Task<(bool, string)> DeliverAsync(Order order, SveaAdminOrder adminOrder, SveaCheckoutSettings settings);
+        Task<(bool success, string description)> DeliverAsync(Order order, SveaAdminOrder adminOrder, SveaCheckoutSettings settings);
 
         #endregion
 

@@ -3,7 +3,6 @@ using System.Net.Http.Headers;
 using System.Xml.Serialization;
 using MelveVo.Plugin.Payments.SveaCheckout.Domain;
 using MelveVo.Plugin.Payments.SveaCheckout.Domain.Api;
-using MelveVo.Plugin.Payments.SveaCheckout.Extensions;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;
 using Nop.Core;

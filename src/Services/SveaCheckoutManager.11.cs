@@ -18,7 +18,7 @@ namespace MelveVo.Plugin.Payments.SveaCheckout.Services
     /// </summary>
     public partial class SveaCheckoutManager : ISveaCheckoutManager
     {
-        public async Task<SveaCartSnapshot> PrepareCartSnapshot(IList<ShoppingCartItem> cart, Customer customer, Store store, int languageId, Currency customerCurrency)
+        public async Task<SveaCartSnapshot> BuildSnapshotFromCartAsync(IList<ShoppingCartItem> cart, Customer customer, Store store, int languageId, Currency customerCurrency)
         {
             if (cart == null || !cart.Any())
                 throw new NopException("Your cart is empty");
@@ -38,58 +38,58 @@ namespace MelveVo.Plugin.Payments.SveaCheckout.Services
 
             foreach (var item in cart)
             {
-                var product = await _productService.GetProductByIdAsync(item.ProductId);
+                var product = await productService.GetProductByIdAsync(item.ProductId);
                 if (product == null)
                     continue;
 
-                var (unitPrice, _, _) = await _shoppingCartService.GetUnitPriceAsync(item, true);
-                var (subTotal, _, _, _) = await _shoppingCartService.GetSubTotalAsync(item, true);
+                var (unitPrice, _, _) = await shoppingCartService.GetUnitPriceAsync(item, true);
+                var (subTotal, _, _, _) = await shoppingCartService.GetSubTotalAsync(item, true);
 
                 var productReferenceItem = new SveaSnapshotItem
                 {
                     Reference = item.Id,
                     ProductId = product.Id,
-                    Name = await _localizationService.GetLocalizedAsync(product, x => x.Name, languageId),
+                    Name = await localizationService.GetLocalizedAsync(product, x => x.Name, languageId),
                     Sku = product.Sku,
                     Quantity = item.Quantity,
-                    UnitPriceInclTax = (await _taxService.GetProductPriceAsync(product, unitPrice, true, customer)).price,
-                    PriceInclTax = (await _taxService.GetProductPriceAsync(product, subTotal, true, customer)).price,
-                    PriceExclTax = (await _taxService.GetProductPriceAsync(product, subTotal, false, customer)).price,
+                    UnitPriceInclTax = (await taxService.GetProductPriceAsync(product, unitPrice, true, customer)).price,
+                    PriceInclTax = (await taxService.GetProductPriceAsync(product, subTotal, true, customer)).price,
+                    PriceExclTax = (await taxService.GetProductPriceAsync(product, subTotal, false, customer)).price,
                     AttributesXml = item.AttributesXml
                 };
 
                 snapshot.Items.Add(productReferenceItem);
             }
 
-            var (subTotalDiscountInclTax, subTotalDiscountExclTax, _, subTotalInclTax, subTotalExclTax, _, _, _) = await _orderTotalCalculationService.GetShoppingCartSubTotalsAsync(cart);
+            var (subTotalDiscountInclTax, subTotalDiscountExclTax, _, subTotalInclTax, subTotalExclTax, _, _, _) = await orderTotalCalculationService.GetShoppingCartSubTotalsAsync(cart);
             snapshot.SubTotalInclTax = subTotalInclTax;
             snapshot.SubTotalExclTax = subTotalExclTax;
             snapshot.SubTotalDiscountInclTax = subTotalDiscountInclTax;
             snapshot.SubTotalDiscountExclTax = subTotalDiscountExclTax;
 
-            var (shippingTotalInclTax, shippingTotalExclTax, _, _) = await _orderTotalCalculationService.GetShoppingCartShippingTotalsAsync(cart);
+            var (shippingTotalInclTax, shippingTotalExclTax, _, _) = await orderTotalCalculationService.GetShoppingCartShippingTotalsAsync(cart);
             if (!shippingTotalInclTax.HasValue || !shippingTotalExclTax.HasValue)
                 throw new NopException("Shipping total could not be calculated");
 
             snapshot.ShippingInclTax = shippingTotalInclTax.Value;
             snapshot.ShippingExclTax = shippingTotalExclTax.Value;
 
-            snapshot.ShippingMethod = (await _genericAttributeService.GetAttributeAsync<ShippingOption>(customer,
+            snapshot.ShippingMethod = (await genericAttributeService.GetAttributeAsync<ShippingOption>(customer,
                 NopCustomerDefaults.SelectedShippingOptionAttribute, store.Id))?.Name;
-            snapshot.PickupInStore = _shippingSettings.AllowPickupInStore && await _genericAttributeService.GetAttributeAsync<PickupPoint>(customer,
+            snapshot.PickupInStore = shippingSettings.AllowPickupInStore && await genericAttributeService.GetAttributeAsync<PickupPoint>(customer,
                 NopCustomerDefaults.SelectedPickupPointAttribute, store.Id) != null;
-            var additionalHandlingFee = await _paymentService.GetAdditionalHandlingFeeAsync(cart, PluginLog.SystemName);
-            snapshot.PaymentFeeInclTax = (await _taxService.GetPaymentMethodAdditionalFeeAsync(additionalHandlingFee, true, customer)).price;
-            snapshot.PaymentFeeExclTax = (await _taxService.GetPaymentMethodAdditionalFeeAsync(additionalHandlingFee, false, customer)).price;
+            var additionalHandlingFee = await paymentService.GetAdditionalHandlingFeeAsync(cart, PluginLog.SystemName);
+            snapshot.PaymentFeeInclTax = (await taxService.GetPaymentMethodAdditionalFeeAsync(additionalHandlingFee, true, customer)).price;
+            snapshot.PaymentFeeExclTax = (await taxService.GetPaymentMethodAdditionalFeeAsync(additionalHandlingFee, false, customer)).price;
 
-            var (_, taxTotalSummary) = await _orderTotalCalculationService.GetTaxTotalAsync(cart, true);
+            var (_, taxTotalSummary) = await orderTotalCalculationService.GetTaxTotalAsync(cart, true);
             snapshot.TaxRatesMinor = (taxTotalSummary?.Keys ?? Enumerable.Empty<decimal>())
                 .Where(r => r >= decimal.Zero && r < 100)
                 .Select(r => (long)Math.Round(r * 100))
                 .Distinct()
                 .ToList();
 
-            var (shoppingCartTotal, orderDiscount, _, giftCards, _, rewardPointsAmount) = await _orderTotalCalculationService.GetShoppingCartTotalAsync(cart);
+            var (shoppingCartTotal, orderDiscount, _, giftCards, _, rewardPointsAmount) = await orderTotalCalculationService.GetShoppingCartTotalAsync(cart);
             if (!shoppingCartTotal.HasValue)
                 throw new NopException("Shopping cart total could be calculated");
 
@@ -98,13 +98,13 @@ namespace MelveVo.Plugin.Payments.SveaCheckout.Services
             snapshot.RewardPointsAmount = rewardPointsAmount;
             snapshot.OrderTotal = shoppingCartTotal.Value;
 
-            var primaryCurrency = await _currencyService.GetCurrencyByIdAsync(_currencySettings.PrimaryStoreCurrencyId);
+            var primaryCurrency = await currencyService.GetCurrencyByIdAsync(currencySettings.PrimaryStoreCurrencyId);
             snapshot.CustomerCurrencyCode = customerCurrency?.CurrencyCode;
             snapshot.CustomerCurrencyRate = customerCurrency != null && primaryCurrency != null && primaryCurrency.Rate != decimal.Zero
                 ? customerCurrency.Rate / primaryCurrency.Rate
                 : decimal.Zero;
 
-            snapshot.CheckoutAttributesXml = await _genericAttributeService.GetAttributeAsync<string>(customer, NopCustomerDefaults.CheckoutAttributes, store.Id);
+            snapshot.CheckoutAttributesXml = await genericAttributeService.GetAttributeAsync<string>(customer, NopCustomerDefaults.CheckoutAttributes, store.Id);
             snapshot.BillingAddressId = customer.BillingAddressId;
             snapshot.ShippingAddressId = customer.ShippingAddressId;
 

@@ -15,7 +15,7 @@ public partial class SveaCheckoutManager : ISveaCheckoutManager
     /// </summary>
     /// <param name="order">Order</param>
     /// <returns>A <see cref="Task"/> containing the order snapshot</returns>
-    public async Task<SveaCartSnapshot> GetOrderSnapshotAsync(Order order)
+    public async Task<SveaCartSnapshot> BuildSnapshotFromOrderAsync(Order order)
     {
         if (order is null)
             throw new ArgumentNullException(nameof(order));
@@ -45,15 +45,15 @@ public partial class SveaCheckoutManager : ISveaCheckoutManager
             ShippingAddressId = order.ShippingAddressId,
         };
 
-        foreach (var item in await _orderService.GetOrderItemsAsync(order.Id))
+        foreach (var item in await orderService.GetOrderItemsAsync(order.Id))
         {
-            var product = await _productService.GetProductByIdAsync(item.ProductId);
+            var product = await productService.GetProductByIdAsync(item.ProductId);
             snap.Items.Add(new SveaSnapshotItem
             {
                 Reference = item.Id,
                 ProductId = item.ProductId,
                 Sku = product?.Sku,
-                Name = product is null ? null : await _localizationService.GetLocalizedAsync(product, x => x.Name, order.CustomerLanguageId),
+                Name = product is null ? null : await localizationService.GetLocalizedAsync(product, x => x.Name, order.CustomerLanguageId),
                 Quantity = item.Quantity,
                 UnitPriceInclTax = item.UnitPriceInclTax,
                 PriceInclTax = item.PriceInclTax,
@@ -63,7 +63,7 @@ public partial class SveaCheckoutManager : ISveaCheckoutManager
         }
 
         // Gift card usage at order time.
-        foreach (var usedGiftCard in await _giftCardService.GetGiftCardUsageHistoryAsync(order))
+        foreach (var usedGiftCard in await giftCardService.GetGiftCardUsageHistoryAsync(order))
         {
             if (usedGiftCard.UsedValue > decimal.Zero)
                 snap.GiftCards.Add(usedGiftCard.UsedValue);
@@ -72,7 +72,7 @@ public partial class SveaCheckoutManager : ISveaCheckoutManager
         // Reward points redeemed on the order.
         if (order.RedeemedRewardPointsEntryId.HasValue)
         {
-            var redeemedEntry = await _rewardPointService.GetRewardPointsHistoryEntryByIdAsync(order.RedeemedRewardPointsEntryId.Value);
+            var redeemedEntry = await rewardPointService.GetRewardPointsHistoryEntryByIdAsync(order.RedeemedRewardPointsEntryId.Value);
             if (redeemedEntry is not null && redeemedEntry.UsedAmount > decimal.Zero)
                 snap.RewardPointsAmount = redeemedEntry.UsedAmount;
         }

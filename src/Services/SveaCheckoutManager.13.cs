@@ -43,7 +43,7 @@ public partial class SveaCheckoutManager : ISveaCheckoutManager
     /// <param name="checkoutOrder">The Svea order.</param>
     /// <param name="adminOrder">The Svea order loaded from the Svea admin API, or null when that check was skipped or failed (fail-open).</param>
     /// <returns>A task that represents the asynchronous operation.</returns>
-    public virtual async Task<SveaCreateOrderResult> CreateOrderOrNewCheckoutAsync(Customer customer,
+    public virtual async Task<SveaCreateOrderResult> CreateOrderFromPendingAsync(Customer customer,
         Store store, SveaPendingCheckout pending, SveaPendingAttempt attempt, SveaCheckoutOrder checkoutOrder,
         SveaAdminOrder? adminOrder)
     {
@@ -73,17 +73,17 @@ public partial class SveaCheckoutManager : ISveaCheckoutManager
 
         //get the currency and cart amount
         var currency = !string.IsNullOrWhiteSpace(attempt.Currency) ? attempt.Currency
-            : checkoutOrder.Currency ?? GetSveaCurrency(settings);
+            : checkoutOrder.Currency ?? GetSveaCurrencyCode(settings);
         var cartAmountMinor = checkoutOrder.CartTotalMinor();
-        var generalError = string.Format(await _localizationService.GetResourceAsync(SveaCheckoutDefaults.LocalePrefix + "GeneralError"),
-            GetShortOrderId(sveaOrderId));
+        var generalError = string.Format(await localizationService.GetResourceAsync(SveaCheckoutDefaults.LocalePrefix + "GeneralError"),
+            FormatOrderId(sveaOrderId));
 
         //only a final Svea order that belongs to this checkout can be used
-        if (!checkoutOrder.IsFinal || sveaOrderId != attempt.SveaOrderId || !IsMerchantDataMatching(checkoutOrder, orderGuid))
+        if (!checkoutOrder.IsFinal || sveaOrderId != attempt.SveaOrderId || !IsLinkedToOrderGuid(checkoutOrder, orderGuid))
         {
-            await LogWarningAsync($"Svea order state could not be used to create an order. Order guid: {orderGuid}, Svea order ID: {sveaOrderId}, Svea order status: {checkoutOrder.Status}, pending order ID: {attempt.SveaOrderId}, MerchantData: {GetLoggableValue(checkoutOrder.MerchantData, 100)}");
+            await LogWarningAsync($"Svea order state could not be used to create an order. Order guid: {orderGuid}, Svea order ID: {sveaOrderId}, Svea order status: {checkoutOrder.Status}, pending order ID: {attempt.SveaOrderId}, MerchantData: {Truncate(checkoutOrder.MerchantData, 100)}");
 
-            result.Warnings.Add(await _localizationService.GetResourceAsync(SveaCheckoutDefaults.LocalePrefix + "InvalidCheckoutState"));
+            result.Warnings.Add(await localizationService.GetResourceAsync(SveaCheckoutDefaults.LocalePrefix + "InvalidCheckoutState"));
             return result;
         }
 
@@ -95,10 +95,10 @@ public partial class SveaCheckoutManager : ISveaCheckoutManager
         {
             using (await SveaOrderLock.LockAsync(orderGuid, 30000))
             {
-                var existingOrder = await _orderService.GetOrderByGuidAsync(orderGuid);
+                var existingOrder = await orderService.GetOrderByGuidAsync(orderGuid);
                 if (existingOrder != null)
                 {
-                    await ReserveOrderTokenAsync(existingOrder);
+                    await MarkAfterPaymentOrderAsync(existingOrder);
                     result.Order = existingOrder;
                     return result;
                 }
@@ -108,19 +108,19 @@ public partial class SveaCheckoutManager : ISveaCheckoutManager
                     await SavePendingCheckoutAsync(customer, store.Id, null);
             }
 
-            await _logger.WarningAsync($"Closed Svea order {sveaOrderId} was missing nop order {orderGuid} for customer {customer.Id}. Admin order status: {adminOrder.OrderStatus}, system status: {adminOrder.SystemStatus ?? "n/a"}.", null, customer);
+            await logger.WarningAsync($"Closed Svea order {sveaOrderId} was missing nop order {orderGuid} for customer {customer.Id}. Admin order status: {adminOrder.OrderStatus}, system status: {adminOrder.SystemStatus ?? "n/a"}.", null, customer);
 
-            result.Warnings.Add(await _localizationService.GetResourceAsync(SveaCheckoutDefaults.LocalePrefix + "MissingOrderAtSvea"));
+            result.Warnings.Add(await localizationService.GetResourceAsync(SveaCheckoutDefaults.LocalePrefix + "MissingOrderAtSvea"));
             return result;
         }
 
         //the order is placed for the checkout's customer
         var isCustomerValid = !customer.Deleted && customer.Active;
-        var currentCustomer = await _workContext.GetCurrentCustomerAsync();
+        var currentCustomer = await workContext.GetCurrentCustomerAsync();
         if (isCustomerValid && currentCustomer?.Id != customer.Id)
         {
             await LogWarningAsync($"Svea checkout for order guid {orderGuid}: the current customer {currentCustomer?.Id} is not the checkout customer {customer.Id}, so the checkout customer is set as current.");
-            await _workContext.SetCurrentCustomerAsync(customer);
+            await workContext.SetCurrentCustomerAsync(customer);
         }
 
         var warnings = new List<string>();
@@ -130,10 +130,10 @@ public partial class SveaCheckoutManager : ISveaCheckoutManager
         using (await SveaOrderLock.LockAsync(orderGuid, 30000))
         {
             //the order may already have been created by a concurrent request
-            var existingOrder = await _orderService.GetOrderByGuidAsync(orderGuid);
+            var existingOrder = await orderService.GetOrderByGuidAsync(orderGuid);
             if (existingOrder != null)
             {
-                await ReserveOrderTokenAsync(existingOrder);
+                await MarkAfterPaymentOrderAsync(existingOrder);
                 result.Order = existingOrder;
                 return result;
             }
@@ -160,7 +160,7 @@ public partial class SveaCheckoutManager : ISveaCheckoutManager
             attempt = selectedAttempt;
 
             //get the cart items required to create the nopCommerce order
-            var cartItems = await _shoppingCartService.GetShoppingCartAsync(customer, ShoppingCartType.ShoppingCart, store.Id);
+            var cartItems = await shoppingCartService.GetShoppingCartAsync(customer, ShoppingCartType.ShoppingCart, store.Id);
 
             if (!isCustomerValid)
             {
@@ -170,7 +170,7 @@ public partial class SveaCheckoutManager : ISveaCheckoutManager
             else if (!cartItems.Any())
             {
                 refundReason = "The shopping cart is empty.";
-                warnings.Add(await _localizationService.GetResourceAsync(SveaCheckoutDefaults.LocalePrefix + "EmptyCart"));
+                warnings.Add(await localizationService.GetResourceAsync(SveaCheckoutDefaults.LocalePrefix + "EmptyCart"));
             }
             else
             {
@@ -182,7 +182,7 @@ public partial class SveaCheckoutManager : ISveaCheckoutManager
                 try
                 {
                     //select this payment method for the customer
-                    await _genericAttributeService.SaveAttributeAsync(customer, NopCustomerDefaults.SelectedPaymentMethodAttribute, PluginLog.SystemName, store.Id);
+                    await genericAttributeService.SaveAttributeAsync(customer, NopCustomerDefaults.SelectedPaymentMethodAttribute, PluginLog.SystemName, store.Id);
 
                     //build the cart snapshot in the customer's currency
                     var checkoutCurrency = await GetCustomerCurrencyAsync(customer, null);
@@ -200,7 +200,7 @@ public partial class SveaCheckoutManager : ISveaCheckoutManager
                     //check whether the cart changed since the attempt was created
                     attemptChanged = !string.Equals(snapshot.ComputeFingerprint(), attempt.Fingerprint, StringComparison.Ordinal);
 
-                    if (_verboseLogging)
+                    if (showDebugInfo)
                         await LogWarningAsync($"Svea order prices for customer {customer.Id}. Nop order guid: {orderGuid}, Svea order ID: {sveaOrderId}, nop order total: {snapshot.OrderTotal}, exchange rate: {positiveAttemptRate}, converted order total: {SveaAmount.Format(convertedOrderTotalMinor, currency)}, attempt total: {SveaAmount.Format(attempt.AmountMinor, currency)}, Svea cart total: {SveaAmount.Format(cartAmountMinor, currency)}, attempt changed: {attemptChanged}, failed attempts: {activePending.FailedPlaceOrderAttempts}");
 
                     var processPaymentRequest = new ProcessPaymentRequest
@@ -218,7 +218,7 @@ public partial class SveaCheckoutManager : ISveaCheckoutManager
                     try
                     {
                         //create an order in nopCommerce
-                        placeOrderResult = await _orderProcessingService.PlaceOrderAsync(processPaymentRequest);
+                        placeOrderResult = await orderProcessingService.PlaceOrderAsync(processPaymentRequest);
                     }
                     finally
                     {
@@ -231,7 +231,7 @@ public partial class SveaCheckoutManager : ISveaCheckoutManager
                     {
                         warnings.AddRange(placeOrderResult.Errors);
                         if (placedOrder != null)
-                            await _logger.WarningAsync($"The nop order #{placedOrder.Id} was returned for Svea order {sveaOrderId} although placing it failed. Errors: {string.Join("; ", placeOrderResult.Errors)}", null, null);
+                            await logger.WarningAsync($"The nop order #{placedOrder.Id} was returned for Svea order {sveaOrderId} although placing it failed. Errors: {string.Join("; ", placeOrderResult.Errors)}", null, null);
                     }
                 }
                 catch (Exception exc)
@@ -245,11 +245,11 @@ public partial class SveaCheckoutManager : ISveaCheckoutManager
                 {
                     try
                     {
-                        var recoveryOrder = await _orderService.GetOrderByGuidAsync(orderGuid);
+                        var recoveryOrder = await orderService.GetOrderByGuidAsync(orderGuid);
                         if (recoveryOrder != null)
                         {
                             placedOrder = recoveryOrder;
-                            await _logger.WarningAsync($"The nop order #{recoveryOrder.Id} was found after placing the order for Svea order {sveaOrderId} did not return it. Errors: {string.Join("; ", warnings)}", null, null);
+                            await logger.WarningAsync($"The nop order #{recoveryOrder.Id} was found after placing the order for Svea order {sveaOrderId} did not return it. Errors: {string.Join("; ", warnings)}", null, null);
                         }
                     }
                     catch (Exception exc)
@@ -260,7 +260,7 @@ public partial class SveaCheckoutManager : ISveaCheckoutManager
 
                 if (placedOrder != null)
                 {
-                    result.Order = await AuthorizeAndAnnotateOrderAsync(placedOrder, customer, store, activePending, attempt, checkoutOrder, positiveAttemptRate, currency, attemptChanged);
+                    result.Order = await AddPaymentAsync(checkoutOrder, placedOrder, positiveAttemptRate, attempt, currency, activePending, attemptChanged, customer, store);
 
                     result.Created = true;
                     return result;
@@ -276,8 +276,8 @@ public partial class SveaCheckoutManager : ISveaCheckoutManager
                     await SavePendingCheckoutAsync(customer, store.Id, activePending);
 
                     //create a new Svea checkout and start the payment flow again
-                    await CreateNewCheckoutOrLogAsync(customer, store, activePending, checkoutOrder, cartAmountMinor, currency,
-                        warnings, $"Placing the order failed (attempt {activePending.FailedPlaceOrderAttempts} of {SveaCheckoutDefaults.PlaceOrderMaxRetries + 1}), so a new Svea checkout is started.", null);
+                    await LogCheckoutFailureAsync(checkoutOrder, cartAmountMinor, currency, customer, store, activePending,
+                        $"Placing the order failed (attempt {activePending.FailedPlaceOrderAttempts} of {SveaCheckoutDefaults.PlaceOrderMaxRetries + 1}), so a new Svea checkout is started.", warnings, null);
 
                     result.Transient = true;
                     result.Warnings.Add(generalError);
@@ -295,7 +295,7 @@ public partial class SveaCheckoutManager : ISveaCheckoutManager
         if (settings.RefundWhenOrderFails)
         {
             //refund the paid amount at Svea
-            var (refundSuccess, refundMessageText) = await RefundAndLogAsync(sveaOrderId, store.Id, refundReason);
+            var (refundSuccess, refundMessageText) = await TryCancelSveaOrderAsync(store.Id, sveaOrderId, refundReason);
             result.SveaOrderReversed = refundSuccess;
             refundDescription = refundSuccess ? $"The Svea order was refunded. {refundMessageText}"
                 : $"Refunding the Svea order failed: {refundMessageText}. Refund the payment manually.";
@@ -306,11 +306,11 @@ public partial class SveaCheckoutManager : ISveaCheckoutManager
             refundDescription = "Refunding failed orders is disabled, the payment must be handled manually.";
         }
 
-        await CreateNewCheckoutOrLogAsync(customer, store, activePending, checkoutOrder, cartAmountMinor, currency,
-            warnings, $"The order could not be created: {refundReason}", refundDescription);
+        await LogCheckoutFailureAsync(checkoutOrder, cartAmountMinor, currency, customer, store, activePending,
+            $"The order could not be created: {refundReason}", warnings, refundDescription);
 
         result.Warnings.Add(result.SveaOrderReversed
-            ? string.Format(await _localizationService.GetResourceAsync(SveaCheckoutDefaults.LocalePrefix + "OrderReversed"), GetShortOrderId(sveaOrderId))
+            ? string.Format(await localizationService.GetResourceAsync(SveaCheckoutDefaults.LocalePrefix + "OrderReversed"), FormatOrderId(sveaOrderId))
             : generalError);
         return result;
     }

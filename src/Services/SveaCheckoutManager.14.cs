@@ -62,10 +62,10 @@ namespace MelveVo.Plugin.Payments.SveaCheckout.Services
             var orderId = adminOrder.Id;
             var currency = adminOrder.Currency;
 
-            var cacheKey = GetInvoiceLockCacheKey(order);
+            var cacheKey = CaptureInProgressCacheKey(order);
 
             if (setFlag)
-                await _staticCacheManager.SetAsync(cacheKey, true);
+                await staticCacheManager.SetAsync(cacheKey, true);
 
             try
             {
@@ -83,15 +83,15 @@ namespace MelveVo.Plugin.Payments.SveaCheckout.Services
                 if (!adminOrder.HasAction(SveaOrderAction.Deliver))
                 {
                     if (setFlag)
-                        await _staticCacheManager.RemoveAsync(cacheKey);
+                        await staticCacheManager.RemoveAsync(cacheKey);
 
                     return (false,
                         $"Svea Invoice transaction {orderId} can not be delivered (status: {adminOrder.OrderStatus}, system: {adminOrder.SystemStatus ?? "N/A"}, actions: {SveaActions.ToText(adminOrder.Actions)}).");
                 }
 
-                var deliveryTask = await _sveaCheckoutService.DeliverOrderAsync(orderId, new SveaDeliveryRequest { OrderRowIds = [] }, settings);
+                var deliveryTask = await apiClient.DeliverOrderAsync(orderId, new SveaDeliveryRequest { OrderRowIds = [] }, settings);
 
-                var task = await _sveaCheckoutService.WaitForTaskAsync(deliveryTask, settings, maxSeconds);
+                var task = await apiClient.WaitForTaskAsync(deliveryTask, settings, maxSeconds);
 
                 adminOrder = await GetAdminOrderAsync(orderId, order.StoreId, false);
 
@@ -106,8 +106,8 @@ namespace MelveVo.Plugin.Payments.SveaCheckout.Services
                     delivery = adminOrder?.Deliveries?.FirstOrDefault(d => d?.Id > 0);
                 }
 
-                if (_debugLoggingEnabled)
-                    await LogDebugAsync($"CompleteInvoiceAsync: Order {order.Id}, {orderId}; task: {task}, status: {adminOrder?.OrderStatus}, delivery: {delivery?.Id}");
+                if (showDebugInfo)
+                    await Log($"CompleteInvoiceAsync: Order {order.Id}, {orderId}; task: {task}, status: {adminOrder?.OrderStatus}, delivery: {delivery?.Id}");
 
                 if (delivery != null)
                 {
@@ -119,7 +119,7 @@ namespace MelveVo.Plugin.Payments.SveaCheckout.Services
                 }
 
                 if (setFlag)
-                    await _staticCacheManager.RemoveAsync(cacheKey);
+                    await staticCacheManager.RemoveAsync(cacheKey);
 
                 var note = $"Delivery initiated for Svea Invoice order {orderId}, task {task}, delivery pending verification with Svea.";
 
@@ -130,17 +130,17 @@ namespace MelveVo.Plugin.Payments.SveaCheckout.Services
             catch (SveaException ex)
             {
                 if (setFlag)
-                    await _staticCacheManager.RemoveAsync(cacheKey);
+                    await staticCacheManager.RemoveAsync(cacheKey);
 
-                if (_debugLoggingEnabled)
-                    await LogDebugAsync($"CompleteInvoice failed for order {order.Id}, {orderId}: {ex.Message}");
+                if (showDebugInfo)
+                    await Log($"CompleteInvoice failed for order {order.Id}, {orderId}: {ex.Message}");
 
                 return (false, ex.Message);
             }
             catch (Exception)
             {
                 if (setFlag)
-                    await _staticCacheManager.RemoveAsync(cacheKey);
+                    await staticCacheManager.RemoveAsync(cacheKey);
 
                 throw;
             }

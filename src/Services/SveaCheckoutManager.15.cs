@@ -23,7 +23,7 @@ public partial class SveaCheckoutManager : ISveaCheckoutManager
         if (attempt != null && attempt.Rate > 0)
             return attempt.Rate;
 
-        var (_, exchangeRate) = await ConvertToMinorUnitsAsync(order.OrderTotal, order, settings);
+        var (_, exchangeRate) = await GetSveaAmountFromOrderAsync(order.OrderTotal, order, settings);
         return exchangeRate;
     }
 
@@ -33,7 +33,7 @@ public partial class SveaCheckoutManager : ISveaCheckoutManager
     public async Task<string> GetSveaLocaleAsync(int languageId)
     {
         var culture = languageId > 0
-            ? (await _nopLanguageService.GetLanguageByIdAsync(languageId))?.LanguageCulture
+            ? (await languageService.GetLanguageByIdAsync(languageId))?.LanguageCulture
             : null;
 
         return SveaLocaleHelper.Map(culture);
@@ -47,12 +47,12 @@ public partial class SveaCheckoutManager : ISveaCheckoutManager
         if (await IsAfterPaymentOrderAsync(order))
             return;
 
-        await _genericAttributeService.SaveAttributeAsync(
+        await genericAttributeService.SaveAttributeAsync(
             order,
             SveaCheckoutDefaults.OrderModeAttribute,
             SveaCheckoutDefaults.MerchantDataModeAfterPayment);
 
-        await _logger.WarningAsync(
+        await logger.WarningAsync(
             $"$Svea.ORDER_MODE.Skipped$ orderId={order.Id}, orderGuid={order.OrderGuid}, mode={SveaCheckoutDefaults.OrderModeAttribute}");
     }
 
@@ -60,7 +60,7 @@ public partial class SveaCheckoutManager : ISveaCheckoutManager
 
     protected virtual async Task<string> GetAttributeAsync(Order order, string key)
     {
-        return await _genericAttributeService.GetAttributeAsync<string>(
+        return await genericAttributeService.GetAttributeAsync<string>(
             order,
             key);
     }

@@ -18,8 +18,8 @@ public partial class SveaCheckoutManager : ISveaCheckoutManager
 {
     private async Task<(long Minor, decimal RateUsed)> ResolveAmountMinorAndRateAsync(decimal amountInPrimaryCurrency, string? customerCurrencyCode, decimal customerCurrencyRate, SveaCheckoutSettings? settings, decimal? knownRate, Func<string, Task>? noteWriter, string caller)
     {
-        settings ??= _settings;
-        string targetIso = ResolveCurrency(settings);
+        settings ??= baseSettings;
+        string targetIso = GetSveaCurrencyCode(settings);
         var trace = new StringBuilder();
         trace.AppendLine($"{caller}: ResolveAmount primary=\"{amountInPrimaryCurrency}\" storeCur=\"{targetIso}\" customerCur=\"{customerCurrencyCode}\" customerRate=\"{customerCurrencyRate}\" supplied={knownRate}");
         decimal rate;
@@ -31,15 +31,15 @@ public partial class SveaCheckoutManager : ISveaCheckoutManager
         }
         else
         {
-            var primaryCurrency = await _currencyService.GetCurrencyByIdAsync(_currencySettings.PrimaryStoreCurrencyId);
+            var primaryCurrency = await currencyService.GetCurrencyByIdAsync(currencySettings.PrimaryStoreCurrencyId);
             trace.AppendLine($"ResolveAmount: primary currency={primaryCurrency?.CurrencyCode}");
-            if (primaryCurrency != null && ResolveCurrency(primaryCurrency.CurrencyCode, targetIso))
+            if (primaryCurrency != null && IsSameCurrency(primaryCurrency.CurrencyCode, targetIso))
             {
                 rate = 1m;
             }
             else
             {
-                if (ResolveCurrency(customerCurrencyCode, targetIso) && customerCurrencyRate > 0)
+                if (IsSameCurrency(customerCurrencyCode, targetIso) && customerCurrencyRate > 0)
                 {
                     rate = customerCurrencyRate;
                     trace.AppendLine($"ResolveAmount: customer currency == {targetIso}, using customer rate {rate}");
@@ -49,9 +49,9 @@ public partial class SveaCheckoutManager : ISveaCheckoutManager
                     var sveaCurrency = await GetSveaCurrencyAsync(settings);
                     if (sveaCurrency == null)
                     {
-                        throw new NopException(await _localizationService.GetResourceAsync("MelveVo.SveaCheckout.Configuration.InvalidCurrency"));
+                        throw new NopException(await localizationService.GetResourceAsync("MelveVo.SveaCheckout.Configuration.InvalidCurrency"));
                     }
-                    rate = await _currencyService.ConvertFromPrimaryStoreCurrencyAsync(1m, sveaCurrency);
+                    rate = await currencyService.ConvertFromPrimaryStoreCurrencyAsync(1m, sveaCurrency);
                     if (rate <= 0)
                     {
                         throw new NopException($"No exchange rate available for {targetIso} (1 primary = {rate} {targetIso}). Check that the currency is in your Currencies list and that the exchange rate is set.");
@@ -64,14 +64,14 @@ public partial class SveaCheckoutManager : ISveaCheckoutManager
 
         long amountMinor = SveaAmount.ToMinor(amountInPrimaryCurrency * rate);
         trace.AppendLine($"Amount -> {SveaAmount.Format(amountMinor, targetIso)}, ({amountMinor} minor)");
-        if (_enableTransactionLogging)
+        if (showDebugInfo)
         {
             await LogDebugMessageAsync(trace.ToString());
         }
 
         if (noteWriter != null && computed)
         {
-            await noteWriter($"[Svea] calculation: {targetIso} {FormatMajorAmount(amountInPrimaryCurrency)} * {targetIso} {rate.ToString(CultureInfo.InvariantCulture)} = {SveaAmount.Format(amountMinor, targetIso)}");
+            await noteWriter($"[Svea] calculation: {targetIso} {FormatDecimal(amountInPrimaryCurrency)} * {targetIso} {rate.ToString(CultureInfo.InvariantCulture)} = {SveaAmount.Format(amountMinor, targetIso)}");
         }
 
         return (amountMinor, rate);
@@ -89,17 +89,17 @@ public partial class SveaCheckoutManager : ISveaCheckoutManager
 
     public async Task<bool> IsSweLocalOrderAsync(Order order)
     {
-        return await _locker.GetAsync(SveaSweLocalKey(order), () => false);
+        return await staticCacheManager.GetAsync(SveaSweLocalKey(order), () => false);
     }
 
     public async Task<bool> IsSwedenBankTestOrderAsync(Order order)
     {
-        return await _locker.GetAsync(SveaSwedenBankTestKey(order), () => false);
+        return await staticCacheManager.GetAsync(SveaSwedenBankTestKey(order), () => false);
     }
 
     private async Task LogDebugMessageAsync(string message)
     {
-        if (!_enableTransactionLogging || _logger == null) return;
-        await _logger.LogMessageAsync(message);
+        if (!showDebugInfo || zendatraLogger == null) return;
+        await zendatraLogger.LogMessageAsync(message);
     }
 }

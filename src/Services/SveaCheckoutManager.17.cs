@@ -1,8 +1,6 @@
 using System.Text;
-using MelveVo.Plugin.Payments.SveaCheckout.Api;
 using MelveVo.Plugin.Payments.SveaCheckout.Domain;
 using MelveVo.Plugin.Payments.SveaCheckout.Domain.Api;
-using MelveVo.Plugin.Payments.SveaCheckout.Extensions;
 using MelveVo.Plugin.Payments.SveaCheckout.Helpers;
 using Nop.Core;
 using Nop.Core.Domain.Customers;
@@ -31,7 +29,7 @@ public partial class SveaCheckoutManager : ISveaCheckoutManager
         var message = new StringBuilder();
         message.AppendLine($"Svea checkout {checkoutOrder.OrderId} could not be completed: paid {SveaAmount.Format(paidMinor, currency)}, " +
             $"status {checkoutOrder.Status}, client order number {checkoutOrder.ClientOrderNumber ?? "-"}, " +
-            $"payment {GetPaymentType(checkoutOrder, null) ?? "-"}, customer {customer.Id}, {customer.Email ?? "no e-mail"}, " +
+            $"payment {GetSveaPaymentType(checkoutOrder, null) ?? "-"}, customer {customer.Id}, {customer.Email ?? "no e-mail"}, " +
             $"store {store.Id}, pending order {pending?.OrderGuid}, state {state}.");
 
         foreach (var failure in failures.Where(f => !string.IsNullOrWhiteSpace(f)))
@@ -40,7 +38,7 @@ public partial class SveaCheckoutManager : ISveaCheckoutManager
         if (!string.IsNullOrWhiteSpace(action))
             message.AppendLine(action);
 
-        await _logger.ErrorAsync(message.ToString(), null, customer);
+        await logger.ErrorAsync(message.ToString(), null, customer);
         await ReportProblemAsync(message.ToString());
     }
 
@@ -53,13 +51,13 @@ public partial class SveaCheckoutManager : ISveaCheckoutManager
     {
         var sveaOrderId = checkoutOrder.OrderId;
 
-        order = await _orderService.GetOrderByIdAsync(order.Id);
-        if (order.PaymentStatus == PaymentStatus.Pending && _orderProcessingService.CanMarkOrderAsAuthorized(order))
+        order = await orderService.GetOrderByIdAsync(order.Id);
+        if (order.PaymentStatus == PaymentStatus.Pending && orderProcessingService.CanMarkOrderAsAuthorized(order))
         {
             await SaveAuthorizationDetailsAsync(order, checkoutOrder, adminOrder, attempt, settings);
-            await _orderProcessingService.MarkAsAuthorizedAsync(order);
+            await orderProcessingService.MarkAsAuthorizedAsync(order);
 
-            var note = $"Svea order {sveaOrderId}: payment authorized, payment type {GetPaymentType(checkoutOrder, adminOrder) ?? "unknown"}.";
+            var note = $"Svea order {sveaOrderId}: payment authorized, payment type {GetSveaPaymentType(checkoutOrder, adminOrder) ?? "unknown"}.";
             if (adminOrder != null)
                 note += $" Order status {adminOrder.OrderStatus}, system status {adminOrder.SystemStatus ?? "unknown"}, " +
                     $"capture {(adminOrder.HasAction(SveaOrderAction.Capture) ? "possible" : "not possible")}.";
@@ -71,7 +69,7 @@ public partial class SveaCheckoutManager : ISveaCheckoutManager
         }
         else if (order.PaymentStatus == PaymentStatus.Pending)
         {
-            await LogOrderProblemAsync(order,
+            await AddUniqueOrderNoteAsync(order,
                 $"Svea order {sveaOrderId}: the payment is authorized, but the order (status {order.OrderStatus}) cannot be marked as authorized.",
                 true);
         }
@@ -87,21 +85,21 @@ public partial class SveaCheckoutManager : ISveaCheckoutManager
             adminOrder == null || captureInProgress || !adminOrder.HasAction(SveaOrderAction.Capture))
             return;
 
-        order = await _orderService.GetOrderByIdAsync(order.Id);
+        order = await orderService.GetOrderByIdAsync(order.Id);
         if (order.PaymentStatus != PaymentStatus.Authorized)
             return;
 
-        var (captured, reason) = await CaptureWithRetryAsync(order, adminOrder, settings, true, false,
+        var (captured, reason) = await CompleteInvoiceAsync(order, adminOrder, settings, true, false,
             SveaCheckoutDefaults.AutoDeliverPollMaxSeconds);
         if (!captured)
         {
-            await LogOrderProblemAsync(order, $"Svea order {sveaOrderId}: authorize & capture - capture failed: {reason}", false);
+            await AddUniqueOrderNoteAsync(order, $"Svea order {sveaOrderId}: authorize & capture - capture failed: {reason}", false);
             return;
         }
 
-        order = await _orderService.GetOrderByIdAsync(order.Id);
-        if (order.PaymentStatus == PaymentStatus.Authorized && _orderProcessingService.CanMarkOrderAsPaid(order))
-            await _orderProcessingService.MarkOrderAsPaidAsync(order);
+        order = await orderService.GetOrderByIdAsync(order.Id);
+        if (order.PaymentStatus == PaymentStatus.Authorized && orderProcessingService.CanMarkOrderAsPaid(order))
+            await orderProcessingService.MarkOrderAsPaidAsync(order);
     }
 
     #endregion

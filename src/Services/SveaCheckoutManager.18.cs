@@ -19,39 +19,39 @@ public partial class SveaCheckoutManager : ISveaCheckoutManager
     {
         var checkoutOrderId = checkoutOrder.OrderId;
 
-        order = await _orderService.GetOrderByIdAsync(order.Id);
+        order = await orderService.GetOrderByIdAsync(order.Id);
 
         if (captureInProgress)
         {
-            if (_debugMode)
-                await LogDebugAsync($"{order.Id}");
+            if (showDebugInfo)
+                await Log($"{order.Id}");
 
             return;
         }
 
         if (order.PaymentStatus is PaymentStatus.Pending or PaymentStatus.Authorized)
         {
-            await ProcessPushSettledOrderAsync(order, checkoutOrder, adminOrder, attempt, settings);
+            await SaveAuthorizationDetailsAsync(order, checkoutOrder, adminOrder, attempt, settings);
 
             var delivery = adminOrder.Deliveries?.FirstOrDefault(d => d is not null && d.Id > 0);
 
-            if (delivery is not null && !IsSameTransactionId(order.CaptureTransactionId, delivery.Id))
+            if (delivery is not null && !IsCurrentEnvironment(order.CaptureTransactionId, delivery.Id))
             {
-                order.CaptureTransactionId = FormatTransactionId(delivery.Id);
+                order.CaptureTransactionId = FormatOrderId(delivery.Id);
                 order.CaptureTransactionResult = "";
-                await _orderService.UpdateOrderAsync(order);
+                await orderService.UpdateOrderAsync(order);
             }
 
             if (order.PaymentStatus == PaymentStatus.Pending
-                && _orderProcessingService.CanMarkOrderAsAuthorized(order))
+                && orderProcessingService.CanMarkOrderAsAuthorized(order))
             {
-                await _orderProcessingService.MarkAsAuthorizedAsync(order);
-                order = await _orderService.GetOrderByIdAsync(order.Id);
+                await orderProcessingService.MarkAsAuthorizedAsync(order);
+                order = await orderService.GetOrderByIdAsync(order.Id);
             }
 
-            if (_orderProcessingService.CanMarkOrderAsPaid(order))
+            if (orderProcessingService.CanMarkOrderAsPaid(order))
             {
-                await _orderProcessingService.MarkOrderAsPaidAsync(order);
+                await orderProcessingService.MarkOrderAsPaidAsync(order);
 
                 await SaveOrderNoteAsync(
                     order,
@@ -61,16 +61,16 @@ public partial class SveaCheckoutManager : ISveaCheckoutManager
             }
         }
 
-        order = await _orderService.GetOrderByIdAsync(order.Id);
+        order = await orderService.GetOrderByIdAsync(order.Id);
 
         if (order.PaymentStatus is PaymentStatus.Paid or PaymentStatus.PartiallyRefunded)
         {
-            await SyncCreditsAsync(order, adminOrder, attempt, settings);
+            await SyncAdminOrderStateAsync(order, adminOrder, attempt, settings);
         }
         else if (SveaAdminOrderStatus.Is(adminOrder.OrderStatus, "")
                  && IsOpenPaymentStatus(order.PaymentStatus))
         {
-            await AddOrderNoteAsync(
+            await AddUniqueOrderNoteAsync(
                 order,
                 $"{checkoutOrderId}{order.PaymentStatus}",
                 true);
@@ -89,6 +89,6 @@ public partial class SveaCheckoutManager : ISveaCheckoutManager
 
         attempts.Insert(0, current);
 
-        await SaveAttemptsAsync(order, attempts);
+        await SavePreviousOrdersAsync(order, attempts);
     }
 }

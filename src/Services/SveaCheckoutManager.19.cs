@@ -39,11 +39,11 @@ namespace MelveVo.Plugin.Payments.SveaCheckout.Services
     {
         public async Task<bool> EnsureOrderIdAsync(Nop.Core.Domain.Orders.Order order, SveaPaymentAttempt attempt)
         {
-            var freshOrder = await _orderRepository.GetOrderByIdAsync(order.Id);
+            var freshOrder = await orderService.GetOrderByIdAsync(order.Id);
             order = freshOrder;
             var expectedTxId = order.AuthorizationTransactionId;
             var actualTxId = expectedTxId;
-            if (IsTransactionForSveaOrder(actualTxId, attempt.SveaOrderId))
+            if (IsCurrentEnvironment(actualTxId, attempt.SveaOrderId))
                 return true;
 
             var previousAttempts = await GetPreviousAttemptsAsync(order);
@@ -55,14 +55,14 @@ namespace MelveVo.Plugin.Payments.SveaCheckout.Services
             var currentAttempt = await GetCurrentAttemptAsync(order);
             if (currentAttempt is not null)
                 otherAttempts.Insert(0, currentAttempt);
-            await StoreAttemptAsync(order, otherAttempts);
+            await SavePreviousOrdersAsync(order, otherAttempts);
 
-            order.AuthorizationTransactionId = PaymentId(stored.SveaOrderId);
+            order.AuthorizationTransactionId = FormatOrderId(stored.SveaOrderId);
             order.AuthorizationTransactionResult = "";
             order.AuthorizationTransactionCode = "";
-            await _orderRepository.UpdateOrderAsync(order);
+            await orderService.UpdateOrderAsync(order);
 
-            await RefreshCacheAsync(order, stored);
+            await SaveOrUpdatePaymentAttemptAsync(order, stored);
             await SaveOrderNoteAsync(
                 order,
                 $"Recovered Svea order ID {stored.SveaOrderId} from previous attempt. " +

@@ -18,8 +18,8 @@ public partial class SveaCheckoutManager : ISveaCheckoutManager
         var snapshot = await BuildSnapshotFromOrderAsync(order);
         var rows = SveaRowBuilder.Build(snapshot, rate, targetTotalMinor, out var cartSumDelta);
 
-        if (_verboseDiagnosticLogging && Math.Abs(cartSumDelta) > 100)
-            await LogInfoAsync(
+        if (showDebugInfo && Math.Abs(cartSumDelta) > 100)
+            await Log(
                 $"Snabbfaktura för order {order.Id}: belopps-korrigering på {cartSumDelta} minor units för kvarvarande skillnad mot totalen {targetTotalMinor} minor units.");
 
         return rows;
@@ -29,9 +29,9 @@ public partial class SveaCheckoutManager : ISveaCheckoutManager
     {
         // Use the customer's CURRENT currency so Svea's cart is in the
         // same currency as nop's. Fallback to the store's working currency when unset/inactive/inaccessible
-        var currencyTmp = await _currencyService.GetCurrencyByIdAsync(customer?.CurrencyId ?? 0);
+        var currencyTmp = await currencyService.GetCurrencyByIdAsync(customer?.CurrencyId ?? 0);
         var customerCurrency = currencyTmp is { Published: true }
-            && await _storeMappingService.AuthorizeAsync(currencyTmp)
+            && await storeMappingService.AuthorizeAsync(currencyTmp)
                 ? currencyTmp
                 : workingCurrency;
         return customerCurrency;
@@ -43,11 +43,11 @@ public partial class SveaCheckoutManager : ISveaCheckoutManager
         ArgumentNullException.ThrowIfNull(order);
 
         var settings = await LoadSettingsAsync(order.StoreId);
-        var currency = GetCurrency(settings);
+        var currency = GetSveaCurrencyCode(settings);
 
-        customer ??= await _customerService.GetCustomerByIdAsync(order.CustomerId);
+        customer ??= await customerService.GetCustomerByIdAsync(order.CustomerId);
 
-        var (amountMinor, rate) = await ConvertCartTotalAsync(order.OrderTotal, order, settings, null, true);
+        var (amountMinor, rate) = await ResolveAmountMinorAndRateAsync(order.OrderTotal, order, settings, null, true);
 
         if (amountMinor <= 0)
             throw new NopException($"Cannot create Svea order for order {order.CustomOrderNumber}: non-positive total {SveaAmount.Format(amountMinor, currency)}.");
@@ -60,7 +60,7 @@ public partial class SveaCheckoutManager : ISveaCheckoutManager
         var rows = await BuildCartRowsAsync(order, rate, amountMinor);
 
         var presetValues = settings.SendPresetValues
-            ? await BuildPresetValuesAsync(await _addressService.GetAddressByIdAsync(order.BillingAddressId), customer, settings)
+            ? await PreparePresetValuesAsync(settings, await addressService.GetAddressByIdAsync(order.BillingAddressId), customer)
             : null;
         var merchantData = SveaMerchantData.Serialize(
             order.OrderGuid, customer?.CustomerGuid ?? Guid.Empty, order.StoreId, SveaCheckoutDefaults.MerchantDataModeBeforePayment);
@@ -69,7 +69,7 @@ public partial class SveaCheckoutManager : ISveaCheckoutManager
         var validationUrl = GetValidationUrl(order.OrderGuid);
         if (!IsPublicUrl(validationUrl))
         {
-            await LogInfoAsync($"Skipping Svea checkout-validation callback: '{validationUrl}' is not a public URL (would leak an internal address to Svea).");
+            await Log($"Skipping Svea checkout-validation callback: '{validationUrl}' is not a public URL (would leak an internal address to Svea).");
             validationUrl = null;
         }
 
@@ -100,20 +100,20 @@ public partial class SveaCheckoutManager : ISveaCheckoutManager
                 RequireElectronicIdAuthentication = settings.RequireElectronicIdAuthentication,
                 MerchantData = merchantData
             };
-            if (_verboseDiagnosticLogging)
-                await LogInfoAsync($"Creating Svea checkout for order {order.Id} attempt {attemptNumber}: " +
+            if (showDebugInfo)
+                await Log($"Creating Svea checkout for order {order.Id} attempt {attemptNumber}: " +
                     $"clientOrderNumber={clientOrderNumber}, amount={SveaAmount.Format(amountMinor, currency)}, rate={rate}, rows={rows.Count}, country={countryCode}, locale={locale}, " +
                     $"UseSandbox={settings.UseSandbox}, MerchantIdPrefix={settings.MerchantId?.Trim()}, " +
                     $"PresetValues={request.PresetValues?.Count ?? 0}, ValidationCallback={(validationUrl != null ? "set" : "skipped")}");
 
-            checkoutOrder = await _apiClient.CreateOrderAsync(request, settings);
+            checkoutOrder = await apiClient.CreateOrderAsync(request, settings);
 
             if (checkoutOrder == null || checkoutOrder.OrderId <= 0)
                 throw new SveaException($"Svea returned no checkout order for nop order {order.CustomOrderNumber}.", null);
 
-            if (postAttempt == 0 && (checkoutOrder.IsCancelled || !IsUsableCheckoutOrder(checkoutOrder, order)))
+            if (postAttempt == 0 && (checkoutOrder.IsCancelled || !IsLinkedToOrder(checkoutOrder, order)))
             {
-                await LogInfoAsync($"Creating Svea checkout for order {order.Id}: Svea returned a terminal sibling (svea={checkoutOrder.OrderId}, status={checkoutOrder.Status}, cno={clientOrderNumber}); retrying once with a fresh attempt number.");
+                await Log($"Creating Svea checkout for order {order.Id}: Svea returned a terminal sibling (svea={checkoutOrder.OrderId}, status={checkoutOrder.Status}, cno={clientOrderNumber}); retrying once with a fresh attempt number.");
                 attemptNumber++;
                 continue;
             }
@@ -121,7 +121,7 @@ public partial class SveaCheckoutManager : ISveaCheckoutManager
             break;
         }
 
-        if (!IsUsableCheckoutOrder(checkoutOrder, order))
+        if (!IsLinkedToOrder(checkoutOrder, order))
             throw new SveaException($"Svea supplied only an expired order-reference (svea={checkoutOrder.OrderId}, cno={clientOrderNumber}); no valid checkout order returned.", null);
 
         // Lock before writing AuthorizationTransactionId: the push callback can run concurrently
@@ -129,21 +129,21 @@ public partial class SveaCheckoutManager : ISveaCheckoutManager
         // could finish last and wipe the just‑written transaction id, stranding the order.
         using (await SveaOrderLock.LockAsync(order.OrderGuid, 30000))
         {
-            order = await _orderService.GetOrderByIdAsync(order.Id);
+            order = await orderService.GetOrderByIdAsync(order.Id);
 
             var previousId = order.AuthorizationTransactionId;
-            var replaced = TryParseSveaOrderId(previousId, out var previousSveaId)
+            var replaced = TryParsePositiveLong(previousId, out var previousSveaId)
                 && previousSveaId != checkoutOrder.OrderId;
 
-            if (replaced) await ResetPaymentStatusAsync(order);
+            if (replaced) await RefreshAttemptsAsync(order);
 
-            order.AuthorizationTransactionId = FormatSveaOrderId(checkoutOrder.OrderId);
-            order.AuthorizationTransactionResult = MapSveaStatusToPaymentStatus(checkoutOrder, null);
+            order.AuthorizationTransactionId = FormatOrderId(checkoutOrder.OrderId);
+            order.AuthorizationTransactionResult = DescribeSveaStatus(checkoutOrder, null);
             order.AuthorizationTransactionCode = "";
 
-            await _orderService.UpdateOrderAsync(order);
+            await orderService.UpdateOrderAsync(order);
 
-            await SaveAttemptAsync(order, new SveaPaymentAttempt
+            await SaveOrUpdatePaymentAttemptAsync(order, new SveaPaymentAttempt
             {
                 SveaOrderId = checkoutOrder.OrderId,
                 ClientOrderNumber = checkoutOrder.ClientOrderNumber ?? clientOrderNumber,

@@ -24,10 +24,10 @@ public partial class SveaCheckoutManager : ISveaCheckoutManager
 
     public async Task SaveOrUpdatePaymentAttemptAsync(Order order, SveaPaymentAttempt attempt)
     {
-        await _genericAttributeService.SaveAttributeAsync(order, SveaCheckoutDefaults.ClientOrderNumberAttribute, attempt.ClientOrderNumber ?? "");
-        await _genericAttributeService.SaveAttributeAsync(order, SveaCheckoutDefaults.AmountMinorAttribute,      attempt.AmountMinor.ToString(CultureInfo.InvariantCulture));
-        await _genericAttributeService.SaveAttributeAsync(order, SveaCheckoutDefaults.RateAttribute,             attempt.Rate > 0m ? attempt.Rate.ToString(CultureInfo.InvariantCulture) : "");
-        await _genericAttributeService.SaveAttributeAsync(order, SveaCheckoutDefaults.CurrencyAttribute,         attempt.Currency ?? "");
+        await genericAttributeService.SaveAttributeAsync(order, SveaCheckoutDefaults.ClientOrderNumberAttribute, attempt.ClientOrderNumber ?? "");
+        await genericAttributeService.SaveAttributeAsync(order, SveaCheckoutDefaults.AmountMinorAttribute,      attempt.AmountMinor.ToString(CultureInfo.InvariantCulture));
+        await genericAttributeService.SaveAttributeAsync(order, SveaCheckoutDefaults.RateAttribute,             attempt.Rate > 0m ? attempt.Rate.ToString(CultureInfo.InvariantCulture) : "");
+        await genericAttributeService.SaveAttributeAsync(order, SveaCheckoutDefaults.CurrencyAttribute,         attempt.Currency ?? "");
     }
 
     //-------------------------------------------------------------------------
@@ -55,7 +55,7 @@ public partial class SveaCheckoutManager : ISveaCheckoutManager
                     if (delivery.HasAction(SveaDeliveryAction.Credit))
                     {
                         var proposedCredited = delivery.CreditedAmount + delivery.RemainingMinor;
-                        var creditResult = await _sveaCheckoutService.CreditAmountAsync(sveaOrderId, delivery.Id, proposedCredited, settings);
+                        var creditResult = await apiClient.CreditAmountAsync(sveaOrderId, delivery.Id, proposedCredited, settings);
                         if (!string.IsNullOrWhiteSpace(creditResult.ResultCodeName)
                             && !SveaCreditResultCode.Is(creditResult.ResultCodeName, SveaCreditResultCode.Accepted)
                             && !SveaCreditResultCode.Is(creditResult.ResultCodeName, SveaCreditResultCode.AmountSame))
@@ -65,8 +65,8 @@ public partial class SveaCheckoutManager : ISveaCheckoutManager
                     }
                     else if (delivery.HasAction(SveaDeliveryAction.CreditOrderRows) && delivery.CreditedAmount == 0)
                     {
-                        var task = await _sveaCheckoutService.CreditOrderRowsAsync(sveaOrderId, delivery.Id, new List<long>(), settings);
-                        await _sveaCheckoutService.WaitForTaskAsync(task, settings, SveaCheckoutDefaults.TaskPollMaxSeconds);
+                        var task = await apiClient.CreditOrderRowsAsync(sveaOrderId, delivery.Id, new List<long>(), settings);
+                        await apiClient.WaitForTaskAsync(task, settings, SveaCheckoutDefaults.TaskPollMaxSeconds);
                     }
                     else
                     {
@@ -76,14 +76,14 @@ public partial class SveaCheckoutManager : ISveaCheckoutManager
                     creditLog.Add($"{delivery.Id}: {SveaAmount.Format(delivery.RemainingMinor, adminOrder.Currency)})");
                 }
 
-                await LogInformationAsync($"Svea credited order {sveaOrderId}, reason={reason}, deliveries: {string.Join(", ", creditLog)}");
+                await Log($"Svea credited order {sveaOrderId}, reason={reason}, deliveries: {string.Join(", ", creditLog)}");
                 return (true, $"Svea order {sveaOrderId} credited successfully ({string.Join(", ", creditLog)})");
             }
 
             if (adminOrder.HasAction(SveaAdminOrderAction.Cancel))
             {
-                await _sveaCheckoutService.CancelOrderAsync(sveaOrderId, settings);
-                await LogInformationAsync($"Svea cancelled order {sveaOrderId}, reason={reason}");
+                await apiClient.CancelOrderAsync(sveaOrderId, settings);
+                await Log($"Svea cancelled order {sveaOrderId}, reason={reason}");
                 return (true, $"Svea order {sveaOrderId} cancelled successfully");
             }
 
@@ -91,7 +91,7 @@ public partial class SveaCheckoutManager : ISveaCheckoutManager
         }
         catch (Exception ex)
         {
-            await LogInformationAsync($"Svea cancel failed order {sveaOrderId}: {ex.Message}");
+            await Log($"Svea cancel failed order {sveaOrderId}: {ex.Message}");
             return (false, ex.Message);
         }
     }

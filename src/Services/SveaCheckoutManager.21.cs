@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using MelveVo.Plugin.Payments.SveaCheckout.Builders;
 using MelveVo.Plugin.Payments.SveaCheckout.Domain;
 using MelveVo.Plugin.Payments.SveaCheckout.Domain.Api;
 using MelveVo.Plugin.Payments.SveaCheckout.Helpers;
@@ -44,7 +43,7 @@ namespace MelveVo.Plugin.Payments.SveaCheckout.Services
         /// <param name="error">Whether the note describes an error.</param>
         public virtual async Task AddUniqueOrderNoteAsync(Order order, string note, bool error)
         {
-            var notes = await _orderService.GetOrderNotesByOrderIdAsync(order.Id);
+            var notes = await orderService.GetOrderNotesByOrderIdAsync(order.Id);
             if(notes.Any(n => string.Equals(n.Note, note, StringComparison.Ordinal)))
                 return;
             await SaveOrderNoteAsync(order, note, error, false);
@@ -57,11 +56,11 @@ namespace MelveVo.Plugin.Payments.SveaCheckout.Services
         /// <param name="attempts">The previous attempts.</param>
         public virtual async Task SavePreviousOrdersAsync(Order order, IEnumerable<SveaPaymentAttempt> attempts)
         {
-            var serialized = string.Join(",", attempts
+            var serialized = string.Join(";", attempts
                 .Where(a => a != null && a.SveaOrderId > 0)
                 .Take(SveaCheckoutDefaults.PreviousOrdersMax)
                 .Select(SveaPaymentAttempt.Serialize));
-            await _genericAttributeService.SaveAttributeAsync(order, SveaCheckoutDefaults.PreviousOrdersAttribute, serialized);
+            await genericAttributeService.SaveAttributeAsync(order, SveaCheckoutDefaults.PreviousOrdersAttribute, serialized);
         }
 
         /// <summary>
@@ -74,17 +73,17 @@ namespace MelveVo.Plugin.Payments.SveaCheckout.Services
             if(string.IsNullOrWhiteSpace(paymentType))
                 return;
             var payBy = SveaCheckoutDefaults.PayByPrefix + paymentType.Trim();
-            order = await _orderService.GetOrderByIdAsync(order.Id);
+            order = await orderService.GetOrderByIdAsync(order.Id);
             var cv = new CustomValues();
             cv.FillByXml(order.CustomValuesXml, false);
-            var key = await _localizationService.GetResourceAsync("MelveVo.SveaCheckout.PayByKey");
+            var key = await localizationService.GetResourceAsync("MelveVo.SveaCheckout.PayByKey");
             if(string.IsNullOrWhiteSpace(key))
                 key = "PayBy";
             if(cv.TryGetValue(key, out var current) && string.Equals(current.Value, payBy, StringComparison.Ordinal))
                 return;
             cv[key] = payBy;
             order.CustomValuesXml = cv.SerializeToXml();
-            await _orderService.UpdateOrderAsync(order);
+            await orderService.UpdateOrderAsync(order);
         }
         #endregion
     }

@@ -60,7 +60,7 @@ public partial class SveaCheckoutManager : ISveaCheckoutManager
             sb.AppendLine($"{DormeFen.SveaCheckout.SaveOrderNoteAsync.sveaOrderTotalLabel}: {SveaAmount.Format(adminOrder.OrderAmount, currency)}");
             if (adminOrder.CancelledAmount > 0) sb.AppendLine($"{DormeFen.SveaCheckout.SaveOrderNoteAsync.cancelledLabel}: {SveaAmount.Format(adminOrder.CancelledAmount, currency)}");
             if (adminOrder.SveaWillBuy.HasValue) sb.AppendLine($"{DormeFen.SveaCheckout.SaveOrderNoteAsync.sveaCreditsCustomerLabel}: {adminOrder.SveaWillBuy.Value.ToString().ToLowerInvariant()}");
-            if (adminOrder.ExpirationDate.HasValue) sb.AppendLine($"{DormeFen.SveaCheckout.SaveOrderNoteAsync.expiresLabel}: {FormatDateTime(adminOrder.ExpirationDate)}");
+            if (adminOrder.ExpirationDate.HasValue) sb.AppendLine($"{DormeFen.SveaCheckout.SaveOrderNoteAsync.expiresLabel}: {FormatUtcDate(adminOrder.ExpirationDate)}");
             sb.AppendLine($"{DormeFen.SveaCheckout.SaveOrderNoteAsync.allowedActionsLabel}: {SveaActions.ToText(adminOrder.Actions)}");
 
             foreach (var delivery in adminOrder.Deliveries?.Where(d => d is not null) ?? [])
@@ -69,7 +69,7 @@ public partial class SveaCheckoutManager : ISveaCheckoutManager
 
             var detailsLink = adminOrder.OrderLink?.ToString(Formatting.None).Trim('"');
             if (!string.IsNullOrWhiteSpace(detailsLink) && detailsLink != DormeFen.SveaCheckout.SaveOrderNoteAsync.orderDetailsTemplate)
-                sb.AppendLine($"{DormeFen.SveaCheckout.SaveOrderNoteAsync.adminConsoleLink}: {Trunc(detailsLink, 500)}");
+                sb.AppendLine($"{DormeFen.SveaCheckout.SaveOrderNoteAsync.adminConsoleLink}: {Truncate(detailsLink, 500)}");
         }
 
         await SaveOrderNoteAsync(order, sb.ToString(), false, false);

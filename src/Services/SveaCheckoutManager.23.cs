@@ -28,7 +28,7 @@ namespace MelveVo.Plugin.Payments.SveaCheckout.Services
             if (creditedMinor <= 0)
                 return;
 
-            var currentRate = await GetEffectiveCheckoutRateAsync(order, attempt, settings);
+            var currentRate = await CalculateRateByAttemptAsync(order, settings, attempt);
             var currency = adminOrder.Currency ?? attempt.Currency;
             var remittedMinor = SveaAmount.ToMinor(order.RefundedAmount * currentRate);
             var creditedSinceCheckedMinor = creditedMinor - remittedMinor;
@@ -41,9 +41,9 @@ namespace MelveVo.Plugin.Payments.SveaCheckout.Services
                 && creditedMinor >= deliveredMinor - SveaCheckoutDefaults.RefundToleranceMinor;
             var remainingNopAmount = order.OrderTotal - order.RefundedAmount;
 
-            if (fullCredit && _orderProcessingService.CanRefundOffline(order))
+            if (fullCredit && orderProcessingService.CanRefundOffline(order))
             {
-                await _orderProcessingService.RefundOfflineAsync(order);
+                await orderProcessingService.RefundOfflineAsync(order);
                 await SaveOrderNoteAsync(order, $"Svea credited order #{adminOrder.Id} by {SveaAmount.Format(creditedMinor, currency)} " +
                     $"of {SveaAmount.Format(deliveredMinor, currency)} delivered. " +
                     "Nop payment status is now Refunded.", false, false);
@@ -56,17 +56,17 @@ namespace MelveVo.Plugin.Payments.SveaCheckout.Services
             refundAmount = Math.Min(refundAmount, remainingNopAmount);
 
             if (refundAmount >= 0.01m
-                && _orderProcessingService.CanPartiallyRefundOffline(order, refundAmount))
+                && orderProcessingService.CanPartiallyRefundOffline(order, refundAmount))
             {
-                await _orderProcessingService.PartiallyRefundOfflineAsync(order, refundAmount);
+                await orderProcessingService.PartiallyRefundOfflineAsync(order, refundAmount);
                 await SaveOrderNoteAsync(order, $"Svea credited order #{adminOrder.Id} by {SveaAmount.Format(creditedMinor, currency)}. " +
-                    $"Nop payment status is now {FormatNopAmount(refundAmount)}.", false, false);
+                    $"Nop payment status is now {FormatDecimal(refundAmount)}.", false, false);
             }
             else
             {
-                await AddOrderNoteAsync(order, $"Svea credited order #{adminOrder.Id} by {SveaAmount.Format(creditedMinor, currency)}, " +
+                await AddUniqueOrderNoteAsync(order, $"Svea credited order #{adminOrder.Id} by {SveaAmount.Format(creditedMinor, currency)}, " +
                     $"but Nop order is already {order.PaymentStatus} with refunded amount " +
-                    $"{FormatNopAmount(order.RefundedAmount)} of {FormatNopAmount(order.OrderTotal)}.",
+                    $"{FormatDecimal(order.RefundedAmount)} of {FormatDecimal(order.OrderTotal)}.",
                     true);
             }
         }
@@ -80,10 +80,10 @@ namespace MelveVo.Plugin.Payments.SveaCheckout.Services
         {
             var expectedMinor = attempt?.AmountMinor > 0
                 ? attempt.AmountMinor
-                : (await CalculateCheckoutTotalMinorAsync(order.OrderTotal, order, settings,
+                : (await ResolveAmountMinorAndRateAsync(order.OrderTotal, order, settings,
                     attempt?.Rate > 0 ? attempt.Rate : (decimal?)null, false)).Item1;
             var adminCurrency = string.IsNullOrWhiteSpace(attempt?.Currency)
-                ? GetCheckoutCurrency(settings)
+                ? GetSveaCurrencyCode(settings)
                 : attempt.Currency;
             var svea = adminOrder != null && adminOrder.OrderAmount > 0
                 ? adminOrder.OrderAmount
@@ -92,14 +92,14 @@ namespace MelveVo.Plugin.Payments.SveaCheckout.Services
                 ? adminOrder.Currency
                 : checkoutOrder.Currency;
 
-            if (_verboseLogging)
+            if (showDebugInfo)
             {
-                await WriteVerboseLogAsync(
+                await Log(
                     $"Svea amount check for nopOrderId={order.Id}. Nop OrderTotal {order.OrderTotal}, " +
                     $"checkout total {SveaAmount.Format(expectedMinor, adminCurrency)}, Svea total {SveaAmount.Format(svea, svCurrency)}");
             }
 
-            var currencyMatches = string.IsNullOrWhiteSpace(svCurrency) || SameCurrency(svCurrency, adminCurrency);
+            var currencyMatches = string.IsNullOrWhiteSpace(svCurrency) || IsSameCurrency(svCurrency, adminCurrency);
             if (svea != expectedMinor || !currencyMatches)
             {
                 var message = $"Svea MelveVo request {checkoutOrder.OrderId} amount check failed. " +
@@ -107,7 +107,7 @@ namespace MelveVo.Plugin.Payments.SveaCheckout.Services
                     $"Nop={SveaAmount.Format(expectedMinor, adminCurrency)}, " +
                     $"NopOrderTotal={order.OrderTotal.ToString("0.00", System.Globalization.CultureInfo.InvariantCulture)}, " +
                     $"nopOrderId={order.Id}.";
-                await AddOrderNoteAsync(order, message, true);
+                await AddUniqueOrderNoteAsync(order, message, true);
                 throw new NopException(message);
             }
         }

@@ -1,8 +1,4 @@
 using MelveVo.Plugin.Payments.SveaCheckout.Domain.Api;
-using MelveVo.Plugin.Payments.SveaCheckout.Domain.Enums;
-using MelveVo.Plugin.Payments.SveaCheckout.Domain.Models.Api;
-using MelveVo.Plugin.Payments.SveaCheckout.Services.Api;
-using MelveVo.Plugin.Payments.SveaCheckout.Services.Business;
 using Microsoft.AspNetCore.Http;
 using Nop.Core;
 using Nop.Core.Domain.Common;
@@ -36,13 +32,13 @@ namespace MelveVo.Plugin.Payments.SveaCheckout.Services
         private async Task VoidPluginOwnedAuthorizationAsync(Order order, long sveaOrderId,
             bool captureInProgress, string reason)
         {
-            order = await _orderService.GetOrderByIdAsync(order.Id);
+            order = await orderService.GetOrderByIdAsync(order.Id);
             if (order.PaymentStatus != PaymentStatus.Authorized ||
-                !IsCurrentPluginAuthorization(order.AuthorizationTransactionId, sveaOrderId) ||
-                captureInProgress || !_offlinePaymentQueue.CanVoidOffline(order))
+                !IsCurrentEnvironment(order.AuthorizationTransactionId, sveaOrderId) ||
+                captureInProgress || !orderProcessingService.CanVoidOffline(order))
                 return;
 
-            await _offlinePaymentQueue.VoidOfflineAsync(order);
+            await orderProcessingService.VoidOfflineAsync(order);
             await SaveOrderNoteAsync(order, $"SveaCheckout/{sveaOrderId}: {reason} nopCommerce authorization voided.", false, false);
         }
     }

@@ -3,7 +3,6 @@ using System.Globalization;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Threading.Tasks;
-using MelveVo.Plugin.Payments.SveaCheckout.Data.Repositories;
 using MelveVo.Plugin.Payments.SveaCheckout.Domain;
 using MelveVo.Plugin.Payments.SveaCheckout.Domain.Api;
 using MelveVo.Plugin.Payments.SveaCheckout.Helpers;
@@ -52,7 +51,7 @@ public partial class SveaCheckoutManager : ISveaCheckoutManager
             return checkoutOrder;
 
         var settings = await LoadSettingsAsync(order.StoreId);
-        var multiplier = await GetCheckoutCurrencyMultiplierAsync(order, attempt, settings);
+        var multiplier = await CalculateRateByAttemptAsync(order, settings, attempt);
         var expectedMinor = SveaAmount.ToMinor(order.OrderTotal * multiplier);
         var cartTotalMinor = checkoutOrder.CartTotalMinor();
 
@@ -63,14 +62,14 @@ public partial class SveaCheckoutManager : ISveaCheckoutManager
             return checkoutOrder;
 
         var currency = string.IsNullOrWhiteSpace(attempt.Currency)
-            ? GetNationalCurrency(settings)
+            ? GetSveaCurrencyCode(settings)
             : attempt.Currency;
 
         var cartRows = await BuildCartRowsAsync(order, multiplier, expectedMinor);
         var merchantData = string.IsNullOrWhiteSpace(checkoutOrder.MerchantData)
             ? SveaMerchantData.Serialize(
                 order.OrderGuid,
-                (await xo.GetCustomerByIdAsync(order.CustomerId))?.CustomerGuid ?? Guid.Empty,
+                (await customerService.GetCustomerByIdAsync(order.CustomerId))?.CustomerGuid ?? Guid.Empty,
                 order.StoreId,
                 SveaCheckoutDefaults.MerchantDataModeBeforePayment)
             : checkoutOrder.MerchantData;
@@ -81,21 +80,21 @@ public partial class SveaCheckoutManager : ISveaCheckoutManager
             MerchantData = merchantData
         };
 
-        var updated = await xm.UpdateOrderAsync(checkoutOrder.OrderId, updateRequest, settings);
+        var updated = await apiClient.UpdateOrderAsync(checkoutOrder.OrderId, updateRequest, settings);
         if (updated == null)
             updated = await GetCheckoutOrderAsync(checkoutOrder.OrderId, order.StoreId);
 
         using (await SveaOrderLock.LockAsync(order.OrderGuid, 30000))
         {
-            var stored = await xr.GetOrderByIdAsync(order.Id);
-            if (MatchesCheckoutOrderId(stored.AuthorizationTransactionId, checkoutOrder.OrderId))
+            var stored = await orderService.GetOrderByIdAsync(order.Id);
+            if (IsCurrentEnvironment(stored.AuthorizationTransactionId, checkoutOrder.OrderId))
             {
-                await xp.SaveAttributeAsync(
+                await genericAttributeService.SaveAttributeAsync(
                     stored,
                     SveaCheckoutDefaults.AmountMinorAttribute,
                     expectedMinor.ToString(CultureInfo.InvariantCulture));
 
-                await AddOrderNoteAsync(
+                await AddUniqueOrderNoteAsync(
                     stored,
                     $"Svea cart refreshed. oldOrderId={checkoutOrder.OrderId}; oldCartTotal={SveaAmount.Format(cartTotalMinor, currency)}; newCartTotal={SveaAmount.Format(expectedMinor, currency)}.",
                     false);
@@ -104,7 +103,7 @@ public partial class SveaCheckoutManager : ISveaCheckoutManager
 
         if (updated != null && updated.CartTotalMinor() != expectedMinor)
         {
-            await LogAsync(
+            await Log(
                 $"Svea cart amount mismatch. Order {order.Id}; Svea cart.total.amount={updated.CartTotalMinor()}; nop={expectedMinor}.");
         }
 
@@ -123,7 +122,7 @@ public partial class SveaCheckoutManager : ISveaCheckoutManager
         if (customer == null)
             return null;
 
-        var raw = await xp.GetAttributeAsync<string>(
+        var raw = await genericAttributeService.GetAttributeAsync<string>(
             customer,
             SveaCheckoutDefaults.PendingCheckoutAttribute,
             storeId);
@@ -134,9 +133,9 @@ public partial class SveaCheckoutManager : ISveaCheckoutManager
         var pending = SveaPendingCheckout.Parse(raw);
         if (pending == null)
         {
-            await LogAsync(
-                $"Invalid Svea pending checkout JSON cleared. customerId={customer.Id}; storeId={storeId}; raw=\"{Trim(raw, 300)}");
-            await xp.SaveAttributeAsync<string>(
+            await Log(
+                $"Invalid Svea pending checkout JSON cleared. customerId={customer.Id}; storeId={storeId}; raw=\"{Truncate(raw, 300)}");
+            await genericAttributeService.SaveAttributeAsync<string>(
                 customer,
                 SveaCheckoutDefaults.PendingCheckoutAttribute,
                 null,
@@ -154,7 +153,7 @@ public partial class SveaCheckoutManager : ISveaCheckoutManager
         if (customer == null)
             return;
 
-        await xp.SaveAttributeAsync(
+        await genericAttributeService.SaveAttributeAsync(
             customer,
             SveaCheckoutDefaults.PendingCheckoutAttribute,
             pending == null ? null : SveaPendingCheckout.Serialize(pending),
@@ -173,7 +172,7 @@ public partial class SveaCheckoutManager : ISveaCheckoutManager
         if (order == null)
             return false;
 
-        var modeValue = await GetOrderAttributeAsync(
+        var modeValue = await GetAttributeAsync(
             order,
             SveaCheckoutDefaults.OrderModeAttribute);
 
@@ -199,7 +198,7 @@ public partial class SveaCheckoutManager : ISveaCheckoutManager
 
         var random = new string(
             Enumerable.Range(0, 6)
-                .Select(_ => RandomSource[Random.Shared.Next(RandomSource.Length)])
+                .Select(_ => SuffixAlphabet[Random.Shared.Next(SuffixAlphabet.Length)])
                 .ToArray());
 
         return number + "-" + random;

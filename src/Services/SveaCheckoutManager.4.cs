@@ -33,7 +33,7 @@ public partial class SveaCheckoutManager : ISveaCheckoutManager
             throw new ArgumentNullException(nameof(store));
 
         var settings = await LoadSettingsAsync(store.Id);
-        var currency = GetCurrencyCode(settings);
+        var currency = GetSveaCurrencyCode(settings);
 
         //amount: the snapshot total converted to the Svea currency - never live prices
         var (amountMinor, rate) = await GetSveaAmountFromSnapshotAsync(snapshot.OrderTotal, snapshot, settings);
@@ -44,18 +44,18 @@ public partial class SveaCheckoutManager : ISveaCheckoutManager
         //numbering continues after the attempts already recorded
         var attemptNumber = 1 + pending.Previous.Count + (pending.Current != null ? 1 : 0);
 
-        Address billingAddress = await xo.GetCustomerBillingAddressAsync(customer);
+        Address billingAddress = await customerService.GetCustomerBillingAddressAsync(customer);
         var countryCode = await GetCountryCodeAsync(billingAddress, settings);
         var locale = await GetLocaleAsync(snapshot.LanguageId);
 
         //cart rows from the snapshot, matched to the charged amount
         var rows = SveaRowBuilder.Build(snapshot, rate, amountMinor, out var discountSaleMinor);
-        if (ym && Math.Abs(discountSaleMinor) > 100)
-            await LogSveaWarningAsync($"customerId={customer.Id} guid={pending.OrderGuid} discount={discountSaleMinor} snapshotTotal={amountMinor}: discount dominates cart");
+        if (showDebugInfo && Math.Abs(discountSaleMinor) > 100)
+            await LogWarningAsync($"customerId={customer.Id} guid={pending.OrderGuid} discount={discountSaleMinor} snapshotTotal={amountMinor}: discount dominates cart");
 
         List<SveaPresetValue>? presetValues = null;
         if (settings.SendPresetValues)
-            presetValues = await GetSveaPresetValues(billingAddress, customer, settings);
+            presetValues = await PreparePresetValuesAsync(settings, billingAddress, customer);
 
         var merchantData = SveaMerchantData.Serialize(pending.OrderGuid, customer.CustomerGuid, store.Id, SveaCheckoutDefaults.MerchantDataModeAfterPayment);
 
@@ -63,7 +63,7 @@ public partial class SveaCheckoutManager : ISveaCheckoutManager
         var validationUrl = GetValidationCartUrl(customer.CustomerGuid, pending.OrderGuid);
         if (!IsPublicUrl(validationUrl))
         {
-            await LogSveaWarningAsync("Validation callback disabled: " + validationUrl + " is not an externally reachable URL (Svea posts to the URL as-is and needs HTTPS)");
+            await LogWarningAsync("Validation callback disabled: " + validationUrl + " is not an externally reachable URL (Svea posts to the URL as-is and needs HTTPS)");
             validationUrl = null;
         }
 
@@ -97,19 +97,19 @@ public partial class SveaCheckoutManager : ISveaCheckoutManager
                 MerchantData = merchantData
             };
 
-            if (ym)
+            if (showDebugInfo)
             {
-                await LogSveaWarningAsync($"CreateOrder customerId={customer.Id} guid={pending.OrderGuid} attempt={attemptNumber} clientOrderNumber={clientOrderNumber} amount={SveaAmount.Format(amountMinor, currency)} snapshotTotal={snapshot.OrderTotal} rate={rate} rows={rows.Count} country={countryCode} locale={locale} sandbox={settings.UseSandbox} merchantId={settings.MerchantId?.Trim()} presetValues={request.PresetValues?.Count ?? 0} validationUri={(validationUrl != null ? "set" : "none")}");
+                await LogWarningAsync($"CreateOrder customerId={customer.Id} guid={pending.OrderGuid} attempt={attemptNumber} clientOrderNumber={clientOrderNumber} amount={SveaAmount.Format(amountMinor, currency)} snapshotTotal={snapshot.OrderTotal} rate={rate} rows={rows.Count} country={countryCode} locale={locale} sandbox={settings.UseSandbox} merchantId={settings.MerchantId?.Trim()} presetValues={request.PresetValues?.Count ?? 0} validationUri={(validationUrl != null ? "set" : "none")}");
             }
 
-            checkoutOrder = await xm.CreateOrderAsync(request, settings);
+            checkoutOrder = await apiClient.CreateOrderAsync(request, settings);
             if (checkoutOrder == null || checkoutOrder.OrderId <= 0)
-                throw new SveaException($"Svea Checkout: order creation failed for customer {customer.Id}.");
+                throw new SveaException($"Svea Checkout: order creation failed for customer {customer.Id}.", null);
 
             //a cancelled or unusable first order - retry once
-            if (i == 0 && (checkoutOrder.IsCancelled || !IsUsableCheckoutOrder(checkoutOrder, pending.OrderGuid)))
+            if (i == 0 && (checkoutOrder.IsCancelled || !IsLinkedToOrderGuid(checkoutOrder, pending.OrderGuid)))
             {
-                await LogSveaWarningAsync($"CreateOrder guid={pending.OrderGuid}: Svea assigned svea-{checkoutOrder.OrderId} but status={checkoutOrder.Status} for {clientOrderNumber} - retrying with a new number");
+                await LogWarningAsync($"CreateOrder guid={pending.OrderGuid}: Svea assigned svea-{checkoutOrder.OrderId} but status={checkoutOrder.Status} for {clientOrderNumber} - retrying with a new number");
                 attemptNumber++;
                 continue;
             }
@@ -117,15 +117,15 @@ public partial class SveaCheckoutManager : ISveaCheckoutManager
             break;
         }
 
-        if (!IsUsableCheckoutOrder(checkoutOrder!, pending.OrderGuid))
-            throw new SveaException($"Svea Checkout: created order svea-{checkoutOrder!.OrderId} cannot be resumed ({clientOrderNumber}) - the client order number retry failed.");
+        if (!IsLinkedToOrderGuid(checkoutOrder!, pending.OrderGuid))
+            throw new SveaException($"Svea Checkout: created order svea-{checkoutOrder!.OrderId} cannot be resumed ({clientOrderNumber}) - the client order number retry failed.", null);
 
         //re-price check: create-time cart must total the charged minor amount
         if (checkoutOrder.IsCreated && checkoutOrder.CartTotalMinor() != amountMinor)
         {
             try
             {
-                checkoutOrder = await xm.UpdateOrderAsync(checkoutOrder.OrderId, new SveaUpdateOrderRequest
+                checkoutOrder = await apiClient.UpdateOrderAsync(checkoutOrder.OrderId, new SveaUpdateOrderRequest
                 {
                     Cart = new SveaCart { Items = rows },
                     MerchantData = !string.IsNullOrWhiteSpace(checkoutOrder.MerchantData) ? checkoutOrder.MerchantData : merchantData
@@ -133,7 +133,7 @@ public partial class SveaCheckoutManager : ISveaCheckoutManager
             }
             catch (SveaException ex)
             {
-                await yi.WarningAsync($"Svea Checkout: re-price Update of svea-{checkoutOrder.OrderId} (customer {customer.Id}) failed - {ex.Message}", ex);
+                await logger.WarningAsync($"Svea Checkout: re-price Update of svea-{checkoutOrder.OrderId} (customer {customer.Id}) failed - {ex.Message}", ex);
             }
         }
 
@@ -146,7 +146,7 @@ public partial class SveaCheckoutManager : ISveaCheckoutManager
             var stored = await GetPendingCheckoutAsync(customer, store.Id);
             if (stored == null || stored.OrderGuid != pending.OrderGuid)
             {
-                await yi.WarningAsync($"CreateOrder created svea-{checkoutOrder.OrderId} for pending checkout {pending.OrderGuid} but customer {customer.Id} no longer owns it - order not published");
+                await logger.WarningAsync($"CreateOrder created svea-{checkoutOrder.OrderId} for pending checkout {pending.OrderGuid} but customer {customer.Id} no longer owns it - order not published");
                 return checkoutOrder;
             }
 
@@ -175,11 +175,11 @@ public partial class SveaCheckoutManager : ISveaCheckoutManager
             stored.FailedPlaceOrderAttempts = 0;
             await SavePendingCheckoutAsync(customer, store.Id, stored);
 
-            PutCache(stored, pending);
+            CopyPendingCheckoutState(stored, pending);
 
-            if (ym)
+            if (showDebugInfo)
             {
-                await LogSveaWarningAsync($"CreateOrder customerId={customer.Id} guid={pending.OrderGuid} sveaOrderId={checkoutOrder.OrderId} status={checkoutOrder.Status} clientOrderNumber={stored.Current.ClientOrderNumber} fingerprint={fingerprint}{(replaced != null ? $" prev=svea-{replaced.SveaOrderId}" : "")}");
+                await LogWarningAsync($"CreateOrder customerId={customer.Id} guid={pending.OrderGuid} sveaOrderId={checkoutOrder.OrderId} status={checkoutOrder.Status} clientOrderNumber={stored.Current.ClientOrderNumber} fingerprint={fingerprint}{(replaced != null ? $" prev=svea-{replaced.SveaOrderId}" : "")}");
             }
         }
 

@@ -70,12 +70,12 @@ public partial class SveaCheckoutManager : ISveaCheckoutManager
             return checkoutOrder;
         }
 
-        var currency = string.IsNullOrWhiteSpace(attempt.Currency) ? GetSveaCurrency(settings) : attempt.Currency;
+        var currency = string.IsNullOrWhiteSpace(attempt.Currency) ? GetSveaCurrencyCode(settings) : attempt.Currency;
         var items = SveaRowBuilder.Build(snapshot, rate, expected);
 
         // The PUT replaces merchantData as a whole, so keep the existing value
         // or rebuild it for this pending order.
-        var updated = await xm.UpdateOrderAsync(checkoutOrder.OrderId, new SveaUpdateOrderRequest
+        var updated = await apiClient.UpdateOrderAsync(checkoutOrder.OrderId, new SveaUpdateOrderRequest
         {
             Cart = new SveaCart { Items = items },
             MerchantData = !string.IsNullOrWhiteSpace(checkoutOrder.MerchantData)
@@ -101,13 +101,13 @@ public partial class SveaCheckoutManager : ISveaCheckoutManager
                 stored.Current.OrderTotal = snapshot.OrderTotal;
                 stored.UpdatedOnUtc = DateTime.UtcNow;
                 await SavePendingCheckoutAsync(customer, store.Id, stored);
-                SyncPendingToOrder(stored, pending);
+                CopyPendingCheckoutState(stored, pending);
             }
         }
 
-        if (xr != null && ym)
+        if (orderService != null && showDebugInfo)
         {
-            await LogAsync($"RefreshCartFromCart: cust={customer.Id} orderGuid={pending.OrderGuid} sveaOrderId={checkoutOrder.OrderId} cartTotal={SveaAmount.Format(cartTotal, currency)} -> {SveaAmount.Format(expected, currency)} fp={attempt.Fingerprint} -> {fingerprint}{(updated == null || updated.CartTotalMinor() == expected ? "" : $" updatedTotal={updated.CartTotalMinor()}")}");
+            await Log($"RefreshCartFromCart: cust={customer.Id} orderGuid={pending.OrderGuid} sveaOrderId={checkoutOrder.OrderId} cartTotal={SveaAmount.Format(cartTotal, currency)} -> {SveaAmount.Format(expected, currency)} fp={attempt.Fingerprint} -> {fingerprint}{(updated == null || updated.CartTotalMinor() == expected ? "" : $" updatedTotal={updated.CartTotalMinor()}")}");
         }
 
         return updated ?? checkoutOrder;
@@ -126,19 +126,19 @@ public partial class SveaCheckoutManager : ISveaCheckoutManager
         try
         {
             var settings = await LoadSettingsAsync(order.StoreId);
-            await xm.UpdateOrderMetadataAsync(sveaOrderId, new Dictionary<string, string>
+            await apiClient.UpdateOrderMetadataAsync(sveaOrderId, new Dictionary<string, string>
             {
-                [SveaCheckoutDefaults.MetadataOrderNumberKey] = order.CustomOrderNumber ?? ToInvariantString(order.Id),
-                [SveaCheckoutDefaults.MetadataOrderIdKey] = ToInvariantString(order.Id),
+                [SveaCheckoutDefaults.MetadataOrderNumberKey] = order.CustomOrderNumber ?? FormatOrderId(order.Id),
+                [SveaCheckoutDefaults.MetadataOrderIdKey] = FormatOrderId(order.Id),
             }, settings);
-            if (ym)
+            if (showDebugInfo)
             {
-                await LogAsync($"SaveOrderNumberInSvea order=#{order.Id} meta {SveaCheckoutDefaults.MetadataOrderNumberKey}={order.CustomOrderNumber} sveaOrderId={sveaOrderId}");
+                await Log($"SaveOrderNumberInSvea order=#{order.Id} meta {SveaCheckoutDefaults.MetadataOrderNumberKey}={order.CustomOrderNumber} sveaOrderId={sveaOrderId}");
             }
         }
         catch (Exception ex)
         {
-            await AddBackendOrderNoteAsync(order, $"Svea order number update failed for order #{sveaOrderId}: {ex.Message}", false);
+            await AddUniqueOrderNoteAsync(order, $"Svea order number update failed for order #{sveaOrderId}: {ex.Message}", false);
         }
     }
 
@@ -150,14 +150,14 @@ public partial class SveaCheckoutManager : ISveaCheckoutManager
         var settings = await LoadSettingsAsync(storeId);
         try
         {
-            var order = await xm.GetCheckoutOrderAsync(sveaOrderId, settings);
+            var order = await apiClient.GetCheckoutOrderAsync(sveaOrderId, settings);
             return order;
         }
         catch (SveaException ex) when (ex.IsNotFound)
         {
-            if (ym)
+            if (showDebugInfo)
             {
-                await LogAsync($"GetCheckoutOrder: Svea order {sveaOrderId} not found (404). storeId={storeId}. {ex.Message}");
+                await Log($"GetCheckoutOrder: Svea order {sveaOrderId} not found (404). storeId={storeId}. {ex.Message}");
             }
             return null;
         }
@@ -169,18 +169,18 @@ public partial class SveaCheckoutManager : ISveaCheckoutManager
     public virtual async Task<SveaAdminOrder> GetAdminOrderAsync(long sveaOrderId, int storeId, bool retry)
     {
         var settings = await LoadSettingsAsync(storeId);
-        var admin = await xm.GetAdminOrderAsync(sveaOrderId, settings);
+        var admin = await apiClient.GetAdminOrderAsync(sveaOrderId, settings);
         var attempt = 0;
         while (admin == null && retry && attempt < SveaCheckoutDefaults.AdminLookupRetries)
         {
             await Task.Delay(SveaCheckoutDefaults.AdminLookupDelayMs);
-            admin = await xm.GetAdminOrderAsync(sveaOrderId, settings);
+            admin = await apiClient.GetAdminOrderAsync(sveaOrderId, settings);
             attempt++;
         }
 
-        if (admin == null && ym)
+        if (admin == null && showDebugInfo)
         {
-            await LogAsync($"GetAdminOrder: not found sveaOrderId={sveaOrderId} storeId={storeId} attempts={attempt} (checkout is Final but admin row missing — likely deleted by a preceding deliver/refund, or the admin API is returning 404 for this order).");
+            await Log($"GetAdminOrder: not found sveaOrderId={sveaOrderId} storeId={storeId} attempts={attempt} (checkout is Final but admin row missing — likely deleted by a preceding deliver/refund, or the admin API is returning 404 for this order).");
         }
 
         return admin;
@@ -241,12 +241,12 @@ public partial class SveaCheckoutManager : ISveaCheckoutManager
             return null;
         }
 
-        var order = await xr.GetOrderByGuidAsync(orderGuid);
+        var order = await orderService.GetOrderByGuidAsync(orderGuid);
         var i = 0;
         while (order == null && i < SveaCheckoutDefaults.OrderLookupRetries)
         {
             await Task.Delay(SveaCheckoutDefaults.OrderLookupDelayMs);
-            order = await xr.GetOrderByGuidAsync(orderGuid);
+            order = await orderService.GetOrderByGuidAsync(orderGuid);
             i++;
         }
 
@@ -255,7 +255,7 @@ public partial class SveaCheckoutManager : ISveaCheckoutManager
             return null;
         }
 
-        return await xr.GetOrderByIdAsync(order.Id);
+        return await orderService.GetOrderByIdAsync(order.Id);
     }
     #endregion
 }

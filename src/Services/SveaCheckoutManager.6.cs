@@ -14,7 +14,6 @@ using Nop.Services.Orders;
 using Nop.Services.Plugins;
 using MelveVo.Plugin.Payments.SveaCheckout.Domain;
 using MelveVo.Plugin.Payments.SveaCheckout.Domain.Api;
-using MelveVo.Plugin.Payments.SveaCheckout.Domain.Content;
 using MelveVo.Plugin.Payments.SveaCheckout.Helpers;
 
 
@@ -31,14 +30,14 @@ public partial class SveaCheckoutManager : ISveaCheckoutManager
 
         using var lockHandle = await SveaOrderLock.LockAsync(order.OrderGuid, 30000);
 
-        order = await xr.GetOrderByIdAsync(order.Id);
+        order = await orderService.GetOrderByIdAsync(order.Id);
         if (order == null || order.Deleted || !IsSveaOrder(order))
             return;
 
         var settings = await LoadSettingsAsync(order.StoreId);
         var sveaOrderId = checkoutOrder.OrderId;
 
-        var isCurrent = IsCurrentAttempt(order.AuthorizationTransactionId, sveaOrderId);
+        var isCurrent = IsCurrentEnvironment(order.AuthorizationTransactionId, sveaOrderId);
         SveaPaymentAttempt earlier = null;
         if (!isCurrent)
         {
@@ -46,15 +45,15 @@ public partial class SveaCheckoutManager : ISveaCheckoutManager
             earlier = attempts.FirstOrDefault(a => a.SveaOrderId == sveaOrderId);
             if (earlier == null)
             {
-                if (ym)
+                if (showDebugInfo)
                     await LogWarningAsync($@"ÿ1{sveaOrderId}ÿ2{order.Id}ÿ3{order.AuthorizationTransactionId}ÿ4");
                 return;
             }
         }
 
-        if (!MerchantDataLooksValid(checkoutOrder, order))
+        if (!IsLinkedToOrder(checkoutOrder, order))
         {
-            await WarnAsync(order, $@"ÿ6{sveaOrderId}ÿ8{ShortenForLog(checkoutOrder.MerchantData, 64)}ÿ9", true);
+            await AddUniqueOrderNoteAsync(order, $@"ÿ6{sveaOrderId}ÿ8{Truncate(checkoutOrder.MerchantData, 64)}ÿ9", true);
             return;
         }
 
@@ -68,35 +67,35 @@ public partial class SveaCheckoutManager : ISveaCheckoutManager
         {
             if (!checkoutOrder.IsFinal)
             {
-                if (ym)
+                if (showDebugInfo)
                     await LogWarningAsync($@"ÿ6{sveaOrderId}ÿ7{order.Id}ÿ8{checkoutOrder.Status}ÿ:{order.AuthorizationTransactionId}ÿ4");
                 return;
             }
 
             if (order.PaymentStatus != PaymentStatus.Pending)
             {
-                await WarnAsync(order, $@"ÿ:{sveaOrderId}ÿ<{order.PaymentStatus}ÿ:{order.AuthorizationTransactionId}ÿ@", true);
+                await AddUniqueOrderNoteAsync(order, $@"ÿ:{sveaOrderId}ÿ<{order.PaymentStatus}ÿ:{order.AuthorizationTransactionId}ÿ@", true);
                 return;
             }
 
-            await LostRaceAsync(order, earlier);
-            order = await xr.GetOrderByIdAsync(order.Id);
+            await EnsureOrderIdAsync(order, earlier);
+            order = await orderService.GetOrderByIdAsync(order.Id);
         }
 
         var attempt = await GetCurrentAttemptAsync(order);
         if (attempt == null)
         {
-            attempt = new SveaPaymentAttempt { SveaOrderId = sveaOrderId, Currency = UsedCurrency(settings) };
+            attempt = new SveaPaymentAttempt { SveaOrderId = sveaOrderId, Currency = GetSveaCurrencyCode(settings) };
         }
 
         var currency = adminOrder?.Currency ?? checkoutOrder.Currency ?? attempt.Currency;
         var state = ResolveState(checkoutOrder, adminOrder);
-        var statusText = OrderStatusText(checkoutOrder, adminOrder);
+        var statusText = DescribeSveaStatus(checkoutOrder, adminOrder);
         var changed = !string.Equals(order.AuthorizationTransactionResult ?? "", statusText, StringComparison.OrdinalIgnoreCase);
-        var paymentType = PaymentTypeOf(checkoutOrder, adminOrder);
+        var paymentType = GetSveaPaymentType(checkoutOrder, adminOrder);
         var captureInProgress = await IsCaptureInProgressAsync(order);
 
-        if (ym)
+        if (showDebugInfo)
             await LogWarningAsync($@"ÿA{order.Id}ÿB{order.PaymentStatus}ÿC{sveaOrderId}ÿD{statusText}ÿE{order.AuthorizationTransactionResult}ÿF{state}ÿG{changed}ÿH{paymentType}ÿI{captureInProgress}");
 
         if (changed)
@@ -106,16 +105,16 @@ public partial class SveaCheckoutManager : ISveaCheckoutManager
             if (!string.IsNullOrWhiteSpace(paymentType))
                 order.AuthorizationTransactionCode = paymentType;
 
-            await xr.UpdateOrderAsync(order);
+            await orderService.UpdateOrderAsync(order);
 
             var total = adminOrder != null && adminOrder.OrderAmount > 0 ? adminOrder.OrderAmount : checkoutOrder.CartTotalMinor();
             await SaveOrderNoteAsync(order, $@"ÿ6{sveaOrderId}ÿ({checkoutOrder.Status}ÿ){adminOrder?.OrderStatus ?? "missing"}ÿ*{adminOrder?.SystemStatus ?? "missing"}ÿ,{paymentType ?? "missing"}ÿ+{SveaAmount.Format(total, currency)}", false, false);
 
             if (state != SveaPaymentState.Created)
-                await EnrichPricesAsync(order, checkoutOrder, adminOrder);
+                await SaveOrderNoteAsync(adminOrder, checkoutOrder, order);
 
             if (!string.IsNullOrWhiteSpace(paymentType) && state != SveaPaymentState.CheckoutCancelled)
-                await FilePaymentMethodAsync(order, paymentType);
+                await SetPayByForOrderAsync(order, paymentType);
         }
 
         switch (state)
@@ -123,27 +122,27 @@ public partial class SveaCheckoutManager : ISveaCheckoutManager
             case SveaPaymentState.CheckoutCancelled:
                 if (changed)
                     await SaveOrderNoteAsync(order, $@"ÿI{sveaOrderId}ÿJ", false, false);
-                await AcknowledgeAsync(order, sveaOrderId, captureInProgress, "API: checkout cancelled");
+                await VoidPluginOwnedAuthorizationAsync(order, sveaOrderId, captureInProgress, "API: checkout cancelled");
                 return;
 
             case SveaPaymentState.FinalUnregistered:
                 if (changed)
                     await SaveOrderNoteAsync(order, $@"ÿI{sveaOrderId}ÿT", false, false);
-                await CapturedAsync(order, checkoutOrder, null, attempt, settings, state, captureInProgress, changed);
+                await ApplyPaymentStateAsync(order, checkoutOrder, null, attempt, settings, changed, state, captureInProgress);
                 return;
 
             case SveaPaymentState.Authorized:
-                await CapturedAsync(order, checkoutOrder, adminOrder, attempt, settings, state, captureInProgress, changed);
+                await ApplyPaymentStateAsync(order, checkoutOrder, adminOrder, attempt, settings, changed, state, captureInProgress);
                 return;
 
             case SveaPaymentState.Delivered:
-                await CompletedAsync(order, checkoutOrder, adminOrder, attempt, settings, captureInProgress);
+                await ProcessSettledOrderAsync(order, checkoutOrder, adminOrder, attempt, settings, captureInProgress);
                 return;
 
             case SveaPaymentState.Cancelled:
                 if (changed)
                     await SaveOrderNoteAsync(order, $@"ÿ:{sveaOrderId}ÿX{adminOrder?.OrderStatus}ÿY{adminOrder?.SystemStatus ?? "missing"}ÿZ", false, false);
-                await AcknowledgeAsync(order, sveaOrderId, captureInProgress, "API status: " + adminOrder?.OrderStatus);
+                await VoidPluginOwnedAuthorizationAsync(order, sveaOrderId, captureInProgress, "API status: " + adminOrder?.OrderStatus);
                 return;
         }
     }

@@ -14,19 +14,19 @@ public partial class SveaCheckoutManager : ISveaCheckoutManager
 {
     public virtual async Task<SveaPaymentAttempt?> GetCurrentAttemptAsync(Order order)
     {
-        if (order is null || !TryGetSveaOrderId(order.AuthorizationTransactionId, out var sveaOrderId))
+        if (order is null || !TryParsePositiveLong(order.AuthorizationTransactionId, out var sveaOrderId))
             return null;
 
-        var amountText = await GetOrderAttributeAsync(order, SveaCheckoutDefaults.AmountMinorAttribute);
+        var amountText = await GetAttributeAsync(order, SveaCheckoutDefaults.AmountMinorAttribute);
         return new SveaPaymentAttempt
         {
             SveaOrderId = sveaOrderId,
-            ClientOrderNumber = await GetOrderAttributeAsync(order, SveaCheckoutDefaults.ClientOrderNumberAttribute),
+            ClientOrderNumber = await GetAttributeAsync(order, SveaCheckoutDefaults.ClientOrderNumberAttribute),
             AmountMinor = long.TryParse(amountText, NumberStyles.Integer, CultureInfo.InvariantCulture, out var amountMinor)
                 ? amountMinor
                 : 0,
-            Rate = ParseDecimalInvariant(await GetOrderAttributeAsync(order, SveaCheckoutDefaults.RateAttribute)) ?? 0,
-            Currency = (await GetOrderAttributeAsync(order, SveaCheckoutDefaults.CurrencyAttribute))?.Trim().ToUpperInvariant()
+            Rate = ParsePositiveDecimal(await GetAttributeAsync(order, SveaCheckoutDefaults.RateAttribute)) ?? 0,
+            Currency = (await GetAttributeAsync(order, SveaCheckoutDefaults.CurrencyAttribute))?.Trim().ToUpperInvariant()
         };
     }
 
@@ -36,7 +36,7 @@ public partial class SveaCheckoutManager : ISveaCheckoutManager
         if (order is null)
             return result;
 
-        var raw = await GetOrderAttributeAsync(order, SveaCheckoutDefaults.PreviousOrdersAttribute);
+        var raw = await GetAttributeAsync(order, SveaCheckoutDefaults.PreviousOrdersAttribute);
         if (string.IsNullOrWhiteSpace(raw))
             return result;
 
@@ -55,7 +55,7 @@ public partial class SveaCheckoutManager : ISveaCheckoutManager
         if (order is null || sveaOrderId <= 0)
             return false;
 
-        if (IsCurrentAttempt(order.AuthorizationTransactionId, sveaOrderId))
+        if (IsCurrentEnvironment(order.AuthorizationTransactionId, sveaOrderId))
             return true;
 
         return (await GetPreviousAttemptsAsync(order)).Any(a => a.SveaOrderId == sveaOrderId);
@@ -67,7 +67,7 @@ public partial class SveaCheckoutManager : ISveaCheckoutManager
             return false;
 
         using var _ = await SveaOrderLock.LockAsync(order.OrderGuid, 30000);
-        return await RestoreAttemptUnlockedAsync(order, attempt);
+        return await EnsureOrderIdAsync(order, attempt);
     }
 
     public virtual async Task<(SveaCheckoutOrder checkoutOrder, SveaPaymentAttempt attempt)> FindCompletedPreviousAttemptAsync(Order order)
@@ -75,7 +75,7 @@ public partial class SveaCheckoutManager : ISveaCheckoutManager
         if (order is null)
             return (null, null);
 
-        order = await xr.GetOrderByIdAsync(order.Id);
+        order = await orderService.GetOrderByIdAsync(order.Id);
         if (order is null || order.PaymentStatus != PaymentStatus.Pending)
             return (null, null);
 
@@ -88,11 +88,11 @@ public partial class SveaCheckoutManager : ISveaCheckoutManager
             }
             catch (Exception exc)
             {
-                await yi.WarningAsync($"Svea Checkout: could not check previous attempt {attempt.SveaOrderId} of order {order.Id}: {exc.Message}", exc);
+                await logger.WarningAsync($"Svea Checkout: could not check previous attempt {attempt.SveaOrderId} of order {order.Id}: {exc.Message}", exc);
                 continue;
             }
 
-            if (checkoutOrder is { IsFinal: true } && IsCompletedCheckoutOrder(checkoutOrder, order))
+            if (checkoutOrder is { IsFinal: true } && IsLinkedToOrder(checkoutOrder, order))
             {
                 if (await RestoreAttemptAsync(order, attempt))
                     return (checkoutOrder, attempt);
@@ -106,7 +106,7 @@ public partial class SveaCheckoutManager : ISveaCheckoutManager
 
     public virtual async Task<(bool success, string description)> DeliverAsync(Order order, SveaAdminOrder adminOrder, SveaCheckoutSettings settings)
     {
-        return await DeliverAsync(order, adminOrder, settings, false, true, SveaCheckoutDefaults.TaskPollMaxSeconds);
+        return await CompleteInvoiceAsync(order, adminOrder, settings, false, true, SveaCheckoutDefaults.TaskPollMaxSeconds);
     }
 
     public virtual async Task<Nop.Services.Payments.CapturePaymentResult> CaptureAsync(CapturePaymentRequest capturePaymentRequest)
@@ -114,7 +114,7 @@ public partial class SveaCheckoutManager : ISveaCheckoutManager
         var result = new CapturePaymentResult();
         var order = capturePaymentRequest.Order;
 
-        if (!TryGetSveaOrderId(order.AuthorizationTransactionId, out var sveaOrderId))
+        if (!TryParsePositiveLong(order.AuthorizationTransactionId, out var sveaOrderId))
         {
             result.AddError("Svea Checkout: unknown Svea order id.");
             return result;
@@ -132,8 +132,8 @@ public partial class SveaCheckoutManager : ISveaCheckoutManager
             }
 
             var (ok, message) = await DeliverAsync(order, adminOrder, settings);
-            if (ym)
-                await this.LogSveaAsync($"Svea Checkout: DeliverOrder for order {order.Id} SveaOrder={sveaOrderId} Success={ok} Message={message}");
+            if (showDebugInfo)
+                await this.Log($"Svea Checkout: DeliverOrder for order {order.Id} SveaOrder={sveaOrderId} Success={ok} Message={message}");
             if (!ok)
             {
                 result.AddError(message);
@@ -146,10 +146,10 @@ public partial class SveaCheckoutManager : ISveaCheckoutManager
         }
         catch (Exception exc)
         {
-            await yf.RemoveAsync(GetBmtOrderLookupCacheKey(order));
+            await staticCacheManager.RemoveAsync(CaptureInProgressCacheKey(order));
 
-            if (ym)
-                await this.LogSveaAsync($"Svea Checkout: CaptureAsync failed for order {order.Id}: {exc.Message}");
+            if (showDebugInfo)
+                await this.Log($"Svea Checkout: CaptureAsync failed for order {order.Id}: {exc.Message}");
 
             result.AddError(exc.InnerException is not null && exc is not SveaException
                 ? exc.InnerException.Message
@@ -194,7 +194,7 @@ public partial class SveaCheckoutManager : ISveaCheckoutManager
             allocated += amount;
             rows.Add(new SveaCreditOrderRow
             {
-                Name = NormalizeCheckoutRowName($"{vatNamePrefix}({(decimal)groups[i].Vat / 100:P0})", SveaCheckoutDefaults.RowNameMaxLength),
+                Name = Truncate($"{vatNamePrefix}({(decimal)groups[i].Vat / 10000:P0})", SveaCheckoutDefaults.RowNameMaxLength),
                 Quantity = 100,
                 UnitPrice = amount,
                 VatPercent = groups[i].Vat,

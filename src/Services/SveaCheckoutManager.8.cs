@@ -46,13 +46,13 @@ public partial class SveaCheckoutManager : ISveaCheckoutManager
         var result = new VoidPaymentResult();
         var order = voidPaymentRequest.Order;
 
-        if (!TryGetSveaOrderId(order.AuthorizationTransactionId, out var sveaOrderId))
+        if (!TryParsePositiveLong(order.AuthorizationTransactionId, out var sveaOrderId))
         {
             result.AddError("No Svea order identifier was found for this order.");
             return result;
         }
 
-        var cacheKey = BuildSveaMutationCacheKey(order);
+        var cacheKey = CaptureInProgressCacheKey(order);
         await staticCacheManager.SetAsync(cacheKey, true);
 
         try
@@ -60,7 +60,7 @@ public partial class SveaCheckoutManager : ISveaCheckoutManager
             var settings = await LoadSettingsAsync(order.StoreId);
 
             //Svea Admin Orders State API: fetch the current order status from Svea before deciding whether to cancel.
-            var adminOrder = await GetAdminOrderAsync(sveaOrderId, order.StoreId);
+            var adminOrder = await GetAdminOrderAsync(sveaOrderId, order.StoreId, true);
             if (adminOrder == null)
             {
                 result.AddError($"Svea order #{sveaOrderId} was not found.");
@@ -77,8 +77,8 @@ public partial class SveaCheckoutManager : ISveaCheckoutManager
             }
             else if (adminOrder.HasAction("Cancel"))
             {
-                await sveaApiClient.CancelOrderAsync(sveaOrderId, settings);
-                adminOrder = await GetAdminOrderAsync(sveaOrderId, order.StoreId) ?? adminOrder;
+                await apiClient.CancelOrderAsync(sveaOrderId, settings);
+                adminOrder = await GetAdminOrderAsync(sveaOrderId, order.StoreId, false) ?? adminOrder;
                 await SaveOrderNoteAsync(order, $"Svea order #{sveaOrderId} was cancelled. Status: {adminOrder.OrderStatus}, system status: {adminOrder.SystemStatus ?? "Unknown"}.");
             }
             else
@@ -87,13 +87,13 @@ public partial class SveaCheckoutManager : ISveaCheckoutManager
                 return result;
             }
 
-            if (debugLoggingEnabled)
-                await LogInformationAsync($"Svea void order #{order.Id}: svea order {sveaOrderId}, status {adminOrder.OrderStatus}");
+            if (showDebugInfo)
+                await Log($"Svea void order #{order.Id}: svea order {sveaOrderId}, status {adminOrder.OrderStatus}");
 
             using (await SveaOrderLock.LockAsync(order.OrderGuid, 30_000))
             {
                 var storedOrder = await orderService.GetOrderByIdAsync(order.Id);
-                storedOrder.AuthorizationTransactionResult = MergeAdminOrderResult(storedOrder.AuthorizationTransactionResult, adminOrder);
+                storedOrder.AuthorizationTransactionResult = DescribeStoredSveaStatus(storedOrder.AuthorizationTransactionResult, adminOrder);
                 await orderService.UpdateOrderAsync(storedOrder);
                 order.AuthorizationTransactionResult = storedOrder.AuthorizationTransactionResult;
             }
@@ -102,14 +102,14 @@ public partial class SveaCheckoutManager : ISveaCheckoutManager
         }
         catch (SveaException exc)
         {
-            if (debugLoggingEnabled)
-                await LogInformationAsync($"Svea void failed for order #{order.Id}: {exc.Message}");
+            if (showDebugInfo)
+                await Log($"Svea void failed for order #{order.Id}: {exc.Message}");
             result.AddError(exc.Message);
         }
         catch (Exception exc)
         {
-            if (debugLoggingEnabled)
-                await LogInformationAsync($"Svea void failed for order #{order.Id}: {exc.Message}");
+            if (showDebugInfo)
+                await Log($"Svea void failed for order #{order.Id}: {exc.Message}");
             result.AddError(exc.InnerException != null ? exc.InnerException.Message : exc.Message);
         }
         finally

@@ -28,7 +28,6 @@ using Nop.Services.Plugins;
 using Nop.Services.Security;
 using Nop.Services.Seo;
 using Nop.Services.Stores;
-using Nop.Web.Framework.Widgets;
 
 namespace MelveVo.Plugin.Payments.SveaCheckout.Services;
 
@@ -58,22 +57,22 @@ public partial class SveaCheckoutManager : ISveaCheckoutManager
     {
         var sveaOrderId = checkoutOrder.OrderId;
         var svea = checkoutOrder.CartTotalMinor();
-        await _genericAttributeService.SaveAttributeAsync(
+        await genericAttributeService.SaveAttributeAsync(
             order,
             SveaCheckoutDefaults.OrderModeAttribute,
             SveaCheckoutDefaults.MerchantDataModeAfterPayment);
 
-        order = await _orderService.GetOrderByIdAsync(order.Id);
+        order = await orderService.GetOrderByIdAsync(order.Id);
 
         //Save authorization transaction Id, if required by nopCommerce
-        if (!IsSameTransactionId(order.AuthorizationTransactionId, sveaOrderId) ||
+        if (!IsCurrentEnvironment(order.AuthorizationTransactionId, sveaOrderId) ||
             !string.IsNullOrEmpty(order.AuthorizationTransactionResult) ||
             !string.IsNullOrEmpty(order.AuthorizationTransactionCode))
         {
-            order.AuthorizationTransactionId = ToTransactionId(sveaOrderId);
+            order.AuthorizationTransactionId = FormatOrderId(sveaOrderId);
             order.AuthorizationTransactionResult = string.Empty;
             order.AuthorizationTransactionCode = string.Empty;
-            await _orderService.UpdateOrderAsync(order);
+            await orderService.UpdateOrderAsync(order);
         }
 
         // Expected amount: the order total converted at the given rate,
@@ -82,7 +81,7 @@ public partial class SveaCheckoutManager : ISveaCheckoutManager
         var adjusted = expected != svea;
 
         //Save purchase data. Checkout order data from callback is stored as the current attempt.
-        await SavePaymentAttemptAsync(order, new SveaPaymentAttempt
+        await SaveOrUpdatePaymentAttemptAsync(order, new SveaPaymentAttempt
         {
             SveaOrderId = sveaOrderId,
             ClientOrderNumber = attempt.ClientOrderNumber ?? checkoutOrder.ClientOrderNumber,
@@ -96,7 +95,7 @@ public partial class SveaCheckoutManager : ISveaCheckoutManager
             history.Add(pending.Current);
 
         history.AddRange(pending.Previous.Where(a => a.SveaOrderId != sveaOrderId));
-        await SavePaymentAttemptsAsync(order, history);
+        await SavePreviousOrdersAsync(order, history);
 
         //Add order note
         await SaveOrderNoteAsync(order,
@@ -108,7 +107,7 @@ public partial class SveaCheckoutManager : ISveaCheckoutManager
         {
             await SaveOrderNoteAsync(order,
                 $"Svea payment currency: {currency}; " +
-                $"order total: {FormatTotal(order.OrderTotal)}; " +
+                $"order total: {FormatDecimal(order.OrderTotal)}; " +
                 $"currency exchange rate at redeem: {rate.ToString(CultureInfo.InvariantCulture)}; " +
                 $"Svea cart amount: {SveaAmount.Format(expected, currency)}.");
         }
@@ -122,25 +121,25 @@ public partial class SveaCheckoutManager : ISveaCheckoutManager
                 $"({SveaAmount.Format(expected, currency)}). " +
                 $"The order total was recalculated during checkout, which can happen when a basket discount " +
                 $"(e.g. a gift voucher or reward points) is revalidated. " +
-                $"Order total: {FormatTotal(order.OrderTotal)} for order {order.Id}.",
-                notify: true);
+                $"Order total: {FormatDecimal(order.OrderTotal)} for order {order.Id}.",
+                error: true);
         }
         else if (fingerprintChanged)
         {
             await SaveOrderNoteAsync(order,
                 $"Checkout changed after communication with Svea started. " +
                 $"Svea amount was {SveaAmount.Format(svea, currency)} for Svea order {sveaOrderId} while the nop order is {order.Id}.",
-                notify: true);
+                error: true);
         }
 
-        await _processPaymentRequestService.SetProcessPaymentRequestAsync(null, false);
+        await orderProcessingService.SetProcessPaymentRequestAsync(null, false);
 
         //Save checkout status after payment has been marked paid:
         await SavePendingCheckoutAsync(customer, store.Id, null);
 
-        if (_shouldLog)
+        if (showDebugInfo)
         {
-            await LogAsync(
+            await Log(
                 $"Order {order.Id} ({order.CustomOrderNumber}, guid {order.OrderGuid}, total {order.OrderTotal}) " +
                 $"created after Svea redeem. Svea order {sveaOrderId}, Svea amount {SveaAmount.Format(svea, currency)}, " +
                 $"nop amount {SveaAmount.Format(expected, currency)}, adjusted {adjusted}, checkout fingerprint changed {fingerprintChanged}");

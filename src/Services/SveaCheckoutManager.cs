@@ -438,7 +438,7 @@ public partial class SveaCheckoutManager : ISveaCheckoutManager
         Order? order, SveaCheckoutSettings? settings, decimal? knownRate, bool addNote)
     {
         var noteWriter = addNote && order is not null
-            ? (Func<string, Task>)(text => InsertOrderNoteAsync(order, text))
+            ? (Func<string, Task>)(text => SaveOrderNoteAsync(order, text))
             : null;
 
         return await GetSveaAmountAsync(amountInPrimaryCurrency, order?.CustomerCurrencyCode,
@@ -467,7 +467,7 @@ public partial class SveaCheckoutManager : ISveaCheckoutManager
             await Log(note + $" Customer currency {customerCurrencyCode}; {caller}.");
         }
 
-        return ((amountInPrimaryCurrency * rate).AsSveaAmount(), decimal.One / rate);
+        return (SveaAmount.ToMinor(amountInPrimaryCurrency * rate), rate);
     }
 
     private async Task<decimal> GetSveaTaxRateAsync(Order? order, MelveVo.Plugin.Payments.SveaCheckout.Domain.SveaPaymentAttempt? attempt,

@@ -29,6 +29,10 @@ namespace MelveVo.Plugin.Payments.SveaCheckout.Services
         /// is told the order could not be completed rather than that payment was received.
         /// </summary>
         public bool SveaOrderReversed { get; set; }
+        /// <summary>
+        /// The create order mode of the checkout; the controller runs its after-payment checks only for AfterPayment.
+        /// </summary>
+        public Domain.CreateOrderMode CreateOrderMode { get; set; }
         public IList<string> Warnings { get; set; } = new List<string>();
     }
 }

@@ -19,6 +19,7 @@ namespace MelveVo.Plugin.Payments.SveaCheckout.Services
         public const string Confirmed = "CONFIRMED";
         public const string CaptPending = "CAPTPENDING";
         public const string CaptFailed = "CAPTFAILED";
+        public const string CustomerChanged = "CUSTOMERCHANGED";
 
         public static bool Is(string status, string expected) =>
             string.Equals(status?.Trim() ?? "", expected, StringComparison.OrdinalIgnoreCase);

@@ -79,6 +79,9 @@ public class SveaAdminOrder
     [JsonProperty("ShippingAddress")]
     public JObject ShippingAddress { get; set; }
 
+    [JsonProperty("ShippingInformation")]
+    public JObject ShippingInformation { get; set; }
+
     [JsonProperty("OrderMetadata")]
     public JObject OrderMetadata { get; set; }
 

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 
 namespace MelveVo.Plugin.Payments.SveaCheckout.Domain.Api;
 
@@ -125,6 +126,11 @@ public class SveaCart
 {
     [JsonProperty("Items")]
     public List<SveaOrderRow> Items { get; set; } = new();
+
+    [JsonExtensionData]
+    public IDictionary<string, JToken> AdditionalData { get; set; }
+
+    public JToken this[string key] => AdditionalData != null && AdditionalData.TryGetValue(key, out var value) ? value : null;
 }
 
 public class SveaPresetValue
