@@ -24,7 +24,7 @@ public class RouteProvider : BaseRouteProvider, IRouteProvider
         endpointRouteBuilder.MapControllerRoute(
             name: SveaCheckoutDefaults.PushCartRoute,
             pattern: SveaCheckoutDefaults.PushCartUrl,
-            defaults: new { controller = "SveaCheckout", action = "PushCart" });
+            defaults: new { controller = "SveaCheckout", action = "Callback" });
 
         endpointRouteBuilder.MapControllerRoute(
             name: SveaCheckoutDefaults.ValidationCartRoute,

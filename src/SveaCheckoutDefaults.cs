@@ -7,8 +7,8 @@ public static class SveaCheckoutDefaults
     public static string AdminApiStageUrl => "https://admin.svea.cloud/";
     public static string AdminApiProductionUrl => "https://auth-adminhasta-prod.azurewebsites.net/";
 
-    public static string CheckoutOrdersPath => "checkout-service/v3/orders/{orderId}";
-    public static string AdminOrdersPath => "adminhasta/v3/checkoutorders/{orderId}";
+    public static string CheckoutOrdersPath => "checkout-service/v3/orders";
+    public static string AdminOrdersPath => "adminhasta/v3/checkoutorders";
 
     public static string UserAgent => "MelveVo SveaCheckout " + PluginLog.ReleaseVersion + " (Checkout v3)";
     public static int RequestTimeoutSeconds => 30;
@@ -38,7 +38,7 @@ public static class SveaCheckoutDefaults
     public static string ValidationCartRoute => "ZENDATRASveaCheckout.ValidationCart";
     public static string ValidationCartUrl => "svea-checkout/validation-cart";
     public static string OrderUriPlaceholder => "{orderId}";
-    public static string AdminOrderMetadataSuffix => "orders/{orderId}";
+    public static string AdminOrderMetadataSuffix => "/metadata";
 
     // Customer attributes
     public static string PendingCheckoutAttribute => "SveaCheckoutPendingNew";
@@ -59,8 +59,8 @@ public static class SveaCheckoutDefaults
     public static string CurrencyAttribute => "SveaCheckoutCurrency";
     public static string PreviousOrdersAttribute => "SveaCheckoutPreviousOrders";
     public static int PreviousOrdersMax => 5;
-    public static string RefundInProgressCacheKey => "SveaCheckout.RefundInProgress";
-    public static string CaptureInProgressCacheKey => "SveaCheckout.CaptureInProgress";
+    public static string RefundInProgressCacheKey => "SveaCheckout.RefundInProgress.{0}";
+    public static string CaptureInProgressCacheKey => "SveaCheckout.CaptureInProgress.{0}";
     public static int OrderLookupRetries => 6;
     public static int OrderLookupDelayMs => 500;
     public static int AdminLookupRetries => 3;

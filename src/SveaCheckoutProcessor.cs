@@ -282,7 +282,7 @@ public class SveaCheckoutProcessor : BasePlugin, IPaymentMethod
     public Task<ProcessPaymentRequest> GetPaymentInfoAsync(IFormCollection form) => Task.FromResult(new ProcessPaymentRequest());
 
     public override string GetConfigurationPageUrl() =>
-        _webHelper.GetStoreLocation() + "Admin/MelveVo.SveaCheckout/Configure";
+        _webHelper.GetStoreLocation() + "Admin/SveaCheckoutSettings/Configure";
 
     public Type GetPublicViewComponent() => typeof(SveaCheckoutViewComponent);
 

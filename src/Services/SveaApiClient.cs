@@ -174,7 +174,7 @@ public class SveaApiClient : ISveaApiClient
     {
         EnsureCredentials(settings);
 
-        var url = baseUrl.TrimEnd('/') + relativePath;
+        var url = baseUrl.TrimEnd('/') + "/" + relativePath.TrimStart('/');
         var requestUri = new Uri(url);
 
         var hasBody = method == HttpMethod.Post || method == HttpMethod.Put || method == HttpMethod.Patch;

@@ -314,14 +314,14 @@ public partial class SveaCheckoutManager : ISveaCheckoutManager
     {
         return BaseStoreUrl() + SveaCheckoutDefaults.PushUrl
             .Replace("{guid}", orderGuid.ToString())
-            .Replace("svea-checkout", SveaCheckoutDefaults.OrderUriPlaceholder);
+            + "?orderGuid=" + orderGuid + "&sveaOrderId=" + SveaCheckoutDefaults.OrderUriPlaceholder;
     }
 
     public virtual string GetValidationUrl(Guid orderGuid)
     {
         return BaseStoreUrl() + SveaCheckoutDefaults.ValidationUrl
             .Replace("{guid}", orderGuid.ToString())
-            .Replace("svea-checkout", SveaCheckoutDefaults.OrderUriPlaceholder);
+            + "?orderGuid=" + orderGuid + "&sveaOrderId=" + SveaCheckoutDefaults.OrderUriPlaceholder;
     }
 
     public virtual string GetPushCartUrl(Guid customerGuid, Guid orderGuid)
@@ -329,7 +329,7 @@ public partial class SveaCheckoutManager : ISveaCheckoutManager
         return BaseStoreUrl() + SveaCheckoutDefaults.PushCartUrl
             .Replace("{customerGuid}", customerGuid.ToString())
             .Replace("{orderGuid}", orderGuid.ToString())
-            .Replace("svea-checkout", SveaCheckoutDefaults.OrderUriPlaceholder);
+            + "?customerGuid=" + customerGuid + "&orderGuid=" + orderGuid + "&sveaOrderId=" + SveaCheckoutDefaults.OrderUriPlaceholder;
     }
 
     public virtual string GetValidationCartUrl(Guid customerGuid, Guid orderGuid)
@@ -337,7 +337,7 @@ public partial class SveaCheckoutManager : ISveaCheckoutManager
         return BaseStoreUrl() + SveaCheckoutDefaults.ValidationCartUrl
             .Replace("{customerGuid}", customerGuid.ToString())
             .Replace("{orderGuid}", orderGuid.ToString())
-            .Replace("svea-checkout", SveaCheckoutDefaults.OrderUriPlaceholder);
+            + "?customerGuid=" + customerGuid + "&orderGuid=" + orderGuid + "&sveaOrderId=" + SveaCheckoutDefaults.OrderUriPlaceholder;
     }
 
     public virtual bool IsPublicUrl(string? url)
