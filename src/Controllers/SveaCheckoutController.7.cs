@@ -97,7 +97,7 @@ namespace MelveVo.Plugin.Payments.SveaCheckout.Controllers
                     BackText = await GetCheckoutTextAsync()
                 };
 
-                return View(await ResolveViewPathHelper.GetViewPathAsync("Plugins.MelveVo.SveaCheckout.CheckoutPage"),  model);
+                return View(await ResolveViewPathHelper.GetViewPathAsync("Checkout"),  model);
             }
             catch (SveaException svea)
             {
