@@ -11,6 +11,9 @@ namespace Nop.Core.Domain.Catalog
         public decimal Price { get; set; }
         public bool Published { get; set; }
         public bool Deleted { get; set; }
+
+        /// <summary>Tax rate in percent (stand-in for the tax category); prices are stored excluding tax.</summary>
+        public decimal TaxRate { get; set; }
     }
 }
 
@@ -107,6 +110,9 @@ namespace Nop.Core.Domain.Customers
         public static string SelectedShippingOptionAttribute => "SelectedShippingOption";
         public static string SelectedPickupPointAttribute => "SelectedPickupPoint";
         public static string CheckoutAttributes => "CheckoutAttributes";
+        public static string AdminAreaStoreScopeConfigurationAttribute => "AdminAreaStoreScopeConfiguration";
+        public static string GuestsRoleName => "Guests";
+        public static string RegisteredRoleName => "Registered";
     }
 }
 
@@ -117,6 +123,8 @@ namespace Nop.Core.Domain.Directory
         public string Name { get; set; }
         public string CurrencyCode { get; set; }
         public decimal Rate { get; set; }
+        public string DisplayLocale { get; set; }
+        public string CustomFormatting { get; set; }
         public bool Published { get; set; }
         public int DisplayOrder { get; set; }
     }
@@ -160,6 +168,15 @@ namespace Nop.Core.Domain.Localization
         public string ResourceName { get; set; }
         public string ResourceValue { get; set; }
     }
+
+    public partial class LocalizedProperty : BaseEntity
+    {
+        public int EntityId { get; set; }
+        public int LanguageId { get; set; }
+        public string LocaleKeyGroup { get; set; }
+        public string LocaleKey { get; set; }
+        public string LocaleValue { get; set; }
+    }
 }
 
 namespace Nop.Core.Domain.Logging
@@ -171,6 +188,24 @@ namespace Nop.Core.Domain.Logging
         Warning = 30,
         Error = 40,
         Fatal = 50
+    }
+
+    public partial class Log : BaseEntity
+    {
+        public int LogLevelId { get; set; }
+        public string ShortMessage { get; set; }
+        public string FullMessage { get; set; }
+        public string IpAddress { get; set; }
+        public int? CustomerId { get; set; }
+        public string PageUrl { get; set; }
+        public string ReferrerUrl { get; set; }
+        public DateTime CreatedOnUtc { get; set; }
+
+        public LogLevel LogLevel
+        {
+            get => (LogLevel)LogLevelId;
+            set => LogLevelId = (int)value;
+        }
     }
 }
 
@@ -221,6 +256,7 @@ namespace Nop.Core.Domain.Orders
         public string ShippingMethod { get; set; }
         public string CustomValuesXml { get; set; }
         public bool Deleted { get; set; }
+        public DateTime? PaidDateUtc { get; set; }
         public DateTime CreatedOnUtc { get; set; }
         public string CustomOrderNumber { get; set; }
 
@@ -374,6 +410,7 @@ namespace Nop.Core.Domain.Payments
     {
         public List<string> ActivePaymentMethodSystemNames { get; set; } = new();
         public bool SkipPaymentInfoStepForRedirectionPaymentMethods { get; set; }
+        public bool AllowRePostingPayments { get; set; } = true;
     }
 }
 

@@ -75,6 +75,8 @@ namespace Nop.Core.Caching
         Task<T> GetAsync<T>(CacheKey key, Func<T> acquire);
         Task SetAsync<T>(CacheKey key, T data);
         Task RemoveAsync(CacheKey cacheKey, params object[] cacheKeyParameters);
+        Task RemoveByPrefixAsync(string prefix, params object[] prefixParameters);
+        Task ClearAsync();
         CacheKey PrepareKeyForDefaultCache(CacheKey cacheKey, params object[] cacheKeyParameters);
     }
 }
@@ -90,6 +92,7 @@ namespace Nop.Core.Events
 {
     public interface IEventPublisher
     {
+        Task PublishAsync<TEvent>(TEvent @event);
     }
 }
 
@@ -129,14 +132,36 @@ namespace Nop.Core.Infrastructure
     /// <summary>Resolves services from the service provider that the host sets.</summary>
     public class NopEngine
     {
+        private static readonly AsyncLocal<IServiceProvider> _scopeProvider = new();
+
         public IServiceProvider ServiceProvider { get; set; }
 
         public T Resolve<T>() where T : class => (T)Resolve(typeof(T));
 
+        /// <summary>Resolves from the current request's scope, else from a scope opened by CreateScope, else from the root.</summary>
         public object Resolve(Type type)
         {
-            var provider = ServiceProvider?.GetService<IHttpContextAccessor>()?.HttpContext?.RequestServices ?? ServiceProvider;
+            var provider = ServiceProvider?.GetService<IHttpContextAccessor>()?.HttpContext?.RequestServices ?? _scopeProvider.Value ?? ServiceProvider;
             return provider?.GetService(type);
+        }
+
+        /// <summary>Opens a scope outside a request (e.g. installing at start-up) that Resolve uses until it is disposed.</summary>
+        public IServiceScope CreateScope()
+        {
+            var scope = new AmbientScope(ServiceProvider.CreateScope(), _scopeProvider.Value);
+            _scopeProvider.Value = scope.ServiceProvider;
+            return scope;
+        }
+
+        private sealed class AmbientScope(IServiceScope scope, IServiceProvider previous) : IServiceScope
+        {
+            public IServiceProvider ServiceProvider => scope.ServiceProvider;
+
+            public void Dispose()
+            {
+                _scopeProvider.Value = previous;
+                scope.Dispose();
+            }
         }
     }
 

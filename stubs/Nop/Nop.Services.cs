@@ -46,6 +46,8 @@ namespace Nop.Services.Catalog
     public partial interface IPriceFormatter
     {
         Task<string> FormatPriceAsync(decimal price, bool showCurrency, bool showTax);
+
+        Task<string> FormatPriceAsync(decimal price, bool showCurrency, Currency targetCurrency);
     }
 
     public partial interface IProductService
@@ -73,6 +75,8 @@ namespace Nop.Services.Common
     public partial interface IAddressService
     {
         Task<Address> GetAddressByIdAsync(int addressId);
+
+        Task InsertAddressAsync(Address address);
     }
 }
 
@@ -81,6 +85,16 @@ namespace Nop.Services.Configuration
     public partial interface ISettingService
     {
         Task<T> LoadSettingAsync<T>(int storeId = 0) where T : ISettings, new();
+
+        Task<ISettings> LoadSettingAsync(Type type, int storeId = 0);
+
+        Task<Nop.Core.Domain.Configuration.Setting> GetSettingAsync(string key, int storeId = 0, bool loadSharedValueIfNotFound = false);
+
+        Task<T> GetSettingByKeyAsync<T>(string key, T defaultValue = default, int storeId = 0, bool loadSharedValueIfNotFound = false);
+
+        Task SetSettingAsync<T>(string key, T value, int storeId = 0, bool clearCache = true);
+
+        Task DeleteSettingAsync<T, TPropType>(T settings, Expression<Func<T, TPropType>> keySelector, int storeId = 0) where T : ISettings, new();
 
         Task SaveSettingAsync<T>(T settings, int storeId = 0) where T : ISettings, new();
 
@@ -115,6 +129,10 @@ namespace Nop.Services.Customers
         Task<Address> GetCustomerBillingAddressAsync(Customer customer);
 
         Task<bool> IsGuestAsync(Customer customer, bool onlyActiveCustomerRoles = true);
+
+        Task<Address> GetCustomerShippingAddressAsync(Customer customer);
+
+        Task<Customer> InsertGuestCustomerAsync();
     }
 }
 
@@ -129,6 +147,12 @@ namespace Nop.Services.Directory
         Task<IList<Currency>> GetAllCurrenciesAsync(bool showHidden = false, int storeId = 0);
 
         Task<decimal> ConvertFromPrimaryStoreCurrencyAsync(decimal amount, Currency targetCurrency);
+
+        Task<decimal> ConvertToPrimaryStoreCurrencyAsync(decimal amount, Currency sourceCurrency);
+
+        Task<decimal> ConvertCurrencyAsync(decimal amount, Currency sourceCurrencyCode, Currency targetCurrencyCode);
+
+        decimal ConvertCurrency(decimal amount, decimal exchangeRate);
     }
 
     public partial interface ICountryService
@@ -136,6 +160,8 @@ namespace Nop.Services.Directory
         Task<Country> GetCountryByIdAsync(int countryId);
 
         Task<Country> GetCountryByTwoLetterIsoCodeAsync(string twoLetterIsoCode);
+
+        Task<IList<Country>> GetAllCountriesAsync(int languageId = 0, bool showHidden = false);
     }
 }
 
@@ -163,6 +189,14 @@ namespace Nop.Services.Helpers
         string GetCurrentRequestProtocol();
 
         string GetStoreLocation(bool? useSsl = null);
+
+        string GetThisPageUrl(bool includeQueryString, bool? useSsl = null, bool lowercaseUrl = false);
+
+        bool IsCurrentConnectionSecured();
+
+        bool IsLocalRequest(HttpRequest req);
+
+        string GetUrlReferrer();
     }
 }
 
@@ -178,6 +212,8 @@ namespace Nop.Services.Localization
     public partial interface ILocalizationService
     {
         Task<string> GetResourceAsync(string resourceKey);
+
+        Task<string> GetResourceAsync(string resourceKey, int languageId, bool logIfNotFound = true, string defaultValue = "", bool returnEmptyIfNotFound = false);
 
         Task<TPropType> GetLocalizedAsync<TEntity, TPropType>(TEntity entity, Expression<Func<TEntity, TPropType>> keySelector,
             int? languageId = null, bool returnDefaultValue = true, bool ensureTwoPublishedLanguages = true) where TEntity : BaseEntity;
@@ -249,6 +285,12 @@ namespace Nop.Services.Orders
         Task<IList<OrderNote>> GetOrderNotesByOrderIdAsync(int orderId, bool? displayToCustomer = null);
 
         Task InsertOrderNoteAsync(OrderNote orderNote);
+
+        Task InsertOrderAsync(Order order);
+
+        Task InsertOrderItemAsync(OrderItem orderItem);
+
+        Task<IList<Order>> SearchOrdersAsync(int storeId = 0, int customerId = 0);
     }
 
     public partial interface IOrderProcessingService
@@ -280,6 +322,30 @@ namespace Nop.Services.Orders
         Task<bool> ValidateMinOrderSubtotalAmountAsync(IList<ShoppingCartItem> cart);
 
         Task<bool> ValidateMinOrderTotalAmountAsync(IList<ShoppingCartItem> cart);
+
+        Task<ProcessPaymentRequest> GetProcessPaymentRequestAsync();
+
+        Task CheckOrderStatusAsync(Order order);
+
+        bool CanCancelOrder(Order order);
+
+        Task CancelOrderAsync(Order order, bool notifyCustomer);
+
+        Task<bool> CanCaptureAsync(Order order);
+
+        Task<IList<string>> CaptureAsync(Order order);
+
+        Task<bool> CanRefundAsync(Order order);
+
+        Task<IList<string>> RefundAsync(Order order);
+
+        Task<bool> CanPartiallyRefundAsync(Order order, decimal amountToRefund);
+
+        Task<IList<string>> PartiallyRefundAsync(Order order, decimal amountToRefund);
+
+        Task<bool> CanVoidAsync(Order order);
+
+        Task<IList<string>> VoidAsync(Order order);
     }
 
     public partial interface IShoppingCartService
@@ -301,6 +367,14 @@ namespace Nop.Services.Orders
 
         Task<(decimal subTotal, decimal discountAmount, List<Discount> appliedDiscounts, int? maximumDiscountQty)> GetSubTotalAsync(ShoppingCartItem shoppingCartItem,
             bool includeDiscounts);
+
+        Task<IList<string>> AddToCartAsync(Customer customer, Product product, ShoppingCartType shoppingCartType, int storeId, string attributesXml = null,
+            decimal customerEnteredPrice = decimal.Zero, DateTime? rentalStartDate = null, DateTime? rentalEndDate = null, int quantity = 1, bool addRequiredProducts = true);
+
+        Task<IList<string>> UpdateShoppingCartItemAsync(Customer customer, int shoppingCartItemId, string attributesXml, decimal customerEnteredPrice,
+            DateTime? rentalStartDate = null, DateTime? rentalEndDate = null, int quantity = 1, bool resetCheckoutData = true);
+
+        Task DeleteShoppingCartItemAsync(ShoppingCartItem shoppingCartItem, bool resetCheckoutData = true, bool ensureOnlyActiveCheckoutAttributes = false);
     }
 
     public partial interface IOrderTotalCalculationService
@@ -415,11 +489,39 @@ namespace Nop.Services.Payments
         Task<IPaymentMethod> LoadPluginBySystemNameAsync(string systemName, Customer customer = null, int storeId = 0);
 
         bool IsPluginActive(IPaymentMethod paymentMethod);
+
+        Task<bool> IsPluginActiveAsync(string systemName, Customer customer = null, int storeId = 0);
+
+        Task<IList<IPaymentMethod>> LoadAllPluginsAsync(Customer customer = null, int storeId = 0);
+
+        Task<IList<IPaymentMethod>> LoadActivePluginsAsync(Customer customer = null, int storeId = 0, int filterByCountryId = 0);
     }
 
     public partial interface IPaymentService
     {
         Task<decimal> GetAdditionalHandlingFeeAsync(IList<ShoppingCartItem> cart, string paymentMethodSystemName);
+
+        Task<ProcessPaymentResult> ProcessPaymentAsync(ProcessPaymentRequest processPaymentRequest);
+
+        Task<ProcessPaymentResult> ProcessRecurringPaymentAsync(ProcessPaymentRequest processPaymentRequest);
+
+        Task PostProcessPaymentAsync(PostProcessPaymentRequest postProcessPaymentRequest);
+
+        Task<bool> CanRePostProcessPaymentAsync(Order order);
+
+        Task<bool> SupportCaptureAsync(string paymentMethodSystemName);
+
+        Task<bool> SupportPartiallyRefundAsync(string paymentMethodSystemName);
+
+        Task<bool> SupportRefundAsync(string paymentMethodSystemName);
+
+        Task<bool> SupportVoidAsync(string paymentMethodSystemName);
+
+        Task<CapturePaymentResult> CaptureAsync(CapturePaymentRequest capturePaymentRequest);
+
+        Task<RefundPaymentResult> RefundAsync(RefundPaymentRequest refundPaymentRequest);
+
+        Task<VoidPaymentResult> VoidAsync(VoidPaymentRequest voidPaymentRequest);
     }
 
     public partial class ProcessPaymentRequest
@@ -516,6 +618,9 @@ namespace Nop.Services.Plugins
         public string FriendlyName { get; set; }
         public string Group { get; set; }
         public string Version { get; set; }
+
+        /// <summary>The plug-in's class (the payment processor), set by the host when it registers the descriptor.</summary>
+        public Type PluginType { get; set; }
     }
 
     public partial interface IPlugin
