@@ -61,12 +61,14 @@ public static class HostSetup
                 PhoneNumber = "+46701234567", CreatedOnUtc = DateTime.UtcNow
             };
             memory.Addresses.Add(address);
-            memory.Customers.Add(new Customer
+            var customer = new Customer
             {
                 Id = memory.NextId(), CustomerGuid = Guid.NewGuid(), Email = address.Email, FirstName = address.FirstName,
                 LastName = address.LastName, CurrencyId = currencyId, BillingAddressId = address.Id, ShippingAddressId = address.Id,
                 Active = true, CreatedOnUtc = DateTime.UtcNow
-            });
+            };
+            memory.Customers.Add(customer);
+            memory.CustomerRoles.Add((customer.Id, NopCustomerDefaults.RegisteredRoleName));
 
             memory.Products.Add(new Product { Id = memory.NextId(), Name = "Coffee mug", Sku = "MUG-1", Price = 129m, Published = true });
             memory.Products.Add(new Product { Id = memory.NextId(), Name = "T-shirt", Sku = "TSHIRT-1", Price = 249.50m, Published = true });
@@ -99,7 +101,7 @@ public static class HostSetup
             await (await LoadPluginAsync(scoped)).InstallAsync();
     });
 
-    /// <summary>The store's URL from the first request (seeded as http://localhost:5000/).</summary>
+    /// <summary>The store's URL from the request, while it is still the seeded http://localhost:5000/.</summary>
     public static void SetStoreUrl(HttpContext context)
     {
         var memory = context.RequestServices.GetRequiredService<MemoryStore>();
