@@ -28,7 +28,7 @@ public static class SveaCheckoutDefaults
     public static string ValidationRoute => "ZENDATRASveaCheckout.Validation";
     public static string ValidationUrl => "svea-checkout/validation";
     public static string TermsRoute => "ZENDATRASveaCheckout.Terms";
-    public static string TermsUrl => "svea-terms";
+    public static string TermsUrl => "svea-checkout/terms";
     public static string StartRoute => "ZENDATRASveaCheckout.Start";
     public static string StartUrl => SveaCheckoutProvider.PayButtonUrl;
     public static string WidgetRoute => "ZENDATRASveaCheckout.Widget";

@@ -140,7 +140,7 @@ namespace MelveVo.Plugin.Payments.SveaCheckout.Controllers
                         return Ok();
                     }
 
-                    var result = await CreateOrderFromPendingWithFallbackAsync(customer, store, pendingCheckout, attempt, sveaOrder);
+                    var result = await ApproveAfterPaymentCheckoutAsync(customer, store, pendingCheckout, attempt, sveaOrder);
                     if (result.Order is not null)
                     {
                         await FinishCheckoutAsync(result, sveaOrder, store, true);

@@ -180,14 +180,14 @@ public partial class SveaCheckoutController : BasePaymentController
 
     private async Task<string> BuildStartActionUrlAsync()
     {
-        return Url.RouteUrl("SveaCheckout.Start")
+        return Url.RouteUrl(SveaCheckoutDefaults.StartRoute)
             ?? Url.Action(nameof(Start))
             ?? string.Empty;
     }
 
     private string BuildAjaxStartActionUrl()
     {
-        return Url.RouteUrl("SveaCheckout.Start");
+        return Url.RouteUrl(SveaCheckoutDefaults.StartRoute);
     }
 
     private async Task<string> BuildAjaxReinitializeCheckoutActionUrlAsync()

@@ -56,7 +56,12 @@ public partial class SveaCheckoutManager : ISveaCheckoutManager
             if (refundPaymentRequest.IsPartialRefund)
             {
                 var rate = await CalculateRateByAttemptAsync(order, settings, await GetCurrentAttemptAsync(order));
-                creditMinor = Math.Min(SveaAmount.ToMinor(refundPaymentRequest.AmountToRefund * rate), remainingMinor);
+                creditMinor = SveaAmount.ToMinor(refundPaymentRequest.AmountToRefund * rate);
+                if (creditMinor > remainingMinor)
+                {
+                    result.AddError($"Svea order {sveaOrderId}: the amount to refund ({SveaAmount.Format(creditMinor, adminOrder.Currency)}) is above the amount left to credit ({SveaAmount.Format(remainingMinor, adminOrder.Currency)}).");
+                    return result;
+                }
             }
 
             if (creditMinor <= 0)

@@ -71,7 +71,7 @@ public partial class SveaCheckoutManager : ISveaCheckoutManager
                 result.AddError("Svea could not cancel this payment. Please try again or contact support.");
                 return result;
             }
-            if (SveaAdminOrderStatus.IsClosed(adminOrder.OrderStatus))
+            if (SveaAdminOrderStatus.Is(adminOrder.OrderStatus, SveaAdminOrderStatus.Cancelled))
             {
                 await SaveOrderNoteAsync(order, $"Svea order #{sveaOrderId} already has status {adminOrder.OrderStatus}. Skipping duplicate cancel.");
             }

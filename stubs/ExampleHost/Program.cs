@@ -76,6 +76,7 @@ app.MapControllerRoute("Homepage", "", new { controller = "Shop", action = "Inde
 app.MapControllerRoute("ShoppingCart", "cart", new { controller = "Shop", action = "Cart" });
 app.MapControllerRoute("Checkout", "checkout", new { controller = "Shop", action = "Checkout" });
 app.MapControllerRoute("OpcCheckout", "onepagecheckout", new { controller = "Shop", action = "Checkout" });
+app.MapControllerRoute("CheckoutPaymentInfo", "checkout/paymentinfo", new { controller = "Shop", action = "PaymentInfo" });
 app.MapControllerRoute("CheckoutCompleted", "checkout/completed/{orderId:int}", new { controller = "Shop", action = "Completed" });
 app.MapControllerRoute("OrderDetails", "orderdetails/{orderId:int}", new { controller = "Shop", action = "OrderDetails" });
 app.MapControllerRoute("CustomerOrders", "order/history", new { controller = "Shop", action = "Orders" });

@@ -21,15 +21,22 @@ namespace Nop.Services
 {
     public static class Extensions
     {
-        public static Task<SelectList> ToSelectListAsync<TEnum>(this TEnum enumObj, bool markCurrentAsSelected = true,
+        /// <summary>The enum's values; with useLocalization their texts are the resources "Enums.{type}.{value}" (else the value's name).</summary>
+        public static async Task<SelectList> ToSelectListAsync<TEnum>(this TEnum enumObj, bool markCurrentAsSelected = true,
             int[] valuesToExclude = null, bool useLocalization = true) where TEnum : struct
         {
-            var values = Enum.GetValues(typeof(TEnum)).Cast<TEnum>()
-                .Where(value => valuesToExclude == null || !valuesToExclude.Contains(Convert.ToInt32(value)))
-                .Select(value => new { ID = Convert.ToInt32(value), Name = value.ToString() });
+            var localizationService = useLocalization ? Nop.Core.Infrastructure.EngineContext.Current.Resolve<Nop.Services.Localization.ILocalizationService>() : null;
+            var values = new List<object>();
+            foreach (var value in Enum.GetValues(typeof(TEnum)).Cast<TEnum>()
+                .Where(value => valuesToExclude == null || !valuesToExclude.Contains(Convert.ToInt32(value))))
+            {
+                var key = $"Enums.{typeof(TEnum)}.{value}";
+                var name = localizationService is null ? key : await localizationService.GetResourceAsync(key);
+                values.Add(new { ID = Convert.ToInt32(value), Name = name == key ? value.ToString() : name });
+            }
 
             object selectedValue = markCurrentAsSelected ? Convert.ToInt32(enumObj) : null;
-            return Task.FromResult(new SelectList(values, "ID", "Name", selectedValue));
+            return new SelectList(values, "ID", "Name", selectedValue);
         }
     }
 }

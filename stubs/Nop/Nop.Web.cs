@@ -130,6 +130,10 @@ namespace Nop.Web.Framework.Mvc.ModelBinding
         }
 
         public string ResourceKey { get; set; }
+
+        /// <summary>The resource's text in the working language (the key when there is none).</summary>
+        public override string DisplayName =>
+            Nop.Core.Infrastructure.EngineContext.Current.Resolve<ILocalizationService>()?.GetResourceAsync(ResourceKey).GetAwaiter().GetResult() ?? ResourceKey;
     }
 
     [AttributeUsage(AttributeTargets.Property)]

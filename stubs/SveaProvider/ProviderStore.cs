@@ -346,6 +346,8 @@ public class ProviderStore
         {
             var order = FindAdmin(id);
             var delivery = FindDelivery(order, deliveryId);
+            if (!delivery.Actions.Contains("CanCreditAmount"))
+                throw new ProviderException(400, "ActionNotAllowed", $"Delivery {deliveryId} of order {id} cannot be credited by amount");
             if (body.GetValue("CreditedAmount", StringComparison.OrdinalIgnoreCase) is not JValue { Type: JTokenType.Integer } value)
                 throw new ProviderException(400, "MissingField", "CreditedAmount is required", "CreditedAmount");
 
@@ -493,11 +495,14 @@ public class ProviderStore
             foreach (var row in delivery.OrderRows)
                 row.Actions = open && !row.IsCredited ? new List<string> { "CanCreditRow" } : new List<string>();
 
+            // card-like payments are credited by amount, invoice-like ones (Invoice, PaymentPlan, AccountCredit) by rows
             delivery.Actions = !open
                 ? new List<string>()
+                : order.PaymentType is not ("Invoice" or "PaymentPlan" or "AccountCredit")
+                    ? new List<string> { "CanCreditAmount" }
                 : delivery.OrderRows.Any(r => !r.IsCredited)
-                    ? new List<string> { "CanCreditAmount", "CanCreditNewRow", "CanCreditOrderRows" }
-                    : new List<string> { "CanCreditAmount", "CanCreditNewRow" };
+                    ? new List<string> { "CanCreditNewRow", "CanCreditOrderRows" }
+                    : new List<string> { "CanCreditNewRow" };
         }
     }
 

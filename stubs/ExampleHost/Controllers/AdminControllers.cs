@@ -25,19 +25,32 @@ public class OrderController : Controller
 
     [HttpPost, ActionName("Edit"), FormValueRequired("captureorder")]
     public async Task<IActionResult> CaptureOrder(int id) =>
-        await ShowAsync(id, await _orderProcessingService.CaptureAsync(await _orderService.GetOrderByIdAsync(id)));
+        await ShowAsync(id, await TryAsync(async () => await _orderProcessingService.CaptureAsync(await _orderService.GetOrderByIdAsync(id))));
 
     [HttpPost, ActionName("Edit"), FormValueRequired("refundorder")]
     public async Task<IActionResult> RefundOrder(int id) =>
-        await ShowAsync(id, await _orderProcessingService.RefundAsync(await _orderService.GetOrderByIdAsync(id)));
+        await ShowAsync(id, await TryAsync(async () => await _orderProcessingService.RefundAsync(await _orderService.GetOrderByIdAsync(id))));
 
     [HttpPost, ActionName("Edit"), FormValueRequired("partialrefundorder")]
     public async Task<IActionResult> PartiallyRefundOrder(int id, decimal amountToRefund) =>
-        await ShowAsync(id, await _orderProcessingService.PartiallyRefundAsync(await _orderService.GetOrderByIdAsync(id), amountToRefund));
+        await ShowAsync(id, await TryAsync(async () => await _orderProcessingService.PartiallyRefundAsync(await _orderService.GetOrderByIdAsync(id), amountToRefund)));
 
     [HttpPost, ActionName("Edit"), FormValueRequired("voidorder")]
     public async Task<IActionResult> VoidOrder(int id) =>
-        await ShowAsync(id, await _orderProcessingService.VoidAsync(await _orderService.GetOrderByIdAsync(id)));
+        await ShowAsync(id, await TryAsync(async () => await _orderProcessingService.VoidAsync(await _orderService.GetOrderByIdAsync(id))));
+
+    /// <summary>As nopCommerce's admin: an exception of the order processing service (e.g. "Cannot do capture for order.") is shown as an error.</summary>
+    private static async Task<IList<string>> TryAsync(Func<Task<IList<string>>> job)
+    {
+        try
+        {
+            return await job();
+        }
+        catch (Exception exception)
+        {
+            return new List<string> { exception.Message };
+        }
+    }
 
     private async Task<IActionResult> ShowAsync(int id, IList<string> errors)
     {

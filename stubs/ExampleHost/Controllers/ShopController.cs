@@ -129,6 +129,19 @@ public class ShopController : Controller
         return RedirectToRoute("CheckoutCompleted", new { orderId = placeOrderResult.PlacedOrder.Id });
     }
 
+    /// <summary>The payment info step (route CheckoutPaymentInfo): the selected payment method's payment info, as nopCommerce shows it.</summary>
+    public async Task<IActionResult> PaymentInfo()
+    {
+        var customer = await _workContext.GetCurrentCustomerAsync();
+        var store = await _storeContext.GetCurrentStoreAsync();
+        var systemName = await _genericAttributeService.GetAttributeAsync<string>(customer, NopCustomerDefaults.SelectedPaymentMethodAttribute, store.Id);
+        var paymentMethod = string.IsNullOrEmpty(systemName) ? null : await _paymentPluginManager.LoadPluginBySystemNameAsync(systemName, customer, store.Id);
+        if (paymentMethod == null)
+            return RedirectToRoute("ShoppingCart");
+
+        return View(paymentMethod);
+    }
+
     public async Task<IActionResult> Completed(int orderId)
     {
         var order = await _orderService.GetOrderByIdAsync(orderId);
