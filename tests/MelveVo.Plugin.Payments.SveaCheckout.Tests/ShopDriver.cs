@@ -109,12 +109,12 @@ public static class ShopDriver
     public static Task<ShopPage> PlaceOrderAsync(ShopCustomer customer) =>
         FollowAsync(customer, new HttpRequestMessage(HttpMethod.Post, "/checkout") { Content = Form(("placeorder", "")) });
 
-    /// <summary>The stand-in's pay page: POST action=pay (or cancel), following the redirects to the confirmation page and on.</summary>
-    public static Task<ShopPage> PayAsync(HostFixture fixture, ShopCustomer customer, long sveaOrderId, string action = "pay") =>
+    /// <summary>The stand-in's pay page: POST action=pay (or cancel), following the redirects to the confirmation page and on (unless not to follow).</summary>
+    public static Task<ShopPage> PayAsync(HostFixture fixture, ShopCustomer customer, long sveaOrderId, string action = "pay", bool follow = true) =>
         FollowAsync(customer, new HttpRequestMessage(HttpMethod.Post, $"{fixture.ProviderUrl.TrimEnd('/')}/checkout/pay/{sveaOrderId}")
         {
             Content = Form(("action", action))
-        });
+        }, follow ? 10 : 0);
 
     /// <summary>The shop order of this guid (placed order or cart-mode pending checkout), as stored.</summary>
     public static async Task<Order> GetOrderAsync(HostFixture fixture, Guid orderGuid)
@@ -150,13 +150,13 @@ public static class ShopDriver
         return LastOrder(fixture, customer);
     }
 
-    private static async Task<ShopPage> FollowAsync(ShopCustomer customer, HttpRequestMessage request)
+    private static async Task<ShopPage> FollowAsync(ShopCustomer customer, HttpRequestMessage request, int maxHops = 10)
     {
         for (var hops = 0; ; hops++)
         {
             using var response = await customer.Http.SendAsync(request);
             var url = request.RequestUri.IsAbsoluteUri ? request.RequestUri : new Uri(customer.Http.BaseAddress, request.RequestUri);
-            if ((int)response.StatusCode is < 300 or >= 400 || response.Headers.Location == null || hops == 10)
+            if ((int)response.StatusCode is < 300 or >= 400 || response.Headers.Location == null || hops == maxHops)
                 return new ShopPage(url, response.StatusCode, await response.Content.ReadAsStringAsync());
             request = new HttpRequestMessage(HttpMethod.Get, new Uri(url, response.Headers.Location));
         }
