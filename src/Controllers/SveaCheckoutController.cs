@@ -493,7 +493,7 @@ public partial class SveaCheckoutController : BasePaymentController
         var store = await _storeContext.GetCurrentStoreAsync();
         var settings = await _sveaCheckoutManager.LoadSettingsAsync(store.Id);
         var backToCheckout = BuildAjaxStartActionUrl();
-        var backToCheckoutText = await BuildAjaxReinitializeCheckoutActionUrlAsync();
+        var backToCheckoutText = await GetCheckoutTextAsync();
 
         if (settings.CreateOrderMode != CreateOrderMode.AfterPayment)
             return RedirectTo(BuildOnePageCheckoutUrl());

@@ -133,9 +133,10 @@ public class StorefrontJobsTests
         var customer = ShopDriver.NewCustomer(_fixture);
         await ShopDriver.AddToCartAsync(_fixture, customer, "MUG-1", 2);
         await SetShippingAsync(customer.Customer, "Postnord", 49m);
+        await SetAttributeAsync(customer.Customer, Nop.StandIn.OrderTotalCalculationService.OrderTotalDiscountAttribute, 20m);
 
         var page = await ShopDriver.StartAsync(customer);
-        Assert.StartsWith("/" + SveaCheckoutDefaults.CheckoutUrl, page.Url.AbsolutePath);
+        Assert.Equal("/" + SveaCheckoutDefaults.CheckoutUrl.TrimEnd('/'), page.Url.AbsolutePath);
         Assert.Contains($"src=\"{_fixture.ProviderUrl.TrimEnd('/')}/checkout/pay/{page.SveaOrderId}\"", page.Html);
 
         var pending = await ManagerAsync(m => m.GetPendingCheckoutAsync(customer.Customer, 1));
@@ -148,7 +149,8 @@ public class StorefrontJobsTests
         Assert.Equal(customer.Customer.CustomerGuid, SveaMerchantData.Parse(order.MerchantData).CustomerGuid);
         Assert.Contains(order.Cart.Items, r => r.ArticleNumber == "MUG-1" && r.Quantity == 200 && r.UnitPrice == 12900);
         Assert.Contains(order.Cart.Items, r => r.RowType == "ShippingFee" && r.Name == "Postnord" && r.UnitPrice == 4900);
-        Assert.Equal(30700, order.CartTotalMinor());
+        Assert.Contains(order.Cart.Items, r => r.Name == "OrderTotalDiscount" && r.UnitPrice == -2000);
+        Assert.Equal(28700, order.CartTotalMinor());
         Assert.Null(order.MerchantSettings.CheckoutValidationCallBackUri); // a loopback shop is not reachable for the provider
         Assert.Equal(page.Url.ToString(), order.MerchantSettings.CheckoutUri);
         Assert.Contains($"/{SveaCheckoutDefaults.PushCartUrl}?customerGuid={customer.Customer.CustomerGuid}&orderGuid={pending.OrderGuid}&sveaOrderId={{orderId}}",
@@ -181,6 +183,21 @@ public class StorefrontJobsTests
         Assert.Contains("Your checkout has expired. Please start again.", (await ShopDriver.GetAsync(customer, page.Url.ToString())).Html);
     }
 
+    [Fact]
+    public async Task Job10_Start_for_a_cart_it_cannot_pay_shows_the_warning_with_a_way_back_or_answers_it_as_json()
+    {
+        await ShopDriver.ConfigureAsync(_fixture);
+        var customer = ShopDriver.NewCustomer(_fixture);
+        await ShopDriver.AddToCartAsync(_fixture, customer, "SUB-1");
+
+        var warning = await ShopDriver.StartAsync(customer);
+        Assert.Contains("<p class=\"warning\">Recurring products cannot be paid with Svea Checkout.</p>", warning.Html);
+        Assert.Contains($"<a href=\"/{SveaCheckoutDefaults.StartUrl}\">Back to the checkout</a>", warning.Html);
+
+        var ajax = JObject.Parse(await (await customer.Http.PostAsync("/" + SveaCheckoutDefaults.StartUrl, null)).Content.ReadAsStringAsync());
+        Assert.Equal("Recurring products cannot be paid with Svea Checkout.", ajax.Value<string>("message"));
+    }
+
     #endregion
 
     #region Job 11: order-first mode
@@ -194,7 +211,7 @@ public class StorefrontJobsTests
 
         var page = await ShopDriver.PlaceOrderAsync(customer);
         var placed = ShopDriver.LastOrder(_fixture, customer);
-        Assert.Equal($"/{SveaCheckoutDefaults.CheckoutUrl}?customerGuid={customer.Customer.CustomerGuid}&orderGuid={placed.OrderGuid}", page.Url.PathAndQuery);
+        Assert.Equal($"/{SveaCheckoutDefaults.CheckoutUrl.TrimEnd('/')}?customerGuid={customer.Customer.CustomerGuid}&orderGuid={placed.OrderGuid}", page.Url.PathAndQuery);
         Assert.Equal(PaymentStatus.Pending, placed.PaymentStatus);
 
         var order = await CheckoutOrderAsync(page.SveaOrderId);
@@ -233,7 +250,7 @@ public class StorefrontJobsTests
         var order = ShopDriver.LastOrder(_fixture, customer);
         Assert.Equal(expected, order.PaymentStatus);
         Assert.Equal(page.SveaOrderId.ToString(), order.AuthorizationTransactionId);
-        Assert.Equal(12900m, order.OrderTotal);
+        Assert.Equal(129m, order.OrderTotal);
         var notes = await NotesAsync(order);
         Assert.Contains(notes, n => n.Contains($"Svea order id: {page.SveaOrderId}") && n.Contains("Payment type: Card"));
         if (mode == CreateOrderMode.AfterPayment)
@@ -286,7 +303,7 @@ public class StorefrontJobsTests
         var page = mode == CreateOrderMode.AfterPayment ? await ShopDriver.StartAsync(customer) : await ShopDriver.PlaceOrderAsync(customer);
 
         var cancelled = await ShopDriver.PayAsync(_fixture, customer, page.SveaOrderId, "cancel");
-        Assert.Equal("/" + SveaCheckoutDefaults.ConfirmationUrl, cancelled.Url.AbsolutePath);
+        Assert.Equal("/" + SveaCheckoutDefaults.ConfirmationUrl.TrimEnd('/'), cancelled.Url.AbsolutePath);
         Assert.Contains("The payment was cancelled.", cancelled.Html);
 
         // a new checkout for the same cart or order, paid
@@ -307,7 +324,7 @@ public class StorefrontJobsTests
         await ClearCartAsync(customer.Customer);
 
         var failed = await ShopDriver.PayAsync(_fixture, customer, page.SveaOrderId);
-        Assert.Equal("/" + SveaCheckoutDefaults.ConfirmationUrl, failed.Url.AbsolutePath);
+        Assert.Equal("/" + SveaCheckoutDefaults.ConfirmationUrl.TrimEnd('/'), failed.Url.AbsolutePath);
         Assert.Contains("The order could not be created.", failed.Html);
         Assert.Null(ShopDriver.LastOrder(_fixture, customer));
     }
@@ -346,12 +363,13 @@ public class StorefrontJobsTests
 
     private Task<SveaCheckoutOrder> CheckoutOrderAsync(long sveaOrderId) => ManagerAsync(m => m.GetCheckoutOrderAsync(sveaOrderId, 1));
 
-    private Task SelectPaymentMethodAsync(Customer customer) => _fixture.InScopeAsync(services =>
-        services.GetRequiredService<IGenericAttributeService>().SaveAttributeAsync(customer, NopCustomerDefaults.SelectedPaymentMethodAttribute, PluginLog.SystemName, 1));
+    private Task SelectPaymentMethodAsync(Customer customer) => SetAttributeAsync(customer, NopCustomerDefaults.SelectedPaymentMethodAttribute, PluginLog.SystemName);
 
-    private Task SetShippingAsync(Customer customer, string name, decimal rate) => _fixture.InScopeAsync(services =>
-        services.GetRequiredService<IGenericAttributeService>().SaveAttributeAsync(customer, NopCustomerDefaults.SelectedShippingOptionAttribute,
-            new ShippingOption { Name = name, Rate = rate }, 1));
+    private Task SetShippingAsync(Customer customer, string name, decimal rate) =>
+        SetAttributeAsync(customer, NopCustomerDefaults.SelectedShippingOptionAttribute, new ShippingOption { Name = name, Rate = rate });
+
+    private Task SetAttributeAsync<T>(Customer customer, string key, T value) => _fixture.InScopeAsync(services =>
+        services.GetRequiredService<IGenericAttributeService>().SaveAttributeAsync(customer, key, value, 1));
 
     private Task SetOrderMinimumsAsync(decimal subTotal, decimal total) => _fixture.InScopeAsync(async services =>
     {

@@ -88,10 +88,14 @@ namespace Nop.StandIn
 
     /// <summary>
     /// Sub-total = sum of unit price * quantity (tax from the products' rates); shipping = the rate of the customer's selected
-    /// shipping option (generic attribute), else 0; total = sub-total + shipping + payment fee + tax. No discounts, gift cards or reward points.
+    /// shipping option (generic attribute), else 0; total = sub-total + shipping + payment fee + tax - order total discount. The only discount is
+    /// an order total discount: the amount in the customer's generic attribute <see cref="OrderTotalDiscountAttribute"/> (no discount rules,
+    /// gift cards or reward points).
     /// </summary>
     public class OrderTotalCalculationService : IOrderTotalCalculationService
     {
+        public const string OrderTotalDiscountAttribute = "StandIn.OrderTotalDiscount";
+
         private readonly IShoppingCartService _shoppingCartService;
         private readonly IProductService _productService;
         private readonly ICustomerService _customerService;
@@ -172,8 +176,10 @@ namespace Nop.StandIn
             }
 
             var total = Math.Max(decimal.Zero, Math.Round(subTotalExclTax + (shippingExclTax ?? decimal.Zero) + paymentFeeExclTax + taxTotal, 2));
+            var discount = customer is null ? decimal.Zero
+                : Math.Min(total, await _genericAttributeService.GetAttributeAsync<decimal>(customer, OrderTotalDiscountAttribute, cart[0].StoreId));
 
-            return (total, decimal.Zero, new List<Discount>(), new List<AppliedGiftCard>(), 0, decimal.Zero);
+            return (total - discount, discount, new List<Discount>(), new List<AppliedGiftCard>(), 0, decimal.Zero);
         }
 
         public async Task<decimal> CalculatePaymentAdditionalFeeAsync(IList<ShoppingCartItem> cart, decimal fee, bool usePercentage)
