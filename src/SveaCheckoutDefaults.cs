@@ -96,7 +96,6 @@ public static class SveaCheckoutDefaults
     public static string PayByPrefix => "Pay by ";
 
     public static string PathSeparator => "/";
-    public static string DefaultLanguage => DefaultLocale;
     public static string PaymentModuleName => "Svea Checkout";
     public static string ClientOrderNumberSeparator => "-";
     public static decimal DefaultCurrencyExchangeRate => decimal.One;
@@ -122,11 +121,6 @@ public static class SveaCheckoutDefaults
     public static string JsonPaymentStatus => "PaymentCreditStatus";
     public static string JsonCreditedOrderId => "CreditId";
     public static string JsonSveaCreditCheckoutId => "CreditId";
-
-    // Task status of a Payment Admin API call
-    public static string TaskStatusTask => Domain.Api.SveaTask.StatusInProgress;
-    public static string TaskStatusSynchronous => Domain.Api.SveaTask.StatusCompleted;
-    public static string TaskStatusUnknown => Domain.Api.SveaTask.StatusUnknown;
 
     public static string ErrInvalidCredentials => "Svea Checkout: the Merchant ID or Client Secret was not accepted.";
 

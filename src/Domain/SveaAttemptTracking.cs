@@ -92,11 +92,6 @@ public class SveaPaymentAttempt
     public decimal Rate { get; set; }
     public string? Currency { get; set; }
 
-    [JsonIgnore]
-    public long Id => SveaOrderId;
-    [JsonIgnore]
-    public decimal CustomerCurrencyRate => Rate;
-
     public static string Serialize(SveaPaymentAttempt? attempt)
     {
         if (attempt == null || attempt.SveaOrderId <= 0)

@@ -4,8 +4,6 @@ namespace MelveVo.Plugin.Payments.SveaCheckout.Helpers;
 
 public static class SveaLocaleHelper
 {
-    public static string[] SupportedLocales => SveaCheckoutDefaults.SupportedLocales;
-
     public static string Map(string languageCulture)
     {
         if (string.IsNullOrWhiteSpace(languageCulture))

@@ -44,8 +44,6 @@ namespace MelveVo.Plugin.Payments.SveaCheckout.Services
         public const string CanCreditAmount = "CanCreditAmount";
         public const string CanCreditNewRow = "CanCreditNewRow";
         public const string CanCreditOrderRows = "CanCreditOrderRows";
-        public const string Credit = CanCreditAmount;
-        public const string CreditOrderRows = CanCreditOrderRows;
     }
 
     /// <summary>
@@ -61,14 +59,6 @@ namespace MelveVo.Plugin.Payments.SveaCheckout.Services
         public const string CanCancelOrderRow = "CanCancelOrderRow";
         public const string CanAddOrderRow = "CanAddOrderRow";
         public const string CanUpdateOrderRow = "CanUpdateOrderRow";
-        /// <summary>Capturing a payment is delivering the order.</summary>
-        public const string Capture = CanDeliverOrder;
-        public const string Deliver = CanDeliverOrder;
-    }
-
-    public static class SveaAdminOrderAction
-    {
-        public const string Cancel = SveaOrderAction.CanCancelOrder;
     }
 
     /// <summary>

@@ -346,7 +346,7 @@ public class SveaApiClient : ISveaApiClient
         {
             return new SveaTask
             {
-                Status = SveaCheckoutDefaults.TaskStatusTask,
+                Status = SveaTask.StatusInProgress,
                 ResourceUri = result.Location?.ToString(),
                 TaskUri = result.Location
             };
@@ -356,12 +356,12 @@ public class SveaApiClient : ISveaApiClient
         {
             return new SveaTask
             {
-                Status = SveaCheckoutDefaults.TaskStatusSynchronous,
+                Status = SveaTask.StatusCompleted,
                 TaskUri = result.Location
             };
         }
 
-        return new SveaTask { Status = SveaCheckoutDefaults.TaskStatusUnknown };
+        return new SveaTask { Status = SveaTask.StatusUnknown };
     }
 
     /// <summary>True when the raw JSON body contains at least one of the named properties.</summary>
@@ -603,7 +603,7 @@ public class SveaApiClient : ISveaApiClient
         if (!IsAdminLocation(taskUri, settings))
         {
             await SveaDebugLogAsync($"Svea: Rejected task URI {taskUri} (outside the admin host).");
-            return new SveaTask { Status = SveaCheckoutDefaults.TaskStatusUnknown, TaskUri = taskUri };
+            return new SveaTask { Status = SveaTask.StatusUnknown, TaskUri = taskUri };
         }
 
         var result = await SendAsync<object>(HttpMethod.Get,
@@ -619,7 +619,7 @@ public class SveaApiClient : ISveaApiClient
         {
             return new SveaTask
             {
-                Status = SveaCheckoutDefaults.TaskStatusSynchronous,
+                Status = SveaTask.StatusCompleted,
                 ResourceUri = result.Location?.ToString(),
                 TaskUri = taskUri
             };
@@ -627,7 +627,7 @@ public class SveaApiClient : ISveaApiClient
 
         if (result.Status == 401 || result.Status == 403 || result.Status == 404)
         {
-            return new SveaTask { Status = SveaCheckoutDefaults.TaskStatusUnknown, TaskUri = taskUri };
+            return new SveaTask { Status = SveaTask.StatusUnknown, TaskUri = taskUri };
         }
 
         if (result.Status >= 400)
@@ -637,7 +637,7 @@ public class SveaApiClient : ISveaApiClient
 
         if (string.IsNullOrWhiteSpace(result.RawBody))
         {
-            return new SveaTask { Status = SveaCheckoutDefaults.TaskStatusUnknown, TaskUri = taskUri };
+            return new SveaTask { Status = SveaTask.StatusUnknown, TaskUri = taskUri };
         }
 
         try
@@ -658,7 +658,7 @@ public class SveaApiClient : ISveaApiClient
                 {
                     return new SveaTask
                     {
-                        Status = SveaCheckoutDefaults.TaskStatusSynchronous,
+                        Status = SveaTask.StatusCompleted,
                         ResourceUri = result.RequestUri?.ToString(),
                         TaskUri = taskUri
                     };
@@ -670,7 +670,7 @@ public class SveaApiClient : ISveaApiClient
             await SveaDebugLogAsync($"Svea: GetTaskAsync({taskUri}) could not parse a 200 response ({ex.Message}).");
         }
 
-        return new SveaTask { Status = SveaCheckoutDefaults.TaskStatusUnknown, TaskUri = taskUri };
+        return new SveaTask { Status = SveaTask.StatusUnknown, TaskUri = taskUri };
     }
 
     /// <inheritdoc />

@@ -23,7 +23,6 @@ using Nop.Core.Infrastructure;
 using Nop.Services.Catalog;
 using Nop.Web.Framework.Infrastructure.Extensions;
 using MelveVo.Plugin.Payments.SveaCheckout.Models;
-using MelveVo.Plugin.Payments.SveaCheckout.PublicInfo;
 using Microsoft.AspNetCore.Routing;
 using Nop.Core.Domain.Customers;
 using Nop.Services.Html;
@@ -69,7 +68,7 @@ namespace MelveVo.Plugin.Payments.SveaCheckout.Services
 
             try
             {
-                if (SveaAdminOrderStatus.Is(adminOrder.OrderStatus, SveaOrderStatusCode.PaymentConfirmed))
+                if (SveaAdminOrderStatus.Is(adminOrder.OrderStatus, SveaAdminOrderStatus.Delivered))
                 {
                     var alreadyDelivered = adminOrder.Deliveries?.FirstOrDefault(d => d?.Id > 0);
 
@@ -80,7 +79,7 @@ namespace MelveVo.Plugin.Payments.SveaCheckout.Services
                         $"Svea Invoice transaction {orderId} is already paid. Already delivered, Delivery Number: {alreadyDelivered?.Id.ToString(CultureInfo.InvariantCulture) ?? "N/A"}).");
                 }
 
-                if (!adminOrder.HasAction(SveaOrderAction.Deliver))
+                if (!adminOrder.HasAction(SveaOrderAction.CanDeliverOrder))
                 {
                     if (setFlag)
                         await staticCacheManager.RemoveAsync(cacheKey);

@@ -60,7 +60,7 @@ public partial class SveaCheckoutManager : ISveaCheckoutManager
             var note = $"Svea order {sveaOrderId}: payment authorized, payment type {GetSveaPaymentType(checkoutOrder, adminOrder) ?? "unknown"}.";
             if (adminOrder != null)
                 note += $" Order status {adminOrder.OrderStatus}, system status {adminOrder.SystemStatus ?? "unknown"}, " +
-                    $"capture {(adminOrder.HasAction(SveaOrderAction.Capture) ? "possible" : "not possible")}.";
+                    $"capture {(adminOrder.HasAction(SveaOrderAction.CanDeliverOrder) ? "possible" : "not possible")}.";
 
             if (settings.TransactMode == TransactMode.Authorize)
                 note += " Capture the payment when the order is shipped.";
@@ -82,7 +82,7 @@ public partial class SveaCheckoutManager : ISveaCheckoutManager
                 false, false);
 
         if (settings.TransactMode != TransactMode.AuthorizeAndCapture || state != SveaPaymentState.Authorized ||
-            adminOrder == null || captureInProgress || !adminOrder.HasAction(SveaOrderAction.Capture))
+            adminOrder == null || captureInProgress || !adminOrder.HasAction(SveaOrderAction.CanDeliverOrder))
             return;
 
         order = await orderService.GetOrderByIdAsync(order.Id);

@@ -84,7 +84,7 @@ public partial class SveaCheckoutManager : ISveaCheckoutManager
             return;
 
         var attempts = (await GetPreviousAttemptsAsync(order))
-            .Where(x => x.Id != current.Id)
+            .Where(x => x.SveaOrderId != current.SveaOrderId)
             .ToList();
 
         attempts.Insert(0, current);

@@ -47,11 +47,11 @@ namespace MelveVo.Plugin.Payments.SveaCheckout.Services
                 return true;
 
             var previousAttempts = await GetPreviousAttemptsAsync(order);
-            var stored = previousAttempts.FirstOrDefault(x => x.Id == attempt.Id);
+            var stored = previousAttempts.FirstOrDefault(x => x.SveaOrderId == attempt.SveaOrderId);
             if (stored is null)
                 return false;
 
-            var otherAttempts = previousAttempts.Where(x => x.Id != attempt.Id).ToList();
+            var otherAttempts = previousAttempts.Where(x => x.SveaOrderId != attempt.SveaOrderId).ToList();
             var currentAttempt = await GetCurrentAttemptAsync(order);
             if (currentAttempt is not null)
                 otherAttempts.Insert(0, currentAttempt);

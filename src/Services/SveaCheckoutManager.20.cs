@@ -52,18 +52,18 @@ public partial class SveaCheckoutManager : ISveaCheckoutManager
 
                 foreach (var delivery in adminOrder.Deliveries?.Where(d => d != null && d.Id > 0 && d.RemainingMinor > 0) ?? Enumerable.Empty<SveaAdminDelivery>())
                 {
-                    if (delivery.HasAction(SveaDeliveryAction.Credit))
+                    if (delivery.HasAction(SveaDeliveryAction.CanCreditAmount))
                     {
                         var proposedCredited = delivery.CreditedAmount + delivery.RemainingMinor;
                         var creditResult = await apiClient.CreditAmountAsync(sveaOrderId, delivery.Id, proposedCredited, settings);
                         if (!string.IsNullOrWhiteSpace(creditResult.ResultCodeName)
-                            && !SveaCreditResultCode.Is(creditResult.ResultCodeName, SveaCreditResultCode.Accepted)
+                            && !SveaCreditResultCode.Is(creditResult.ResultCodeName, SveaCreditResultCode.Success)
                             && !SveaCreditResultCode.Is(creditResult.ResultCodeName, SveaCreditResultCode.AmountSame))
                         {
                             return (false, $"CreditAmount failed for delivery {delivery.Id} ({creditResult.ResultCodeName}");
                         }
                     }
-                    else if (delivery.HasAction(SveaDeliveryAction.CreditOrderRows) && delivery.CreditedAmount == 0)
+                    else if (delivery.HasAction(SveaDeliveryAction.CanCreditOrderRows) && delivery.CreditedAmount == 0)
                     {
                         var task = await apiClient.CreditOrderRowsAsync(sveaOrderId, delivery.Id, new List<long>(), settings);
                         await apiClient.WaitForTaskAsync(task, settings, SveaCheckoutDefaults.TaskPollMaxSeconds);
@@ -80,7 +80,7 @@ public partial class SveaCheckoutManager : ISveaCheckoutManager
                 return (true, $"Svea order {sveaOrderId} credited successfully ({string.Join(", ", creditLog)})");
             }
 
-            if (adminOrder.HasAction(SveaAdminOrderAction.Cancel))
+            if (adminOrder.HasAction(SveaOrderAction.CanCancelOrder))
             {
                 await apiClient.CancelOrderAsync(sveaOrderId, settings);
                 await Log($"Svea cancelled order {sveaOrderId}, reason={reason}");

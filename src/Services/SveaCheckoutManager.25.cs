@@ -81,7 +81,7 @@ public partial class SveaCheckoutManager : ISveaCheckoutManager
                 {
                     var creditResult = await apiClient.CreditAmountAsync(sveaOrderId, delivery.Id, delivery.CreditedAmount + amount, settings);
                     if (!string.IsNullOrWhiteSpace(creditResult.ResultCodeName)
-                        && !SveaCreditResultCode.Is(creditResult.ResultCodeName, SveaCreditResultCode.Accepted)
+                        && !SveaCreditResultCode.Is(creditResult.ResultCodeName, SveaCreditResultCode.Success)
                         && !SveaCreditResultCode.Is(creditResult.ResultCodeName, SveaCreditResultCode.AmountSame))
                     {
                         result.AddError($"Svea credit of delivery {delivery.Id} failed ({creditResult.ResultCodeName}).");

@@ -75,7 +75,7 @@ public partial class SveaCheckoutManager : ISveaCheckoutManager
             {
                 await SaveOrderNoteAsync(order, $"Svea order #{sveaOrderId} already has status {adminOrder.OrderStatus}. Skipping duplicate cancel.");
             }
-            else if (adminOrder.HasAction(SveaAdminOrderAction.Cancel))
+            else if (adminOrder.HasAction(SveaOrderAction.CanCancelOrder))
             {
                 await apiClient.CancelOrderAsync(sveaOrderId, settings);
                 adminOrder = await GetAdminOrderAsync(sveaOrderId, order.StoreId, false) ?? adminOrder;

@@ -475,7 +475,7 @@ public partial class SveaCheckoutManager : ISveaCheckoutManager
     {
         settings ??= baseSettings;
 
-        var attemptRate = attempt?.CustomerCurrencyRate ?? 0;
+        var attemptRate = attempt?.Rate ?? 0;
         if (attemptRate > decimal.Zero)
             return attemptRate;
 
@@ -561,9 +561,9 @@ public partial class SveaCheckoutManager : ISveaCheckoutManager
         var language = await languageService.GetLanguageByIdAsync(languageId);
         var uniqueSeoCode = language?.UniqueSeoCode;
 
-        return !string.IsNullOrEmpty(uniqueSeoCode) && SveaLocaleHelper.SupportedLocales.Contains(uniqueSeoCode, StringComparer.OrdinalIgnoreCase)
+        return !string.IsNullOrEmpty(uniqueSeoCode) && SveaCheckoutDefaults.SupportedLocales.Contains(uniqueSeoCode, StringComparer.OrdinalIgnoreCase)
             ? uniqueSeoCode
-            : SveaCheckoutDefaults.DefaultLanguage;
+            : SveaCheckoutDefaults.DefaultLocale;
     }
 
     public virtual Task<string> BuildClientOrderNumberAsync(Order order, int attemptNumber)

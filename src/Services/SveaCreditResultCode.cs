@@ -10,7 +10,6 @@ namespace MelveVo.Plugin.Payments.SveaCheckout.Services
     {
         public const string Success = "Success";
         public const string CreditPending = "CreditPending";
-        public const string Accepted = Success;
         /// <summary>The delivery was already credited with the requested amount.</summary>
         public const string AmountSame = "AmountSame";
 
