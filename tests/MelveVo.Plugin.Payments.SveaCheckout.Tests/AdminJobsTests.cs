@@ -31,7 +31,7 @@ public class AdminJobsTests
     public async Task Update_adds_the_missing_settings_and_locale_resources_and_keeps_the_rest()
     {
         const string resource = "Plugins.MelveVo.Payments.SveaCheckout.ConnectionSucceeded";
-        await SetSettingsAsync();
+        await ShopDriver.ConfigureAsync(_fixture);
         await _fixture.InScopeAsync(async services =>
         {
             var settingService = services.GetRequiredService<ISettingService>();
@@ -53,16 +53,16 @@ public class AdminJobsTests
             Assert.True(await settingService.SettingExistsAsync(settings, x => x.ShowCheckoutOnPaymentInfo));
             Assert.Equal(CreateOrderMode.BeforePayment, settings.CreateOrderMode);
             Assert.False(settings.ShowCheckoutOnPaymentInfo);
-            Assert.Equal("124842", settings.MerchantId);
+            Assert.Equal(ShopDriver.MerchantId, settings.MerchantId);
             Assert.Equal("The connection test succeeded: {0}", await services.GetRequiredService<ILocalizationService>().GetResourceAsync(resource));
         });
-        await SetSettingsAsync();
+        await ShopDriver.ConfigureAsync(_fixture);
     }
 
     [Fact]
     public async Task Configuration_page_opens_from_the_payment_methods_link_with_settings_choices_licence_and_warnings_once()
     {
-        await SetSettingsAsync(settings =>
+        await ShopDriver.ConfigureAsync(_fixture, change: settings =>
         {
             settings.MerchantId = "";
             settings.CheckoutSecret = "";
@@ -97,7 +97,7 @@ public class AdminJobsTests
     [Fact]
     public async Task Save_refuses_a_merchant_id_with_letters_keeps_a_blank_secret_and_normalises_country_and_currency()
     {
-        await SetSettingsAsync(settings => settings.TransactMode = TransactMode.Authorize);
+        await ShopDriver.ConfigureAsync(_fixture, change: settings => settings.TransactMode = TransactMode.Authorize);
 
         var page = await PostAsync(_fixture.CreateClient(), "save", ("MerchantId", "12ab34"), ("CountryCode", " no"), ("Currency", "nok"));
 
@@ -106,8 +106,8 @@ public class AdminJobsTests
         Assert.Contains(("warning", "Payments are now captured as soon as they are authorized."), notifications);
         Assert.Contains(("success", "The settings are saved."), notifications);
         var stored = await LoadSettingsAsync();
-        Assert.Equal("124842", stored.MerchantId);
-        Assert.Equal("sharedSecret", stored.CheckoutSecret);
+        Assert.Equal(ShopDriver.MerchantId, stored.MerchantId);
+        Assert.Equal(ShopDriver.Secret, stored.CheckoutSecret);
         Assert.Equal("NO", stored.CountryCode);
         Assert.Equal("NOK", stored.Currency);
         Assert.Equal(TransactMode.AuthorizeAndCapture, stored.TransactMode);
@@ -116,7 +116,7 @@ public class AdminJobsTests
     [Fact]
     public async Task Save_refuses_an_unsupported_country_and_a_malformed_currency_and_keeps_the_stored_ones()
     {
-        await SetSettingsAsync();
+        await ShopDriver.ConfigureAsync(_fixture);
 
         var page = await PostAsync(_fixture.CreateClient(), "save", ("MerchantId", " 555 "), ("CountryCode", "US"), ("Currency", "1X"));
 
@@ -130,7 +130,7 @@ public class AdminJobsTests
     [Fact]
     public async Task Save_stores_a_per_store_override_and_removes_it_when_unchecked()
     {
-        await SetSettingsAsync();
+        await ShopDriver.ConfigureAsync(_fixture);
         var memory = _fixture.Host.Services.GetRequiredService<MemoryStore>();
         Store store = null;
         Customer admin = null;
@@ -151,13 +151,13 @@ public class AdminJobsTests
 
             Assert.Matches("<input type=\"checkbox\" checked=\"checked\"[^>]*id=\"MerchantId_OverrideForStore\"", page);
             Assert.Equal("555", await GetStoredAsync("SveaCheckoutSettings.MerchantId", store.Id));
-            Assert.Equal("124842", await GetStoredAsync("SveaCheckoutSettings.MerchantId", 0));
+            Assert.Equal(ShopDriver.MerchantId, await GetStoredAsync("SveaCheckoutSettings.MerchantId", 0));
             Assert.Null(await GetStoredAsync("SveaCheckoutSettings.Currency", store.Id));
 
             await PostAsync(client, "save", ("MerchantId", "777"));
 
             Assert.Null(await GetStoredAsync("SveaCheckoutSettings.MerchantId", store.Id));
-            Assert.Equal("124842", await GetStoredAsync("SveaCheckoutSettings.MerchantId", 0));
+            Assert.Equal(ShopDriver.MerchantId, await GetStoredAsync("SveaCheckoutSettings.MerchantId", 0));
         }
         finally
         {
@@ -171,12 +171,12 @@ public class AdminJobsTests
     }
 
     [Theory]
-    [InlineData("sharedSecret", "", "success", "The connection test succeeded: Test request was handled: HTTP 404 at cic2.test.svea.cloud")]
-    [InlineData("sharedSecret", "wrongSecret", "error", "The connection test failed: Authentication failed: ")]
+    [InlineData(ShopDriver.Secret, "", "success", "The connection test succeeded: Test request was handled: HTTP 404 at cic2.test.svea.cloud")]
+    [InlineData(ShopDriver.Secret, "wrongSecret", "error", "The connection test failed: Authentication failed: ")]
     [InlineData("", "", "error", "Enter the Merchant ID and the Secret key before testing the connection.")]
     public async Task Test_connection_succeeds_with_the_right_credentials_and_fails_with_a_wrong_or_missing_secret(string storedSecret, string formSecret, string type, string expected)
     {
-        await SetSettingsAsync(settings => settings.CheckoutSecret = storedSecret);
+        await ShopDriver.ConfigureAsync(_fixture, change: settings => settings.CheckoutSecret = storedSecret);
 
         var page = await PostAsync(_fixture.CreateClient(), "testconnection", ("MerchantId", ""), ("CheckoutSecret", formSecret));
 
@@ -187,7 +187,7 @@ public class AdminJobsTests
     public async Task Log_file_gets_the_actions_with_debug_info_on_is_downloaded_and_cleared()
     {
         const string line = "Svea connection test succeeded";
-        await SetSettingsAsync(settings => settings.showDebugInfo = true);
+        await ShopDriver.ConfigureAsync(_fixture, change: settings => settings.showDebugInfo = true);
         var client = _fixture.CreateClient();
         Assert.Contains(("success", "The log file is cleared."), Notifications(await PostAsync(client, "clearlog")));
 
@@ -200,7 +200,7 @@ public class AdminJobsTests
         Assert.DoesNotContain(line, await client.GetStringAsync("/Admin/SveaCheckoutSettings/GetLogFile"));
 
         // with debug info off the action writes nothing
-        await SetSettingsAsync();
+        await ShopDriver.ConfigureAsync(_fixture);
         await PostAsync(client, "testconnection", ("MerchantId", ""));
         Assert.DoesNotContain(line, await client.GetStringAsync("/Admin/SveaCheckoutSettings/GetLogFile"));
     }
@@ -208,7 +208,7 @@ public class AdminJobsTests
     [Fact]
     public async Task Extend_trial_is_refused_by_the_licence_stand_in_and_shows_its_errors()
     {
-        await SetSettingsAsync();
+        await ShopDriver.ConfigureAsync(_fixture);
 
         var page = await GetPageAsync(_fixture.CreateClient(), "/Admin/SveaCheckoutSettings/ExtendTrial");
 
@@ -221,45 +221,18 @@ public class AdminJobsTests
     [Fact]
     public async Task System_warnings_list_the_licence_message_under_the_plugins_system_name()
     {
-        await SetSettingsAsync();
+        await ShopDriver.ConfigureAsync(_fixture);
 
         var page = await _fixture.CreateClient().GetStringAsync("/Admin/Common/Warnings");
 
         Assert.Contains($"CopyrightRemovalKey: {PluginLog.SystemName} > The plug-in is not registered.", page);
     }
 
-    /// <summary>Working settings (the provider stand-in's credentials, install defaults, no debug log), then the test's changes.</summary>
-    private Task SetSettingsAsync(Action<SveaCheckoutSettings> change = null) => _fixture.InScopeAsync(async services =>
-    {
-        var settingService = services.GetRequiredService<ISettingService>();
-        var settings = await settingService.LoadSettingAsync<SveaCheckoutSettings>();
-        settings.UseSandbox = true;
-        settings.MerchantId = "124842";
-        settings.CheckoutSecret = "sharedSecret";
-        settings.CountryCode = "SE";
-        settings.Currency = "SEK";
-        settings.CreateOrderMode = CreateOrderMode.AfterPayment;
-        settings.TransactMode = TransactMode.AuthorizeAndCapture;
-        settings.ShowCheckoutOnPaymentInfo = true;
-        settings.showDebugInfo = false;
-        settings.SerialNumber = "";
-        change?.Invoke(settings);
-        await settingService.SaveSettingAsync(settings);
-    });
+    private Task<SveaCheckoutSettings> LoadSettingsAsync() =>
+        _fixture.InScopeAsync(services => services.GetRequiredService<ISettingService>().LoadSettingAsync<SveaCheckoutSettings>());
 
-    private async Task<SveaCheckoutSettings> LoadSettingsAsync()
-    {
-        SveaCheckoutSettings settings = null;
-        await _fixture.InScopeAsync(async services => settings = await services.GetRequiredService<ISettingService>().LoadSettingAsync<SveaCheckoutSettings>());
-        return settings;
-    }
-
-    private async Task<string> GetStoredAsync(string key, int storeId)
-    {
-        string value = null;
-        await _fixture.InScopeAsync(async services => value = (await services.GetRequiredService<ISettingService>().GetSettingAsync(key, storeId))?.Value);
-        return value;
-    }
+    private async Task<string> GetStoredAsync(string key, int storeId) =>
+        (await _fixture.InScopeAsync(services => services.GetRequiredService<ISettingService>().GetSettingAsync(key, storeId)))?.Value;
 
     private static async Task<string> GetPageAsync(HttpClient client, string url) => WebUtility.HtmlDecode(await client.GetStringAsync(url));
 

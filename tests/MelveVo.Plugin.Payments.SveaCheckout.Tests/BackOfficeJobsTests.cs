@@ -157,21 +157,14 @@ public class BackOfficeJobsTests
         await ShopDriver.ConfigureAsync(_fixture);
         var orderGuid = Guid.NewGuid();
         SveaPlaceOrderToken.Issue(orderGuid, 4711);
-        ProcessPaymentResult withToken = null, withoutToken = null;
-        await _fixture.InScopeAsync(async services =>
-        {
-            var paymentService = services.GetRequiredService<IPaymentService>();
-            ProcessPaymentRequest Request() => new() { OrderGuid = orderGuid, OrderTotal = 129m, PaymentMethodSystemName = PluginLog.SystemName };
-            withToken = await paymentService.ProcessPaymentAsync(Request());
-            withoutToken = await paymentService.ProcessPaymentAsync(Request());
-        });
+        var withToken = await _fixture.InScopeAsync(services => services.GetRequiredService<IPaymentService>().ProcessPaymentAsync(
+            new ProcessPaymentRequest { OrderGuid = orderGuid, OrderTotal = 129m, PaymentMethodSystemName = PluginLog.SystemName }));
 
         Assert.True(withToken.Success);
         Assert.Equal(PaymentStatus.Pending, withToken.NewPaymentStatus);
         Assert.Equal("4711", withToken.AuthorizationTransactionId);
-        Assert.Equal("The payment is not confirmed by Svea. Please try again.", Assert.Single(withoutToken.Errors));
 
-        // placing the order on the host's checkout page in cart mode is refused the same way
+        // without a token: placing the order on the host's checkout page in cart mode is refused
         var customer = ShopDriver.NewCustomer(_fixture);
         await ShopDriver.AddToCartAsync(_fixture, customer, "MUG-1");
         var page = await ShopDriver.PlaceOrderAsync(customer);
@@ -183,8 +176,7 @@ public class BackOfficeJobsTests
     public async Task Recurring_payment_is_refused_after_the_first_order()
     {
         var order = await ShopDriver.PaidOrderAsync(_fixture);
-        ProcessPaymentResult result = null;
-        await _fixture.InScopeAsync(async services => result = await services.GetRequiredService<IPaymentService>().ProcessRecurringPaymentAsync(
+        var result = await _fixture.InScopeAsync(services => services.GetRequiredService<IPaymentService>().ProcessRecurringPaymentAsync(
             new ProcessPaymentRequest { OrderGuid = Guid.NewGuid(), OrderTotal = 129m, PaymentMethodSystemName = PluginLog.SystemName, InitialOrder = order }));
 
         Assert.Contains("Recurring payment not supported", Assert.Single(result.Errors));
@@ -218,28 +210,20 @@ internal static class BackOffice
     public static async Task<string> PostAsync(HostFixture fixture, int orderId, string button, params (string Key, string Value)[] fields)
     {
         using var http = fixture.CreateClient();
-        var form = fields.Append((Key: button, Value: "")).Select(f => new KeyValuePair<string, string>(f.Key, f.Value));
-        using var response = await http.PostAsync($"/Admin/Order/Edit/{orderId}", new FormUrlEncodedContent(form));
+        using var response = await http.PostAsync($"/Admin/Order/Edit/{orderId}", ShopDriver.Form([.. fields, (button, "")]));
         Assert.Equal(HttpStatusCode.OK, response.StatusCode);
 
         return WebUtility.HtmlDecode(await response.Content.ReadAsStringAsync());
     }
 
-    public static async Task<Order> OrderAsync(HostFixture fixture, int orderId)
-    {
-        Order order = null;
-        await fixture.InScopeAsync(async services => order = await services.GetRequiredService<IOrderService>().GetOrderByIdAsync(orderId));
-        return order;
-    }
+    /// <summary>The shop order, as stored now.</summary>
+    public static Task<Order> OrderAsync(HostFixture fixture, int orderId) =>
+        fixture.InScopeAsync(services => services.GetRequiredService<IOrderService>().GetOrderByIdAsync(orderId));
 
     /// <summary>The order's admin order at the provider, as it is now.</summary>
-    public static async Task<SveaAdminOrder> AdminOrderAsync(HostFixture fixture, Order order)
-    {
-        SveaAdminOrder adminOrder = null;
-        await fixture.InScopeAsync(async services => adminOrder = await services.GetRequiredService<ISveaCheckoutManager>()
+    public static Task<SveaAdminOrder> AdminOrderAsync(HostFixture fixture, Order order) =>
+        fixture.InScopeAsync(services => services.GetRequiredService<ISveaCheckoutManager>()
             .GetAdminOrderAsync(long.Parse(order.AuthorizationTransactionId), order.StoreId, false));
-        return adminOrder;
-    }
 
     /// <summary>A change made at the provider, outside the shop (with the plug-in's API client and settings).</summary>
     public static Task AtProviderAsync(HostFixture fixture, Func<ISveaApiClient, SveaCheckoutSettings, Task> call) =>
@@ -257,15 +241,6 @@ internal static class BackOffice
             foreach (var rate in new[] { 25, 12 }.Where(rate => !memory.Products.Any(p => p.Sku == $"VAT{rate}-1")))
                 memory.Insert(memory.Products, new Product { Name = $"Book {rate} % VAT", Sku = $"VAT{rate}-1", Price = 100m, TaxRate = rate, Published = true });
 
-        await ShopDriver.ConfigureAsync(fixture, transact: TransactMode.AuthorizeAndCapture);
-        var customer = ShopDriver.NewCustomer(fixture);
-        await ShopDriver.AddToCartAsync(fixture, customer, "VAT25-1");
-        await ShopDriver.AddToCartAsync(fixture, customer, "VAT12-1");
-        var checkout = await ShopDriver.StartAsync(customer);
-        using var pay = await customer.Http.PostAsync($"{fixture.ProviderUrl.TrimEnd('/')}/checkout/pay/{checkout.SveaOrderId}",
-            new FormUrlEncodedContent(new Dictionary<string, string> { ["action"] = "pay", ["PaymentType"] = "Invoice" }));
-        await ShopDriver.GetAsync(customer, pay.Headers.Location!.ToString());
-
-        return ShopDriver.LastOrder(fixture, customer);
+        return await ShopDriver.PaidOrderAsync(fixture, transact: TransactMode.AuthorizeAndCapture, paymentType: "Invoice", skus: ["VAT25-1", "VAT12-1"]);
     }
 }

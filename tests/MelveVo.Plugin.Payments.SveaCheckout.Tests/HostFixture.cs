@@ -41,6 +41,14 @@ public class HostFixture : IAsyncLifetime
     /// <summary>Runs the action with the host's services of one new scope, as the work of one request.</summary>
     public Task InScopeAsync(Func<IServiceProvider, Task> action) => HostSetup.RunInScopeAsync(Host.Services, action);
 
+    /// <summary>Runs the call with the host's services of one new scope and returns its result.</summary>
+    public async Task<T> InScopeAsync<T>(Func<IServiceProvider, Task<T>> call)
+    {
+        T result = default;
+        await HostSetup.RunInScopeAsync(Host.Services, async services => { result = await call(services); });
+        return result;
+    }
+
     public async Task DisposeAsync()
     {
         await Host.DisposeAsync();

@@ -2,12 +2,12 @@ using System.Net;
 using System.Text.RegularExpressions;
 using MelveVo.Plugin.Payments.SveaCheckout.Domain;
 using Microsoft.Extensions.DependencyInjection;
+using Newtonsoft.Json.Linq;
 using Nop.Core;
 using Nop.Core.Domain.Common;
 using Nop.Core.Domain.Customers;
 using Nop.Core.Domain.Orders;
 using Nop.Services.Configuration;
-using Nop.Services.Orders;
 using Nop.StandIn;
 
 namespace MelveVo.Plugin.Payments.SveaCheckout.Tests;
@@ -32,7 +32,7 @@ public static class ShopDriver
     public const string MerchantId = "124842";
     public const string Secret = "sharedSecret";
 
-    /// <summary>Saves the plug-in's settings for a test: the stand-in's credentials, SE / SEK, the modes given, then <paramref name="change"/>.</summary>
+    /// <summary>Saves the plug-in's settings for a test: the stand-in's credentials, SE / SEK, the modes given, no debug log, then <paramref name="change"/>.</summary>
     public static Task ConfigureAsync(HostFixture fixture, CreateOrderMode mode = CreateOrderMode.AfterPayment,
         TransactMode transact = TransactMode.AuthorizeAndCapture, Action<SveaCheckoutSettings> change = null) =>
         fixture.InScopeAsync(async services =>
@@ -52,6 +52,8 @@ public static class ShopDriver
             settings.TermsUrl = "";
             settings.AdditionalFee = 0;
             settings.AdditionalFeePercentage = false;
+            settings.showDebugInfo = false;
+            settings.SerialNumber = "";
             change?.Invoke(settings);
             await settingService.SaveSettingAsync(settings);
         });
@@ -109,19 +111,26 @@ public static class ShopDriver
     public static Task<ShopPage> PlaceOrderAsync(ShopCustomer customer) =>
         FollowAsync(customer, new HttpRequestMessage(HttpMethod.Post, "/checkout") { Content = Form(("placeorder", "")) });
 
-    /// <summary>The stand-in's pay page: POST action=pay (or cancel), following the redirects to the confirmation page and on (unless not to follow).</summary>
-    public static Task<ShopPage> PayAsync(HostFixture fixture, ShopCustomer customer, long sveaOrderId, string action = "pay", bool follow = true) =>
+    /// <summary>The checkout page with the provider's snippet: Start in cart mode, place order in order-first mode.</summary>
+    public static Task<ShopPage> CheckoutAsync(ShopCustomer customer, CreateOrderMode mode) =>
+        mode == CreateOrderMode.AfterPayment ? StartAsync(customer) : PlaceOrderAsync(customer);
+
+    /// <summary>
+    /// The stand-in's pay page: POST action=pay (or cancel) with the payment type (default Card), following the redirects to the
+    /// confirmation page and on (unless not to follow).
+    /// </summary>
+    public static Task<ShopPage> PayAsync(HostFixture fixture, ShopCustomer customer, long sveaOrderId, string action = "pay", bool follow = true,
+        string paymentType = null) =>
         FollowAsync(customer, new HttpRequestMessage(HttpMethod.Post, $"{fixture.ProviderUrl.TrimEnd('/')}/checkout/pay/{sveaOrderId}")
         {
-            Content = Form(("action", action))
+            Content = Form(("action", action), ("PaymentType", paymentType ?? ""))
         }, follow ? 10 : 0);
 
-    /// <summary>The shop order of this guid (placed order or cart-mode pending checkout), as stored.</summary>
-    public static async Task<Order> GetOrderAsync(HostFixture fixture, Guid orderGuid)
+    /// <summary>POST to a route of the plug-in that answers JSON (Start or Widget as the page's script calls them).</summary>
+    public static async Task<JObject> PostJsonAsync(ShopCustomer customer, string path)
     {
-        Order order = null;
-        await fixture.InScopeAsync(async services => order = await services.GetRequiredService<IOrderService>().GetOrderByGuidAsync(orderGuid));
-        return order;
+        using var response = await customer.Http.PostAsync(path, null);
+        return JObject.Parse(await response.Content.ReadAsStringAsync());
     }
 
     /// <summary>The customer's last order, as stored.</summary>
@@ -133,18 +142,19 @@ public static class ShopDriver
     }
 
     /// <summary>
-    /// A paid order of a new customer: configures the plug-in (mode, transact), puts a mug (129 SEK) in the cart, starts the
-    /// checkout (cart mode) or places the order (order-first), pays on the stand-in and returns the shop order.
+    /// A paid order of a new customer: configures the plug-in (mode, transact), puts the products (default a mug, 129 SEK) in
+    /// the cart, starts the checkout (cart mode) or places the order (order-first), pays on the stand-in and returns the shop order.
     /// </summary>
     public static async Task<Order> PaidOrderAsync(HostFixture fixture, CreateOrderMode mode = CreateOrderMode.AfterPayment,
-        TransactMode transact = TransactMode.Authorize, string sku = "MUG-1", int quantity = 1)
+        TransactMode transact = TransactMode.Authorize, string paymentType = null, params string[] skus)
     {
         await ConfigureAsync(fixture, mode, transact);
         var customer = NewCustomer(fixture);
-        await AddToCartAsync(fixture, customer, sku, quantity);
-        var checkout = mode == CreateOrderMode.AfterPayment ? await StartAsync(customer) : await PlaceOrderAsync(customer);
+        foreach (var sku in skus.DefaultIfEmpty("MUG-1"))
+            await AddToCartAsync(fixture, customer, sku);
+        var checkout = await CheckoutAsync(customer, mode);
         Assert.True(checkout.SveaOrderId > 0, checkout.Html);
-        var paid = await PayAsync(fixture, customer, checkout.SveaOrderId);
+        var paid = await PayAsync(fixture, customer, checkout.SveaOrderId, paymentType: paymentType);
         Assert.Contains("/orderdetails/", paid.Url.AbsolutePath);
 
         return LastOrder(fixture, customer);
@@ -162,6 +172,6 @@ public static class ShopDriver
         }
     }
 
-    private static FormUrlEncodedContent Form(params (string Key, string Value)[] fields) =>
+    public static FormUrlEncodedContent Form(params (string Key, string Value)[] fields) =>
         new(fields.Select(f => new KeyValuePair<string, string>(f.Key, f.Value)));
 }

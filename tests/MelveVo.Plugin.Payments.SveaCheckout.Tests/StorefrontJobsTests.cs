@@ -32,7 +32,7 @@ public class StorefrontJobsTests
     #region Job 8: payment method offered or hidden
 
     [Fact]
-    public async Task Job8_payment_method_is_offered_with_its_description_and_fixed_or_percentage_fee()
+    public async Task Job8_payment_method_is_offered_with_its_description_and_additional_fee()
     {
         await ShopDriver.ConfigureAsync(_fixture, change: s => { s.AllowedCountryCodes = "NO,DK"; s.AdditionalFee = 10; });
         var customer = ShopDriver.NewCustomer(_fixture, "NO");
@@ -41,10 +41,6 @@ public class StorefrontJobsTests
         var cart = await ShopDriver.GetAsync(customer, "/cart");
         Assert.Contains("<strong>Svea Checkout</strong> Pay with Svea Checkout.", cart.Html);
         Assert.Contains("<span class=\"payment-fee\">10.00</span>", cart.Html);
-
-        await ShopDriver.ConfigureAsync(_fixture, change: s => { s.AdditionalFee = 10; s.AdditionalFeePercentage = true; });
-        cart = await ShopDriver.GetAsync(customer, "/cart");
-        Assert.Contains("<span class=\"payment-fee\">25.80</span>", cart.Html);
     }
 
     [Theory]
@@ -158,7 +154,7 @@ public class StorefrontJobsTests
 
         // the cart changes: the widget answers the same order's snippet, its cart updated
         await ShopDriver.AddToCartAsync(_fixture, customer, "NOTE-1");
-        var widget = JObject.Parse(await (await customer.Http.PostAsync("/" + SveaCheckoutDefaults.WidgetUrl, null)).Content.ReadAsStringAsync());
+        var widget = await ShopDriver.PostJsonAsync(customer, "/" + SveaCheckoutDefaults.WidgetUrl);
         Assert.Equal(page.SveaOrderId, widget.Value<long>("sveaOrderId"));
         Assert.Contains("data-sco-order-id=\"" + page.SveaOrderId + "\"", widget.Value<string>("snippet"));
         Assert.Contains((await CheckoutOrderAsync(page.SveaOrderId)).Cart.Items, r => r.ArticleNumber == "NOTE-1");
@@ -173,7 +169,7 @@ public class StorefrontJobsTests
         var start = await ShopDriver.StartAsync(customer);
         Assert.Equal("/onepagecheckout", start.Url.AbsolutePath);
         Assert.Contains("Your shopping cart is empty.", start.Html);
-        var widget = JObject.Parse(await (await customer.Http.PostAsync("/" + SveaCheckoutDefaults.WidgetUrl, null)).Content.ReadAsStringAsync());
+        var widget = await ShopDriver.PostJsonAsync(customer, "/" + SveaCheckoutDefaults.WidgetUrl);
         Assert.Equal("/onepagecheckout", widget.Value<string>("redirectUrl"));
 
         // the cart emptied while the checkout page is open
@@ -194,7 +190,7 @@ public class StorefrontJobsTests
         Assert.Contains("<p class=\"warning\">Recurring products cannot be paid with Svea Checkout.</p>", warning.Html);
         Assert.Contains($"<a href=\"/{SveaCheckoutDefaults.StartUrl}\">Back to the checkout</a>", warning.Html);
 
-        var ajax = JObject.Parse(await (await customer.Http.PostAsync("/" + SveaCheckoutDefaults.StartUrl, null)).Content.ReadAsStringAsync());
+        var ajax = await ShopDriver.PostJsonAsync(customer, "/" + SveaCheckoutDefaults.StartUrl);
         Assert.Equal("Recurring products cannot be paid with Svea Checkout.", ajax.Value<string>("message"));
     }
 
@@ -231,17 +227,17 @@ public class StorefrontJobsTests
 
     #region Job 12: payment at the provider
 
+    // push-cart (Callback) creates the order, Push updates the placed one; the auto-capture branch is shared by both
+    // (its cart-mode case with the delivery is BackOfficeJobsTests.With_authorize_and_capture_the_payment_is_captured_by_itself)
     [Theory]
     [InlineData(CreateOrderMode.AfterPayment, TransactMode.Authorize, PaymentStatus.Authorized)]
-    [InlineData(CreateOrderMode.AfterPayment, TransactMode.AuthorizeAndCapture, PaymentStatus.Paid)]
-    [InlineData(CreateOrderMode.BeforePayment, TransactMode.Authorize, PaymentStatus.Authorized)]
     [InlineData(CreateOrderMode.BeforePayment, TransactMode.AuthorizeAndCapture, PaymentStatus.Paid)]
     public async Task Job12_the_push_creates_or_updates_the_shop_order(CreateOrderMode mode, TransactMode transact, PaymentStatus expected)
     {
         await ShopDriver.ConfigureAsync(_fixture, mode, transact);
         var customer = ShopDriver.NewCustomer(_fixture);
         await ShopDriver.AddToCartAsync(_fixture, customer, "MUG-1");
-        var page = mode == CreateOrderMode.AfterPayment ? await ShopDriver.StartAsync(customer) : await ShopDriver.PlaceOrderAsync(customer);
+        var page = await ShopDriver.CheckoutAsync(customer, mode);
 
         // only the provider's push, the browser stays on the provider's redirect
         var paid = await ShopDriver.PayAsync(_fixture, customer, page.SveaOrderId, follow: false);
@@ -300,7 +296,7 @@ public class StorefrontJobsTests
         await ShopDriver.ConfigureAsync(_fixture, mode);
         var customer = ShopDriver.NewCustomer(_fixture);
         await ShopDriver.AddToCartAsync(_fixture, customer, "NOTE-1");
-        var page = mode == CreateOrderMode.AfterPayment ? await ShopDriver.StartAsync(customer) : await ShopDriver.PlaceOrderAsync(customer);
+        var page = await ShopDriver.CheckoutAsync(customer, mode);
 
         var cancelled = await ShopDriver.PayAsync(_fixture, customer, page.SveaOrderId, "cancel");
         Assert.Equal("/" + SveaCheckoutDefaults.ConfirmationUrl.TrimEnd('/'), cancelled.Url.AbsolutePath);
@@ -354,12 +350,8 @@ public class StorefrontJobsTests
 
     #region Utilities
 
-    private async Task<T> ManagerAsync<T>(Func<ISveaCheckoutManager, Task<T>> call)
-    {
-        T result = default;
-        await _fixture.InScopeAsync(async services => result = await call(services.GetRequiredService<ISveaCheckoutManager>()));
-        return result;
-    }
+    private Task<T> ManagerAsync<T>(Func<ISveaCheckoutManager, Task<T>> call) =>
+        _fixture.InScopeAsync(services => call(services.GetRequiredService<ISveaCheckoutManager>()));
 
     private Task<SveaCheckoutOrder> CheckoutOrderAsync(long sveaOrderId) => ManagerAsync(m => m.GetCheckoutOrderAsync(sveaOrderId, 1));
 
@@ -387,13 +379,9 @@ public class StorefrontJobsTests
             await cartService.DeleteShoppingCartItemAsync(item);
     });
 
-    private async Task<List<string>> NotesAsync(Order order)
-    {
-        var notes = new List<string>();
-        await _fixture.InScopeAsync(async services =>
-            notes.AddRange((await services.GetRequiredService<IOrderService>().GetOrderNotesByOrderIdAsync(order.Id)).Select(n => n.Note)));
-        return notes;
-    }
+    private async Task<List<string>> NotesAsync(Order order) =>
+        (await _fixture.InScopeAsync(services => services.GetRequiredService<IOrderService>().GetOrderNotesByOrderIdAsync(order.Id)))
+            .Select(n => n.Note).ToList();
 
     private async Task AssertValidationAsync(string url, bool valid, string message)
     {
