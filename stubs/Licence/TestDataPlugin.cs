@@ -1,7 +1,8 @@
 /*
  * Stand-in for the plug-in's licence component (TestDataPlugin) and its licence server, which
- * cannot be had. It always refuses: no serial number is accepted, no trial is renewed, there is no
- * trial period, and it makes no key. No setting, date or start lets it pass.
+ * cannot be had. It always refuses: no serial number is accepted, no trial was granted or is renewed,
+ * so it answers that the trial is over (TrialExpired) and the plug-in's block stays in force. There is
+ * no trial end, and it makes no key. No setting, date or start lets it pass.
  */
 using Nop.Core;
 using Nop.Services.Configuration;
@@ -26,18 +27,16 @@ public class TestDataPlugin
         _webHelper = webHelper;
     }
 
-    public async Task<LicenseStatus> GetLicenseStatusAsync()
-    {
-        var settings = await _settingService.LoadSettingAsync<SveaCheckoutSettings>();
-
-        return string.IsNullOrWhiteSpace(settings.SerialNumber) ? LicenseStatus.Unregistered : LicenseStatus.BadSerialNumber;
-    }
+    /// <summary>No trial was granted and no serial number is accepted: the trial is over, whatever the settings hold.</summary>
+    public Task<LicenseStatus> GetLicenseStatusAsync() => Task.FromResult(LicenseStatus.TrialExpired);
 
     public async Task<string> GetMessageAboutLicenceAsync()
     {
-        return await GetLicenseStatusAsync() == LicenseStatus.BadSerialNumber
-            ? "The plug-in is not registered: the serial number is not accepted."
-            : "The plug-in is not registered.";
+        var settings = await _settingService.LoadSettingAsync<SveaCheckoutSettings>();
+
+        return string.IsNullOrWhiteSpace(settings.SerialNumber)
+            ? "The trial period of the plug-in is over."
+            : "The trial period of the plug-in is over, and the serial number is not accepted.";
     }
 
     public Task<bool> RefreshRegisterAsync() => Task.FromResult(Refuse(nameof(RefreshRegisterAsync)));

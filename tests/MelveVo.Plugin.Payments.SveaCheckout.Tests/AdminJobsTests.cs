@@ -68,6 +68,7 @@ public class AdminJobsTests
             settings.CheckoutSecret = "";
             settings.CountryCode = "US";
             settings.Currency = "XYZ";
+            settings.SerialNumber = "ABCD-1234";
         });
         var client = _fixture.CreateClient();
         var methods = await client.GetStringAsync("/Admin/Payment/Methods");
@@ -81,10 +82,10 @@ public class AdminJobsTests
         Assert.Contains("<option selected=\"selected\" value=\"US\">US</option>", page);
         Assert.Contains("<option value=\"SEK\">SEK (Swedish krona)</option>", page);
         Assert.Contains("<option selected=\"selected\" value=\"XYZ\">XYZ</option>", page);
-        Assert.Contains("<td>Unregistered</td>", page);
+        Assert.Contains("<td>TrialExpired</td>", page);
         Assert.Contains($"<td>{_fixture.HostUrl.TrimEnd('/')}/</td>", page);
         var notifications = Notifications(page);
-        Assert.Contains(("error", "The plug-in is not registered."), notifications);
+        Assert.Contains(("error", "The trial period of the plug-in is over, and the serial number is not accepted."), notifications);
         Assert.Contains(("warning", "The store address is not public: Svea cannot reach the push and validation addresses."), notifications);
         Assert.Contains(("warning", MissingCredentials), notifications);
         Assert.Contains(("warning", "Svea Checkout does not support the currency XYZ."), notifications);
@@ -215,7 +216,7 @@ public class AdminJobsTests
         Assert.Contains(Notifications(page), notification => notification.Type == "error" && notification.Text.Contains("cannot be checked or renewed"));
         Assert.DoesNotContain("Trial period renewed", page);
         Assert.Matches(@"<td>Trial period ends</td>\s*<td></td>", page);
-        Assert.Contains("<td>Unregistered</td>", page);
+        Assert.Contains("<td>TrialExpired</td>", page);
     }
 
     [Fact]
@@ -225,7 +226,7 @@ public class AdminJobsTests
 
         var page = await _fixture.CreateClient().GetStringAsync("/Admin/Common/Warnings");
 
-        Assert.Contains($"CopyrightRemovalKey: {PluginLog.SystemName} > The plug-in is not registered.", page);
+        Assert.Contains($"CopyrightRemovalKey: {PluginLog.SystemName} > The trial period of the plug-in is over.", page);
     }
 
     private Task<SveaCheckoutSettings> LoadSettingsAsync() =>

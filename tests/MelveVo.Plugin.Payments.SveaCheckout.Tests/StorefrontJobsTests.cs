@@ -66,55 +66,20 @@ public class StorefrontJobsTests
 
     #region Job 9: payment info
 
+    // the licence stand-in answers that the trial is over, so the component's later branches lie behind the block
     [Fact]
-    public async Task Job9_payment_info_shows_the_start_button_and_with_ShowCheckoutOnPaymentInfo_the_widget()
+    public async Task Job9_payment_info_shows_the_licence_message_and_no_start_button_or_widget()
     {
         await ShopDriver.ConfigureAsync(_fixture);
         var customer = ShopDriver.NewCustomer(_fixture);
         await ShopDriver.AddToCartAsync(_fixture, customer, "MUG-1");
 
-        var info = (await ShopDriver.GetAsync(customer, "/cart")).Html;
-        Assert.Contains($"href=\"{_fixture.HostUrl.TrimEnd('/')}/{SveaCheckoutDefaults.StartUrl}\"", info);
-        Assert.Contains($"data-url=\"{_fixture.HostUrl.TrimEnd('/')}/{SveaCheckoutDefaults.WidgetUrl}\"", info);
-        Assert.DoesNotContain("class=\"warning\"", info);
-
-        await ShopDriver.ConfigureAsync(_fixture, change: s => s.ShowCheckoutOnPaymentInfo = false);
-        info = (await ShopDriver.GetAsync(customer, "/checkout/paymentinfo")).Html;
-        Assert.Contains("Pay with Svea Checkout</a>", info);
-        Assert.DoesNotContain("svea-checkout-widget", info);
-    }
-
-    [Theory]
-    [InlineData("credentials", "Svea Checkout is not configured.")]
-    [InlineData("currency", "Svea Checkout does not support this currency.")]
-    [InlineData("no billing address", "Enter a billing address with a country.")]
-    [InlineData("country", "Svea Checkout is not available for your billing country.")]
-    [InlineData("empty cart", "Your cart is empty.")]
-    [InlineData("min subtotal", "The order subtotal must be at least")]
-    [InlineData("min total", "The order total must be at least")]
-    public async Task Job9_payment_info_shows_the_warning(string reason, string warning)
-    {
-        await ShopDriver.ConfigureAsync(_fixture, change: s =>
+        foreach (var url in new[] { "/cart", "/checkout/paymentinfo" })
         {
-            if (reason == "credentials") s.MerchantId = "";
-            if (reason == "currency") s.Currency = "EUR";
-            if (reason == "country") s.AllowedCountryCodes = "NO";
-        });
-        var customer = ShopDriver.NewCustomer(_fixture, reason == "no billing address" ? null : "SE");
-        if (reason != "empty cart")
-            await ShopDriver.AddToCartAsync(_fixture, customer, "MUG-1");
-        await SelectPaymentMethodAsync(customer.Customer);
-
-        await SetOrderMinimumsAsync(reason == "min subtotal" ? 1000 : 0, reason == "min total" ? 1000 : 0);
-        try
-        {
-            var info = (await ShopDriver.GetAsync(customer, "/checkout/paymentinfo")).Html;
-            Assert.Contains("<p class=\"warning\">" + warning, info);
-            Assert.DoesNotContain("Pay with Svea Checkout</a>", info);
-        }
-        finally
-        {
-            await SetOrderMinimumsAsync(0, 0);
+            var info = (await ShopDriver.GetAsync(customer, url)).Html;
+            Assert.Contains("<p class=\"warning\">The trial period of the plug-in is over.</p>", info);
+            Assert.DoesNotContain(SveaCheckoutDefaults.StartUrl, info);
+            Assert.DoesNotContain("svea-checkout-widget", info);
         }
     }
 
@@ -355,22 +320,11 @@ public class StorefrontJobsTests
 
     private Task<SveaCheckoutOrder> CheckoutOrderAsync(long sveaOrderId) => ManagerAsync(m => m.GetCheckoutOrderAsync(sveaOrderId, 1));
 
-    private Task SelectPaymentMethodAsync(Customer customer) => SetAttributeAsync(customer, NopCustomerDefaults.SelectedPaymentMethodAttribute, PluginLog.SystemName);
-
     private Task SetShippingAsync(Customer customer, string name, decimal rate) =>
         SetAttributeAsync(customer, NopCustomerDefaults.SelectedShippingOptionAttribute, new ShippingOption { Name = name, Rate = rate });
 
     private Task SetAttributeAsync<T>(Customer customer, string key, T value) => _fixture.InScopeAsync(services =>
         services.GetRequiredService<IGenericAttributeService>().SaveAttributeAsync(customer, key, value, 1));
-
-    private Task SetOrderMinimumsAsync(decimal subTotal, decimal total) => _fixture.InScopeAsync(async services =>
-    {
-        var settingService = services.GetRequiredService<ISettingService>();
-        var orderSettings = await settingService.LoadSettingAsync<OrderSettings>();
-        orderSettings.MinOrderSubtotalAmount = subTotal;
-        orderSettings.MinOrderTotalAmount = total;
-        await settingService.SaveSettingAsync(orderSettings);
-    });
 
     private Task ClearCartAsync(Customer customer) => _fixture.InScopeAsync(async services =>
     {
