@@ -207,11 +207,13 @@ namespace MelveVo.Plugin.Payments.SveaCheckout.Models
         /// <summary>
         /// Gets or sets the license status.
         /// </summary>
+        [NopResourceDisplayName("Admin.MelveVo.Plugin.Payments.SveaCheckout.LicenseStatus")]
         public LicenseStatus LicenseStatus { get; set; }
 
         /// <summary>
         /// Gets or sets the end date of the trial period.
         /// </summary>
+        [NopResourceDisplayName("Admin.MelveVo.Plugin.Payments.SveaCheckout.TrialPeriodEnd")]
         public string TrialPeriodEnd { get; set; }
 
         /// <summary>

@@ -46,16 +46,16 @@ public partial class SveaCheckoutManager : ISveaCheckoutManager
         if (string.IsNullOrWhiteSpace(presetEmail) || !CommonHelper.IsValidEmail(presetEmail))
             presetEmail = customer?.Email;
         if (!string.IsNullOrWhiteSpace(presetEmail) && CommonHelper.IsValidEmail(presetEmail) && presetEmail.Trim().Length <= SveaCheckoutDefaults.EmailMaxLength)
-            AddPresetValue("EMAIL_ADDRESS", presetEmail, values, settings);
+            AddPresetValue(SveaPresetType.EmailAddress, presetEmail, values, settings);
 
         var digits = new string((billingAddress?.PhoneNumber ?? "").Where(c => char.IsDigit(c) || c == '+' || c == ' ' || c == '-').ToArray()).Trim();
         if (digits.Length is >= 1 and <= 18)
-            AddPresetValue("PHONE_NUMBER", digits, values, settings);
+            AddPresetValue(SveaPresetType.PhoneNumber, digits, values, settings);
 
-        AddPresetValue("POSTAL_CODE", billingAddress?.ZipPostalCode, values, settings);
+        AddPresetValue(SveaPresetType.PostalCode, billingAddress?.ZipPostalCode, values, settings);
 
         if (billingAddress != null)
-            AddPresetValue("IS_COMPANY", string.IsNullOrWhiteSpace(billingAddress.Company) ? "false" : "true", values, settings);
+            AddPresetValue(SveaPresetType.IsCompany, string.IsNullOrWhiteSpace(billingAddress.Company) ? "false" : "true", values, settings);
 
         return values;
     }

@@ -13,7 +13,7 @@ using Nop.StandIn;
 
 namespace MelveVo.Plugin.Payments.SveaCheckout.Tests;
 
-/// <summary>Jobs 1-7: the shop owner's admin work (update, configuration page, save, connection test, log file, trial, system warnings).</summary>
+/// <summary>The shop owner's admin work (update, configuration page, save, connection test, log file, trial, system warnings).</summary>
 [Collection(HostCollection.Name)]
 public class AdminJobsTests
 {
@@ -82,6 +82,9 @@ public class AdminJobsTests
         Assert.Contains("<option selected=\"selected\" value=\"US\">US</option>", page);
         Assert.Contains("<option value=\"SEK\">SEK (Swedish krona)</option>", page);
         Assert.Contains("<option selected=\"selected\" value=\"XYZ\">XYZ</option>", page);
+        // the labels are the locale resources' texts (the model's display names)
+        Assert.Contains("<label for=\"MerchantId\">Merchant ID</label>", page);
+        Assert.Contains("<label for=\"CheckoutSecret\">Secret key</label>", page);
         Assert.Contains("<td>TrialExpired</td>", page);
         Assert.Contains($"<td>{_fixture.HostUrl.TrimEnd('/')}/</td>", page);
         var notifications = Notifications(page);

@@ -13,7 +13,7 @@ using Nop.StandIn;
 
 namespace MelveVo.Plugin.Payments.SveaCheckout.Tests;
 
-/// <summary>Jobs 15-18: capture, refund and void from the host's admin order page, and the host's payment calls.</summary>
+/// <summary>Capture, refund and void from the host's admin order page, and the host's payment calls.</summary>
 [Collection(HostCollection.Name)]
 public class BackOfficeJobsTests
 {
@@ -24,7 +24,7 @@ public class BackOfficeJobsTests
         _fixture = fixture;
     }
 
-    #region Job 15: capture
+    #region Capture
 
     [Fact]
     public async Task Capture_delivers_the_provider_order_and_marks_the_order_paid_with_the_delivery_as_capture_transaction()
@@ -68,7 +68,7 @@ public class BackOfficeJobsTests
 
     #endregion
 
-    #region Job 16: refund
+    #region Refund
 
     [Fact]
     public async Task Full_refund_credits_the_whole_delivered_amount_and_marks_the_order_refunded()
@@ -121,7 +121,7 @@ public class BackOfficeJobsTests
 
     #endregion
 
-    #region Job 17: void
+    #region Void
 
     [Fact]
     public async Task Void_cancels_the_authorized_order_at_the_provider_and_voids_the_order()
@@ -149,7 +149,7 @@ public class BackOfficeJobsTests
 
     #endregion
 
-    #region Job 18: the host's payment calls
+    #region The host's payment calls
 
     [Fact]
     public async Task ProcessPayment_with_the_place_order_token_is_pending_with_the_provider_order_id_and_without_it_fails_in_cart_mode()

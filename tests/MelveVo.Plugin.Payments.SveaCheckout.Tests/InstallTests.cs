@@ -9,7 +9,7 @@ using Nop.Services.Payments;
 
 namespace MelveVo.Plugin.Payments.SveaCheckout.Tests;
 
-/// <summary>Job 1: install and uninstall the plug-in, through the host's container.</summary>
+/// <summary>Install and uninstall the plug-in, through the host's container.</summary>
 [Collection(HostCollection.Name)]
 public class InstallTests
 {

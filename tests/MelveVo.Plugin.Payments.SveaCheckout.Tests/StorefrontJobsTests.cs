@@ -16,7 +16,7 @@ using Nop.Services.Orders;
 
 namespace MelveVo.Plugin.Payments.SveaCheckout.Tests;
 
-/// <summary>Jobs 8-14: the storefront as a customer runs it, the example host against the provider stand-in.</summary>
+/// <summary>The storefront as a customer runs it, the example host against the provider stand-in.</summary>
 [Collection(HostCollection.Name)]
 public class StorefrontJobsTests
 {
@@ -29,10 +29,10 @@ public class StorefrontJobsTests
         _fixture = fixture;
     }
 
-    #region Job 8: payment method offered or hidden
+    #region Payment method offered or hidden
 
     [Fact]
-    public async Task Job8_payment_method_is_offered_with_its_description_and_additional_fee()
+    public async Task Payment_method_is_offered_at_checkout_with_its_description_and_additional_fee()
     {
         await ShopDriver.ConfigureAsync(_fixture, change: s => { s.AllowedCountryCodes = "NO,DK"; s.AdditionalFee = 10; });
         var customer = ShopDriver.NewCustomer(_fixture, "NO");
@@ -48,7 +48,7 @@ public class StorefrontJobsTests
     [InlineData("credentials")]
     [InlineData("currency")]
     [InlineData("country")]
-    public async Task Job8_payment_method_is_hidden(string reason)
+    public async Task Payment_method_is_hidden_at_checkout_for_a_recurring_cart_missing_credentials_or_an_unsupported_currency_or_country(string reason)
     {
         await ShopDriver.ConfigureAsync(_fixture, change: s =>
         {
@@ -64,11 +64,11 @@ public class StorefrontJobsTests
 
     #endregion
 
-    #region Job 9: payment info
+    #region Payment info
 
     // the licence stand-in answers that the trial is over, so the component's later branches lie behind the block
     [Fact]
-    public async Task Job9_payment_info_shows_the_licence_message_and_no_start_button_or_widget()
+    public async Task Payment_info_shows_the_licence_message_and_no_start_button_or_widget()
     {
         await ShopDriver.ConfigureAsync(_fixture);
         var customer = ShopDriver.NewCustomer(_fixture);
@@ -85,10 +85,10 @@ public class StorefrontJobsTests
 
     #endregion
 
-    #region Job 10: cart mode
+    #region Cart mode
 
     [Fact]
-    public async Task Job10_cart_mode_Start_creates_the_provider_order_for_the_cart_and_Widget_and_cart_changes_follow()
+    public async Task Cart_mode_Start_creates_the_provider_order_for_the_cart_with_its_preset_values_and_Widget_and_cart_changes_follow()
     {
         await ShopDriver.ConfigureAsync(_fixture);
         var customer = ShopDriver.NewCustomer(_fixture);
@@ -117,6 +117,12 @@ public class StorefrontJobsTests
         Assert.Contains($"/{SveaCheckoutDefaults.PushCartUrl}?customerGuid={customer.Customer.CustomerGuid}&orderGuid={pending.OrderGuid}&sveaOrderId={{orderId}}",
             order.MerchantSettings.PushUri);
 
+        // the billing address's e-mail, phone and postal code reach the provider's form as preset values
+        var payPage = (await ShopDriver.GetAsync(customer, $"{_fixture.ProviderUrl.TrimEnd('/')}/checkout/pay/{page.SveaOrderId}")).Html;
+        Assert.Contains("name=\"Email\" value=\"test.kund@example.com\"", payPage);
+        Assert.Contains("name=\"Phone\" value=\"+46700000000\"", payPage);
+        Assert.Contains("name=\"PostalCode\" value=\"111 22\"", payPage);
+
         // the cart changes: the widget answers the same order's snippet, its cart updated
         await ShopDriver.AddToCartAsync(_fixture, customer, "NOTE-1");
         var widget = await ShopDriver.PostJsonAsync(customer, "/" + SveaCheckoutDefaults.WidgetUrl);
@@ -126,7 +132,7 @@ public class StorefrontJobsTests
     }
 
     [Fact]
-    public async Task Job10_cart_mode_with_an_empty_cart_gives_its_message()
+    public async Task Cart_mode_Start_with_an_empty_cart_gives_its_message()
     {
         await ShopDriver.ConfigureAsync(_fixture);
         var customer = ShopDriver.NewCustomer(_fixture);
@@ -145,7 +151,7 @@ public class StorefrontJobsTests
     }
 
     [Fact]
-    public async Task Job10_Start_for_a_cart_it_cannot_pay_shows_the_warning_with_a_way_back_or_answers_it_as_json()
+    public async Task Cart_mode_Start_for_a_cart_it_cannot_pay_shows_the_warning_with_a_way_back_or_answers_it_as_json()
     {
         await ShopDriver.ConfigureAsync(_fixture);
         var customer = ShopDriver.NewCustomer(_fixture);
@@ -161,10 +167,10 @@ public class StorefrontJobsTests
 
     #endregion
 
-    #region Job 11: order-first mode
+    #region Order-first mode
 
     [Fact]
-    public async Task Job11_order_first_place_order_redirects_to_the_checkout_page_of_that_order()
+    public async Task Order_first_place_order_redirects_to_the_checkout_page_of_that_order()
     {
         await ShopDriver.ConfigureAsync(_fixture, CreateOrderMode.BeforePayment);
         var customer = ShopDriver.NewCustomer(_fixture);
@@ -190,14 +196,14 @@ public class StorefrontJobsTests
 
     #endregion
 
-    #region Job 12: payment at the provider
+    #region Payment at the provider
 
     // push-cart (Callback) creates the order, Push updates the placed one; the auto-capture branch is shared by both
     // (its cart-mode case with the delivery is BackOfficeJobsTests.With_authorize_and_capture_the_payment_is_captured_by_itself)
     [Theory]
     [InlineData(CreateOrderMode.AfterPayment, TransactMode.Authorize, PaymentStatus.Authorized)]
     [InlineData(CreateOrderMode.BeforePayment, TransactMode.AuthorizeAndCapture, PaymentStatus.Paid)]
-    public async Task Job12_the_push_creates_or_updates_the_shop_order(CreateOrderMode mode, TransactMode transact, PaymentStatus expected)
+    public async Task Provider_push_creates_or_updates_the_shop_order_with_its_payment_status_and_notes(CreateOrderMode mode, TransactMode transact, PaymentStatus expected)
     {
         await ShopDriver.ConfigureAsync(_fixture, mode, transact);
         var customer = ShopDriver.NewCustomer(_fixture);
@@ -219,7 +225,7 @@ public class StorefrontJobsTests
     }
 
     [Fact]
-    public async Task Job12_validation_answers_valid_for_the_matching_order_and_invalid_with_a_reason_otherwise()
+    public async Task Provider_validation_answers_valid_for_the_matching_order_and_invalid_with_a_reason_otherwise()
     {
         await ShopDriver.ConfigureAsync(_fixture, CreateOrderMode.BeforePayment);
         var customer = ShopDriver.NewCustomer(_fixture);
@@ -235,7 +241,7 @@ public class StorefrontJobsTests
     }
 
     [Fact]
-    public async Task Job12_cart_validation_answers_valid_for_the_cart_of_the_checkout_and_invalid_when_it_changed()
+    public async Task Provider_cart_validation_answers_valid_for_the_cart_of_the_checkout_and_invalid_when_it_changed()
     {
         await ShopDriver.ConfigureAsync(_fixture);
         var customer = ShopDriver.NewCustomer(_fixture);
@@ -251,12 +257,12 @@ public class StorefrontJobsTests
 
     #endregion
 
-    #region Job 13: confirmation
+    #region Confirmation
 
     [Theory]
     [InlineData(CreateOrderMode.AfterPayment)]
     [InlineData(CreateOrderMode.BeforePayment)]
-    public async Task Job13_after_paying_the_browser_lands_on_the_order_and_after_cancelling_on_its_message(CreateOrderMode mode)
+    public async Task Confirmation_after_paying_lands_the_browser_on_the_order_and_after_cancelling_on_its_message(CreateOrderMode mode)
     {
         await ShopDriver.ConfigureAsync(_fixture, mode);
         var customer = ShopDriver.NewCustomer(_fixture);
@@ -276,7 +282,7 @@ public class StorefrontJobsTests
     }
 
     [Fact]
-    public async Task Job13_a_failed_checkout_shows_its_message()
+    public async Task Confirmation_of_a_failed_checkout_shows_its_message()
     {
         await ShopDriver.ConfigureAsync(_fixture);
         var customer = ShopDriver.NewCustomer(_fixture);
@@ -292,12 +298,12 @@ public class StorefrontJobsTests
 
     #endregion
 
-    #region Job 14: terms
+    #region Terms
 
     [Theory]
     [InlineData("https://shop.example.com/terms", "https://shop.example.com/terms")]
     [InlineData("", "/" + "svea-terms")]
-    public async Task Job14_the_terms_link_goes_to_TermsUrl_else_to_the_terms_topic(string termsUrl, string expected)
+    public async Task Terms_link_goes_to_TermsUrl_else_to_the_terms_topic(string termsUrl, string expected)
     {
         await ShopDriver.ConfigureAsync(_fixture, change: s => s.TermsUrl = termsUrl);
         var customer = ShopDriver.NewCustomer(_fixture);
