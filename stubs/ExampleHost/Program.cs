@@ -24,6 +24,8 @@ var services = builder.Services;
 var pluginAssembly = typeof(SveaCheckoutProcessor).Assembly;
 
 services.AddNopStandIn();
+// the plug-in's settings, registered as nopCommerce registers every ISettings (those of the current store)
+StandInServiceCollectionExtensions.AddSettings<SveaCheckoutSettings>(services);
 
 // the provider stand-in: its address from the setting SveaProvider:Url, else started here in-process
 var providerUrl = builder.Configuration["SveaProvider:Url"];

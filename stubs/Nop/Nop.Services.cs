@@ -99,6 +99,8 @@ namespace Nop.Services.Configuration
 
         Task<T> GetSettingByKeyAsync<T>(string key, T defaultValue = default, int storeId = 0, bool loadSharedValueIfNotFound = false);
 
+        Task<IList<Nop.Core.Domain.Configuration.Setting>> GetAllSettingsAsync();
+
         Task SetSettingAsync<T>(string key, T value, int storeId = 0, bool clearCache = true);
 
         Task DeleteSettingAsync<T, TPropType>(T settings, Expression<Func<T, TPropType>> keySelector, int storeId = 0) where T : ISettings, new();

@@ -143,6 +143,20 @@ public class ProviderStore
             ? Convert.ToInt64(v.Value)
             : 0;
 
+    /// <summary>An admin order row from a cart item (or a new credit row) with the given row id.</summary>
+    private static AdminOrderRow Row(JToken item, long rowId) => new()
+    {
+        OrderRowId = rowId,
+        ArticleNumber = Text(item, "ArticleNumber"),
+        Name = Text(item, "Name"),
+        Quantity = Number(item, "Quantity"),
+        UnitPrice = Number(item, "UnitPrice"),
+        DiscountPercent = Number(item, "DiscountPercent"),
+        DiscountAmount = Number(item, "DiscountAmount"),
+        VatPercent = Number(item, "VatPercent"),
+        Unit = Text(item, "Unit")
+    };
+
     private static JArray Items(JObject order) =>
         (order.GetValue("Cart", StringComparison.OrdinalIgnoreCase) as JObject)?.GetValue("Items", StringComparison.OrdinalIgnoreCase) as JArray;
 
@@ -260,18 +274,7 @@ public class ProviderStore
                 CreationDate = Now(),
                 BillingAddress = (JObject)address.DeepClone(),
                 ShippingAddress = (JObject)address.DeepClone(),
-                OrderRows = Items(order).Select(i => new AdminOrderRow
-                {
-                    OrderRowId = ++rowId,
-                    ArticleNumber = Text(i, "ArticleNumber"),
-                    Name = Text(i, "Name"),
-                    Quantity = Number(i, "Quantity"),
-                    UnitPrice = Number(i, "UnitPrice"),
-                    DiscountPercent = Number(i, "DiscountPercent"),
-                    DiscountAmount = Number(i, "DiscountAmount"),
-                    VatPercent = Number(i, "VatPercent"),
-                    Unit = Text(i, "Unit")
-                }).ToList()
+                OrderRows = Items(order).Select(i => Row(i, ++rowId)).ToList()
             };
             admin.OrderAmount = admin.OrderRows.Sum(r => r.Total());
             Refresh(admin);
@@ -391,18 +394,7 @@ public class ProviderStore
                     ?? (body["NewCreditOrderRow"] is JObject one ? new JArray(one) : null)
                     ?? throw new ProviderException(400, "MissingField", "NewCreditOrderRow, NewCreditOrderRows or OrderRowIds is required");
                 var nextRowId = order.OrderRows.Max(r => r.OrderRowId) + delivery.Credits.Sum(c => c.OrderRows.Count);
-                rows = newRows.Select(i => new AdminOrderRow
-                {
-                    OrderRowId = ++nextRowId,
-                    ArticleNumber = Text(i, "ArticleNumber"),
-                    Name = Text(i, "Name"),
-                    Quantity = Number(i, "Quantity"),
-                    UnitPrice = Number(i, "UnitPrice"),
-                    DiscountPercent = Number(i, "DiscountPercent"),
-                    DiscountAmount = Number(i, "DiscountAmount"),
-                    VatPercent = Number(i, "VatPercent"),
-                    Unit = Text(i, "Unit")
-                }).ToList();
+                rows = newRows.Select(i => Row(i, ++nextRowId)).ToList();
             }
 
             var amount = rows.Sum(r => r.Total());

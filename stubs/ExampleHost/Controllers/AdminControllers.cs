@@ -1,7 +1,9 @@
 // Example host: the few admin pages of nopCommerce that drive the plug-in: the order page with capture / refund /
-// partial refund / void, the payment methods list with install / uninstall and the configuration link, system warnings.
+// partial refund / void, the payment methods list with install / uninstall and the configuration link, system warnings,
+// All settings.
 using Microsoft.AspNetCore.Mvc;
 using Nop.Core.Events;
+using Nop.Services.Configuration;
 using Nop.Services.Orders;
 using Nop.Web.Areas.Admin.Models.Common;
 using Nop.Web.Framework.Controllers;
@@ -125,4 +127,28 @@ public class CommonController : Controller
     }
 
     public Task<IActionResult> SystemInfo() => Warnings();
+}
+
+[Area("Admin")]
+public class SettingController : Controller
+{
+    private readonly ISettingService _settingService;
+
+    public SettingController(ISettingService settingService)
+    {
+        _settingService = settingService;
+    }
+
+    /// <summary>All settings: every stored setting (name, value, store id), and the form that adds one or changes its value.</summary>
+    [HttpGet]
+    public async Task<IActionResult> AllSettings() => View("~/Views/Admin/AllSettings.cshtml", await _settingService.GetAllSettingsAsync());
+
+    [HttpPost, ActionName("AllSettings")]
+    public async Task<IActionResult> SaveSetting(string name, string value, int storeId)
+    {
+        if (!string.IsNullOrWhiteSpace(name))
+            await _settingService.SetSettingAsync(name, value, storeId);
+
+        return await AllSettings();
+    }
 }

@@ -1,5 +1,6 @@
 // Example host: the storefront pages that nopCommerce offers and the plug-in links to (home, cart with the payment
-// method's payment info, checkout / place order, completed, the customer's orders, topics).
+// method's payment info, checkout / place order, completed, the customer's orders, order details with Retry payment,
+// topics).
 using ExampleHost.Models;
 using MelveVo.Plugin.Payments.SveaCheckout;
 using Microsoft.AspNetCore.Mvc;
@@ -12,6 +13,7 @@ using Nop.Services.Localization;
 using Nop.Services.Orders;
 using Nop.Services.Payments;
 using Nop.StandIn;
+using Nop.Web.Framework.Controllers;
 
 namespace ExampleHost.Controllers;
 
@@ -151,6 +153,7 @@ public class ShopController : Controller
         return View(order);
     }
 
+    [HttpGet]
     public async Task<IActionResult> OrderDetails(int orderId)
     {
         var order = await _orderService.GetOrderByIdAsync(orderId);
@@ -160,8 +163,27 @@ public class ShopController : Controller
         ViewBag.Title = await _localizationService.GetResourceAsync("PageTitle.OrderDetails");
         ViewBag.Items = await _orderService.GetOrderItemsAsync(order.Id);
         ViewBag.Notes = await _orderService.GetOrderNotesByOrderIdAsync(order.Id, true);
+        ViewBag.CanRePostProcessPayment = await _paymentService.CanRePostProcessPaymentAsync(order);
 
         return View(order);
+    }
+
+    /// <summary>Retry payment: PostProcessPaymentAsync for the order again, following its redirect.</summary>
+    [HttpPost, ActionName("OrderDetails"), FormValueRequired("repost-payment")]
+    public async Task<IActionResult> RePostPayment(int orderId)
+    {
+        var order = await _orderService.GetOrderByIdAsync(orderId);
+        if (order == null || order.Deleted || order.CustomerId != (await _workContext.GetCurrentCustomerAsync()).Id)
+            return Unauthorized();
+
+        if (await _paymentService.CanRePostProcessPaymentAsync(order))
+        {
+            await _paymentService.PostProcessPaymentAsync(new PostProcessPaymentRequest { Order = order });
+            if (Response.StatusCode is >= 300 and < 400)
+                return new EmptyResult();
+        }
+
+        return RedirectToRoute("OrderDetails", new { orderId });
     }
 
     public async Task<IActionResult> Orders()
@@ -193,15 +215,17 @@ public class ShopController : Controller
         if (!cart.Any())
             return model;
 
+        // the payment methods step: the active method unless it hides itself for this cart, chosen as the only one (else none),
+        // before the totals, which add the chosen method's fee
+        var paymentMethod = await _paymentPluginManager.LoadPluginBySystemNameAsync(PluginLog.SystemName, customer, store.Id);
+        var offered = paymentMethod != null && _paymentPluginManager.IsPluginActive(paymentMethod) && !await paymentMethod.HidePaymentMethodAsync(cart);
+        await _genericAttributeService.SaveAttributeAsync(customer, NopCustomerDefaults.SelectedPaymentMethodAttribute, offered ? PluginLog.SystemName : null, store.Id);
+
         model.SubTotal = (await _orderTotalCalculationService.GetShoppingCartSubTotalsAsync(cart)).subTotalWithDiscountInclTax;
         model.Total = (await _orderTotalCalculationService.GetShoppingCartTotalAsync(cart)).shoppingCartTotal;
-
-        // the payment methods step: the active method unless it hides itself for this cart, chosen as the only one
-        var paymentMethod = await _paymentPluginManager.LoadPluginBySystemNameAsync(PluginLog.SystemName, customer, store.Id);
-        if (paymentMethod == null || !_paymentPluginManager.IsPluginActive(paymentMethod) || await paymentMethod.HidePaymentMethodAsync(cart))
+        if (!offered)
             return model;
 
-        await _genericAttributeService.SaveAttributeAsync(customer, NopCustomerDefaults.SelectedPaymentMethodAttribute, PluginLog.SystemName, store.Id);
         model.PaymentMethod = paymentMethod;
         model.PaymentMethodName = paymentMethod.PluginDescriptor?.FriendlyName;
         model.PaymentMethodDescription = await paymentMethod.GetPaymentMethodDescriptionAsync();

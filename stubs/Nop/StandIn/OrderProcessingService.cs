@@ -446,17 +446,24 @@ namespace Nop.StandIn
             if (!await CanRefundAsync(order))
                 throw new NopException("Cannot do refund for order.");
 
-            var amountToRefund = order.OrderTotal;
+            return await RefundAsync(order, order.OrderTotal, false);
+        }
+
+        /// <summary>Refunds the amount through the payment method; refunded in parts up to the order total, the order is Refunded.</summary>
+        private async Task<IList<string>> RefundAsync(Order order, decimal amountToRefund, bool isPartialRefund)
+        {
             var result = new RefundPaymentResult();
             try
             {
-                result = await _paymentService.RefundAsync(new RefundPaymentRequest { Order = order, AmountToRefund = amountToRefund, IsPartialRefund = false });
+                result = await _paymentService.RefundAsync(new RefundPaymentRequest { Order = order, AmountToRefund = amountToRefund, IsPartialRefund = isPartialRefund });
                 if (result.Success)
                 {
                     order.RefundedAmount += amountToRefund;
-                    order.PaymentStatus = result.NewPaymentStatus;
+                    order.PaymentStatus = order.RefundedAmount == order.OrderTotal && result.NewPaymentStatus == PaymentStatus.PartiallyRefunded
+                        ? PaymentStatus.Refunded
+                        : result.NewPaymentStatus;
                     await _orderService.UpdateOrderAsync(order);
-                    await AddOrderNoteAsync(order, $"Order has been refunded. Amount = {Amount(amountToRefund)}");
+                    await AddOrderNoteAsync(order, $"Order has been {(isPartialRefund ? "partially " : "")}refunded. Amount = {Amount(amountToRefund)}");
                     await CheckOrderStatusAsync(order);
                 }
             }
@@ -465,7 +472,7 @@ namespace Nop.StandIn
                 result.AddError($"Error: {exception.Message}. Full exception: {exception}");
             }
 
-            return await ReportErrorsAsync(order, result.Errors, "refund");
+            return await ReportErrorsAsync(order, result.Errors, isPartialRefund ? "partially refund" : "refund");
         }
 
         public bool CanRefundOffline(Order order) =>
@@ -503,25 +510,7 @@ namespace Nop.StandIn
             if (!await CanPartiallyRefundAsync(order, amountToRefund))
                 throw new NopException("Cannot do partial refund for order.");
 
-            var result = new RefundPaymentResult();
-            try
-            {
-                result = await _paymentService.RefundAsync(new RefundPaymentRequest { Order = order, AmountToRefund = amountToRefund, IsPartialRefund = true });
-                if (result.Success)
-                {
-                    order.RefundedAmount += amountToRefund;
-                    order.PaymentStatus = result.NewPaymentStatus;
-                    await _orderService.UpdateOrderAsync(order);
-                    await AddOrderNoteAsync(order, $"Order has been partially refunded. Amount = {Amount(amountToRefund)}");
-                    await CheckOrderStatusAsync(order);
-                }
-            }
-            catch (Exception exception)
-            {
-                result.AddError($"Error: {exception.Message}. Full exception: {exception}");
-            }
-
-            return await ReportErrorsAsync(order, result.Errors, "partially refund");
+            return await RefundAsync(order, amountToRefund, true);
         }
 
         public bool CanPartiallyRefundOffline(Order order, decimal amountToRefund) => CanPartiallyRefund(order, amountToRefund);

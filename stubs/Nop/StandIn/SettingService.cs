@@ -38,6 +38,12 @@ namespace Nop.StandIn
             }
         }
 
+        public Task<IList<Setting>> GetAllSettingsAsync()
+        {
+            lock (_store.Sync)
+                return Task.FromResult<IList<Setting>>(_store.Settings.OrderBy(setting => setting.Name).ThenBy(setting => setting.StoreId).ToList());
+        }
+
         public async Task<T> GetSettingByKeyAsync<T>(string key, T defaultValue = default, int storeId = 0, bool loadSharedValueIfNotFound = false)
         {
             var setting = await GetSettingAsync(key, storeId, loadSharedValueIfNotFound);
