@@ -124,8 +124,7 @@ public class ShopController : Controller
             return View("Cart", model);
         }
 
-        await _paymentService.PostProcessPaymentAsync(new PostProcessPaymentRequest { Order = placeOrderResult.PlacedOrder });
-        if (Response.StatusCode is >= 300 and < 400)
+        if (await PostProcessPaymentRedirectsAsync(placeOrderResult.PlacedOrder))
             return new EmptyResult();
 
         return RedirectToRoute("CheckoutCompleted", new { orderId = placeOrderResult.PlacedOrder.Id });
@@ -176,12 +175,8 @@ public class ShopController : Controller
         if (order == null || order.Deleted || order.CustomerId != (await _workContext.GetCurrentCustomerAsync()).Id)
             return Unauthorized();
 
-        if (await _paymentService.CanRePostProcessPaymentAsync(order))
-        {
-            await _paymentService.PostProcessPaymentAsync(new PostProcessPaymentRequest { Order = order });
-            if (Response.StatusCode is >= 300 and < 400)
-                return new EmptyResult();
-        }
+        if (await _paymentService.CanRePostProcessPaymentAsync(order) && await PostProcessPaymentRedirectsAsync(order))
+            return new EmptyResult();
 
         return RedirectToRoute("OrderDetails", new { orderId });
     }
@@ -194,6 +189,14 @@ public class ShopController : Controller
     }
 
     public IActionResult Topic(string seName) => View("Topic", seName);
+
+    /// <summary>PostProcessPaymentAsync for the order; true when the method redirected the browser (the response is then its own).</summary>
+    private async Task<bool> PostProcessPaymentRedirectsAsync(Order order)
+    {
+        await _paymentService.PostProcessPaymentAsync(new PostProcessPaymentRequest { Order = order });
+
+        return Response.StatusCode is >= 300 and < 400;
+    }
 
     private async Task<CartModel> PrepareCartAsync()
     {
