@@ -254,7 +254,7 @@ public class SveaCheckoutViewComponent : NopViewComponent
         }
         catch { externalRouteName = ""; }
 
-        model.ExternalCheckoutPlugin = !externalRouteName.Equals("MelveVo.Payments.SveaCheckout.Trial.ExternalCheckout", StringComparison.InvariantCultureIgnoreCase);
+        model.ExternalCheckoutPlugin = externalRouteName.Equals("MelveVo.Payments.SveaCheckout.Trial.ExternalCheckout", StringComparison.InvariantCultureIgnoreCase);
 
         if (_showDebugInfo)
         {

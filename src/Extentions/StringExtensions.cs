@@ -11,7 +11,8 @@ public static class StringExtensions
             return new HtmlString(string.Empty);
 
         text = text
-            .Replace("\r\n", "<br />");
+            .Replace("\r\n", "<br />")
+            .Replace("\n", "<br />");
 
         return new HtmlString(text);
     }

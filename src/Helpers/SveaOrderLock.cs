@@ -6,9 +6,15 @@ public static class SveaOrderLock
 {
     public static async Task<IDisposable> LockAsync(Guid orderGuid, int timeoutMs = 30000)
     {
-        var semaphore = Locks.GetOrAdd(orderGuid, _ => new SemaphoreSlim(1, 1));
-        var entered = await semaphore.WaitAsync(timeoutMs);
-        return new LockReleaser(orderGuid, semaphore, entered);
+        while (true)
+        {
+            var semaphore = Locks.GetOrAdd(orderGuid, _ => new SemaphoreSlim(1, 1));
+            var entered = await semaphore.WaitAsync(timeoutMs);
+            // A semaphore that its holder took out of the map while this caller waited no longer guards the order.
+            if (!entered || Locks.TryGetValue(orderGuid, out var current) && current == semaphore)
+                return new LockReleaser(orderGuid, semaphore, entered);
+            semaphore.Release();
+        }
     }
 
     private static readonly ConcurrentDictionary<Guid, SemaphoreSlim> Locks = new();
@@ -33,12 +39,13 @@ public static class SveaOrderLock
                 return;
             _disposed = true;
 
-            if (_entered)
-                _semaphore.Release();
+            if (!_entered)
+                return;
 
-            // Avoid leaking one SemaphoreSlim per processed order.
-            if (_semaphore.CurrentCount == 1)
-                Locks.TryRemove(_orderGuid, out _);
+            // Avoid leaking one SemaphoreSlim per processed order: it leaves the map before it is released, so
+            // a caller still waiting on it, or arriving later, takes the next one.
+            Locks.TryRemove(new KeyValuePair<Guid, SemaphoreSlim>(_orderGuid, _semaphore));
+            _semaphore.Release();
         }
     }
 }

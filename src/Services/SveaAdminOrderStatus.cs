@@ -20,7 +20,7 @@ namespace MelveVo.Plugin.Payments.SveaCheckout.Services
 
         /// <summary>An order in any of these states is finished -- it can never become active again.</summary>
         public static bool IsClosed(string status) =>
-            Is(status, Delivered) || Is(status, Cancelled) || Is(status, Failed);
+            Is(status, Delivered) || Is(status, Cancelled) || Is(status, Failed) || Is(status, Expired);
 
         public static bool Is(string status, string expected) =>
             string.Equals(status?.Trim() ?? "", expected, StringComparison.OrdinalIgnoreCase);

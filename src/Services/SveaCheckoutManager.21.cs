@@ -81,7 +81,7 @@ namespace MelveVo.Plugin.Payments.SveaCheckout.Services
                 key = "PayBy";
             if(cv.TryGetValue(key, out var current) && string.Equals(current.Value, payBy, StringComparison.Ordinal))
                 return;
-            cv[key] = payBy;
+            cv[key] = new CustomValue { Name = key, Value = payBy };
             order.CustomValuesXml = cv.SerializeToXml();
             await orderService.UpdateOrderAsync(order);
         }

@@ -356,8 +356,6 @@ namespace Nop.Core.Domain.Payments
         public string Name { get; set; }
         public string Value { get; set; }
         public bool DisplayToCustomer { get; set; } = true;
-
-        public static implicit operator CustomValue(string value) => new() { Value = value };
     }
 
     /// <summary>Custom values of an order, stored in Order.CustomValuesXml.</summary>

@@ -149,6 +149,19 @@ public class BackOfficeJobsTests
 
     #endregion
 
+    #region The provider's admin order
+
+    [Fact]
+    public void Admin_order_dates_without_an_offset_are_read_as_utc_also_with_default_reader_settings()
+    {
+        var admin = Newtonsoft.Json.JsonConvert.DeserializeObject<SveaAdminOrder>("{\"CreationDate\":\"2026-05-19T15:12:54\"}");
+
+        Assert.Equal(new DateTime(2026, 5, 19, 15, 12, 54, DateTimeKind.Utc), admin.CreationDate);
+        Assert.Equal(DateTimeKind.Utc, admin.CreationDate!.Value.Kind);
+    }
+
+    #endregion
+
     #region The host's payment calls
 
     [Fact]

@@ -67,10 +67,9 @@ public class SveaDateTimeConverter : JsonConverter
                 if (reader.Value is DateTimeOffset dto)
                     return dto.UtcDateTime;
 
-                // A Local value is shifted to UTC; Utc and Unspecified values are returned as they
-                // are.
+                // A Local value is shifted to UTC; an Unspecified value (no offset) is read as UTC.
                 var dt = (DateTime)reader.Value;
-                return dt.Kind == DateTimeKind.Local ? dt.ToUniversalTime() : dt;
+                return dt.Kind == DateTimeKind.Local ? dt.ToUniversalTime() : DateTime.SpecifyKind(dt, DateTimeKind.Utc);
             }
         }
 
