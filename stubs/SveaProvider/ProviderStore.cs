@@ -99,7 +99,7 @@ public record PayerInput(string PaymentType, string Email, string Phone, string 
 public class ProviderStore
 {
     // Checkout order statuses (src/Services/SveaCheckoutStatus.cs) and the admin order statuses
-    // that the plug-in checks (SveaCheckoutManager.5.cs ResolveState, SveaAdminOrderStatus).
+    // that the plug-in checks (SveaCheckoutManager.ResolveState, SveaAdminOrderStatus).
     public const string Created = "Created";
     public const string Final = "Final";
     public const string Cancelled = "Cancelled";
