@@ -278,30 +278,27 @@ public partial class SveaCheckoutController : BasePaymentController
         var customerGuid = Guid.TryParse(GetPropertyCaseInsensitive(checkoutOrder.Cart, "clientReference"), out var clientReference)
             ? clientReference
             : Guid.Empty;
-        var completedCheckout = result;
 
-        if (completedCheckout?.Order == null || completedCheckout.AdminOrder == null)
+        if (result?.Order == null || result.AdminOrder == null)
             throw new Exception($"Svea checkout order {checkoutOrder.OrderId} did not become an active nopCommerce order.");
 
-        var confirmationOrder = checkoutOrder;
-
-        if (result.CreateOrderMode == CreateOrderMode.AfterPayment && completedCheckout.Order.OrderStatus == OrderStatus.Pending)
+        if (result.CreateOrderMode == CreateOrderMode.AfterPayment && result.Order.OrderStatus == OrderStatus.Pending)
         {
-            await _orderProcessingService.MarkAsAuthorizedAsync(completedCheckout.Order);
+            await _orderProcessingService.MarkAsAuthorizedAsync(result.Order);
 
             if (!SveaConnection.UseCleanUpUnpaidOrders(_sveaCheckoutSettings))
             {
-                completedCheckout.Order.OrderStatus = OrderStatus.Processing;
-                await _orderService.UpdateOrderAsync(completedCheckout.Order);
+                result.Order.OrderStatus = OrderStatus.Processing;
+                await _orderService.UpdateOrderAsync(result.Order);
             }
         }
 
-        await _sveaCheckoutManager.SavePendingCheckoutAsync(await _customerService.GetCustomerByGuidAsync(customerGuid), completedCheckout.Order.StoreId, null);
+        await _sveaCheckoutManager.SavePendingCheckoutAsync(await _customerService.GetCustomerByGuidAsync(customerGuid), result.Order.StoreId, null);
 
         return await FinishSuccessfulCheckoutCreateOrderAsync(
-            completedCheckout.Order,
-            confirmationOrder,
-            completedCheckout.AdminOrder,
+            result.Order,
+            checkoutOrder,
+            result.AdminOrder,
             differentCustomer);
     }
 
