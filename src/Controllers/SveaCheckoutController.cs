@@ -388,23 +388,23 @@ public partial class SveaCheckoutController : BasePaymentController
 
                 try
                 {
-                    var fcCheckOk = await _sveaCheckoutManager.CheckSveaFcAsync(
+                    var fcCheckResult = await _sveaCheckoutManager.CheckSveaFcAsync(
                         checkoutOrder.OrderId,
                         false,
                         checkoutOrder,
                         store.Id);
 
-                    if (fcCheckOk == "OK")
+                    if (fcCheckResult == "OK")
                         return;
 
-                    if (fcCheckOk == "Continue")
+                    if (fcCheckResult == "Continue")
                     {
                         if (throwOnCheckError) //callback
                             throw new InvalidOperationException("Mormor");
                         break;
                     }
 
-                    fcCheckOk = fcCheckOk.Split('|')?.FirstOrDefault();
+                    fcCheckResult = fcCheckResult.Split('|')?.FirstOrDefault();
 
                     var customerData = checkoutOrder.Cart[SveaOption.CustomerData.ToString()] as JObject;
                     var customerEmail = GetPropertyCaseInsensitive(customerData, "c_email", "customerEmail");
@@ -416,7 +416,7 @@ public partial class SveaCheckoutController : BasePaymentController
                     var errorMessageCustomer = string.Format(
                         await _localizationService.GetResourceAsync(SveaCheckoutDefaults.LocalizationPrefix + "Checkout.FraudScreeningCheckFailedCustomer"),
                         checkoutOrder.OrderId,
-                        fcCheckOk,
+                        fcCheckResult,
                         SveaMerchantData.Parse(checkoutOrder.MerchantData)?.CustomerGuid,
                         customerEmail);
 
