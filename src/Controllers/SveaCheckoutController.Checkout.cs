@@ -60,7 +60,7 @@ namespace MelveVo.Plugin.Payments.SveaCheckout.Controllers
 
             if (!IsCurrentOrder(order))
             {
-                return RedirectToRoute("OrderDetails", new { orderId = order.Id });
+                return RedirectToRoute(SveaCheckoutDefaults.OrderDetailsRoute, new { orderId = order.Id });
             }
 
             if (await _sveaCheckoutManager.IsAfterPaymentOrderAsync(order))

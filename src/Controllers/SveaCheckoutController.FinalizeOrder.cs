@@ -76,7 +76,7 @@ namespace MelveVo.Plugin.Payments.SveaCheckout.Controllers
             }
 
             return RedirectToRoute(
-                "OrderDetails",
+                SveaCheckoutDefaults.OrderDetailsRoute,
                 new { orderId = order.Id });
         }
 

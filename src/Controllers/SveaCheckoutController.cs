@@ -157,7 +157,7 @@ public partial class SveaCheckoutController : BasePaymentController
 
     private string GetOrderDetailsUrl(int orderId)
     {
-        return Url.RouteUrl("OrderDetails", new { orderId });
+        return Url.RouteUrl(SveaCheckoutDefaults.OrderDetailsRoute, new { orderId });
     }
 
     private async Task<string> GetOrderDetailsButtonTextAsync()
