@@ -129,7 +129,7 @@ public partial class SveaCheckoutController : BasePaymentController
             ViewBag.ReturnText = returnText;
         }
 
-        return View("~/Plugins/MelveVo.Plugin.Payments.SveaCheckout/Views/Checkout/Warning.cshtml");
+        return View($"{PluginLog.Folder}/Views/Checkout/Warning.cshtml");
     }
 
     private string GetRequestProtocol()
