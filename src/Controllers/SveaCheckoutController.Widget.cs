@@ -25,7 +25,7 @@ public partial class SveaCheckoutController : Nop.Web.Framework.Controllers.Base
     #region AJAX
 
     /// <summary>
-    /// Inicializuje checkout a vrátí snippet pro vložení do Payment Details.
+    /// Initializes the checkout and returns the snippet to insert into Payment Details.
     /// </summary>
     [HttpPost]
     public async Task<IActionResult> Widget()
