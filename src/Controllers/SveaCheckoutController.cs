@@ -477,7 +477,7 @@ public partial class SveaCheckoutController : BasePaymentController
     #region Methods - Svea Page
 
     /// <summary>
-    /// Starts Svea checkout or refelcts a warning message if something went wrong.
+    /// Starts Svea checkout or reflects a warning message if something went wrong.
     /// </summary>
     /// <returns>Redirect result</returns>
     public async Task<IActionResult> Start()
