@@ -54,16 +54,16 @@ namespace MelveVo.Plugin.Payments.SveaCheckout.Controllers
 
                 SveaCartSnapshot snapshot;
                 SveaCheckoutOrder order;
-                bool createdNow, expiredRecreated;
+                bool isFinal, cartEmpty;
 
                 DisableCheckoutPageCache();
 
-                (order, createdNow, expiredRecreated, snapshot) = await PreparePendingCheckoutForValidationAsync(customer, store, settings, pending);
+                (order, isFinal, cartEmpty, snapshot) = await PreparePendingCheckoutForValidationAsync(customer, store, settings, pending);
                 
-                if (createdNow)
+                if (isFinal)
                     return await CreateAndCompleteOrderAsync(customer, store, pending, pending.Current, order, differentCustomer, customerGuid, orderGuid);
 
-                if (expiredRecreated)
+                if (cartEmpty)
                 {
                     var expiredSnippet = await _localizationService.GetResourceAsync("Plugins.MelveVo.SveaCheckout.Errors.CheckoutSessionExpired");
                     var backUrl = BuildOnePageCheckoutUrl();

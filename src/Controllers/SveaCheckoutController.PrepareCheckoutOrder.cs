@@ -34,7 +34,7 @@ namespace MelveVo.Plugin.Payments.SveaCheckout.Controllers;
 
 public partial class SveaCheckoutController : BasePaymentController
 {
-    private async Task<(SveaCheckoutOrder CheckoutOrder, bool NeedsCartRebuild, bool CartVanished, SveaCartSnapshot Snapshot)>
+    private async Task<(SveaCheckoutOrder CheckoutOrder, bool IsFinal, bool CartEmpty, SveaCartSnapshot Snapshot)>
         PrepareCheckoutOrderAsync(SveaPendingCheckout pending, Store store, Customer customer, SveaCheckoutSettings settings)
     {
         SveaCheckoutOrder checkoutOrder = null;

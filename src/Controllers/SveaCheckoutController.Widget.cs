@@ -61,16 +61,16 @@ public partial class SveaCheckoutController : Nop.Web.Framework.Controllers.Base
                 if (!string.IsNullOrEmpty(redirectUrl))
                     return Json(new { redirectUrl });
 
-                var (checkoutOrder, isCreated, isFinalized, snapshot) = await PreparePendingCheckoutForValidationAsync(customer, store, settings, pending);
+                var (checkoutOrder, isFinal, cartEmpty, snapshot) = await PreparePendingCheckoutForValidationAsync(customer, store, settings, pending);
 
-                if (isCreated)
+                if (isFinal)
                 {
                     return Json(new
                     {
                         redirectUrl = GetConfirmationUrl(customer.CustomerGuid, pending!.OrderGuid)
                     });
                 }
-                if (isFinalized)
+                if (cartEmpty)
                 {
                     return Json(new { redirectUrl = BuildOnePageCheckoutUrl() });
                 }

@@ -467,7 +467,7 @@ public partial class SveaCheckoutController : BasePaymentController
     /// <summary>
     /// Prepares the pending checkout for validation.
     /// </summary>
-    private async Task<(SveaCheckoutOrder checkoutOrder, bool forceRefreshCheckout, bool invoiceCustomSchemaNeedsDeliveryUpdate, SveaCartSnapshot persistedCart)> PreparePendingCheckoutForValidationAsync(Customer customer, Store store, SveaCheckoutSettings settings, SveaPendingCheckout pending)
+    private async Task<(SveaCheckoutOrder checkoutOrder, bool isFinal, bool cartEmpty, SveaCartSnapshot snapshot)> PreparePendingCheckoutForValidationAsync(Customer customer, Store store, SveaCheckoutSettings settings, SveaPendingCheckout pending)
     {
         return await PrepareCheckoutOrderAsync(pending, store, customer, settings);
     }
