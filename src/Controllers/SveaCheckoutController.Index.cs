@@ -53,15 +53,15 @@ namespace MelveVo.Plugin.Payments.SveaCheckout.Controllers
                 }
 
                 SveaCartSnapshot snapshot;
-                SveaCheckoutOrder order;
+                SveaCheckoutOrder checkoutOrder;
                 bool isFinal, cartEmpty;
 
                 DisableCheckoutPageCache();
 
-                (order, isFinal, cartEmpty, snapshot) = await PreparePendingCheckoutForValidationAsync(customer, store, settings, pending);
+                (checkoutOrder, isFinal, cartEmpty, snapshot) = await PreparePendingCheckoutForValidationAsync(customer, store, settings, pending);
                 
                 if (isFinal)
-                    return await CreateAndCompleteOrderAsync(customer, store, pending, pending.Current, order, differentCustomer, customerGuid, orderGuid);
+                    return await CreateAndCompleteOrderAsync(customer, store, pending, pending.Current, checkoutOrder, differentCustomer, customerGuid, orderGuid);
 
                 if (cartEmpty)
                 {
@@ -71,11 +71,11 @@ namespace MelveVo.Plugin.Payments.SveaCheckout.Controllers
                     return await RenderWarningAsync(expiredSnippet, backUrl, backText);
                 }
 
-                var snippet = order.Gui?.Snippet;
+                var snippet = checkoutOrder.Gui?.Snippet;
 
-                if (!(order.IsCreated && !string.IsNullOrWhiteSpace(snippet)))
+                if (!(checkoutOrder.IsCreated && !string.IsNullOrWhiteSpace(snippet)))
                 {
-                    await _logger.ErrorAsync($"{PluginDefaults.LogPrefix}Snippet not available. OrderId: {order.OrderId}, Status {order.Status}, Customer {customer.Id}.");
+                    await _logger.ErrorAsync($"{PluginDefaults.LogPrefix}Snippet not available. OrderId: {checkoutOrder.OrderId}, Status {checkoutOrder.Status}, Customer {customer.Id}.");
 
                     var snippetError = string.Format(await _localizationService.GetResourceAsync("Plugins.MelveVo.SveaCheckout.Errors.ServerError"), "Html snippet could not be loaded.");
                     var url = BuildOnePageCheckoutUrl();
@@ -85,13 +85,13 @@ namespace MelveVo.Plugin.Payments.SveaCheckout.Controllers
                 }
 
                 if (_debugLoggingEnabled)
-                    await LogMessageAsync($"{PluginDefaults.LogPrefix}RenderCheckout OK. customer={customer.Id}, orderGuid={orderGuid}, sveaOrderId={order.OrderId}, status={order.Status}, orderTotal={snapshot.OrderTotal}, snippetLength={snippet.Length}, differentCustomer={differentCustomer}");
+                    await LogMessageAsync($"{PluginDefaults.LogPrefix}RenderCheckout OK. customer={customer.Id}, orderGuid={orderGuid}, sveaOrderId={checkoutOrder.OrderId}, status={checkoutOrder.Status}, orderTotal={snapshot.OrderTotal}, snippetLength={snippet.Length}, differentCustomer={differentCustomer}");
 
                 var model = new CheckoutPageModel
                 {
                     OrderId = 0,
                     CustomOrderNumber = "",
-                    SveaOrderId = order.OrderId,
+                    SveaOrderId = checkoutOrder.OrderId,
                     Snippet = snippet,
                     BackUrl = BuildOnePageCheckoutUrl(),
                     BackText = await GetCheckoutTextAsync()
