@@ -46,10 +46,10 @@ namespace MelveVo.Plugin.Payments.SveaCheckout.Controllers
                 if (pending == null || pending.OrderGuid != orderGuid)
                 {
                     await LogMessageAsync($"{PluginDefaults.LogPrefix}Pending mismatch. Customer={customer.Id}, expectedOrderGuid={orderGuid}, pendingOrderGuid={pending?.OrderGuid}.");
-                    var errorSnippet = await _localizationService.GetResourceAsync("Plugins.MelveVo.SveaCheckout.Errors.PendingSessionInvalid");
+                    var pendingInvalidMessage = await _localizationService.GetResourceAsync("Plugins.MelveVo.SveaCheckout.Errors.PendingSessionInvalid");
                     var backUrl = BuildOnePageCheckoutUrl();
                     var backText = await GetCheckoutTextAsync();
-                    return await RenderWarningAsync(errorSnippet, backUrl, backText);
+                    return await RenderWarningAsync(pendingInvalidMessage, backUrl, backText);
                 }
 
                 SveaCartSnapshot snapshot;
@@ -65,10 +65,10 @@ namespace MelveVo.Plugin.Payments.SveaCheckout.Controllers
 
                 if (cartEmpty)
                 {
-                    var expiredSnippet = await _localizationService.GetResourceAsync("Plugins.MelveVo.SveaCheckout.Errors.CheckoutSessionExpired");
+                    var expiredMessage = await _localizationService.GetResourceAsync("Plugins.MelveVo.SveaCheckout.Errors.CheckoutSessionExpired");
                     var backUrl = BuildOnePageCheckoutUrl();
                     var backText = await GetCheckoutTextAsync();
-                    return await RenderWarningAsync(expiredSnippet, backUrl, backText);
+                    return await RenderWarningAsync(expiredMessage, backUrl, backText);
                 }
 
                 var snippet = checkoutOrder.Gui?.Snippet;
@@ -77,11 +77,11 @@ namespace MelveVo.Plugin.Payments.SveaCheckout.Controllers
                 {
                     await _logger.ErrorAsync($"{PluginDefaults.LogPrefix}Snippet not available. OrderId: {checkoutOrder.OrderId}, Status {checkoutOrder.Status}, Customer {customer.Id}.");
 
-                    var snippetError = string.Format(await _localizationService.GetResourceAsync("Plugins.MelveVo.SveaCheckout.Errors.ServerError"), "Html snippet could not be loaded.");
+                    var errorMessage = string.Format(await _localizationService.GetResourceAsync("Plugins.MelveVo.SveaCheckout.Errors.ServerError"), "Html snippet could not be loaded.");
                     var url = BuildOnePageCheckoutUrl();
                     var backText = await GetCheckoutTextAsync();
 
-                    return await RenderWarningAsync(snippetError, url, backText);
+                    return await RenderWarningAsync(errorMessage, url, backText);
                 }
 
                 if (_debugLoggingEnabled)
@@ -102,18 +102,18 @@ namespace MelveVo.Plugin.Payments.SveaCheckout.Controllers
             catch (SveaException svea)
             {
                 await _logger.ErrorAsync($"{PluginDefaults.LogPrefix}RenderCheckout ERROR. customer={customer.Id}, message={svea.Message}", svea);
-                var snippetError = string.Format(await _localizationService.GetResourceAsync("Plugins.MelveVo.SveaCheckout.Errors.ServerError"), svea.Message);
+                var errorMessage = string.Format(await _localizationService.GetResourceAsync("Plugins.MelveVo.SveaCheckout.Errors.ServerError"), svea.Message);
                 var url = BuildOnePageCheckoutUrl();
                 var backText = await GetCheckoutTextAsync();
-                return await RenderWarningAsync(snippetError, url, backText);
+                return await RenderWarningAsync(errorMessage, url, backText);
             }
             catch (Exception ex)
             {
                 await _logger.ErrorAsync($"{PluginDefaults.LogPrefix}RenderCheckout ERROR. customer={customer.Id}, message={ex.Message}", ex);
-                var snippetError = string.Format(await _localizationService.GetResourceAsync("Plugins.MelveVo.SveaCheckout.Errors.UnexpectedError"), ex.Message);
+                var errorMessage = string.Format(await _localizationService.GetResourceAsync("Plugins.MelveVo.SveaCheckout.Errors.UnexpectedError"), ex.Message);
                 var url = BuildOnePageCheckoutUrl();
                 var backText = await GetCheckoutTextAsync();
-                return await RenderWarningAsync(snippetError, url, backText);
+                return await RenderWarningAsync(errorMessage, url, backText);
             }
             finally
             {
