@@ -23,7 +23,7 @@ public partial class SveaCheckoutController : BasePaymentController
     private async Task<IActionResult> CreateSveaCheckoutOrder(Customer customer, Guid orderGuid, Guid customerGuid, bool differentCustomer)
     {
         var previousCustomer = differentCustomer ? await SetCustomerForOrderAsync(customer) : null;
-        SveaCheckoutOrder order = null;
+        SveaCheckoutOrder checkoutOrder = null;
         try
         {
             var store = await _storeContext.GetCurrentStoreAsync();
@@ -53,16 +53,16 @@ public partial class SveaCheckoutController : BasePaymentController
             DisableCheckoutPageCache();
             for (var attempt = 0; attempt < SveaCheckoutDefaults.ConfirmationStatusRetries; attempt++)
             {
-                order = await _sveaCheckoutManager.GetCheckoutOrderAsync(currentAttempt.SveaOrderId, store.Id);
+                checkoutOrder = await _sveaCheckoutManager.GetCheckoutOrderAsync(currentAttempt.SveaOrderId, store.Id);
 
-                if (order is not { IsCreated: true })
+                if (checkoutOrder is not { IsCreated: true })
                     break;
 
                 if (attempt < SveaCheckoutDefaults.ConfirmationStatusRetries - 1)
                     await Task.Delay(SveaCheckoutDefaults.ConfirmationStatusDelayMs);
             }
 
-            if (order == null || !order.IsFinal)
+            if (checkoutOrder == null || !checkoutOrder.IsFinal)
             {
                 foreach (var previousAttempt in currentPendingAttempt.Previous)
                 {
@@ -76,12 +76,12 @@ public partial class SveaCheckoutController : BasePaymentController
                         continue;
 
                     currentAttempt = previousAttempt;
-                    order = previousOrder;
+                    checkoutOrder = previousOrder;
                     break;
                 }
             }
 
-            if (order == null)
+            if (checkoutOrder == null)
             {
                 var noResultMessage = await _localizationService.GetResourceAsync("Plugins.MelveVo.SveaCheckout.AdminOrderCreation.Error.Generic");
                 var redirectToCustomer = differentCustomer ? null : BuildOnePageCheckoutUrl();
@@ -91,12 +91,12 @@ public partial class SveaCheckoutController : BasePaymentController
             }
 
             if (_debugLoggingEnabled)
-                await DebugAsync($"CreateSveaCheckoutOrder: CustomerId={customer.Id}, orderGuid={orderGuid}, sveaOrderId={order.OrderId}, sveaStatus={order.Status}, differentCustomer={differentCustomer}");
+                await DebugAsync($"CreateSveaCheckoutOrder: CustomerId={customer.Id}, orderGuid={orderGuid}, sveaOrderId={checkoutOrder.OrderId}, sveaStatus={checkoutOrder.Status}, differentCustomer={differentCustomer}");
 
-            if (order.IsCreated)
+            if (checkoutOrder.IsCreated)
                 return RedirectToRoute(SveaCheckoutDefaults.CheckoutRoute, new { customerGuid, orderGuid });
 
-            if (order.IsCancelled)
+            if (checkoutOrder.IsCancelled)
             {
                 var resultMessage = await GetCancelledMessageAsync(SveaPaymentState.CheckoutCancelled);
                 var redirectToCustomer = differentCustomer ? null : BuildOnePageCheckoutUrl();
@@ -105,7 +105,7 @@ public partial class SveaCheckoutController : BasePaymentController
                 return await RenderWarningAsync(resultMessage, redirectToCustomer, redirectToOrders);
             }
 
-            if (!order.IsFinal)
+            if (!checkoutOrder.IsFinal)
             {
                 var resultMessage = await GetCancelledMessageAsync(SveaPaymentState.Pending);
                 var redirectToCustomer = differentCustomer ? null : BuildOnePageCheckoutUrl();
@@ -114,15 +114,15 @@ public partial class SveaCheckoutController : BasePaymentController
             }
 
             //  Create the order in nopCommerce
-            var checkoutOrderResult = await CreateOrderFromPendingWithFallbackAsync(customer, store, currentPendingAttempt, currentAttempt, order);
+            var checkoutOrderResult = await CreateOrderFromPendingWithFallbackAsync(customer, store, currentPendingAttempt, currentAttempt, checkoutOrder);
 
             if (checkoutOrderResult.Order == null)
-                return await HandleFailedOrderAsync(checkoutOrderResult, order, differentCustomer);
+                return await HandleFailedOrderAsync(checkoutOrderResult, checkoutOrder, differentCustomer);
 
-            await FinishCheckoutAsync(checkoutOrderResult, order, store, false);
+            await FinishCheckoutAsync(checkoutOrderResult, checkoutOrder, store, false);
             var localOrder = await _orderService.GetOrderByIdAsync(checkoutOrderResult.Order.Id);
 
-            return await FinishSuccessfulCheckoutCreateOrderAsync(localOrder, order, checkoutOrderResult.AdminOrder, differentCustomer);
+            return await FinishSuccessfulCheckoutCreateOrderAsync(localOrder, checkoutOrder, checkoutOrderResult.AdminOrder, differentCustomer);
         }
         catch (SveaException exception)
         {
@@ -136,7 +136,7 @@ public partial class SveaCheckoutController : BasePaymentController
         }
         catch (Exception exception)
         {
-            await _logger.ErrorAsync($"CreateSveaCheckoutOrder: unexpected error. sveaOrderId={order?.OrderId}, orderGuid={orderGuid}, CustomerId={customer.Id}, Message={exception.Message}", exception, null);
+            await _logger.ErrorAsync($"CreateSveaCheckoutOrder: unexpected error. sveaOrderId={checkoutOrder?.OrderId}, orderGuid={orderGuid}, CustomerId={customer.Id}, Message={exception.Message}", exception, null);
 
             var errorMessage = string.Format(await _localizationService.GetResourceAsync("Plugins.MelveVo.SveaCheckout.AdminOrderCreation.Error.Unexpected"), exception.Message);
             var redirectToCustomer = differentCustomer ? null : BuildOnePageCheckoutUrl();
