@@ -27,9 +27,9 @@ public partial class SveaCheckoutController : BasePaymentController
         try
         {
             var store = await _storeContext.GetCurrentStoreAsync();
-            var currentPendingAttempt = await _sveaCheckoutManager.GetPendingCheckoutAsync(customer, store.Id);
+            var pendingCheckout = await _sveaCheckoutManager.GetPendingCheckoutAsync(customer, store.Id);
 
-            if (currentPendingAttempt == null || currentPendingAttempt.OrderGuid != orderGuid)
+            if (pendingCheckout == null || pendingCheckout.OrderGuid != orderGuid)
             {
                 var localNopOrder = await _sveaCheckoutManager.GetNopOrderAsync(orderGuid);
                 if (localNopOrder != null)
@@ -41,7 +41,7 @@ public partial class SveaCheckoutController : BasePaymentController
                 return await RenderWarningAsync(genericBackMessage, redirectToCustomer, redirectToOrders);
             }
 
-            var currentAttempt = currentPendingAttempt.Current;
+            var currentAttempt = pendingCheckout.Current;
             if (currentAttempt == null)
             {
                 var noAttemptMessage = await _localizationService.GetResourceAsync("Plugins.MelveVo.SveaCheckout.AdminOrderCreation.Error.Generic");
@@ -64,7 +64,7 @@ public partial class SveaCheckoutController : BasePaymentController
 
             if (checkoutOrder == null || !checkoutOrder.IsFinal)
             {
-                foreach (var previousAttempt in currentPendingAttempt.Previous)
+                foreach (var previousAttempt in pendingCheckout.Previous)
                 {
                     var previousOrder = await _sveaCheckoutManager.GetCheckoutOrderAsync(previousAttempt.SveaOrderId, store.Id);
 
@@ -114,7 +114,7 @@ public partial class SveaCheckoutController : BasePaymentController
             }
 
             //  Create the order in nopCommerce
-            var checkoutOrderResult = await CreateOrderFromPendingWithFallbackAsync(customer, store, currentPendingAttempt, currentAttempt, checkoutOrder);
+            var checkoutOrderResult = await CreateOrderFromPendingWithFallbackAsync(customer, store, pendingCheckout, currentAttempt, checkoutOrder);
 
             if (checkoutOrderResult.Order == null)
                 return await HandleFailedOrderAsync(checkoutOrderResult, checkoutOrder, differentCustomer);
