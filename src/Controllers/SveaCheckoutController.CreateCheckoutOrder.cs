@@ -36,18 +36,18 @@ public partial class SveaCheckoutController : BasePaymentController
                     return await ProcessCheckoutAsync(localNopOrder, customer, differentCustomer, customerGuid, orderGuid);
 
                 var genericBackMessage = await _localizationService.GetResourceAsync("Plugins.MelveVo.SveaCheckout.AdminOrderCreation.Error.Generic");
-                var redirectToCustomer = differentCustomer ? null : BuildOnePageCheckoutUrl();
-                var redirectToOrders = await GetCheckoutTextAsync();
-                return await RenderWarningAsync(genericBackMessage, redirectToCustomer, redirectToOrders);
+                var returnUrl = differentCustomer ? null : BuildOnePageCheckoutUrl();
+                var returnText = await GetCheckoutTextAsync();
+                return await RenderWarningAsync(genericBackMessage, returnUrl, returnText);
             }
 
             var currentAttempt = pendingCheckout.Current;
             if (currentAttempt == null)
             {
                 var noAttemptMessage = await _localizationService.GetResourceAsync("Plugins.MelveVo.SveaCheckout.AdminOrderCreation.Error.Generic");
-                var redirectToCustomer = differentCustomer ? null : BuildOnePageCheckoutUrl();
-                var redirectToOrders = await GetCheckoutTextAsync();
-                return await RenderWarningAsync(noAttemptMessage, redirectToCustomer, redirectToOrders);
+                var returnUrl = differentCustomer ? null : BuildOnePageCheckoutUrl();
+                var returnText = await GetCheckoutTextAsync();
+                return await RenderWarningAsync(noAttemptMessage, returnUrl, returnText);
             }
 
             DisableCheckoutPageCache();
@@ -84,10 +84,10 @@ public partial class SveaCheckoutController : BasePaymentController
             if (checkoutOrder == null)
             {
                 var noResultMessage = await _localizationService.GetResourceAsync("Plugins.MelveVo.SveaCheckout.AdminOrderCreation.Error.Generic");
-                var redirectToCustomer = differentCustomer ? null : BuildOnePageCheckoutUrl();
-                var redirectToOrders = await GetCheckoutTextAsync();
+                var returnUrl = differentCustomer ? null : BuildOnePageCheckoutUrl();
+                var returnText = await GetCheckoutTextAsync();
 
-                return await RenderWarningAsync(noResultMessage, redirectToCustomer, redirectToOrders);
+                return await RenderWarningAsync(noResultMessage, returnUrl, returnText);
             }
 
             if (_debugLoggingEnabled)
@@ -99,18 +99,18 @@ public partial class SveaCheckoutController : BasePaymentController
             if (checkoutOrder.IsCancelled)
             {
                 var resultMessage = await GetCancelledMessageAsync(SveaPaymentState.CheckoutCancelled);
-                var redirectToCustomer = differentCustomer ? null : BuildOnePageCheckoutUrl();
-                var redirectToOrders = await GetCheckoutTextAsync();
+                var returnUrl = differentCustomer ? null : BuildOnePageCheckoutUrl();
+                var returnText = await GetCheckoutTextAsync();
 
-                return await RenderWarningAsync(resultMessage, redirectToCustomer, redirectToOrders);
+                return await RenderWarningAsync(resultMessage, returnUrl, returnText);
             }
 
             if (!checkoutOrder.IsFinal)
             {
                 var resultMessage = await GetCancelledMessageAsync(SveaPaymentState.Pending);
-                var redirectToCustomer = differentCustomer ? null : BuildOnePageCheckoutUrl();
-                var redirectToOrders = await GetCheckoutTextAsync();
-                return await RenderWarningAsync(resultMessage, redirectToCustomer, redirectToOrders);
+                var returnUrl = differentCustomer ? null : BuildOnePageCheckoutUrl();
+                var returnText = await GetCheckoutTextAsync();
+                return await RenderWarningAsync(resultMessage, returnUrl, returnText);
             }
 
             //  Create the order in nopCommerce
@@ -129,20 +129,20 @@ public partial class SveaCheckoutController : BasePaymentController
             await _logger.ErrorAsync($"CreateSveaCheckoutOrder: Svea API error. orderGuid={orderGuid}, CustomerId={customer.Id}, Message={exception.Message}", exception, null);
 
             var errorMessage = string.Format(await _localizationService.GetResourceAsync("Plugins.MelveVo.SveaCheckout.AdminOrderCreation.Error.Api"), exception.Message);
-            var redirectToCustomer = differentCustomer ? null : BuildOnePageCheckoutUrl();
-            var redirectToOrders = await GetCheckoutTextAsync();
+            var returnUrl = differentCustomer ? null : BuildOnePageCheckoutUrl();
+            var returnText = await GetCheckoutTextAsync();
 
-            return await RenderWarningAsync(errorMessage, redirectToCustomer, redirectToOrders);
+            return await RenderWarningAsync(errorMessage, returnUrl, returnText);
         }
         catch (Exception exception)
         {
             await _logger.ErrorAsync($"CreateSveaCheckoutOrder: unexpected error. sveaOrderId={checkoutOrder?.OrderId}, orderGuid={orderGuid}, CustomerId={customer.Id}, Message={exception.Message}", exception, null);
 
             var errorMessage = string.Format(await _localizationService.GetResourceAsync("Plugins.MelveVo.SveaCheckout.AdminOrderCreation.Error.Unexpected"), exception.Message);
-            var redirectToCustomer = differentCustomer ? null : BuildOnePageCheckoutUrl();
-            var redirectToOrders = await GetCheckoutTextAsync();
+            var returnUrl = differentCustomer ? null : BuildOnePageCheckoutUrl();
+            var returnText = await GetCheckoutTextAsync();
 
-            return await RenderWarningAsync(errorMessage, redirectToCustomer, redirectToOrders);
+            return await RenderWarningAsync(errorMessage, returnUrl, returnText);
         }
         finally
         {
