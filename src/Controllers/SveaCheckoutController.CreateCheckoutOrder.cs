@@ -114,15 +114,15 @@ public partial class SveaCheckoutController : BasePaymentController
             }
 
             //  Create the order in nopCommerce
-            var checkoutOrderResult = await CreateOrderFromPendingWithFallbackAsync(customer, store, pendingCheckout, currentAttempt, checkoutOrder);
+            var createOrderResult = await CreateOrderFromPendingWithFallbackAsync(customer, store, pendingCheckout, currentAttempt, checkoutOrder);
 
-            if (checkoutOrderResult.Order == null)
-                return await HandleFailedOrderAsync(checkoutOrderResult, checkoutOrder, differentCustomer);
+            if (createOrderResult.Order == null)
+                return await HandleFailedOrderAsync(createOrderResult, checkoutOrder, differentCustomer);
 
-            await FinishCheckoutAsync(checkoutOrderResult, checkoutOrder, store, false);
-            var localOrder = await _orderService.GetOrderByIdAsync(checkoutOrderResult.Order.Id);
+            await FinishCheckoutAsync(createOrderResult, checkoutOrder, store, false);
+            var localOrder = await _orderService.GetOrderByIdAsync(createOrderResult.Order.Id);
 
-            return await FinishSuccessfulCheckoutCreateOrderAsync(localOrder, checkoutOrder, checkoutOrderResult.AdminOrder, differentCustomer);
+            return await FinishSuccessfulCheckoutCreateOrderAsync(localOrder, checkoutOrder, createOrderResult.AdminOrder, differentCustomer);
         }
         catch (SveaException exception)
         {
