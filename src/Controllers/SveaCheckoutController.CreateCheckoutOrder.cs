@@ -51,14 +51,14 @@ public partial class SveaCheckoutController : BasePaymentController
             }
 
             DisableCheckoutPageCache();
-            for (var attempt = 0; attempt < SveaCheckoutDefaults.ConfirmationStatusRetries; attempt++)
+            for (var retry = 0; retry < SveaCheckoutDefaults.ConfirmationStatusRetries; retry++)
             {
                 checkoutOrder = await _sveaCheckoutManager.GetCheckoutOrderAsync(currentAttempt.SveaOrderId, store.Id);
 
                 if (checkoutOrder is not { IsCreated: true })
                     break;
 
-                if (attempt < SveaCheckoutDefaults.ConfirmationStatusRetries - 1)
+                if (retry < SveaCheckoutDefaults.ConfirmationStatusRetries - 1)
                     await Task.Delay(SveaCheckoutDefaults.ConfirmationStatusDelayMs);
             }
 
