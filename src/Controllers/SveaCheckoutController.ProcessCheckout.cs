@@ -33,9 +33,9 @@ public partial class SveaCheckoutController : BasePaymentController
         if (currentAttempt == null)
         {
             var checkoutError = await _localizationService.GetResourceAsync(SveaCheckoutDefaults.Locales.CheckoutError);
-            var failureMessage = differentCustomer ? null : GetOrderDetailsUrl(order.Id);
-            var homepageMessage = await GetOrderDetailsButtonTextAsync();
-            return await RenderWarningAsync(checkoutError, failureMessage, homepageMessage);
+            var returnUrl = differentCustomer ? null : GetOrderDetailsUrl(order.Id);
+            var returnText = await GetOrderDetailsButtonTextAsync();
+            return await RenderWarningAsync(checkoutError, returnUrl, returnText);
         }
 
         DisableCheckoutPageCache();
@@ -65,9 +65,9 @@ public partial class SveaCheckoutController : BasePaymentController
             if (checkoutOrder == null)
             {
                 var checkoutError = await _localizationService.GetResourceAsync(SveaCheckoutDefaults.Locales.CheckoutError);
-                var failureMessage = differentCustomer ? null : GetOrderDetailsUrl(order.Id);
-                var homepageMessage = await GetOrderDetailsButtonTextAsync();
-                return await RenderWarningAsync(checkoutError, failureMessage, homepageMessage);
+                var returnUrl = differentCustomer ? null : GetOrderDetailsUrl(order.Id);
+                var returnText = await GetOrderDetailsButtonTextAsync();
+                return await RenderWarningAsync(checkoutError, returnUrl, returnText);
             }
 
             if (_debugLoggingEnabled)
@@ -88,9 +88,9 @@ public partial class SveaCheckoutController : BasePaymentController
 
             var knownError = await _localizationService.GetResourceAsync(SveaCheckoutDefaults.Locales.PaymentResultCodeKnownError);
             var errorMessage = string.Format(knownError, ex.Message);
-            var failureMessage = differentCustomer ? null : GetOrderDetailsUrl(order.Id);
-            var homepageMessage = await GetOrderDetailsButtonTextAsync();
-            return await RenderWarningAsync(errorMessage, failureMessage, homepageMessage);
+            var returnUrl = differentCustomer ? null : GetOrderDetailsUrl(order.Id);
+            var returnText = await GetOrderDetailsButtonTextAsync();
+            return await RenderWarningAsync(errorMessage, returnUrl, returnText);
         }
         catch (Exception ex)
         {
@@ -98,9 +98,9 @@ public partial class SveaCheckoutController : BasePaymentController
 
             var knownError = await _localizationService.GetResourceAsync(SveaCheckoutDefaults.Locales.PaymentResultCodeUnknownError);
             var errorMessage = string.Format(knownError, ex.Message);
-            var failureMessage = differentCustomer ? null : GetOrderDetailsUrl(order.Id);
-            var homepageMessage = await GetOrderDetailsButtonTextAsync();
-            return await RenderWarningAsync(errorMessage, failureMessage, homepageMessage);
+            var returnUrl = differentCustomer ? null : GetOrderDetailsUrl(order.Id);
+            var returnText = await GetOrderDetailsButtonTextAsync();
+            return await RenderWarningAsync(errorMessage, returnUrl, returnText);
         }
 
         if (checkoutOrder.IsFinal)
@@ -112,9 +112,9 @@ public partial class SveaCheckoutController : BasePaymentController
         order = await _orderService.GetOrderByIdAsync(order.Id); //get the latest status
         var pending = order.PaymentStatus == PaymentStatus.Pending && differentCustomer == false;
         var state = checkoutOrder.IsCancelled ? SveaPaymentState.CheckoutCancelled : SveaPaymentState.Failed;
-        var paymentRedirectError = await GetCancelledMessageAsync(state);
-        var paymentErrorMessage = pending ? GetOrderDetailsUrl(order.Id) : null;
-        var paymentHomepageMessage = await GetOrderDetailsButtonTextAsync();
-        return await RenderWarningAsync(paymentRedirectError, paymentErrorMessage, paymentHomepageMessage);
+        var cancelledMessage = await GetCancelledMessageAsync(state);
+        var paymentReturnUrl = pending ? GetOrderDetailsUrl(order.Id) : null;
+        var paymentReturnText = await GetOrderDetailsButtonTextAsync();
+        return await RenderWarningAsync(cancelledMessage, paymentReturnUrl, paymentReturnText);
     }
 }
