@@ -96,8 +96,8 @@ public partial class SveaCheckoutController : BasePaymentController
         {
             await _logger.ErrorAsync($"Error processing Svea payment {checkoutOrder?.OrderId ?? currentAttempt.SveaOrderId} for nopCommerce order {order.Id}: {ex.Message}", ex);
 
-            var knownError = await _localizationService.GetResourceAsync(SveaCheckoutDefaults.Locales.PaymentResultCodeUnknownError);
-            var errorMessage = string.Format(knownError, ex.Message);
+            var unknownError = await _localizationService.GetResourceAsync(SveaCheckoutDefaults.Locales.PaymentResultCodeUnknownError);
+            var errorMessage = string.Format(unknownError, ex.Message);
             var returnUrl = differentCustomer ? null : GetOrderDetailsUrl(order.Id);
             var returnText = await GetOrderDetailsButtonTextAsync();
             return await RenderWarningAsync(errorMessage, returnUrl, returnText);
