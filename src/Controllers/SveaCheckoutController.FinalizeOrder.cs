@@ -51,16 +51,16 @@ namespace MelveVo.Plugin.Payments.SveaCheckout.Controllers
                 var message = string.Format(
                     await _localizationService.GetResourceAsync(ResourceKeys.PaymentFlow.Compensated),
                     checkoutOrder.OrderId);
-                var details = mustProcessPayment
+                var detailsUrl = mustProcessPayment
                     ? GetOrderDetailsUrl(order.Id)
                     : null;
 
-                var paymentMethodName = await GetOrderDetailsButtonTextAsync();
+                var buttonText = await GetOrderDetailsButtonTextAsync();
 
                 return await RenderWarningAsync(
                     warning: message,
-                    returnUrl: details,
-                    returnText: paymentMethodName);
+                    returnUrl: detailsUrl,
+                    returnText: buttonText);
             }
 
             if (differentCustomer)
