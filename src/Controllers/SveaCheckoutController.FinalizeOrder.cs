@@ -92,9 +92,9 @@ namespace MelveVo.Plugin.Payments.SveaCheckout.Controllers
             }
 
             // Stage 2: customer lookup by guid
-            var differentCustomer = await _customerService.GetCustomerByGuidAsync(customerGuid);
+            var orderCustomer = await _customerService.GetCustomerByGuidAsync(customerGuid);
 
-            if (differentCustomer == null)
+            if (orderCustomer == null)
             {
                 return (customer, false);
             }
@@ -102,10 +102,10 @@ namespace MelveVo.Plugin.Payments.SveaCheckout.Controllers
             if (_debugLoggingEnabled)
             {
                 await LogMessageAsync(
-                    $"FinalizeConfirmedOrder: Compensate customer={customer?.Id} instead of order customer={differentCustomer.Id}");
+                    $"FinalizeConfirmedOrder: Compensate customer={customer?.Id} instead of order customer={orderCustomer.Id}");
             }
 
-            return (differentCustomer, true);
+            return (orderCustomer, true);
         }
 
         #endregion
