@@ -39,8 +39,8 @@ public partial class SveaCheckoutController : BasePaymentController
     /// <param name="customer">Current customer</param>
     /// <param name="store">Current store</param>
     /// <param name="settings">Settings</param>
-    /// <returns>Pending checkout, error message and warning, if available</returns>
-    private async Task<(SveaPendingCheckout PendingCheckout, string ErrorMessage, string Warning)> ValidatePaymentPageAsync(Customer customer, Store store, SveaCheckoutSettings settings)
+    /// <returns>Pending checkout, redirect URL and warning, if available</returns>
+    private async Task<(SveaPendingCheckout PendingCheckout, string RedirectUrl, string Warning)> ValidatePaymentPageAsync(Customer customer, Store store, SveaCheckoutSettings settings)
     {
         var cartItems = await _shoppingCartService.GetShoppingCartAsync(customer, ShoppingCartType.ShoppingCart, store.Id);
         if (!cartItems.Any())
