@@ -81,10 +81,10 @@ public partial class SveaCheckoutController : BasePaymentController
 
         if (pendingCheckout?.Current != null)
         {
-            var order = await _sveaCheckoutManager.GetCheckoutOrderAsync(pendingCheckout.Current.SveaOrderId, store.Id);
-            if (order?.IsFinal == true)
+            var checkoutOrder = await _sveaCheckoutManager.GetCheckoutOrderAsync(pendingCheckout.Current.SveaOrderId, store.Id);
+            if (checkoutOrder?.IsFinal == true)
             {
-                await LogMessageAsync($"Customer {customer.Id} already completed checkout. SveaOrderId: {order.OrderId}. OrderGuid: {pendingCheckout.OrderGuid}.");
+                await LogMessageAsync($"Customer {customer.Id} already completed checkout. SveaOrderId: {checkoutOrder.OrderId}. OrderGuid: {pendingCheckout.OrderGuid}.");
                 return (pendingCheckout, GetConfirmationUrl(customer.CustomerGuid, pendingCheckout.OrderGuid), null);
             }
         }
