@@ -50,9 +50,7 @@ namespace MelveVo.Plugin.Payments.SveaCheckout.Controllers
             if (sveaOrderId <= 0)
                 return BadRequest();
 
-            var isSkipValidationEnabled = await IsPluginActiveAsync();
-
-            if (!isSkipValidationEnabled)
+            if (!await IsPluginActiveAsync())
                 return Ok();
 
             try
