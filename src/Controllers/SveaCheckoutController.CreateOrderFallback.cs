@@ -59,8 +59,7 @@ namespace MelveVo.Plugin.Payments.SveaCheckout.Controllers
 
             model.Warnings.Add(warning);
 
-            var viewPath = SveaCheckoutController.InvalidSecureViewPath;
-            viewPath = await ResolveViewPathHelper.GetViewPathAsync(viewPath);
+            var viewPath = await ResolveViewPathHelper.GetViewPathAsync(InvalidSecureViewPath);
 
             return View(viewPath, model);
         }
