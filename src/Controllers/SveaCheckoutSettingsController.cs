@@ -279,7 +279,7 @@ namespace MelveVo.Plugin.Payments.SveaCheckout.Controllers
                 : sveaCheckoutSettings.CreateOrderMode;
             sveaCheckoutSettings.ShowCheckoutOnPaymentInfo = model.ShowCheckoutOnPaymentInfo;
 
-            var transactMode = sveaCheckoutSettings.TransactMode;
+            var previousTransactMode = sveaCheckoutSettings.TransactMode;
             sveaCheckoutSettings.TransactMode = (TransactMode)model.TransactModeId;
             
             string selectedCountry = NormalizeCountry(model.CountryCode);
@@ -326,7 +326,7 @@ namespace MelveVo.Plugin.Payments.SveaCheckout.Controllers
 
             await testDataPlugin.RefreshRegisterAsync();
 
-            if (sveaCheckoutSettings.TransactMode == TransactMode.AuthorizeAndCapture && transactMode != TransactMode.AuthorizeAndCapture)
+            if (sveaCheckoutSettings.TransactMode == TransactMode.AuthorizeAndCapture && previousTransactMode != TransactMode.AuthorizeAndCapture)
             {
                 string message = await localizationService.GetResourceAsync("Plugins.MelveVo.Payments.SveaCheckout.CaptureWarning");
 
