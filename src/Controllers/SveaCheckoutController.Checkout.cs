@@ -140,9 +140,9 @@ namespace MelveVo.Plugin.Payments.SveaCheckout.Controllers
                 if (checkoutOrder == null)
                 {
                     var completed = await _sveaCheckoutManager.FindCompletedPreviousAttemptAsync(order);
-                    if (completed.Item1 != null)
+                    if (completed.checkoutOrder != null)
                     {
-                        return await CompleteExistingOrderAsync(completed.Item1, order, customerGuid);
+                        return await CompleteExistingOrderAsync(completed.checkoutOrder, order, customerGuid);
                     }
 
                     var store = await _storeContext.GetCurrentStoreAsync();
