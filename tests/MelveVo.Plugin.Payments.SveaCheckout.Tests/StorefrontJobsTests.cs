@@ -302,7 +302,7 @@ public class StorefrontJobsTests
 
     [Theory]
     [InlineData("https://shop.example.com/terms", "https://shop.example.com/terms")]
-    [InlineData("", "/" + "svea-terms")]
+    [InlineData("", "/svea-terms")]
     public async Task Terms_link_goes_to_TermsUrl_else_to_the_terms_topic(string termsUrl, string expected)
     {
         await ShopDriver.ConfigureAsync(_fixture, change: s => s.TermsUrl = termsUrl);
