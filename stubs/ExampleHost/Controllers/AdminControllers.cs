@@ -42,11 +42,11 @@ public class OrderController : Controller
         await ShowAsync(id, await TryAsync(async () => await _orderProcessingService.VoidAsync(await _orderService.GetOrderByIdAsync(id))));
 
     /// <summary>As nopCommerce's admin: an exception of the order processing service (e.g. "Cannot do capture for order.") is shown as an error.</summary>
-    private static async Task<IList<string>> TryAsync(Func<Task<IList<string>>> job)
+    private static async Task<IList<string>> TryAsync(Func<Task<IList<string>>> operation)
     {
         try
         {
-            return await job();
+            return await operation();
         }
         catch (Exception exception)
         {
