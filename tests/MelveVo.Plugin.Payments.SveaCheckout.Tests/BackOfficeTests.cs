@@ -15,11 +15,11 @@ namespace MelveVo.Plugin.Payments.SveaCheckout.Tests;
 
 /// <summary>Capture, refund and void from the host's admin order page, and the host's payment calls.</summary>
 [Collection(HostCollection.Name)]
-public class BackOfficeJobsTests
+public class BackOfficeTests
 {
     private readonly HostFixture _fixture;
 
-    public BackOfficeJobsTests(HostFixture fixture)
+    public BackOfficeTests(HostFixture fixture)
     {
         _fixture = fixture;
     }

@@ -18,13 +18,13 @@ namespace MelveVo.Plugin.Payments.SveaCheckout.Tests;
 
 /// <summary>The storefront as a customer runs it, the example host against the provider stand-in.</summary>
 [Collection(HostCollection.Name)]
-public class StorefrontJobsTests
+public class StorefrontTests
 {
     private const string NoPaymentMethod = "No payment method is available for this cart.";
 
     private readonly HostFixture _fixture;
 
-    public StorefrontJobsTests(HostFixture fixture)
+    public StorefrontTests(HostFixture fixture)
     {
         _fixture = fixture;
     }
@@ -199,7 +199,7 @@ public class StorefrontJobsTests
     #region Payment at the provider
 
     // push-cart (Callback) creates the order, Push updates the placed one; the auto-capture branch is shared by both
-    // (its cart-mode case with the delivery is BackOfficeJobsTests.With_authorize_and_capture_the_payment_is_captured_by_itself)
+    // (its cart-mode case with the delivery is BackOfficeTests.With_authorize_and_capture_the_payment_is_captured_by_itself)
     [Theory]
     [InlineData(CreateOrderMode.AfterPayment, TransactMode.Authorize, PaymentStatus.Authorized)]
     [InlineData(CreateOrderMode.BeforePayment, TransactMode.AuthorizeAndCapture, PaymentStatus.Paid)]

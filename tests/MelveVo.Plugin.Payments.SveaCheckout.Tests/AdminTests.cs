@@ -15,14 +15,14 @@ namespace MelveVo.Plugin.Payments.SveaCheckout.Tests;
 
 /// <summary>The shop owner's admin work (update, configuration page, save, connection test, log file, trial, system warnings).</summary>
 [Collection(HostCollection.Name)]
-public class AdminJobsTests
+public class AdminTests
 {
     private const string ConfigureUrl = "/Admin/SveaCheckoutSettings/Configure";
     private const string MissingCredentials = "Enter the Merchant ID and the Secret key to use Svea Checkout.";
 
     private readonly HostFixture _fixture;
 
-    public AdminJobsTests(HostFixture fixture)
+    public AdminTests(HostFixture fixture)
     {
         _fixture = fixture;
     }
