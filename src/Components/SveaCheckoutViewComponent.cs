@@ -242,7 +242,7 @@ public class SveaCheckoutViewComponent : NopViewComponent
         {
             model.TermsOfServicePopup = _commonSettings.PopupForTermsOfServiceLinks;
             model.TermsOfServiceUrl = await _nopUrlHelper.RouteTopicUrlAsync("Conditionsofuse");
-            model.TermsOfServicePopupUrl = Url.RouteUrl("RouteName_Unknown_2",
+            model.TermsOfServicePopupUrl = Url.RouteUrl("TopicPopup",
                 new { SystemName = "Conditionsofuse" });
         }
 
