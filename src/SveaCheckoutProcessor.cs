@@ -216,21 +216,18 @@ public class SveaCheckoutProcessor : BasePlugin, IPaymentMethod
 
     public async Task<decimal> GetAdditionalHandlingFeeAsync(IList<ShoppingCartItem> cart)
     {
-        var result = await _orderTotalCalculationService.CalculatePaymentAdditionalFeeAsync(cart,
+        return await _orderTotalCalculationService.CalculatePaymentAdditionalFeeAsync(cart,
                 _sveaCheckoutSettings.AdditionalFee, _sveaCheckoutSettings.AdditionalFeePercentage);
-        return result;
     }
 
     public async Task<CapturePaymentResult> CaptureAsync(CapturePaymentRequest capturePaymentRequest)
     {
-        var result = await _sveaManager.CaptureAsync(capturePaymentRequest);
-        return result;
+        return await _sveaManager.CaptureAsync(capturePaymentRequest);
     }
 
     public async Task<RefundPaymentResult> RefundAsync(RefundPaymentRequest refundPaymentRequest)
     {
-        var result = await _sveaManager.RefundAsync(refundPaymentRequest);
-        return result;
+        return await _sveaManager.RefundAsync(refundPaymentRequest);
     }
 
     public bool SupportCapture => true;
@@ -249,8 +246,7 @@ public class SveaCheckoutProcessor : BasePlugin, IPaymentMethod
 
     public async Task<VoidPaymentResult> VoidAsync(VoidPaymentRequest voidPaymentRequest)
     {
-        var result = await _sveaManager.VoidAsync(voidPaymentRequest);
-        return result;
+        return await _sveaManager.VoidAsync(voidPaymentRequest);
     }
 
     public async Task<ProcessPaymentResult> ProcessRecurringPaymentAsync(ProcessPaymentRequest processPaymentRequest)
