@@ -38,7 +38,7 @@ public class SveaCheckoutProcessor : BasePlugin, IPaymentMethod
     private readonly PaymentSettings _paymentSettings;
     private readonly SveaCheckoutSettings _sveaCheckoutSettings;
     private readonly bool _showDebugInfo;
-    private readonly ZENDATRALogger _ZENDATRALogger;
+    private readonly ZENDATRALogger _zendatraLogger;
 
     public SveaCheckoutProcessor(IHttpContextAccessor httpContextAccessor,
         INopUrlHelper nopUrlHelper,
@@ -71,12 +71,12 @@ public class SveaCheckoutProcessor : BasePlugin, IPaymentMethod
         _paymentSettings = paymentSettings;
         _sveaCheckoutSettings = sveaCheckoutSettings;
         _showDebugInfo = sveaCheckoutSettings.showDebugInfo;
-        _ZENDATRALogger = zendatraLogger;
+        _zendatraLogger = zendatraLogger;
     }
 
     private async Task DebugInfo(string message)
     {
-        if (_showDebugInfo && _ZENDATRALogger != null) await _ZENDATRALogger.LogMessageAsync(message);
+        if (_showDebugInfo && _zendatraLogger != null) await _zendatraLogger.LogMessageAsync(message);
     }
 
     public async Task<ProcessPaymentResult> ProcessPaymentAsync(ProcessPaymentRequest processPaymentRequest)
