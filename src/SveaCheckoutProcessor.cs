@@ -74,7 +74,7 @@ public class SveaCheckoutProcessor : BasePlugin, IPaymentMethod
         _zendatraLogger = zendatraLogger;
     }
 
-    private async Task DebugInfo(string message)
+    private async Task DebugLogAsync(string message)
     {
         if (_showDebugInfo && _zendatraLogger != null) await _zendatraLogger.LogMessageAsync(message);
     }
@@ -85,7 +85,7 @@ public class SveaCheckoutProcessor : BasePlugin, IPaymentMethod
         {
             if (_showDebugInfo)
             {
-                await DebugInfo($"Svea Place Order confirmed for Nop order GUID {processPaymentRequest.OrderGuid}. Svea order id {sveaOrderIdFromCallback}.");
+                await DebugLogAsync($"Svea Place Order confirmed for Nop order GUID {processPaymentRequest.OrderGuid}. Svea order id {sveaOrderIdFromCallback}.");
             }
 
             return new ProcessPaymentResult
@@ -123,7 +123,7 @@ public class SveaCheckoutProcessor : BasePlugin, IPaymentMethod
                           $"Order total: {processPaymentRequest.OrderTotal.ToString(CultureInfo.InvariantCulture)}.";
 
             await _logger.ErrorAsync(message, null, null);
-            await DebugInfo(message);
+            await DebugLogAsync(message);
         }
         catch (Exception exception)
         {
@@ -165,7 +165,7 @@ public class SveaCheckoutProcessor : BasePlugin, IPaymentMethod
 
         if (_showDebugInfo)
         {
-            await DebugInfo($"Svea Post Order {order.Id} was called. Redirecting back to Place Order page: {redirectUrl}");
+            await DebugLogAsync($"Svea Post Order {order.Id} was called. Redirecting back to Place Order page: {redirectUrl}");
         }
 
         _httpContextAccessor.HttpContext!.Response.Redirect(redirectUrl);
