@@ -331,7 +331,7 @@ public class SveaCheckoutProcessor : BasePlugin, IPaymentMethod
 
     public override async Task UninstallAsync()
     {
-        await InstallLocaleResources.UnInstallAsync("Plugins.MelveVo.SveaCheckout.");
+        await InstallLocaleResources.UnInstallAsync(SveaCheckoutDefaults.LocalizationPrefix);
 
         await _settingService.DeleteSettingAsync<SveaCheckoutSettings>();
 
