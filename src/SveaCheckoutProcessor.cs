@@ -351,22 +351,22 @@ public class SveaCheckoutProcessor : BasePlugin, IPaymentMethod
 
         var settings = await _settingService.LoadSettingAsync<SveaCheckoutSettings>();
 
-        if (!await _settingService.SettingExistsAsync(settings, _ => _.CreateOrderMode))
+        if (!await _settingService.SettingExistsAsync(settings, x => x.CreateOrderMode))
         {
             settings.CreateOrderMode = CreateOrderMode.BeforePayment;
-            await _settingService.SaveSettingAsync(settings, _ => _.CreateOrderMode);
+            await _settingService.SaveSettingAsync(settings, x => x.CreateOrderMode);
         }
 
-        if (!await _settingService.SettingExistsAsync(settings, _ => _.RefundWhenOrderFails))
+        if (!await _settingService.SettingExistsAsync(settings, x => x.RefundWhenOrderFails))
         {
             settings.RefundWhenOrderFails = false;
-            await _settingService.SaveSettingAsync(settings, _ => _.RefundWhenOrderFails);
+            await _settingService.SaveSettingAsync(settings, x => x.RefundWhenOrderFails);
         }
 
-        if (!await _settingService.SettingExistsAsync(settings, _ => _.ShowCheckoutOnPaymentInfo))
+        if (!await _settingService.SettingExistsAsync(settings, x => x.ShowCheckoutOnPaymentInfo))
         {
             settings.ShowCheckoutOnPaymentInfo = false;
-            await _settingService.SaveSettingAsync(settings, _ => _.ShowCheckoutOnPaymentInfo);
+            await _settingService.SaveSettingAsync(settings, x => x.ShowCheckoutOnPaymentInfo);
         }
     }
 }
