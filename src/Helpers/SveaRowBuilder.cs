@@ -72,7 +72,7 @@ public static class SveaRowBuilder
                 TemporaryReference = ToInvariantString(item.Reference),
                 MerchantData = Truncate(rowMerchantPrefix + ToInvariantString(item.Reference),
                     SveaCheckoutDefaults.RowMerchantDataMaxLength)!,
-                RowType = "Row"
+                RowType = SveaOrderRow.RowTypeRow
             });
             productInclSum += item.PriceInclTax;
             productExclSum += item.PriceExclTax;
@@ -83,13 +83,13 @@ public static class SveaRowBuilder
         if (productMismatch > 0.005m)
         {
             var productMismatchExcl = Math.Max(0m, snapshot.SubTotalExclTax - productExclSum);
-            rows.Add(AdjustmentRow("SubTotalAdjustment", Minor(productMismatch), Vat(productMismatch, productMismatchExcl), "Row"));
+            rows.Add(AdjustmentRow("SubTotalAdjustment", Minor(productMismatch), Vat(productMismatch, productMismatchExcl), SveaOrderRow.RowTypeRow));
         }
 
         if (snapshot.SubTotalDiscountInclTax > 0)
         {
             rows.Add(AdjustmentRow("LineItemDiscount", -Minor(snapshot.SubTotalDiscountInclTax),
-                Vat(snapshot.SubTotalDiscountInclTax, snapshot.SubTotalDiscountExclTax), "Row"));
+                Vat(snapshot.SubTotalDiscountInclTax, snapshot.SubTotalDiscountExclTax), SveaOrderRow.RowTypeRow));
         }
 
         // Shipping becomes a row only when it has a cost.
@@ -99,18 +99,18 @@ public static class SveaRowBuilder
                 ? "Shipping"
                 : snapshot.ShippingMethod!;
             rows.Add(AdjustmentRow(methodName, Math.Max(0L, Minor(snapshot.ShippingInclTax)),
-                Vat(snapshot.ShippingInclTax, snapshot.ShippingExclTax), "ShippingFee"));
+                Vat(snapshot.ShippingInclTax, snapshot.ShippingExclTax), SveaOrderRow.RowTypeShippingFee));
         }
 
         if (snapshot.PaymentFeeInclTax > 0)
         {
             rows.Add(AdjustmentRow("PaymentMethodAdditionalFee", Minor(snapshot.PaymentFeeInclTax),
-                Vat(snapshot.PaymentFeeInclTax, snapshot.PaymentFeeExclTax), "Row"));
+                Vat(snapshot.PaymentFeeInclTax, snapshot.PaymentFeeExclTax), SveaOrderRow.RowTypeRow));
         }
 
         if (snapshot.OrderDiscount > 0)
         {
-            rows.Add(AdjustmentRow("OrderTotalDiscount", -Minor(snapshot.OrderDiscount), 0, "Row"));
+            rows.Add(AdjustmentRow("OrderTotalDiscount", -Minor(snapshot.OrderDiscount), 0, SveaOrderRow.RowTypeRow));
         }
 
         // Gift cards and reward points are sent as discount rows so the totals match nopCommerce.
@@ -118,19 +118,19 @@ public static class SveaRowBuilder
         {
             if (giftCard <= 0)
                 continue;
-            rows.Add(AdjustmentRow("GiftCard", -Minor(giftCard), 0, "Row"));
+            rows.Add(AdjustmentRow("GiftCard", -Minor(giftCard), 0, SveaOrderRow.RowTypeRow));
         }
 
         if (snapshot.RewardPointsAmount > 0)
         {
-            rows.Add(AdjustmentRow("RewardPoints", -Minor(snapshot.RewardPointsAmount), 0, "Row"));
+            rows.Add(AdjustmentRow("RewardPoints", -Minor(snapshot.RewardPointsAmount), 0, SveaOrderRow.RowTypeRow));
         }
 
         // Any remaining gap to the target total becomes a rounding row.
         roundingMinor = targetTotalMinor - rows.Sum(r => r.TotalMinor());
         if (roundingMinor != 0L)
         {
-            rows.Add(AdjustmentRow(RoundingRowName, roundingMinor, 0, "Row"));
+            rows.Add(AdjustmentRow(RoundingRowName, roundingMinor, 0, SveaOrderRow.RowTypeRow));
         }
 
         if (rows.Count > SveaCheckoutDefaults.MaxCartRows)
@@ -142,7 +142,7 @@ public static class SveaRowBuilder
         return rows;
     }
 
-    internal static SveaOrderRow AdjustmentRow(string name, long unitPrice, long vatPercent, string rowType = "Row") => new SveaOrderRow
+    internal static SveaOrderRow AdjustmentRow(string name, long unitPrice, long vatPercent, string rowType = SveaOrderRow.RowTypeRow) => new SveaOrderRow
     {
         Name = TruncateName(name, "SubTotalAdjustment"),
         Quantity = 100L,
