@@ -65,7 +65,7 @@ public static class SveaRowBuilder
             {
                 ArticleNumber = Truncate(articleNumber, SveaCheckoutDefaults.ArticleNumberMaxLength)!,
                 Name = TruncateName(item.Name, "SKU-" + ToInvariantString(item.ProductId)),
-                Quantity = (long)item.Quantity * 100L,
+                Quantity = item.Quantity * 100L,
                 UnitPrice = Minor(item.UnitPriceInclTax),
                 VatPercent = Vat(item.PriceInclTax, item.PriceExclTax),
                 Unit = SveaCheckoutDefaults.DefaultUnit,
