@@ -19,8 +19,7 @@ public static class SveaAuthHelper
             return "";
         }
         StringBuilder sb = new StringBuilder(secret.Length);
-        string text = secret;
-        foreach (char c in text)
+        foreach (char c in secret)
         {
             if (!char.IsWhiteSpace(c))
             {
