@@ -14,7 +14,7 @@ public static class SveaAmount
 
     public static decimal FromMinor(long minor)
     {
-        return (decimal)minor / 100m;
+        return minor / 100m;
     }
 
     public static string Format(long minor, string currency)
