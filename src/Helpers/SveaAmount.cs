@@ -52,7 +52,7 @@ public static class SveaAmount
         {
             return computed;
         }
-        long nearest = knownRatesMinor.OrderBy((long r) => System.Math.Abs(r - computed)).First();
+        long nearest = knownRatesMinor.OrderBy(r => System.Math.Abs(r - computed)).First();
         if (System.Math.Abs(nearest - computed) > 100)
         {
             return computed;

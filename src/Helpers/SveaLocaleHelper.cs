@@ -11,7 +11,7 @@ public static class SveaLocaleHelper
             return SveaCheckoutDefaults.DefaultLocale;
         }
         string culture = languageCulture.Trim().Replace('_', '-');
-        string exact = SveaCheckoutDefaults.SupportedLocales.FirstOrDefault((string l) => string.Equals(l, culture, System.StringComparison.OrdinalIgnoreCase));
+        string exact = SveaCheckoutDefaults.SupportedLocales.FirstOrDefault(l => string.Equals(l, culture, System.StringComparison.OrdinalIgnoreCase));
         if (exact != null)
         {
             return exact;
@@ -43,7 +43,7 @@ public static class SveaLocaleHelper
             return null;
         }
         string u = iso2.Trim().ToUpperInvariant();
-        if (u.Length != 2 || !u.All((char c) => c >= 'A' && c <= 'Z'))
+        if (u.Length != 2 || !u.All(c => c >= 'A' && c <= 'Z'))
         {
             return null;
         }
