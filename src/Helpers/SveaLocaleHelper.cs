@@ -42,11 +42,11 @@ public static class SveaLocaleHelper
         {
             return null;
         }
-        string u = iso2.Trim().ToUpperInvariant();
-        if (u.Length != 2 || !u.All(c => c >= 'A' && c <= 'Z'))
+        string countryCode = iso2.Trim().ToUpperInvariant();
+        if (countryCode.Length != 2 || !countryCode.All(c => c >= 'A' && c <= 'Z'))
         {
             return null;
         }
-        return u;
+        return countryCode;
     }
 }
