@@ -21,7 +21,7 @@ public class ResolveViewPathHelper
     {
         string currentThemeName = await EngineContext.Current.Resolve<IThemeContext>().GetWorkingThemeNameAsync();
         IStaticCacheManager cacheManager = EngineContext.Current.Resolve<IStaticCacheManager>();
-        CacheKey key = cacheManager.PrepareKeyForDefaultCache(ModelCacheEventConsumer.THEMES_PATH_CacheKey, new object[2] { currentThemeName, file });
+        CacheKey key = cacheManager.PrepareKeyForDefaultCache(ModelCacheEventConsumer.THEMES_PATH_CacheKey, currentThemeName, file);
         return await cacheManager.GetAsync(key, () =>
         {
             INopFileProvider fileProvider = EngineContext.Current.Resolve<INopFileProvider>();
