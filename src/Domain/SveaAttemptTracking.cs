@@ -116,9 +116,9 @@ public class SveaPaymentAttempt
         if (!long.TryParse(parts[0].Trim(),
             System.Globalization.NumberStyles.None,
             System.Globalization.CultureInfo.InvariantCulture,
-            out var svea) || svea <= 0)
+            out var sveaOrderId) || sveaOrderId <= 0)
             return null;
-        var attempt = new SveaPaymentAttempt { SveaOrderId = svea };
+        var attempt = new SveaPaymentAttempt { SveaOrderId = sveaOrderId };
         if (parts.Length > 1)
             attempt.ClientOrderNumber = parts[1].Trim();
         if (parts.Length > 2 && long.TryParse(parts[2].Trim(),
