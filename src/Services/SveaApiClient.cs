@@ -204,12 +204,12 @@ public class SveaApiClient : ISveaApiClient
             using var request = new HttpRequestMessage(method, requestUri);
             request.Headers.TryAddWithoutValidation("Authorization", SveaAuthHelper.AuthorizationHeader(token));
             request.Headers.TryAddWithoutValidation("Timestamp", date);
-            request.Headers.Accept.Add(new System.Net.Http.Headers.MediaTypeWithQualityHeaderValue("application/json"));
+            request.Headers.Accept.Add(new System.Net.Http.Headers.MediaTypeWithQualityHeaderValue(SveaCheckoutDefaults.JsonContentType));
             request.Headers.TryAddWithoutValidation("User-Agent", SveaCheckoutDefaults.UserAgent);
 
             if (hasBody)
             {
-                request.Content = new StringContent(bodyJson, Encoding.UTF8, "application/json");
+                request.Content = new StringContent(bodyJson, Encoding.UTF8, SveaCheckoutDefaults.JsonContentType);
             }
 
             var client = _httpClientFactory.CreateClient(NopHttpDefaults.DefaultHttpClient);
