@@ -106,19 +106,19 @@ namespace MelveVo.Plugin.Payments.SveaCheckout.Services
 
         /// <summary>
         /// Waits for a Svea task to complete before continuing.
-        /// Polls up to <paramref name="maxSeconds"/> with an initial 200ms wait,
-        /// then every 2000ms if the first poll did not complete.
+        /// Polls up to <paramref name="maxSeconds"/>, waiting
+        /// <see cref="SveaCheckoutDefaults.TaskPollIntervalMs"/> (at least 250ms) before each poll.
         /// </summary>
         /// <param name="task">The task to wait for, typically from a deliver response.</param>
         /// <param name="settings">The Svea configuration settings.</param>
         /// <param name="maxSeconds">Maximum seconds to wait before giving up.</param>
-        /// <returns>The completed task, or throws if not completed within <paramref name="maxSeconds"/>.</returns>
+        /// <returns>The last known state of the task; still in progress if it did not complete within <paramref name="maxSeconds"/>.</returns>
         Task<SveaTask> WaitForTaskAsync(SveaTask task, SveaCheckoutSettings settings, int maxSeconds);
 
         /// <summary>
         /// Tests Svea Checkout credentials.
-        /// Returns an empty string when completely successful.
-        /// Otherwise, returns the first error encountered.
+        /// Returns a short description of the handled test request.
+        /// Throws a <see cref="SveaException"/> when the credentials are refused or the request fails.
         /// </summary>
         Task<string> TestCredentialsAsync(SveaCheckoutSettings settings);
     }
