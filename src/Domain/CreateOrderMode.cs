@@ -1,19 +1,17 @@
 namespace MelveVo.Plugin.Payments.SveaCheckout.Domain
 {
     /// <summary>
-    /// Determines when a Svea Checkout order is created in the Payment Iframe flow.
-    /// This option only applies to the Payment Iframe integration.
+    /// Determines when the nopCommerce order is created: before or after the Svea Checkout payment.
     /// </summary>
     public enum CreateOrderMode
     {
         /// <summary>
-        /// Create the Svea Checkout order immediately before the customer is redirected to Svea Checkout.
+        /// Create the nopCommerce order before the customer is redirected to Svea Checkout.
         /// </summary>
         BeforePayment = 0,
 
         /// <summary>
-        /// Create the Svea Checkout order after the payment has been completed.
-        /// Hosted Checkout only supports this mode.
+        /// Create the nopCommerce order after the payment has been completed.
         /// </summary>
         AfterPayment = 2
     }
