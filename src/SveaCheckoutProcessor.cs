@@ -38,7 +38,7 @@ public class SveaCheckoutProcessor : BasePlugin, IPaymentMethod
     private readonly PaymentSettings _paymentSettings;
     private readonly SveaCheckoutSettings _sveaCheckoutSettings;
     private readonly bool _showDebugInfo;
-    private readonly ZENDATRALogger _ZENDATRALogger;
+    private readonly ZENDATRALogger _zendatraLogger;
 
     public SveaCheckoutProcessor(IHttpContextAccessor httpContextAccessor,
         INopUrlHelper nopUrlHelper,
@@ -71,12 +71,12 @@ public class SveaCheckoutProcessor : BasePlugin, IPaymentMethod
         _paymentSettings = paymentSettings;
         _sveaCheckoutSettings = sveaCheckoutSettings;
         _showDebugInfo = sveaCheckoutSettings.showDebugInfo;
-        _ZENDATRALogger = zendatraLogger;
+        _zendatraLogger = zendatraLogger;
     }
 
-    private async Task DebugInfo(string message)
+    private async Task DebugLogAsync(string message)
     {
-        if (_showDebugInfo && _ZENDATRALogger != null) await _ZENDATRALogger.LogMessageAsync(message);
+        if (_showDebugInfo && _zendatraLogger != null) await _zendatraLogger.LogMessageAsync(message);
     }
 
     public async Task<ProcessPaymentResult> ProcessPaymentAsync(ProcessPaymentRequest processPaymentRequest)
@@ -85,7 +85,7 @@ public class SveaCheckoutProcessor : BasePlugin, IPaymentMethod
         {
             if (_showDebugInfo)
             {
-                await DebugInfo($"Svea Place Order confirmed for Nop order GUID {processPaymentRequest.OrderGuid}. Svea order id {sveaOrderIdFromCallback}.");
+                await DebugLogAsync($"Svea Place Order confirmed for Nop order GUID {processPaymentRequest.OrderGuid}. Svea order id {sveaOrderIdFromCallback}.");
             }
 
             return new ProcessPaymentResult
@@ -123,7 +123,7 @@ public class SveaCheckoutProcessor : BasePlugin, IPaymentMethod
                           $"Order total: {processPaymentRequest.OrderTotal.ToString(CultureInfo.InvariantCulture)}.";
 
             await _logger.ErrorAsync(message, null, null);
-            await DebugInfo(message);
+            await DebugLogAsync(message);
         }
         catch (Exception exception)
         {
@@ -165,7 +165,7 @@ public class SveaCheckoutProcessor : BasePlugin, IPaymentMethod
 
         if (_showDebugInfo)
         {
-            await DebugInfo($"Svea Post Order {order.Id} was called. Redirecting back to Place Order page: {redirectUrl}");
+            await DebugLogAsync($"Svea Post Order {order.Id} was called. Redirecting back to Place Order page: {redirectUrl}");
         }
 
         _httpContextAccessor.HttpContext!.Response.Redirect(redirectUrl);
@@ -216,21 +216,18 @@ public class SveaCheckoutProcessor : BasePlugin, IPaymentMethod
 
     public async Task<decimal> GetAdditionalHandlingFeeAsync(IList<ShoppingCartItem> cart)
     {
-        var result = await _orderTotalCalculationService.CalculatePaymentAdditionalFeeAsync(cart,
+        return await _orderTotalCalculationService.CalculatePaymentAdditionalFeeAsync(cart,
                 _sveaCheckoutSettings.AdditionalFee, _sveaCheckoutSettings.AdditionalFeePercentage);
-        return result;
     }
 
     public async Task<CapturePaymentResult> CaptureAsync(CapturePaymentRequest capturePaymentRequest)
     {
-        var result = await _sveaManager.CaptureAsync(capturePaymentRequest);
-        return result;
+        return await _sveaManager.CaptureAsync(capturePaymentRequest);
     }
 
     public async Task<RefundPaymentResult> RefundAsync(RefundPaymentRequest refundPaymentRequest)
     {
-        var result = await _sveaManager.RefundAsync(refundPaymentRequest);
-        return result;
+        return await _sveaManager.RefundAsync(refundPaymentRequest);
     }
 
     public bool SupportCapture => true;
@@ -249,8 +246,7 @@ public class SveaCheckoutProcessor : BasePlugin, IPaymentMethod
 
     public async Task<VoidPaymentResult> VoidAsync(VoidPaymentRequest voidPaymentRequest)
     {
-        var result = await _sveaManager.VoidAsync(voidPaymentRequest);
-        return result;
+        return await _sveaManager.VoidAsync(voidPaymentRequest);
     }
 
     public async Task<ProcessPaymentResult> ProcessRecurringPaymentAsync(ProcessPaymentRequest processPaymentRequest)
@@ -335,7 +331,7 @@ public class SveaCheckoutProcessor : BasePlugin, IPaymentMethod
 
     public override async Task UninstallAsync()
     {
-        await InstallLocaleResources.UnInstallAsync("Plugins.MelveVo.SveaCheckout.");
+        await InstallLocaleResources.UnInstallAsync(SveaCheckoutDefaults.LocalizationPrefix);
 
         await _settingService.DeleteSettingAsync<SveaCheckoutSettings>();
 
@@ -355,22 +351,22 @@ public class SveaCheckoutProcessor : BasePlugin, IPaymentMethod
 
         var settings = await _settingService.LoadSettingAsync<SveaCheckoutSettings>();
 
-        if (!await _settingService.SettingExistsAsync(settings, _ => _.CreateOrderMode))
+        if (!await _settingService.SettingExistsAsync(settings, x => x.CreateOrderMode))
         {
             settings.CreateOrderMode = CreateOrderMode.BeforePayment;
-            await _settingService.SaveSettingAsync(settings, _ => _.CreateOrderMode);
+            await _settingService.SaveSettingAsync(settings, x => x.CreateOrderMode);
         }
 
-        if (!await _settingService.SettingExistsAsync(settings, _ => _.RefundWhenOrderFails))
+        if (!await _settingService.SettingExistsAsync(settings, x => x.RefundWhenOrderFails))
         {
             settings.RefundWhenOrderFails = false;
-            await _settingService.SaveSettingAsync(settings, _ => _.RefundWhenOrderFails);
+            await _settingService.SaveSettingAsync(settings, x => x.RefundWhenOrderFails);
         }
 
-        if (!await _settingService.SettingExistsAsync(settings, _ => _.ShowCheckoutOnPaymentInfo))
+        if (!await _settingService.SettingExistsAsync(settings, x => x.ShowCheckoutOnPaymentInfo))
         {
             settings.ShowCheckoutOnPaymentInfo = false;
-            await _settingService.SaveSettingAsync(settings, _ => _.ShowCheckoutOnPaymentInfo);
+            await _settingService.SaveSettingAsync(settings, x => x.ShowCheckoutOnPaymentInfo);
         }
     }
 }

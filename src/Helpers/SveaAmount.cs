@@ -14,7 +14,7 @@ public static class SveaAmount
 
     public static decimal FromMinor(long minor)
     {
-        return (decimal)minor / 100m;
+        return minor / 100m;
     }
 
     public static string Format(long minor, string currency)
@@ -52,7 +52,7 @@ public static class SveaAmount
         {
             return computed;
         }
-        long nearest = knownRatesMinor.OrderBy((long r) => System.Math.Abs(r - computed)).First();
+        long nearest = knownRatesMinor.OrderBy(r => System.Math.Abs(r - computed)).First();
         if (System.Math.Abs(nearest - computed) > 100)
         {
             return computed;
