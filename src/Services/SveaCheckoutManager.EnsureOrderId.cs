@@ -39,11 +39,9 @@ namespace MelveVo.Plugin.Payments.SveaCheckout.Services
     {
         public async Task<bool> EnsureOrderIdAsync(Nop.Core.Domain.Orders.Order order, SveaPaymentAttempt attempt)
         {
-            var freshOrder = await orderService.GetOrderByIdAsync(order.Id);
-            order = freshOrder;
-            var expectedTxId = order.AuthorizationTransactionId;
-            var actualTxId = expectedTxId;
-            if (IsCurrentEnvironment(actualTxId, attempt.SveaOrderId))
+            order = await orderService.GetOrderByIdAsync(order.Id);
+            var transactionId = order.AuthorizationTransactionId;
+            if (IsCurrentEnvironment(transactionId, attempt.SveaOrderId))
                 return true;
 
             var previousAttempts = await GetPreviousAttemptsAsync(order);
@@ -66,7 +64,7 @@ namespace MelveVo.Plugin.Payments.SveaCheckout.Services
             await SaveOrderNoteAsync(
                 order,
                 $"Recovered Svea order ID {stored.SveaOrderId} from previous attempt. " +
-                $"Replaced previous order ID {actualTxId}.",
+                $"Replaced previous order ID {transactionId}.",
                 false,
                 false);
             return true;
