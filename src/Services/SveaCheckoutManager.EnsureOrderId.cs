@@ -37,7 +37,7 @@ namespace MelveVo.Plugin.Payments.SveaCheckout.Services
     /// </summary>
     public partial class SveaCheckoutManager : ISveaCheckoutManager
     {
-        public async Task<bool> EnsureOrderIdAsync(Nop.Core.Domain.Orders.Order order, SveaPaymentAttempt attempt)
+        public async Task<bool> EnsureOrderIdAsync(Order order, SveaPaymentAttempt attempt)
         {
             order = await orderService.GetOrderByIdAsync(order.Id);
             var transactionId = order.AuthorizationTransactionId;
