@@ -83,8 +83,7 @@ public partial class SveaCheckoutManager : ISveaCheckoutManager
             ? new Func<string, Task>(note => SaveOrderNoteAsync(order, note, false, false))
             : null;
 
-        var result = await ResolveAmountMinorAndRateAsync(amountInPrimaryCurrency, order?.CustomerCurrencyCode, order?.CurrencyRate ?? 0m, settings, knownRate, noteWriter, "order");
-        return result;
+        return await ResolveAmountMinorAndRateAsync(amountInPrimaryCurrency, order?.CustomerCurrencyCode, order?.CurrencyRate ?? 0m, settings, knownRate, noteWriter, "order");
     }
 
     public async Task<bool> IsSweLocalOrderAsync(Order order)
