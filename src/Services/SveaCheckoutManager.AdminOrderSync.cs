@@ -82,13 +82,13 @@ namespace MelveVo.Plugin.Payments.SveaCheckout.Services
                 ? attempt.AmountMinor
                 : (await ResolveAmountMinorAndRateAsync(order.OrderTotal, order, settings,
                     attempt?.Rate > 0 ? attempt.Rate : (decimal?)null, false)).Item1;
-            var adminCurrency = string.IsNullOrWhiteSpace(attempt?.Currency)
+            var expectedCurrency = string.IsNullOrWhiteSpace(attempt?.Currency)
                 ? GetSveaCurrencyCode(settings)
                 : attempt.Currency;
-            var svea = adminOrder != null && adminOrder.OrderAmount > 0
+            var sveaMinor = adminOrder != null && adminOrder.OrderAmount > 0
                 ? adminOrder.OrderAmount
                 : checkoutOrder.CartTotalMinor();
-            var svCurrency = !string.IsNullOrWhiteSpace(adminOrder?.Currency)
+            var sveaCurrency = !string.IsNullOrWhiteSpace(adminOrder?.Currency)
                 ? adminOrder.Currency
                 : checkoutOrder.Currency;
 
@@ -96,15 +96,15 @@ namespace MelveVo.Plugin.Payments.SveaCheckout.Services
             {
                 await Log(
                     $"Svea amount check for nopOrderId={order.Id}. Nop OrderTotal {order.OrderTotal}, " +
-                    $"checkout total {SveaAmount.Format(expectedMinor, adminCurrency)}, Svea total {SveaAmount.Format(svea, svCurrency)}");
+                    $"checkout total {SveaAmount.Format(expectedMinor, expectedCurrency)}, Svea total {SveaAmount.Format(sveaMinor, sveaCurrency)}");
             }
 
-            var currencyMatches = string.IsNullOrWhiteSpace(svCurrency) || IsSameCurrency(svCurrency, adminCurrency);
-            if (svea != expectedMinor || !currencyMatches)
+            var currencyMatches = string.IsNullOrWhiteSpace(sveaCurrency) || IsSameCurrency(sveaCurrency, expectedCurrency);
+            if (sveaMinor != expectedMinor || !currencyMatches)
             {
                 var message = $"Svea MelveVo request {checkoutOrder.OrderId} amount check failed. " +
-                    $"Svea={SveaAmount.Format(svea, svCurrency)}, " +
-                    $"Nop={SveaAmount.Format(expectedMinor, adminCurrency)}, " +
+                    $"Svea={SveaAmount.Format(sveaMinor, sveaCurrency)}, " +
+                    $"Nop={SveaAmount.Format(expectedMinor, expectedCurrency)}, " +
                     $"NopOrderTotal={order.OrderTotal.ToString("0.00", System.Globalization.CultureInfo.InvariantCulture)}, " +
                     $"nopOrderId={order.Id}.";
                 await AddUniqueOrderNoteAsync(order, message, true);
