@@ -30,8 +30,8 @@ namespace MelveVo.Plugin.Payments.SveaCheckout.Services
 
             var currentRate = await CalculateRateByAttemptAsync(order, settings, attempt);
             var currency = adminOrder.Currency ?? attempt.Currency;
-            var remittedMinor = SveaAmount.ToMinor(order.RefundedAmount * currentRate);
-            var creditedSinceCheckedMinor = creditedMinor - remittedMinor;
+            var refundedMinor = SveaAmount.ToMinor(order.RefundedAmount * currentRate);
+            var creditedSinceCheckedMinor = creditedMinor - refundedMinor;
 
             if (creditedSinceCheckedMinor <= SveaCheckoutDefaults.RefundToleranceMinor)
                 return;
@@ -81,7 +81,7 @@ namespace MelveVo.Plugin.Payments.SveaCheckout.Services
             var expectedMinor = attempt?.AmountMinor > 0
                 ? attempt.AmountMinor
                 : (await ResolveAmountMinorAndRateAsync(order.OrderTotal, order, settings,
-                    attempt?.Rate > 0 ? attempt.Rate : (decimal?)null, false)).Item1;
+                    attempt?.Rate > 0 ? attempt.Rate : null, false)).Item1;
             var expectedCurrency = string.IsNullOrWhiteSpace(attempt?.Currency)
                 ? GetSveaCurrencyCode(settings)
                 : attempt.Currency;
