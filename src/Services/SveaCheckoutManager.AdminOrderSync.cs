@@ -8,7 +8,7 @@ using Nop.Core.Domain.Payments;
 using Nop.Services.Localization;
 using Nop.Services.Logging;
 using Nop.Services.Orders;
-using DataModel = MelveVo.Plugin.Payments.SveaCheckout.Domain;
+using MelveVo.Plugin.Payments.SveaCheckout.Domain;
 using MelveVo.Plugin.Payments.SveaCheckout.Domain.Api;
 using MelveVo.Plugin.Payments.SveaCheckout.Helpers;
 
@@ -17,8 +17,8 @@ namespace MelveVo.Plugin.Payments.SveaCheckout.Services
     public partial class SveaCheckoutManager : ISveaCheckoutManager
     {
         private async Task SyncAdminOrderStateAsync(Order order,
-            DataModel.Api.SveaAdminOrder adminOrder,
-            DataModel.SveaPaymentAttempt attempt,
+            SveaAdminOrder adminOrder,
+            SveaPaymentAttempt attempt,
             SveaCheckoutSettings settings)
         {
             if (await IsOrderFullyRefundedAsync(order))
@@ -73,10 +73,10 @@ namespace MelveVo.Plugin.Payments.SveaCheckout.Services
 
         private async Task VerifyCheckoutAmountAsync(Order order,
             SveaCheckoutOrder checkoutOrder,
-            DataModel.Api.SveaAdminOrder adminOrder,
+            SveaAdminOrder adminOrder,
             decimal checkoutRate,
             SveaCheckoutSettings settings,
-            DataModel.SveaPaymentAttempt attempt)
+            SveaPaymentAttempt attempt)
         {
             var expectedMinor = attempt?.AmountMinor > 0
                 ? attempt.AmountMinor
