@@ -58,7 +58,7 @@ namespace MelveVo.Plugin.Payments.SveaCheckout.Services
 
             settings ??= await LoadSettingsAsync(order.StoreId);
 
-            var orderId = adminOrder.Id;
+            var sveaOrderId = adminOrder.Id;
             var currency = adminOrder.Currency;
 
             var cacheKey = CaptureInProgressCacheKey(order);
@@ -76,7 +76,7 @@ namespace MelveVo.Plugin.Payments.SveaCheckout.Services
                         await DeliverInvoiceNoteAsync(order, adminOrder, alreadyDelivered, lockHeld);
 
                     return (true,
-                        $"Svea Invoice transaction {orderId} is already paid. Already delivered, Delivery Number: {alreadyDelivered?.Id.ToString(CultureInfo.InvariantCulture) ?? "N/A"}).");
+                        $"Svea Invoice transaction {sveaOrderId} is already paid. Already delivered, Delivery Number: {alreadyDelivered?.Id.ToString(CultureInfo.InvariantCulture) ?? "N/A"}).");
                 }
 
                 if (!adminOrder.HasAction(SveaOrderAction.CanDeliverOrder))
@@ -85,14 +85,14 @@ namespace MelveVo.Plugin.Payments.SveaCheckout.Services
                         await staticCacheManager.RemoveAsync(cacheKey);
 
                     return (false,
-                        $"Svea Invoice transaction {orderId} can not be delivered (status: {adminOrder.OrderStatus}, system: {adminOrder.SystemStatus ?? "N/A"}, actions: {SveaActions.ToText(adminOrder.Actions)}).");
+                        $"Svea Invoice transaction {sveaOrderId} can not be delivered (status: {adminOrder.OrderStatus}, system: {adminOrder.SystemStatus ?? "N/A"}, actions: {SveaActions.ToText(adminOrder.Actions)}).");
                 }
 
-                var deliveryTask = await apiClient.DeliverOrderAsync(orderId, new SveaDeliveryRequest { OrderRowIds = [] }, settings);
+                var deliveryTask = await apiClient.DeliverOrderAsync(sveaOrderId, new SveaDeliveryRequest { OrderRowIds = [] }, settings);
 
                 var task = await apiClient.WaitForTaskAsync(deliveryTask, settings, maxSeconds);
 
-                adminOrder = await GetAdminOrderAsync(orderId, order.StoreId, false);
+                adminOrder = await GetAdminOrderAsync(sveaOrderId, order.StoreId, false);
 
                 var delivery = adminOrder?.Deliveries?.FirstOrDefault(d => d?.Id > 0);
 
@@ -100,13 +100,13 @@ namespace MelveVo.Plugin.Payments.SveaCheckout.Services
                 {
                     await Task.Delay(SveaCheckoutDefaults.DeliveryLookupDelayMs);
 
-                    adminOrder = await GetAdminOrderAsync(orderId, order.StoreId, false) ?? adminOrder;
+                    adminOrder = await GetAdminOrderAsync(sveaOrderId, order.StoreId, false) ?? adminOrder;
 
                     delivery = adminOrder?.Deliveries?.FirstOrDefault(d => d?.Id > 0);
                 }
 
                 if (showDebugInfo)
-                    await Log($"CompleteInvoiceAsync: Order {order.Id}, {orderId}; task: {task}, status: {adminOrder?.OrderStatus}, delivery: {delivery?.Id}");
+                    await Log($"CompleteInvoiceAsync: Order {order.Id}, {sveaOrderId}; task: {task}, status: {adminOrder?.OrderStatus}, delivery: {delivery?.Id}");
 
                 if (delivery != null)
                 {
@@ -120,7 +120,7 @@ namespace MelveVo.Plugin.Payments.SveaCheckout.Services
                 if (setFlag)
                     await staticCacheManager.RemoveAsync(cacheKey);
 
-                var note = $"Delivery initiated for Svea Invoice order {orderId}, task {task}, delivery pending verification with Svea.";
+                var note = $"Delivery initiated for Svea Invoice order {sveaOrderId}, task {task}, delivery pending verification with Svea.";
 
                 await SaveOrderNoteAsync(order, note);
 
@@ -132,7 +132,7 @@ namespace MelveVo.Plugin.Payments.SveaCheckout.Services
                     await staticCacheManager.RemoveAsync(cacheKey);
 
                 if (showDebugInfo)
-                    await Log($"CompleteInvoice failed for order {order.Id}, {orderId}: {ex.Message}");
+                    await Log($"CompleteInvoice failed for order {order.Id}, {sveaOrderId}: {ex.Message}");
 
                 return (false, ex.Message);
             }
