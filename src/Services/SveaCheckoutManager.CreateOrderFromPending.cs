@@ -175,7 +175,7 @@ public partial class SveaCheckoutManager : ISveaCheckoutManager
             else
             {
                 Order? placedOrder = null;
-                var positiveAttemptRate = attempt.Rate;
+                var rate = attempt.Rate;
                 var attemptChanged = false;
                 SveaCartSnapshot snapshot;
 
@@ -189,19 +189,19 @@ public partial class SveaCheckoutManager : ISveaCheckoutManager
                     snapshot = await BuildSnapshotFromCartAsync(cartItems, customer, store, customer.LanguageId ?? 0, checkoutCurrency);
 
                     //get the exchange rate when the attempt has none
-                    if (positiveAttemptRate <= decimal.Zero)
+                    if (rate <= decimal.Zero)
                     {
                         var (_, exchangeRate) = await GetSveaAmountFromSnapshotAsync(snapshot.OrderTotal, snapshot, settings, null);
-                        positiveAttemptRate = exchangeRate;
+                        rate = exchangeRate;
                     }
 
-                    var convertedOrderTotalMinor = SveaAmount.ToMinor(snapshot.OrderTotal * positiveAttemptRate);
+                    var convertedOrderTotalMinor = SveaAmount.ToMinor(snapshot.OrderTotal * rate);
 
                     //check whether the cart changed since the attempt was created
                     attemptChanged = !string.Equals(snapshot.ComputeFingerprint(), attempt.Fingerprint, StringComparison.Ordinal);
 
                     if (showDebugInfo)
-                        await LogWarningAsync($"Svea order prices for customer {customer.Id}. Nop order guid: {orderGuid}, Svea order ID: {sveaOrderId}, nop order total: {snapshot.OrderTotal}, exchange rate: {positiveAttemptRate}, converted order total: {SveaAmount.Format(convertedOrderTotalMinor, currency)}, attempt total: {SveaAmount.Format(attempt.AmountMinor, currency)}, Svea cart total: {SveaAmount.Format(cartAmountMinor, currency)}, attempt changed: {attemptChanged}, failed attempts: {activePending.FailedPlaceOrderAttempts}");
+                        await LogWarningAsync($"Svea order prices for customer {customer.Id}. Nop order guid: {orderGuid}, Svea order ID: {sveaOrderId}, nop order total: {snapshot.OrderTotal}, exchange rate: {rate}, converted order total: {SveaAmount.Format(convertedOrderTotalMinor, currency)}, attempt total: {SveaAmount.Format(attempt.AmountMinor, currency)}, Svea cart total: {SveaAmount.Format(cartAmountMinor, currency)}, attempt changed: {attemptChanged}, failed attempts: {activePending.FailedPlaceOrderAttempts}");
 
                     var processPaymentRequest = new ProcessPaymentRequest
                     {
@@ -260,7 +260,7 @@ public partial class SveaCheckoutManager : ISveaCheckoutManager
 
                 if (placedOrder != null)
                 {
-                    result.Order = await AddPaymentAsync(checkoutOrder, placedOrder, positiveAttemptRate, attempt, currency, activePending, attemptChanged, customer, store);
+                    result.Order = await AddPaymentAsync(checkoutOrder, placedOrder, rate, attempt, currency, activePending, attemptChanged, customer, store);
 
                     result.Created = true;
                     return result;
