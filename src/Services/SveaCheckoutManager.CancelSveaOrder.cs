@@ -14,7 +14,7 @@ namespace MelveVo.Plugin.Payments.SveaCheckout.Services;
 
 /// <summary>
 /// Operational layer: resolves store settings, delegates the HTTP work to
-/// <see cref="ISveaCheckoutService"/>, persists attempts / admin messages.
+/// <see cref="ISveaApiClient"/>, persists attempts / admin messages.
 /// </summary>
 public partial class SveaCheckoutManager : ISveaCheckoutManager
 {
