@@ -73,7 +73,7 @@ namespace MelveVo.Plugin.Payments.SveaCheckout.Services
                     var alreadyDelivered = adminOrder.Deliveries?.FirstOrDefault(d => d?.Id > 0);
 
                     if (alreadyDelivered != null)
-                        await DeliverInvoiceNoteAsync(order, adminOrder, alreadyDelivered, lockHeld);
+                        await SaveDeliveryDetailsAsync(order, adminOrder, alreadyDelivered, lockHeld);
 
                     return (true,
                         $"Svea Invoice transaction {sveaOrderId} is already paid. Already delivered, Delivery Number: {alreadyDelivered?.Id.ToString(CultureInfo.InvariantCulture) ?? "N/A"}).");
@@ -110,7 +110,7 @@ namespace MelveVo.Plugin.Payments.SveaCheckout.Services
 
                 if (delivery != null)
                 {
-                    await DeliverInvoiceNoteAsync(order, adminOrder, delivery, lockHeld);
+                    await SaveDeliveryDetailsAsync(order, adminOrder, delivery, lockHeld);
 
                     await SaveOrderNoteAsync(order, $"Delivery {delivery.Id} ({SveaAmount.Format(delivery.DeliveryAmount, adminOrder.Currency ?? currency)}) completed, task {task}.");
 

@@ -221,7 +221,7 @@ public partial class SveaCheckoutManager : ISveaCheckoutManager
     /// <summary>
     /// Records the Svea delivery as the order's capture transaction and notes its invoice.
     /// </summary>
-    private async Task DeliverInvoiceNoteAsync(Order order, SveaAdminOrder adminOrder, SveaAdminDelivery delivery, bool lockHeld)
+    private async Task SaveDeliveryDetailsAsync(Order order, SveaAdminOrder adminOrder, SveaAdminDelivery delivery, bool lockHeld)
     {
         if (!IsCurrentEnvironment(order.CaptureTransactionId, delivery.Id))
         {
