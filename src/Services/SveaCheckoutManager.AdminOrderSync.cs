@@ -8,7 +8,7 @@ using Nop.Core.Domain.Payments;
 using Nop.Services.Localization;
 using Nop.Services.Logging;
 using Nop.Services.Orders;
-using DataModel = MelveVo.Plugin.Payments.SveaCheckout.Domain;
+using MelveVo.Plugin.Payments.SveaCheckout.Domain;
 using MelveVo.Plugin.Payments.SveaCheckout.Domain.Api;
 using MelveVo.Plugin.Payments.SveaCheckout.Helpers;
 
@@ -17,8 +17,8 @@ namespace MelveVo.Plugin.Payments.SveaCheckout.Services
     public partial class SveaCheckoutManager : ISveaCheckoutManager
     {
         private async Task SyncAdminOrderStateAsync(Order order,
-            DataModel.Api.SveaAdminOrder adminOrder,
-            DataModel.SveaPaymentAttempt attempt,
+            SveaAdminOrder adminOrder,
+            SveaPaymentAttempt attempt,
             SveaCheckoutSettings settings)
         {
             if (await IsOrderFullyRefundedAsync(order))
@@ -30,8 +30,8 @@ namespace MelveVo.Plugin.Payments.SveaCheckout.Services
 
             var currentRate = await CalculateRateByAttemptAsync(order, settings, attempt);
             var currency = adminOrder.Currency ?? attempt.Currency;
-            var remittedMinor = SveaAmount.ToMinor(order.RefundedAmount * currentRate);
-            var creditedSinceCheckedMinor = creditedMinor - remittedMinor;
+            var refundedMinor = SveaAmount.ToMinor(order.RefundedAmount * currentRate);
+            var creditedSinceCheckedMinor = creditedMinor - refundedMinor;
 
             if (creditedSinceCheckedMinor <= SveaCheckoutDefaults.RefundToleranceMinor)
                 return;
@@ -73,22 +73,22 @@ namespace MelveVo.Plugin.Payments.SveaCheckout.Services
 
         private async Task VerifyCheckoutAmountAsync(Order order,
             SveaCheckoutOrder checkoutOrder,
-            DataModel.Api.SveaAdminOrder adminOrder,
+            SveaAdminOrder adminOrder,
             decimal checkoutRate,
             SveaCheckoutSettings settings,
-            DataModel.SveaPaymentAttempt attempt)
+            SveaPaymentAttempt attempt)
         {
             var expectedMinor = attempt?.AmountMinor > 0
                 ? attempt.AmountMinor
                 : (await ResolveAmountMinorAndRateAsync(order.OrderTotal, order, settings,
-                    attempt?.Rate > 0 ? attempt.Rate : (decimal?)null, false)).Item1;
-            var adminCurrency = string.IsNullOrWhiteSpace(attempt?.Currency)
+                    attempt?.Rate > 0 ? attempt.Rate : null, false)).Item1;
+            var expectedCurrency = string.IsNullOrWhiteSpace(attempt?.Currency)
                 ? GetSveaCurrencyCode(settings)
                 : attempt.Currency;
-            var svea = adminOrder != null && adminOrder.OrderAmount > 0
+            var sveaMinor = adminOrder != null && adminOrder.OrderAmount > 0
                 ? adminOrder.OrderAmount
                 : checkoutOrder.CartTotalMinor();
-            var svCurrency = !string.IsNullOrWhiteSpace(adminOrder?.Currency)
+            var sveaCurrency = !string.IsNullOrWhiteSpace(adminOrder?.Currency)
                 ? adminOrder.Currency
                 : checkoutOrder.Currency;
 
@@ -96,15 +96,15 @@ namespace MelveVo.Plugin.Payments.SveaCheckout.Services
             {
                 await Log(
                     $"Svea amount check for nopOrderId={order.Id}. Nop OrderTotal {order.OrderTotal}, " +
-                    $"checkout total {SveaAmount.Format(expectedMinor, adminCurrency)}, Svea total {SveaAmount.Format(svea, svCurrency)}");
+                    $"checkout total {SveaAmount.Format(expectedMinor, expectedCurrency)}, Svea total {SveaAmount.Format(sveaMinor, sveaCurrency)}");
             }
 
-            var currencyMatches = string.IsNullOrWhiteSpace(svCurrency) || IsSameCurrency(svCurrency, adminCurrency);
-            if (svea != expectedMinor || !currencyMatches)
+            var currencyMatches = string.IsNullOrWhiteSpace(sveaCurrency) || IsSameCurrency(sveaCurrency, expectedCurrency);
+            if (sveaMinor != expectedMinor || !currencyMatches)
             {
                 var message = $"Svea MelveVo request {checkoutOrder.OrderId} amount check failed. " +
-                    $"Svea={SveaAmount.Format(svea, svCurrency)}, " +
-                    $"Nop={SveaAmount.Format(expectedMinor, adminCurrency)}, " +
+                    $"Svea={SveaAmount.Format(sveaMinor, sveaCurrency)}, " +
+                    $"Nop={SveaAmount.Format(expectedMinor, expectedCurrency)}, " +
                     $"NopOrderTotal={order.OrderTotal.ToString("0.00", System.Globalization.CultureInfo.InvariantCulture)}, " +
                     $"nopOrderId={order.Id}.";
                 await AddUniqueOrderNoteAsync(order, message, true);
