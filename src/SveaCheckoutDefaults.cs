@@ -108,19 +108,16 @@ public static class SveaCheckoutDefaults
     public static string JsonContentType => "application/json";
 
     // Payment Admin API paths, after AdminOrdersPath
-    public static string AdminDeliverySuffix => "/deliveries";
     public static string AdminDeliveriesSegment => "/deliveries";
     public static string AdminCreditSuffix => "/credits/newOrderRow";
     public static string AdminCreditRowsSuffix => "/credits";
 
     // JSON property names in Payment Admin API answers
     public static string JsonStatus => "Status";
-    public static string JsonResourceUri => "ResourceUri";
     public static string JsonTaskResourceUri => "ResourceUri";
     public static string JsonOrderId => "OrderId";
     public static string JsonPaymentStatus => "PaymentCreditStatus";
     public static string JsonCreditedOrderId => "CreditId";
-    public static string JsonSveaCreditCheckoutId => "CreditId";
 
     public static string ErrInvalidCredentials => "Svea Checkout: the Merchant ID or Client Secret was not accepted.";
 

@@ -467,7 +467,7 @@ public class SveaApiClient : ISveaApiClient
         var result = await SendAsync<object>(HttpMethod.Post,
             ResolveAdminBaseUrl(settings),
             SveaCheckoutDefaults.AdminOrdersPath + "/" + FormatOrderId(sveaOrderId) +
-            SveaCheckoutDefaults.AdminDeliverySuffix,
+            SveaCheckoutDefaults.AdminDeliveriesSegment,
             request,
             settings,
             isCheckoutApi: false);
@@ -546,7 +546,7 @@ public class SveaApiClient : ISveaApiClient
             settings,
             isCheckoutApi: false);
 
-        return ToTask(result, body => BodyHasProperty(body, SveaCheckoutDefaults.JsonSveaCreditCheckoutId));
+        return ToTask(result, body => BodyHasProperty(body, SveaCheckoutDefaults.JsonCreditedOrderId));
     }
 
     /// <inheritdoc />
@@ -652,7 +652,7 @@ public class SveaApiClient : ISveaApiClient
                     return task;
                 }
 
-                if (obj.Property(SveaCheckoutDefaults.JsonResourceUri, StringComparison.OrdinalIgnoreCase) != null ||
+                if (obj.Property(SveaCheckoutDefaults.JsonTaskResourceUri, StringComparison.OrdinalIgnoreCase) != null ||
                     obj.Property(SveaCheckoutDefaults.JsonOrderId, StringComparison.OrdinalIgnoreCase) != null ||
                     obj.Property(SveaCheckoutDefaults.JsonPaymentStatus, StringComparison.OrdinalIgnoreCase) != null)
                 {
