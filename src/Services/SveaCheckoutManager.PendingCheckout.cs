@@ -39,8 +39,8 @@ public partial class SveaCheckoutManager : ISveaCheckoutManager
     #region Refresh checkout order
 
     /// <summary>
-    /// Synchroniseert de winkelwagen met het actuele nopCommerce-ordertotaal.
-    /// Ongewijzigde totalen veroorzaken geen Checkout-API-aanroep.
+    /// Synchronises the cart with the current nopCommerce order total.
+    /// Unchanged totals cause no Checkout API call.
     /// </summary>
     public virtual async Task<SveaCheckoutOrder> RefreshCartAsync(
         Order order,
@@ -115,7 +115,7 @@ public partial class SveaCheckoutManager : ISveaCheckoutManager
     #region Pending checkout
 
     /// <summary>
-    /// Leest de opgeslagen Svea-checkout van de klant.
+    /// Reads the customer's stored Svea checkout.
     /// </summary>
     public virtual async Task<SveaPendingCheckout> GetPendingCheckoutAsync(Customer customer, int storeId)
     {
@@ -146,7 +146,7 @@ public partial class SveaCheckoutManager : ISveaCheckoutManager
     }
 
     /// <summary>
-    /// Slaat de pending Svea-checkout op (null verwijdert).
+    /// Saves the pending Svea checkout (null removes it).
     /// </summary>
     public virtual async Task SavePendingCheckoutAsync(Customer customer, int storeId, SveaPendingCheckout pending)
     {
@@ -165,7 +165,7 @@ public partial class SveaCheckoutManager : ISveaCheckoutManager
     #region After payment order
 
     /// <summary>
-    /// Of de order in na-betalingsmodus is aangemaakt.
+    /// Whether the order was created in after-payment mode.
     /// </summary>
     public virtual async Task<bool> IsAfterPaymentOrderAsync(Order order)
     {
@@ -187,7 +187,7 @@ public partial class SveaCheckoutManager : ISveaCheckoutManager
     #region Cart update marker
 
     /// <summary>
-    /// Maakt een Svea-ordernummer voor bestaande carts (GUID-fragment van de nopCommerce-order).
+    /// Builds a Svea order number for existing carts (a GUID fragment of the nopCommerce order).
     /// </summary>
     public static string BuildCartClientOrderNumber(Guid orderGuid, int attemptNumber)
     {
