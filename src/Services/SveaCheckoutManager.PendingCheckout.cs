@@ -201,7 +201,7 @@ public partial class SveaCheckoutManager : ISveaCheckoutManager
                 .Select(_ => SuffixAlphabet[Random.Shared.Next(SuffixAlphabet.Length)])
                 .ToArray());
 
-        return number + "-" + random;
+        return number + SveaCheckoutDefaults.ClientOrderNumberSeparator + random;
     }
 
     #endregion
