@@ -29,12 +29,11 @@ public partial class SveaCheckoutManager : ISveaCheckoutManager
     {
         // Use the customer's CURRENT currency so Svea's cart is in the
         // same currency as nop's. Fallback to the store's working currency when unset/inactive/inaccessible
-        var currencyTmp = await currencyService.GetCurrencyByIdAsync(customer?.CurrencyId ?? 0);
-        var customerCurrency = currencyTmp is { Published: true }
-            && await storeMappingService.AuthorizeAsync(currencyTmp)
-                ? currencyTmp
+        var currency = await currencyService.GetCurrencyByIdAsync(customer?.CurrencyId ?? 0);
+        return currency is { Published: true }
+            && await storeMappingService.AuthorizeAsync(currency)
+                ? currency
                 : workingCurrency;
-        return customerCurrency;
     }
 
     public virtual async Task<SveaCheckoutOrder> CreateCheckoutOrderAsync(
