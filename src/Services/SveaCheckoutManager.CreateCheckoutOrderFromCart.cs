@@ -49,9 +49,9 @@ public partial class SveaCheckoutManager : ISveaCheckoutManager
         var locale = await GetLocaleAsync(snapshot.LanguageId);
 
         //cart rows from the snapshot, matched to the charged amount
-        var rows = SveaRowBuilder.Build(snapshot, rate, amountMinor, out var discountSaleMinor);
-        if (showDebugInfo && Math.Abs(discountSaleMinor) > 100)
-            await LogWarningAsync($"customerId={customer.Id} guid={pending.OrderGuid} discount={discountSaleMinor} snapshotTotal={amountMinor}: discount dominates cart");
+        var rows = SveaRowBuilder.Build(snapshot, rate, amountMinor, out var roundingMinor);
+        if (showDebugInfo && Math.Abs(roundingMinor) > 100)
+            await LogWarningAsync($"customerId={customer.Id} guid={pending.OrderGuid} discount={roundingMinor} snapshotTotal={amountMinor}: discount dominates cart");
 
         List<SveaPresetValue>? presetValues = null;
         if (settings.SendPresetValues)
