@@ -109,7 +109,7 @@ public partial class SveaCheckoutManager : ISveaCheckoutManager
         return await CompleteInvoiceAsync(order, adminOrder, settings, false, true, SveaCheckoutDefaults.TaskPollMaxSeconds);
     }
 
-    public virtual async Task<Nop.Services.Payments.CapturePaymentResult> CaptureAsync(CapturePaymentRequest capturePaymentRequest)
+    public virtual async Task<CapturePaymentResult> CaptureAsync(CapturePaymentRequest capturePaymentRequest)
     {
         var result = new CapturePaymentResult();
         var order = capturePaymentRequest.Order;

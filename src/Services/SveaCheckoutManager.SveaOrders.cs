@@ -40,7 +40,7 @@ public partial class SveaCheckoutManager : ISveaCheckoutManager
         SveaCheckoutOrder checkoutOrder,
         SveaCartSnapshot snapshot,
         Customer customer,
-        Nop.Core.Domain.Stores.Store store)
+        Store store)
     {
         var attempt = pending?.Current;
         if (attempt == null || checkoutOrder == null || snapshot == null || customer == null || store == null || !checkoutOrder.IsCreated || checkoutOrder.OrderId != attempt.SveaOrderId)
@@ -116,7 +116,7 @@ public partial class SveaCheckoutManager : ISveaCheckoutManager
     /// <summary>
     /// Store the nop order number and id as metadata on the Svea order.
     /// </summary>
-    public virtual async Task SaveOrderNumberInSveaAsync(Nop.Core.Domain.Orders.Order order, long sveaOrderId)
+    public virtual async Task SaveOrderNumberInSveaAsync(Order order, long sveaOrderId)
     {
         if (order == null || sveaOrderId <= 0)
         {
@@ -234,7 +234,7 @@ public partial class SveaCheckoutManager : ISveaCheckoutManager
     /// <summary>
     /// Load a nopCommerce order by GUID, retrying while the row may still be saving.
     /// </summary>
-    public virtual async Task<Nop.Core.Domain.Orders.Order> GetNopOrderAsync(Guid orderGuid)
+    public virtual async Task<Order> GetNopOrderAsync(Guid orderGuid)
     {
         if (orderGuid == Guid.Empty)
         {

@@ -470,7 +470,7 @@ public partial class SveaCheckoutManager : ISveaCheckoutManager
         return (SveaAmount.ToMinor(amountInPrimaryCurrency * rate), rate);
     }
 
-    private async Task<decimal> GetSveaTaxRateAsync(Order? order, MelveVo.Plugin.Payments.SveaCheckout.Domain.SveaPaymentAttempt? attempt,
+    private async Task<decimal> GetSveaTaxRateAsync(Order? order, SveaPaymentAttempt? attempt,
         SveaCheckoutSettings? settings)
     {
         settings ??= baseSettings;
