@@ -57,8 +57,7 @@ public partial class SveaCheckoutManager : ISveaCheckoutManager
         }
         else
         {
-            var conv = await GetSveaAmountFromSnapshotAsync(snapshot.OrderTotal, snapshot, settings, null);
-            rate = conv.Item2;
+            rate = (await GetSveaAmountFromSnapshotAsync(snapshot.OrderTotal, snapshot, settings, null)).Rate;
         }
 
         var expected = SveaAmount.ToMinor(snapshot.OrderTotal * rate);
