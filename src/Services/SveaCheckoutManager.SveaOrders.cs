@@ -149,8 +149,7 @@ public partial class SveaCheckoutManager : ISveaCheckoutManager
         var settings = await LoadSettingsAsync(storeId);
         try
         {
-            var order = await apiClient.GetCheckoutOrderAsync(sveaOrderId, settings);
-            return order;
+            return await apiClient.GetCheckoutOrderAsync(sveaOrderId, settings);
         }
         catch (SveaException ex) when (ex.IsNotFound)
         {
