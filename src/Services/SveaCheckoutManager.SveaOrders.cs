@@ -211,7 +211,7 @@ public partial class SveaCheckoutManager : ISveaCheckoutManager
                 : SveaPaymentState.Pending;
         }
 
-        if (SveaAdminOrderStatus.Is(adminOrder.OrderStatus, "Delivered"))
+        if (SveaAdminOrderStatus.Is(adminOrder.OrderStatus, SveaAdminOrderStatus.Delivered))
         {
             return SveaPaymentState.Delivered;
         }
