@@ -133,7 +133,7 @@ public partial class SveaCheckoutManager : ISveaCheckoutManager
 
             var (ok, message) = await DeliverAsync(order, adminOrder, settings);
             if (showDebugInfo)
-                await this.Log($"Svea Checkout: DeliverOrder for order {order.Id} SveaOrder={sveaOrderId} Success={ok} Message={message}");
+                await Log($"Svea Checkout: DeliverOrder for order {order.Id} SveaOrder={sveaOrderId} Success={ok} Message={message}");
             if (!ok)
             {
                 result.AddError(message);
@@ -149,7 +149,7 @@ public partial class SveaCheckoutManager : ISveaCheckoutManager
             await staticCacheManager.RemoveAsync(CaptureInProgressCacheKey(order));
 
             if (showDebugInfo)
-                await this.Log($"Svea Checkout: CaptureAsync failed for order {order.Id}: {exc.Message}");
+                await Log($"Svea Checkout: CaptureAsync failed for order {order.Id}: {exc.Message}");
 
             result.AddError(exc.InnerException is not null && exc is not SveaException
                 ? exc.InnerException.Message
