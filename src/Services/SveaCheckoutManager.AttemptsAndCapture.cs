@@ -96,8 +96,6 @@ public partial class SveaCheckoutManager : ISveaCheckoutManager
             {
                 if (await RestoreAttemptAsync(order, attempt))
                     return (checkoutOrder, attempt);
-
-                checkoutOrder = null;
             }
         }
 
