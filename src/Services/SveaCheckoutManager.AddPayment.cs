@@ -56,7 +56,7 @@ public partial class SveaCheckoutManager : ISveaCheckoutManager
         Store store)
     {
         var sveaOrderId = checkoutOrder.OrderId;
-        var svea = checkoutOrder.CartTotalMinor();
+        var sveaTotalMinor = checkoutOrder.CartTotalMinor();
         await genericAttributeService.SaveAttributeAsync(
             order,
             SveaCheckoutDefaults.OrderModeAttribute,
@@ -78,14 +78,14 @@ public partial class SveaCheckoutManager : ISveaCheckoutManager
         // Expected amount: the order total converted at the given rate,
         // rounded to minor units.
         var expected = SveaAmount.ToMinor(order.OrderTotal * (rate > decimal.Zero ? rate : 1m));
-        var adjusted = expected != svea;
+        var adjusted = expected != sveaTotalMinor;
 
         //Save purchase data. Checkout order data from callback is stored as the current attempt.
         await SaveOrUpdatePaymentAttemptAsync(order, new SveaPaymentAttempt
         {
             SveaOrderId = sveaOrderId,
             ClientOrderNumber = attempt.ClientOrderNumber ?? checkoutOrder.ClientOrderNumber,
-            AmountMinor = adjusted ? expected : svea,
+            AmountMinor = adjusted ? expected : sveaTotalMinor,
             Rate = rate,
             Currency = currency
         });
@@ -100,7 +100,7 @@ public partial class SveaCheckoutManager : ISveaCheckoutManager
         //Add order note
         await SaveOrderNoteAsync(order,
             $"Svea order {sveaOrderId} payment redeemed; order {order.CustomOrderNumber} marked as paid. " +
-            $"Amount: {SveaAmount.Format(svea, currency)}, client order number: {attempt.ClientOrderNumber ?? checkoutOrder.ClientOrderNumber}, " +
+            $"Amount: {SveaAmount.Format(sveaTotalMinor, currency)}, client order number: {attempt.ClientOrderNumber ?? checkoutOrder.ClientOrderNumber}, " +
             $"country: {checkoutOrder.CountryCode ?? string.Empty}, locale: {checkoutOrder.Locale ?? string.Empty}.");
 
         if (rate > decimal.Zero && rate != 1m && !IsSameCurrency(order.CustomerCurrencyCode, currency))
@@ -117,7 +117,7 @@ public partial class SveaCheckoutManager : ISveaCheckoutManager
         if (adjusted)
         {
             await SaveOrderNoteAsync(order,
-                $"Svea payment amount for Svea order {sveaOrderId} ({SveaAmount.Format(svea, currency)}) differs from the order total " +
+                $"Svea payment amount for Svea order {sveaOrderId} ({SveaAmount.Format(sveaTotalMinor, currency)}) differs from the order total " +
                 $"({SveaAmount.Format(expected, currency)}). " +
                 $"The order total was recalculated during checkout, which can happen when a basket discount " +
                 $"(e.g. a gift voucher or reward points) is revalidated. " +
@@ -128,7 +128,7 @@ public partial class SveaCheckoutManager : ISveaCheckoutManager
         {
             await SaveOrderNoteAsync(order,
                 $"Checkout changed after communication with Svea started. " +
-                $"Svea amount was {SveaAmount.Format(svea, currency)} for Svea order {sveaOrderId} while the nop order is {order.Id}.",
+                $"Svea amount was {SveaAmount.Format(sveaTotalMinor, currency)} for Svea order {sveaOrderId} while the nop order is {order.Id}.",
                 error: true);
         }
 
@@ -141,7 +141,7 @@ public partial class SveaCheckoutManager : ISveaCheckoutManager
         {
             await Log(
                 $"Order {order.Id} ({order.CustomOrderNumber}, guid {order.OrderGuid}, total {order.OrderTotal}) " +
-                $"created after Svea redeem. Svea order {sveaOrderId}, Svea amount {SveaAmount.Format(svea, currency)}, " +
+                $"created after Svea redeem. Svea order {sveaOrderId}, Svea amount {SveaAmount.Format(sveaTotalMinor, currency)}, " +
                 $"nop amount {SveaAmount.Format(expected, currency)}, adjusted {adjusted}, checkout fingerprint changed {fingerprintChanged}");
         }
         return order;
