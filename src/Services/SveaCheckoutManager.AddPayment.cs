@@ -77,7 +77,7 @@ public partial class SveaCheckoutManager : ISveaCheckoutManager
 
         // Expected amount: the order total converted at the given rate,
         // rounded to minor units.
-        var expected = SveaAmount.ToMinor(order.OrderTotal * (rate > decimal.Zero ? rate : 1m));
+        var expected = SveaAmount.ToMinor(order.OrderTotal * (rate > decimal.Zero ? rate : SveaCheckoutDefaults.DefaultCurrencyExchangeRate));
         var adjusted = expected != sveaTotalMinor;
 
         //Save purchase data. Checkout order data from callback is stored as the current attempt.
