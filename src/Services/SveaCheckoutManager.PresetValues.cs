@@ -48,9 +48,9 @@ public partial class SveaCheckoutManager : ISveaCheckoutManager
         if (!string.IsNullOrWhiteSpace(presetEmail) && CommonHelper.IsValidEmail(presetEmail) && presetEmail.Trim().Length <= SveaCheckoutDefaults.EmailMaxLength)
             AddPresetValue(SveaPresetType.EmailAddress, presetEmail, values, settings);
 
-        var digits = new string((billingAddress?.PhoneNumber ?? "").Where(c => char.IsDigit(c) || c == '+' || c == ' ' || c == '-').ToArray()).Trim();
-        if (digits.Length is >= 1 and <= 18)
-            AddPresetValue(SveaPresetType.PhoneNumber, digits, values, settings);
+        var phoneNumber = new string((billingAddress?.PhoneNumber ?? "").Where(c => char.IsDigit(c) || c == '+' || c == ' ' || c == '-').ToArray()).Trim();
+        if (phoneNumber.Length is >= 1 and <= 18)
+            AddPresetValue(SveaPresetType.PhoneNumber, phoneNumber, values, settings);
 
         AddPresetValue(SveaPresetType.PostalCode, billingAddress?.ZipPostalCode, values, settings);
 
