@@ -45,7 +45,7 @@ namespace MelveVo.Plugin.Payments.SveaCheckout.Services
                 var (unitPrice, _, _) = await shoppingCartService.GetUnitPriceAsync(item, true);
                 var (subTotal, _, _, _) = await shoppingCartService.GetSubTotalAsync(item, true);
 
-                var productReferenceItem = new SveaSnapshotItem
+                var snapshotItem = new SveaSnapshotItem
                 {
                     Reference = item.Id,
                     ProductId = product.Id,
@@ -58,7 +58,7 @@ namespace MelveVo.Plugin.Payments.SveaCheckout.Services
                     AttributesXml = item.AttributesXml
                 };
 
-                snapshot.Items.Add(productReferenceItem);
+                snapshot.Items.Add(snapshotItem);
             }
 
             var (subTotalDiscountInclTax, subTotalDiscountExclTax, _, subTotalInclTax, subTotalExclTax, _, _, _) = await orderTotalCalculationService.GetShoppingCartSubTotalsAsync(cart);
