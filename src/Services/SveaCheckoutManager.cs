@@ -146,8 +146,8 @@ public partial class SveaCheckoutManager : ISveaCheckoutManager
                result > 0;
     }
 
-    private static bool IsCurrentEnvironment(string environment, long orderId) =>
-        orderId > 0 && TryParsePositiveLong(environment, out var value) && value == orderId;
+    private static bool IsCurrentEnvironment(string transactionId, long orderId) =>
+        orderId > 0 && TryParsePositiveLong(transactionId, out var parsedId) && parsedId == orderId;
 
     private static string FormatOrderId(long id) => id.ToString(CultureInfo.InvariantCulture);
 
