@@ -470,7 +470,7 @@ public partial class SveaCheckoutManager : ISveaCheckoutManager
         return (SveaAmount.ToMinor(amountInPrimaryCurrency * rate), rate);
     }
 
-    private async Task<decimal> GetSveaTaxRateAsync(Order? order, SveaPaymentAttempt? attempt,
+    private async Task<decimal> GetSveaCurrencyRateAsync(Order? order, SveaPaymentAttempt? attempt,
         SveaCheckoutSettings? settings)
     {
         settings ??= baseSettings;
@@ -483,21 +483,21 @@ public partial class SveaCheckoutManager : ISveaCheckoutManager
         if (orderRate > decimal.Zero)
             return orderRate;
 
-        decimal sveaRate = 0;
+        decimal primaryCurrencyRate = 0;
 
         var currency = await GetPrimaryCurrencyAsync();
 
         if (currency is not null)
         {
-            sveaRate = currency.Rate;
+            primaryCurrencyRate = currency.Rate;
         }
 
-        if (sveaRate <= 0)
+        if (primaryCurrencyRate <= 0)
         {
             return SveaCheckoutDefaults.DefaultCurrencyExchangeRate;
         }
 
-        var rate = decimal.One / sveaRate;
+        var rate = decimal.One / primaryCurrencyRate;
         return rate > 0 ? rate : SveaCheckoutDefaults.DefaultCurrencyExchangeRate;
     }
 
