@@ -353,25 +353,25 @@ public partial class SveaCheckoutManager : ISveaCheckoutManager
         return TargetsExternalHost(uri.DnsSafeHost);
     }
 
-    private static bool TargetsExternalHost(string value)
+    private static bool TargetsExternalHost(string host)
     {
-        if (hostCache.TryGetValue(value, out var cached) && cached.AtUtc > DateTime.UtcNow.AddMinutes(-10))
+        if (hostCache.TryGetValue(host, out var cached) && cached.AtUtc > DateTime.UtcNow.AddMinutes(-10))
             return cached.Public;
 
         bool result;
 
         try
         {
-            result = (IPAddress.TryParse(value, out var literal)
+            result = (IPAddress.TryParse(host, out var literal)
                 ? new[] { literal }
-                : Dns.GetHostAddresses(value)).Any(IsPublicAddress);
+                : Dns.GetHostAddresses(host)).Any(IsPublicAddress);
         }
         catch (SocketException)
         {
             result = false;
         }
 
-        hostCache[value] = (result, DateTime.UtcNow);
+        hostCache[host] = (result, DateTime.UtcNow);
 
         return result;
     }
