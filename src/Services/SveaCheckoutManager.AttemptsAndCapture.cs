@@ -96,8 +96,6 @@ public partial class SveaCheckoutManager : ISveaCheckoutManager
             {
                 if (await RestoreAttemptAsync(order, attempt))
                     return (checkoutOrder, attempt);
-
-                checkoutOrder = null;
             }
         }
 
@@ -109,7 +107,7 @@ public partial class SveaCheckoutManager : ISveaCheckoutManager
         return await CompleteInvoiceAsync(order, adminOrder, settings, false, true, SveaCheckoutDefaults.TaskPollMaxSeconds);
     }
 
-    public virtual async Task<Nop.Services.Payments.CapturePaymentResult> CaptureAsync(CapturePaymentRequest capturePaymentRequest)
+    public virtual async Task<CapturePaymentResult> CaptureAsync(CapturePaymentRequest capturePaymentRequest)
     {
         var result = new CapturePaymentResult();
         var order = capturePaymentRequest.Order;
@@ -133,7 +131,7 @@ public partial class SveaCheckoutManager : ISveaCheckoutManager
 
             var (ok, message) = await DeliverAsync(order, adminOrder, settings);
             if (showDebugInfo)
-                await this.Log($"Svea Checkout: DeliverOrder for order {order.Id} SveaOrder={sveaOrderId} Success={ok} Message={message}");
+                await Log($"Svea Checkout: DeliverOrder for order {order.Id} SveaOrder={sveaOrderId} Success={ok} Message={message}");
             if (!ok)
             {
                 result.AddError(message);
@@ -149,7 +147,7 @@ public partial class SveaCheckoutManager : ISveaCheckoutManager
             await staticCacheManager.RemoveAsync(CaptureInProgressCacheKey(order));
 
             if (showDebugInfo)
-                await this.Log($"Svea Checkout: CaptureAsync failed for order {order.Id}: {exc.Message}");
+                await Log($"Svea Checkout: CaptureAsync failed for order {order.Id}: {exc.Message}");
 
             result.AddError(exc.InnerException is not null && exc is not SveaException
                 ? exc.InnerException.Message

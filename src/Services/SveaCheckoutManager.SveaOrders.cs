@@ -40,7 +40,7 @@ public partial class SveaCheckoutManager : ISveaCheckoutManager
         SveaCheckoutOrder checkoutOrder,
         SveaCartSnapshot snapshot,
         Customer customer,
-        Nop.Core.Domain.Stores.Store store)
+        Store store)
     {
         var attempt = pending?.Current;
         if (attempt == null || checkoutOrder == null || snapshot == null || customer == null || store == null || !checkoutOrder.IsCreated || checkoutOrder.OrderId != attempt.SveaOrderId)
@@ -57,8 +57,7 @@ public partial class SveaCheckoutManager : ISveaCheckoutManager
         }
         else
         {
-            var conv = await GetSveaAmountFromSnapshotAsync(snapshot.OrderTotal, snapshot, settings, null);
-            rate = conv.Item2;
+            rate = (await GetSveaAmountFromSnapshotAsync(snapshot.OrderTotal, snapshot, settings, null)).Rate;
         }
 
         var expected = SveaAmount.ToMinor(snapshot.OrderTotal * rate);
@@ -116,7 +115,7 @@ public partial class SveaCheckoutManager : ISveaCheckoutManager
     /// <summary>
     /// Store the nop order number and id as metadata on the Svea order.
     /// </summary>
-    public virtual async Task SaveOrderNumberInSveaAsync(Nop.Core.Domain.Orders.Order order, long sveaOrderId)
+    public virtual async Task SaveOrderNumberInSveaAsync(Order order, long sveaOrderId)
     {
         if (order == null || sveaOrderId <= 0)
         {
@@ -150,8 +149,7 @@ public partial class SveaCheckoutManager : ISveaCheckoutManager
         var settings = await LoadSettingsAsync(storeId);
         try
         {
-            var order = await apiClient.GetCheckoutOrderAsync(sveaOrderId, settings);
-            return order;
+            return await apiClient.GetCheckoutOrderAsync(sveaOrderId, settings);
         }
         catch (SveaException ex) when (ex.IsNotFound)
         {
@@ -213,7 +211,7 @@ public partial class SveaCheckoutManager : ISveaCheckoutManager
                 : SveaPaymentState.Pending;
         }
 
-        if (SveaAdminOrderStatus.Is(adminOrder.OrderStatus, "Delivered"))
+        if (SveaAdminOrderStatus.Is(adminOrder.OrderStatus, SveaAdminOrderStatus.Delivered))
         {
             return SveaPaymentState.Delivered;
         }
@@ -234,7 +232,7 @@ public partial class SveaCheckoutManager : ISveaCheckoutManager
     /// <summary>
     /// Load a nopCommerce order by GUID, retrying while the row may still be saving.
     /// </summary>
-    public virtual async Task<Nop.Core.Domain.Orders.Order> GetNopOrderAsync(Guid orderGuid)
+    public virtual async Task<Order> GetNopOrderAsync(Guid orderGuid)
     {
         if (orderGuid == Guid.Empty)
         {

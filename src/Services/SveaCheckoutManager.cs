@@ -146,8 +146,8 @@ public partial class SveaCheckoutManager : ISveaCheckoutManager
                result > 0;
     }
 
-    private static bool IsCurrentEnvironment(string environment, long orderId) =>
-        orderId > 0 && TryParsePositiveLong(environment, out var value) && value == orderId;
+    private static bool IsCurrentEnvironment(string transactionId, long orderId) =>
+        orderId > 0 && TryParsePositiveLong(transactionId, out var parsedId) && parsedId == orderId;
 
     private static string FormatOrderId(long id) => id.ToString(CultureInfo.InvariantCulture);
 
@@ -353,25 +353,25 @@ public partial class SveaCheckoutManager : ISveaCheckoutManager
         return TargetsExternalHost(uri.DnsSafeHost);
     }
 
-    private static bool TargetsExternalHost(string value)
+    private static bool TargetsExternalHost(string host)
     {
-        if (hostCache.TryGetValue(value, out var cached) && cached.AtUtc > DateTime.UtcNow.AddMinutes(-10))
+        if (hostCache.TryGetValue(host, out var cached) && cached.AtUtc > DateTime.UtcNow.AddMinutes(-10))
             return cached.Public;
 
         bool result;
 
         try
         {
-            result = (IPAddress.TryParse(value, out var literal)
+            result = (IPAddress.TryParse(host, out var literal)
                 ? new[] { literal }
-                : Dns.GetHostAddresses(value)).Any(IsPublicAddress);
+                : Dns.GetHostAddresses(host)).Any(IsPublicAddress);
         }
         catch (SocketException)
         {
             result = false;
         }
 
-        hostCache[value] = (result, DateTime.UtcNow);
+        hostCache[host] = (result, DateTime.UtcNow);
 
         return result;
     }
@@ -470,7 +470,7 @@ public partial class SveaCheckoutManager : ISveaCheckoutManager
         return (SveaAmount.ToMinor(amountInPrimaryCurrency * rate), rate);
     }
 
-    private async Task<decimal> GetSveaTaxRateAsync(Order? order, MelveVo.Plugin.Payments.SveaCheckout.Domain.SveaPaymentAttempt? attempt,
+    private async Task<decimal> GetSveaCurrencyRateAsync(Order? order, SveaPaymentAttempt? attempt,
         SveaCheckoutSettings? settings)
     {
         settings ??= baseSettings;
@@ -483,21 +483,21 @@ public partial class SveaCheckoutManager : ISveaCheckoutManager
         if (orderRate > decimal.Zero)
             return orderRate;
 
-        decimal sveaRate = 0;
+        decimal primaryCurrencyRate = 0;
 
         var currency = await GetPrimaryCurrencyAsync();
 
         if (currency is not null)
         {
-            sveaRate = currency.Rate;
+            primaryCurrencyRate = currency.Rate;
         }
 
-        if (sveaRate <= 0)
+        if (primaryCurrencyRate <= 0)
         {
             return SveaCheckoutDefaults.DefaultCurrencyExchangeRate;
         }
 
-        var rate = decimal.One / sveaRate;
+        var rate = decimal.One / primaryCurrencyRate;
         return rate > 0 ? rate : SveaCheckoutDefaults.DefaultCurrencyExchangeRate;
     }
 
