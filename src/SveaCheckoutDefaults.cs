@@ -100,7 +100,7 @@ public static class SveaCheckoutDefaults
     public static string ClientOrderNumberSeparator => "-";
     public static decimal DefaultCurrencyExchangeRate => decimal.One;
     // Largest rate difference that is not reported (one öre)
-    public static decimal MaxFractionalPartInSwedishCrowns => 0.01m;
+    public static decimal MaxUnreportedRateDifference => 0.01m;
 
     // Routing
     public static string OrderDetailsRoute => "OrderDetails";

@@ -65,7 +65,7 @@ public partial class SveaCheckoutManager : ISveaCheckoutManager
         order = await orderService.GetOrderByIdAsync(order.Id);
 
         //Save authorization transaction Id, if required by nopCommerce
-        if (!IsCurrentEnvironment(order.AuthorizationTransactionId, sveaOrderId) ||
+        if (!IsTransactionIdOf(order.AuthorizationTransactionId, sveaOrderId) ||
             !string.IsNullOrEmpty(order.AuthorizationTransactionResult) ||
             !string.IsNullOrEmpty(order.AuthorizationTransactionCode))
         {

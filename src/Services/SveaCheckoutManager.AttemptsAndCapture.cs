@@ -55,7 +55,7 @@ public partial class SveaCheckoutManager : ISveaCheckoutManager
         if (order is null || sveaOrderId <= 0)
             return false;
 
-        if (IsCurrentEnvironment(order.AuthorizationTransactionId, sveaOrderId))
+        if (IsTransactionIdOf(order.AuthorizationTransactionId, sveaOrderId))
             return true;
 
         return (await GetPreviousAttemptsAsync(order)).Any(a => a.SveaOrderId == sveaOrderId);

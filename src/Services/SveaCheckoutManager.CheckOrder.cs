@@ -37,7 +37,7 @@ public partial class SveaCheckoutManager : ISveaCheckoutManager
         var settings = await LoadSettingsAsync(order.StoreId);
         var sveaOrderId = checkoutOrder.OrderId;
 
-        var isCurrent = IsCurrentEnvironment(order.AuthorizationTransactionId, sveaOrderId);
+        var isCurrent = IsTransactionIdOf(order.AuthorizationTransactionId, sveaOrderId);
         SveaPaymentAttempt earlier = null;
         if (!isCurrent)
         {

@@ -41,7 +41,7 @@ namespace MelveVo.Plugin.Payments.SveaCheckout.Services
         {
             order = await orderService.GetOrderByIdAsync(order.Id);
             var transactionId = order.AuthorizationTransactionId;
-            if (IsCurrentEnvironment(transactionId, attempt.SveaOrderId))
+            if (IsTransactionIdOf(transactionId, attempt.SveaOrderId))
                 return true;
 
             var previousAttempts = await GetPreviousAttemptsAsync(order);

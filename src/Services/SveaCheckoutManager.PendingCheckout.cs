@@ -87,7 +87,7 @@ public partial class SveaCheckoutManager : ISveaCheckoutManager
         using (await SveaOrderLock.LockAsync(order.OrderGuid, 30000))
         {
             var stored = await orderService.GetOrderByIdAsync(order.Id);
-            if (IsCurrentEnvironment(stored.AuthorizationTransactionId, checkoutOrder.OrderId))
+            if (IsTransactionIdOf(stored.AuthorizationTransactionId, checkoutOrder.OrderId))
             {
                 await genericAttributeService.SaveAttributeAsync(
                     stored,

@@ -223,7 +223,7 @@ public partial class SveaCheckoutManager : ISveaCheckoutManager
     /// </summary>
     private async Task SaveDeliveryDetailsAsync(Order order, SveaAdminOrder adminOrder, SveaAdminDelivery delivery, bool lockHeld)
     {
-        if (!IsCurrentEnvironment(order.CaptureTransactionId, delivery.Id))
+        if (!IsTransactionIdOf(order.CaptureTransactionId, delivery.Id))
         {
             order.CaptureTransactionId = FormatOrderId(delivery.Id);
             order.CaptureTransactionResult = adminOrder.OrderStatus;

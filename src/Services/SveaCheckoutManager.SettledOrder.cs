@@ -35,7 +35,7 @@ public partial class SveaCheckoutManager : ISveaCheckoutManager
 
             var delivery = adminOrder.Deliveries?.FirstOrDefault(d => d is not null && d.Id > 0);
 
-            if (delivery is not null && !IsCurrentEnvironment(order.CaptureTransactionId, delivery.Id))
+            if (delivery is not null && !IsTransactionIdOf(order.CaptureTransactionId, delivery.Id))
             {
                 order.CaptureTransactionId = FormatOrderId(delivery.Id);
                 order.CaptureTransactionResult = "";

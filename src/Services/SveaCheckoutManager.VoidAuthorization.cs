@@ -34,7 +34,7 @@ namespace MelveVo.Plugin.Payments.SveaCheckout.Services
         {
             order = await orderService.GetOrderByIdAsync(order.Id);
             if (order.PaymentStatus != PaymentStatus.Authorized ||
-                !IsCurrentEnvironment(order.AuthorizationTransactionId, sveaOrderId) ||
+                !IsTransactionIdOf(order.AuthorizationTransactionId, sveaOrderId) ||
                 captureInProgress || !orderProcessingService.CanVoidOffline(order))
                 return;
 

@@ -146,8 +146,8 @@ public partial class SveaCheckoutManager : ISveaCheckoutManager
                result > 0;
     }
 
-    private static bool IsCurrentEnvironment(string transactionId, long orderId) =>
-        orderId > 0 && TryParsePositiveLong(transactionId, out var parsedId) && parsedId == orderId;
+    private static bool IsTransactionIdOf(string transactionId, long id) =>
+        id > 0 && TryParsePositiveLong(transactionId, out var parsedId) && parsedId == id;
 
     private static string FormatOrderId(long id) => id.ToString(CultureInfo.InvariantCulture);
 
@@ -456,7 +456,7 @@ public partial class SveaCheckoutManager : ISveaCheckoutManager
         if (rate <= 0)
             rate = SveaCheckoutDefaults.DefaultCurrencyExchangeRate;
 
-        if (rate > decimal.One && Math.Abs(customerCurrencyRate - rate) > SveaCheckoutDefaults.MaxFractionalPartInSwedishCrowns)
+        if (rate > decimal.One && Math.Abs(customerCurrencyRate - rate) > SveaCheckoutDefaults.MaxUnreportedRateDifference)
         {
             var note = $"The order currency rate {customerCurrencyRate.ToString(CultureInfo.InvariantCulture)} " +
                        $"differs from the Svea currency rate {rate.ToString(CultureInfo.InvariantCulture)}.";
