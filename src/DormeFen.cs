@@ -37,7 +37,7 @@ public static class DormeFen
             public const string allowedActionsLabel = "Allowed actions";
             public const string deliveryLabelBr = "Delivery";
             /// <summary>An order link without a value (a JSON null).</summary>
-            public const string orderDetailsTemplate = "null";
+            public const string nullOrderLink = "null";
             public const string adminConsoleLink = "Svea admin link";
         }
     }

@@ -80,7 +80,7 @@ public static class InstallLocaleResources
         [Settings + "Warning.CannotCalculateOrderTotal"] = "The order total could not be calculated.",
         [Settings + "Warning.MinOrder"] = "The order subtotal must be at least {0}.",
         [Settings + "Warning.MinOrderTotal"] = "The order total must be at least {0}.",
-        [PluginLog.NoRecurringProduts] = "Recurring products cannot be paid with Svea Checkout.",
+        [PluginLog.NoRecurringProducts] = "Recurring products cannot be paid with Svea Checkout.",
         [PluginLog.NoBillingAddress] = "Enter a billing address.",
         [PluginLog.SveaCredentialsInvalid] = "Svea Checkout is not configured.",
         [PluginLog.UnsupportedCurrency] = "Svea Checkout does not support this currency.",

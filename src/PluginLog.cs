@@ -12,7 +12,7 @@ public static class PluginLog
 
     // Resource keys
     public static string NoBillingAddress => SveaCheckoutDefaults.LocalizationPrefix + "NoBillingAddress";
-    public static string NoRecurringProduts => SveaCheckoutDefaults.LocalizationPrefix + "NoRecurringProducts";
+    public static string NoRecurringProducts => SveaCheckoutDefaults.LocalizationPrefix + "NoRecurringProducts";
     public static string SveaCredentialsInvalid => SveaCheckoutDefaults.LocalizationPrefix + "SveaCredentialsInvalid";
     public static string UnsupportedCountry => SveaCheckoutDefaults.LocalizationPrefix + "UnsupportedCountry";
     public static string UnsupportedCurrency => SveaCheckoutDefaults.LocalizationPrefix + "UnsupportedCurrency";

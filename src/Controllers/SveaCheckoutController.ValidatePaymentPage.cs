@@ -47,7 +47,7 @@ public partial class SveaCheckoutController : BasePaymentController
             return (null, BuildOnePageCheckoutUrl(), null);
 
         if (await _shoppingCartService.ShoppingCartIsRecurringAsync(cartItems))
-            return (null, null, await _localizationService.GetResourceAsync(PluginLog.NoRecurringProduts));
+            return (null, null, await _localizationService.GetResourceAsync(PluginLog.NoRecurringProducts));
 
         var billingAddress = await _customerService.GetCustomerBillingAddressAsync(customer);
         if (billingAddress == null)

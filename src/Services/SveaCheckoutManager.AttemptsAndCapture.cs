@@ -161,7 +161,7 @@ public partial class SveaCheckoutManager : ISveaCheckoutManager
     /// Groups the not cancelled rows by VAT percentage (descending by total) and allocates
     /// the credit amount proportionally between groups. Groups with zero total are ignored.
     /// </summary>
-    private static List<SveaCreditOrderRow> AllocateMissingVatPercentages(SveaAdminDelivery delivery, long creditAmountMinor, string vatNamePrefix)
+    private static List<SveaCreditOrderRow> AllocateCreditByVatPercent(SveaAdminDelivery delivery, long creditAmountMinor, string vatNamePrefix)
     {
         var groups = (delivery.OrderRows ?? [])
             .Where(r => r != null && !r.IsCancelled)

@@ -90,7 +90,7 @@ public partial class SveaCheckoutManager : ISveaCheckoutManager
                 }
                 else if (delivery.HasAction(SveaDeliveryAction.CanCreditNewRow))
                 {
-                    var rows = AllocateMissingVatPercentages(delivery, amount, "Refund ");
+                    var rows = AllocateCreditByVatPercent(delivery, amount, "Refund ");
                     if (rows.Count == 0)
                         rows.Add(new SveaCreditOrderRow
                         {

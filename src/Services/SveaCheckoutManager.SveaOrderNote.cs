@@ -68,7 +68,7 @@ public partial class SveaCheckoutManager : ISveaCheckoutManager
                               (delivery.InvoiceId is null ? "" : $", invoice {delivery.InvoiceId}") + $", actions {SveaActions.ToText(delivery.Actions)}");
 
             var detailsLink = adminOrder.OrderLink?.ToString(Formatting.None).Trim('"');
-            if (!string.IsNullOrWhiteSpace(detailsLink) && detailsLink != DormeFen.SveaCheckout.SaveOrderNoteAsync.orderDetailsTemplate)
+            if (!string.IsNullOrWhiteSpace(detailsLink) && detailsLink != DormeFen.SveaCheckout.SaveOrderNoteAsync.nullOrderLink)
                 sb.AppendLine($"{DormeFen.SveaCheckout.SaveOrderNoteAsync.adminConsoleLink}: {Truncate(detailsLink, 500)}");
         }
 
