@@ -16,7 +16,7 @@ namespace MelveVo.Plugin.Payments.SveaCheckout.Services
         public const string Processing = "Processing";
         public const string Expired = "Expired";
         /// <summary>Part of the order is delivered; the order is not closed yet.</summary>
-        public const string PreliminaryDelivery = "PartiallyDelivered";
+        public const string PartiallyDelivered = "PartiallyDelivered";
 
         /// <summary>An order in any of these states is finished -- it can never become active again.</summary>
         public static bool IsClosed(string status) =>

@@ -46,7 +46,7 @@ public partial class SveaCheckoutManager : ISveaCheckoutManager
             if (SveaAdminOrderStatus.IsClosed(adminOrder.OrderStatus))
                 return (true, $"Svea order {sveaOrderId} is already in final state '{adminOrder.OrderStatus}'.");
 
-            if (SveaAdminOrderStatus.Is(adminOrder.OrderStatus, SveaAdminOrderStatus.PreliminaryDelivery))
+            if (SveaAdminOrderStatus.Is(adminOrder.OrderStatus, SveaAdminOrderStatus.PartiallyDelivered))
             {
                 var creditLog = new List<string>();
 
